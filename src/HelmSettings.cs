@@ -485,7 +485,7 @@ namespace TorveFen
         /// Reads the motion settings from GCodeConfigCNC.txt (key=value, inch-based).
         /// A missing/unparseable file silently keeps the defaults above.
         /// </summary>
-        private void LoadFromGCodeConfig(string path)
+        internal void LoadFromGCodeConfig(string path)
         {
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
+using TorveFen.Controls;
 
 namespace TorveFen
 {

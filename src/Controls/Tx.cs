@@ -40,7 +40,7 @@ namespace TorveFen.Controls
         /// With spacing, width is each glyph's width plus spacing between glyphs, not after the
         /// last: "AB" at 8 and 9 wide with spacing 2 gives 19.
         /// </summary>
-        public static SizeF Measure(Graphics g, string s, Font f, float spacing)
+        public static SizeF Measure(Graphics g, string s, Font f, float spacing = 0f)
         {
             if (string.IsNullOrEmpty(s)) return SizeF.Empty;
             // Spacing at or below 0.01 measures the string in one call, matching the one-call path
@@ -59,7 +59,7 @@ namespace TorveFen.Controls
         /// <summary>Draw at an exact top-left. Each char lands at an integer
         /// pixel; x-step is measured from an unrounded cursor so tracking
         /// noise does not accumulate.</summary>
-        public static void Draw(Graphics g, string s, Font f, Color col, float x, float y, float spacing)
+        public static void Draw(Graphics g, string s, Font f, Color col, float x, float y, float spacing = 0f)
         {
             if (string.IsNullOrEmpty(s)) return;
             // The y position is rounded once so every glyph shares the same baseline.

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using TorveFen.GCode;
-using TorveFen.GCode.QuickParts;
+using static TorveFen.GCode.QuickParts;
 
 namespace TorveFen.Studio
 {

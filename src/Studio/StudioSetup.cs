@@ -40,14 +40,6 @@ namespace TorveFen.Studio
         public readonly List<StudioOp> Ops = new List<StudioOp>();
     }
 
-    /// <summary>Everything the ops need to resolve their geometry/height references.</summary>
-    public sealed class OpContext
-    {
-        public Func<string, StudioBody> BodyById;
-        public double StockTopZ;   // Z of the stock's top surface
-        public double ClearZ;      // travel height for straight traverses
-    }
-
     /// <summary>Result of planning one setup's operations: concatenated G-code, cut length, and
     /// a time estimate.</summary>
     public sealed class StudioGenResult

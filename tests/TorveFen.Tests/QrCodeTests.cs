@@ -1,0 +1,39 @@
+using Xunit;
+
+namespace TorveFen.Tests
+{
+    public class QrCodeTests
+    {
+        [Fact]
+        public void PairingUrlEncodesToAValidSymbol()
+        {
+            bool[,] m = QrCode.Encode("http://127.0.0.1:8080/pair?c=123456");
+            Assert.NotNull(m);
+            int size = m.GetLength(0);
+            Assert.Equal(29, size); // 36 bytes need version 3
+            // the three finder patterns: dark 7x7 ring corners
+            Assert.True(m[0, 0] && m[0, 6] && m[6, 0] && m[6, 6]);
+            Assert.True(m[0, size - 1] && m[size - 1, 0]);
+            Assert.False(m[7, 7]);
+        }
+
+        [Fact]
+        public void TooLongTextGivesNull()
+        {
+            Assert.Null(QrCode.Encode(new string('x', 79)));
+            Assert.NotNull(QrCode.Encode(new string('x', 78)));
+        }
+
+        [Fact]
+        public void ReedSolomonCodewordHasZeroSyndromes()
+        {
+            byte[] data = { 0x40, 0x53, 0x16, 0x86, 0x56, 0x6C };
+            byte[] ec = QrCode.RsEncode(data, 7);
+            var full = new byte[data.Length + ec.Length];
+            data.CopyTo(full, 0); ec.CopyTo(full, data.Length);
+            for (int p = 0; p < 7; p++) Assert.Equal(0, QrCode.Syndrome(full, p));
+            full[2] ^= 1;
+            Assert.NotEqual(0, QrCode.Syndrome(full, 0));
+        }
+    }
+}
