@@ -26,7 +26,7 @@ namespace TorveFen
         {
             "TorveFen.ini",
             @"Data\emc.var", @"Data\Tool.tbl", @"Data\ToolMeta.ini",
-            @"Data\fixtures.ini", @"Data\Materials.ini", @"Data\MaterialResults.ini",
+            @"Data\Fixtures\fixtures.ini", @"Data\Materials.ini", @"Data\MaterialResults.ini",
             @"Data\DefaultKeepOffsetsMM.set"
         };
 
