@@ -758,8 +758,8 @@ namespace TorveFen.Controls
             new CubeFace { N = new V3(-1, 0, 0), U = new V3(0, -1, 0), V = new V3(0, 0, 1), Name = "LEFT" },
         };
 
-        private float CubeSize => 30f * _ux;
-        private PointF CubeCentre => new PointF(Width - CubeSize * 1.9f, CubeSize * 1.9f);
+        private float CubeSize => 36f * _ux;
+        private PointF CubeCentre => new PointF(Width - CubeSize * 1.35f, CubeSize * 1.35f);
 
         /// <summary>A cube point (unit cube about 0) on screen, rotated like the scene.</summary>
         private PointF CubePt(double x, double y, double z)
@@ -809,6 +809,11 @@ namespace TorveFen.Controls
             return false;
         }
 
+        private static float Dist2(PointF a, PointF b)
+        {
+            return (float)Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+        }
+
         private static bool InQuad(PointF[] q, Point p)
         {
             bool inside = false;
@@ -823,7 +828,7 @@ namespace TorveFen.Controls
         {
             var order = new List<CubeFace>(Faces);
             order.Sort((a, b) => Facing(a.N).CompareTo(Facing(b.N)));
-            using (var font = Theme.BarlowPx(8.5f * _ux, 700))
+            using (var font = Theme.BarlowPx(9f * _ux, 700))
                 foreach (var f in order)
                 {
                     double fc = Facing(f.N);
@@ -834,8 +839,11 @@ namespace TorveFen.Controls
                     using (var pen = new Pen(Theme.BorderCol)) g.DrawPolygon(pen, q);
                     if (fc > 0.45)
                     {
-                        var c = CubePt(f.N.X * 0.5, f.N.Y * 0.5, f.N.Z * 0.5);
+                        // A label wider than its face (seen at a slant) is left off.
+                        float fw = Math.Min(Dist2(q[0], q[1]), Dist2(q[1], q[2]));
                         var sz = Tx.Measure(g, f.Name, font);
+                        if (sz.Width > fw * 0.92f) continue;
+                        var c = CubePt(f.N.X * 0.5, f.N.Y * 0.5, f.N.Z * 0.5);
                         Tx.Draw(g, f.Name, font, Theme.Over(Theme.BgControl, Theme.TextSecondary, fc), c.X - sz.Width / 2, c.Y - sz.Height / 2);
                     }
                 }
