@@ -185,7 +185,7 @@ namespace TorveFen
                 error = "KMotion libraries were not found in:\r\n" + dir + "\r\n\r\nEdit TorveFen.ini next to TorveFen.exe and set\r\nKMotionInstallDir= to your KMotion installation folder.";
                 return null;
             }
-            SetDllDirectory(dir);
+            try { SetDllDirectory(dir); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }   // no kernel32 outside Windows
             try
             {
                 return new KflopController(cfg);

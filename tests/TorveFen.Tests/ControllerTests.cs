@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using KMotion_dotNet;
+using TorveFen.GCode;
+using Xunit;
+
+namespace TorveFen.Tests
+{
+    /// <summary>The controller jobs through ControllerFactory → KflopController → the simulated board,
+    /// on a temp copy of the stand-in KMotion install.</summary>
+    public class ControllerTests : IDisposable
+    {
+        private readonly string _install = Path.Combine(Path.GetTempPath(), "tf-kmotion-" + Guid.NewGuid().ToString("N"));
+        private HelmSettings _cfg;
+        private IMotionController _m;
+        private readonly List<string> _done = new List<string>();
+
+        public ControllerTests()
+        {
+            Simulation.BoardCount = 1;
+            Simulation.ProbeContactZmm = -25;
+            string src = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kmotion-install");
+            foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+            {
+                string dst = Path.Combine(_install, f.Substring(src.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(dst));
+                File.Copy(f, dst);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (_m != null) _m.Dispose();
+            try { Directory.Delete(_install, true); } catch { }
+        }
+
+        private static bool WaitFor(Func<bool> cond, int ms = 5000)
+        {
+            for (int waited = 0; !cond(); waited += 20)
+            {
+                if (waited >= ms) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        // The program's start: settings → factory → controller, fresh data files, first poll.
+        private IMotionController Connect(Action<HelmSettings> setup = null, bool init = true)
+        {
+            _cfg = new HelmSettings { KMotionInstallDir = _install };
+            if (setup != null) setup(_cfg);
+            foreach (string f in new[] { "emc.var", "Tool.tbl" }) File.Delete(Path.Combine(_cfg.DataDir, f));
+            string error;
+            _m = ControllerFactory.Create(_cfg, out error);
+            Assert.True(_m != null, error);
+            _m.RunCompleted += (kind, status, err) => { lock (_done) _done.Add(kind + " " + status + " " + err); };
+            Assert.True(WaitFor(() => _m.Ready));
+            if (init)
+            {
+                _m.InvokeAction(HelmSettings.ActionIndexInit);
+                Assert.True(WaitFor(() => _m.Poll().En[2]));
+            }
+            return _m;
+        }
+
+        private string[] Done() { lock (_done) return _done.ToArray(); }
+
+        private void WaitIdle(int ms = 8000)
+        {
+            Assert.True(WaitFor(() => !_m.IsExecuting, ms), "still executing");
+            Thread.Sleep(50);
+        }
+
+        private string WriteProgram(params string[] lines)
+        {
+            string path = Path.Combine(_install, "part.ngc");
+            File.WriteAllLines(path, lines);
+            return path;
+        }
+
+        [Fact]
+        public void ConnectFindsTheBoardAndInitEnablesTheDrives()
+        {
+            Connect(null, false);
+            MachineSnapshot s = _m.Poll();
+            Assert.True(s.Connected);
+            Assert.Equal("KFLOP 0xA1B2", s.BoardId);
+            Assert.False(s.En[0]);
+            Assert.Equal(1, s.FixtureIndex);
+            Assert.True(s.MetricMode);
+
+            _m.InvokeAction(HelmSettings.ActionIndexInit);
+            Assert.True(WaitFor(() => { var p = _m.Poll(); return p.En[0] && p.En[1] && p.En[2] && !p.En[3]; }));
+        }
+
+        [Fact]
+        public void ContinuousJogMovesAnAxisAndStops()
+        {
+            Connect();
+            for (int i = 0; i < 6; i++) { _m.SetAxisJog(0, 1.0, JogSource.Panel); Thread.Sleep(50); }
+            double moving = _m.Poll().MachPos[0];
+            Assert.True(moving > 4, "X at " + moving);
+            _m.SetAxisJog(0, 0, JogSource.Panel);
+            Thread.Sleep(60);
+            double stopped = _m.Poll().MachPos[0];
+            Thread.Sleep(150);
+            Assert.Equal(stopped, _m.Poll().MachPos[0], 6);
+
+            // a jog nobody re-asserts is stopped by the host's dead-man guard
+            _m.SetAxisJog(1, -1.0, JogSource.Pendant);
+            Thread.Sleep(1200);
+            double y = _m.Poll().MachPos[1];
+            Thread.Sleep(150);
+            Assert.True(y < -5);
+            Assert.Equal(y, _m.Poll().MachPos[1], 6);
+        }
+
+        [Fact]
+        public void StepMovesByTheStepAndChainsQuickSteps()
+        {
+            Connect();
+            _m.StepMove(0, 1, 10);
+            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[0] - 10) < 1e-3));
+            _m.StepMove(2, -1, 1);
+            _m.StepMove(2, -1, 1);
+            _m.StepMove(2, -1, 0.5);
+            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] + 2.5) < 1e-3));
+        }
+
+        [Fact]
+        public void HomeAllBringsTheAxesHomeAndMarksThemHomed()
+        {
+            Connect(c =>
+            {
+                for (int a = 0; a < 3; a++) c.HomeAxisEnabled[a] = true;
+                c.HomeBit[0] = 137; c.HomeBit[1] = 136; c.HomeBit[2] = 138;
+            });
+            Assert.True(_m.HomingSupported);
+            _m.StepMove(0, 1, 6);
+            _m.StepMove(2, -1, 4);
+            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] + 4) < 1e-3));
+            Assert.False(_m.Poll().Homed[0]);
+
+            Assert.True(_m.HomeAll());
+            Assert.False(_m.HomeAxis(0));
+            Assert.Contains("already running", _m.LastError);
+            WaitIdle(10000);
+            Assert.Equal(new[] { "Homing 0 " }, Done());
+            MachineSnapshot s = _m.Poll();
+            Assert.True(s.Homed[0] && s.Homed[1] && s.Homed[2]);
+            for (int a = 0; a < 3; a++) Assert.Equal(0, s.MachPos[a], 3);
+        }
+
+        [Fact]
+        public void MdiRapidMovesToItsTarget()
+        {
+            Connect();
+            Assert.True(_m.RunGCodeLine("G21 G90 G0 X12 Y-3 Z-2"));
+            Assert.Equal(RunKind.Mdi, _m.ActiveRun);
+            WaitIdle();
+            Assert.Equal(new[] { "Mdi 0 " }, Done());
+            MachineSnapshot s = _m.Poll();
+            Assert.Equal(12, s.Pos[0], 3);
+            Assert.Equal(-3, s.Pos[1], 3);
+            Assert.Equal(-2, s.Pos[2], 3);
+        }
+
+        [Fact]
+        public void ThreeLineFileRunsToCompletionOnceWithLineEvents()
+        {
+            Connect();
+            var lines = new List<int>();
+            List<PathSeg> path = null;
+            _m.ExecLineChanged += l => { lock (lines) lines.Add(l); };
+            _m.PathUpdated += (segs, secs) => path = segs;
+            string file = WriteProgram("G21 G90", "G1 X5 Y5 F3000", "G0 X0 Y0");
+            Assert.True(_m.Run(file, 0, RunKind.Job));
+            WaitIdle();
+            Thread.Sleep(200);
+            Assert.Equal(new[] { "Job 0 " }, Done());
+            Assert.Equal(new[] { 0, 1, 2 }, lines.ToArray());
+            Assert.Equal(3, _m.LastCompletionLine);
+            Assert.NotNull(path);
+            PathSeg feed = path.Find(p => p.Line == 1), rapid = path.Find(p => p.Line == 2);
+            Assert.False(feed.Rapid);
+            Assert.Equal(5f, feed.X1, 3);
+            Assert.Equal(5f, feed.Y1, 3);
+            Assert.True(rapid.Rapid);
+            Assert.Equal(0f, rapid.X1, 3);
+            Assert.Equal(0, _m.Poll().Pos[1], 3);
+        }
+
+        [Fact]
+        public void FeedHoldHoldsAndResumes()
+        {
+            Connect();
+            string file = WriteProgram("G21 G90", "G1 X20 F1500");
+            Assert.True(_m.Run(file, 0, RunKind.Job));
+            Assert.True(WaitFor(() => _m.Poll().Pos[0] > 3));
+            Assert.True(_m.FeedHoldToggle());
+            Assert.True(WaitFor(() => _m.Poll().StopImmediateState == 2));
+            double held = _m.Poll().Pos[0];
+            Thread.Sleep(300);
+            Assert.Equal(held, _m.Poll().Pos[0], 6);
+            Assert.True(_m.IsExecuting);
+            Assert.True(held < 20);
+
+            Assert.True(_m.FeedHoldToggle());
+            WaitIdle();
+            Assert.Equal(new[] { "Job 0 " }, Done());
+            Assert.Equal(20, _m.Poll().Pos[0], 3);
+        }
+
+        [Fact]
+        public void WorkOffsetsAreSetReadBackAndKept()
+        {
+            Connect();
+            Assert.True(_m.RunGCodeLine("G21 G90 G0 X10 Y20"));
+            WaitIdle();
+            Assert.True(_m.SetWorkOffsets(0x3, new double[6], true));
+            MachineSnapshot s = _m.Poll();
+            Assert.Equal(0, s.Pos[0], 3);
+            Assert.Equal(10, s.MachPos[0], 3);
+            double[] g92 = _m.GetAxisOffsetsMm();
+            Assert.Equal(10, g92[0], 3);
+            Assert.Equal(20, g92[1], 3);
+
+            Assert.True(_m.SetFixtureOffsetsMm(2, new double[] { 1, 2, 3, 0, 0, 0 }));
+            Assert.Equal(new double[] { 1, 2, 3, 0, 0, 0 }, _m.GetFixtureOffsetsMm(2));
+            Assert.True(_m.SetActiveFixture(2));
+            s = _m.Poll();
+            Assert.Equal(2, s.FixtureIndex);
+            Assert.Equal(-1, s.Pos[0], 3);
+            Assert.Equal(-2, s.Pos[1], 3);
+
+            string[] vars = File.ReadAllLines(Path.Combine(_cfg.DataDir, "emc.var"));
+            Assert.Contains("5241\t1.000000", vars);
+            Assert.Contains("5220\t2.000000", vars);
+            Assert.Contains("5211\t10.000000", vars);
+        }
+
+        [Fact]
+        public void ZProbeFindsThePlateAndRetracts()
+        {
+            Connect(c => c.ProbeBit = 130);
+            Simulation.ProbeContactZmm = -5;
+            double machZ, workZ;
+            Assert.Equal("", _m.ProbeZDownAndWait(10, 600, out machZ, out workZ, null));
+            Assert.Equal(-5, machZ, 1);
+            Assert.Equal(machZ, workZ, 6);
+            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] - (machZ + _cfg.ProbeRetractMm)) < 0.01));
+
+            Simulation.ProbeContactZmm = double.NaN;
+            Assert.Contains("No contact within 3 mm", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
+            Simulation.ProbeContactZmm = 0;
+            Assert.Contains("ALREADY TRIGGERED", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
+        }
+    }
+}
