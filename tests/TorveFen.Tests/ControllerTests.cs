@@ -257,5 +257,86 @@ namespace TorveFen.Tests
             Simulation.ProbeContactZmm = 0;
             Assert.Contains("ALREADY TRIGGERED", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
         }
+
+        [Fact]
+        public void FactoryRefusesAnUnknownTypeAndAnInstallWithoutTheLibraries()
+        {
+            string error;
+            Assert.Null(ControllerFactory.Create(new HelmSettings { ControllerType = "grbl", KMotionInstallDir = _install }, out error));
+            Assert.Contains("Unknown controller type \"grbl\"", error);
+            File.Delete(Path.Combine(_install, "KMotion", "Release", "KMotion_dotNet_Interop.dll"));
+            Assert.Null(ControllerFactory.Create(new HelmSettings { ControllerType = " kogna ", KMotionInstallDir = _install }, out error));
+            Assert.Contains("KMotion libraries were not found", error);
+        }
+
+        [Fact]
+        public void WithoutABoardTheControllerStaysOfflineAndRefusesMotion()
+        {
+            Simulation.BoardCount = 0;
+            Connect(null, false);
+            Assert.Equal("No KMotion devices available.", _m.LastError);
+            Assert.False(_m.Poll().Connected);
+            Assert.False(_m.RunGCodeLine("G0 X1"));
+            Assert.Contains("Axis map not on the board yet", _m.LastError);
+            Assert.False(_m.HomeAll());
+            Assert.Contains("No homing program configured", _m.LastError);
+        }
+
+        [Fact]
+        public void DisabledDrivesAndBusyStatesAreRefusedAndStopHaltsARun()
+        {
+            Connect(c => { for (int a = 0; a < 3; a++) { c.HomeAxisEnabled[a] = true; c.HomeBit[a] = 136 + a; } }, false);
+            Assert.Equal("X axis is not enabled — run INIT first.", _m.MachineMoveAndWait(0, 5, 10, null));
+            Assert.True(_m.HomeAll());
+            WaitIdle();
+            Assert.StartsWith("Homing -1 Can't home — X, Y, Z are not enabled.", Done()[0]);
+
+            _m.InvokeAction(HelmSettings.ActionIndexInit);
+            Assert.True(WaitFor(() => _m.Poll().En[0]));
+            Assert.False(_m.Run(Path.Combine(_install, "missing.ngc"), 0, RunKind.Job));
+            Assert.StartsWith("Interpret failed to start", _m.LastError);
+            Assert.False(_m.SetActiveFixture(0));
+            Assert.Equal("Fixture index must be 1..9.", _m.LastError);
+
+            Assert.True(_m.RunGCodeLine("G21 G90 G1 X50 F600"));
+            Assert.True(WaitFor(() => _m.Poll().Pos[0] > 1));
+            Assert.False(_m.RunGCodeLine("G0 X0"));
+            Assert.False(_m.HomeAll());
+            Assert.False(_m.SetFixtureOffsetsMm(1, new double[6]));
+            Assert.Equal("Can't edit offsets while running.", _m.LastError);
+            Assert.False(_m.SetActiveFixture(2));
+
+            _m.Halt();
+            WaitIdle();
+            Assert.Equal("Mdi 1005 GCode Aborted", Done()[1]);
+            double x = _m.Poll().Pos[0];
+            Thread.Sleep(100);
+            Assert.True(x < 50);
+            Assert.Equal(x, _m.Poll().Pos[0], 6);
+        }
+
+        [Fact]
+        public void DemoModeRefusesMotionButPreviewsTheProgram()
+        {
+            Connect();
+            var demo = new DemoGuardController(_m);
+            Assert.False(demo.RunGCodeLine("G0 X5"));
+            Assert.StartsWith("DEMO MODE", demo.LastError);
+
+            List<PathSeg> path = null;
+            demo.PathUpdated += (segs, secs) => path = segs;
+            string file = WriteProgram("G21 G90", "G0 X0 Y0", "G2 X10 Y0 I5 J0 F600", "M30");
+            Assert.True(demo.Run(file, 0, RunKind.Preview));
+            WaitIdle();
+            Assert.Equal(new[] { "Preview 0 " }, Done());
+            Assert.NotNull(path);
+            List<PathSeg> arc = path.FindAll(p => p.Line == 2);
+            Assert.True(arc.Count > 3);
+            Assert.Equal(10f, arc[arc.Count - 1].X1, 3);
+            float top = 0;
+            foreach (PathSeg p in arc) top = Math.Max(top, p.Y1);
+            Assert.Equal(5f, top, 2);                        // G2 from the left runs over the top
+            Assert.Equal(0, _m.Poll().MachPos[0], 6);        // a preview moves nothing
+        }
     }
 }
