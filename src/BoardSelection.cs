@@ -33,8 +33,8 @@ namespace TorveFen
 
         /// <summary>
         /// The board to open. A configured board that is present is used; one that is missing
-        /// falls back to the only board, or to any board when several are present. With no
-        /// configured board and several present, the operator has to choose.
+        /// falls back to the only board present. With several present and none of them the
+        /// configured one, the operator has to choose.
         /// </summary>
         public static int Resolve(int configured, int[] boards, int count, out Outcome outcome)
         {
@@ -43,8 +43,8 @@ namespace TorveFen
             if (configured != 0)
             {
                 if (present.Contains(configured)) { outcome = Outcome.Configured; return configured; }
-                outcome = Outcome.ConfiguredMissing;
-                return present.Count == 1 ? present[0] : 0;
+                outcome = present.Count == 1 ? Outcome.ConfiguredMissing : Outcome.NeedsChoice;
+                return present.Count == 1 ? present[0] : configured;
             }
             if (present.Count == 1) { outcome = Outcome.Single; return 0; }
             outcome = Outcome.NeedsChoice;

@@ -338,5 +338,32 @@ namespace TorveFen.Tests
             Assert.Equal(5f, top, 2);                        // G2 from the left runs over the top
             Assert.Equal(0, _m.Poll().MachPos[0], 6);        // a preview moves nothing
         }
+
+        [Fact]
+        public void BoardChoiceIsAskedOnlyWhenTheBoardToDriveIsUnclear()
+        {
+            Simulation.BoardCount = 2;
+            var k = (KflopController)Connect(null, false);
+            Assert.True(k.BoardChoiceNeeded);
+            Assert.Equal(new List<int> { Simulation.BoardId(0), Simulation.BoardId(1) }, k.DetectedBoards);
+            Assert.True(_m.Poll().Connected);
+            _m.Dispose();
+
+            k = (KflopController)Connect(c => c.BoardId = Simulation.BoardId(1), false);
+            Assert.False(k.BoardChoiceNeeded);
+            Assert.Equal("KFLOP 0xA2B2", _m.Poll().BoardId);
+            _m.Dispose();
+
+            // the configured board is gone: with one board left it is used, with two the operator picks
+            k = (KflopController)Connect(c => c.BoardId = 0x123456, false);
+            Assert.True(k.BoardChoiceNeeded);
+            Assert.False(_m.Poll().Connected);
+            _m.Dispose();
+            Simulation.BoardCount = 1;
+            k = (KflopController)Connect(c => c.BoardId = 0x123456, false);
+            Assert.False(k.BoardChoiceNeeded);
+            Assert.Equal(Simulation.BoardId(0), k.ActiveBoardId);
+            Assert.True(_m.Poll().Connected);
+        }
     }
 }
