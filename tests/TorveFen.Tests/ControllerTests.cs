@@ -365,5 +365,34 @@ namespace TorveFen.Tests
             Assert.Equal(Simulation.BoardId(0), k.ActiveBoardId);
             Assert.True(_m.Poll().Connected);
         }
+
+        [Fact]
+        public void RunFromLinePlansFromADryRunThenResumesAtTheLine()
+        {
+            Connect();
+            string file = WriteProgram("G21 G90", "G0 Z5", "G0 X10 Y10", "G1 Z-1 F600", "G1 X20 F1200", "M30");
+            RunFromLinePlan plan = null;
+            string planErr = "none";
+            _m.RunFromLinePlanReady += (p, e) => { planErr = e; plan = p; };
+            Assert.True(_m.BeginRunFromLinePlan(file, 4));
+            Assert.True(WaitFor(() => plan != null || planErr != "none"));
+            Assert.Null(planErr);
+            Assert.Equal(10, plan.StartXmm, 3);
+            Assert.Equal(10, plan.StartYmm, 3);
+            Assert.Equal(-1, plan.StartZmm, 3);
+            Assert.Equal(600, plan.FeedMmMin, 3);
+            Assert.Equal(0, _m.Poll().MachPos[0], 6);        // the dry run moved nothing
+
+            var lines = new List<int>();
+            _m.ExecLineChanged += l => { lock (lines) lines.Add(l); };
+            Assert.True(_m.ExecuteRunFromLine(plan));
+            WaitIdle();
+            Assert.Equal(new[] { "Job 0 " }, Done());
+            Assert.Equal(new[] { 4, 5 }, lines.ToArray());
+            MachineSnapshot s = _m.Poll();
+            Assert.Equal(20, s.Pos[0], 3);
+            Assert.Equal(10, s.Pos[1], 3);
+            Assert.Equal(-1, s.Pos[2], 3);
+        }
     }
 }
