@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using TorveFen.Controls;
+using TorveFen.GCode;
+using Xunit;
+
+namespace TorveFen.Tests
+{
+    /// <summary>The CAM and feature screens through their own code: PARTS, MACROS, Studio, Engrave,
+    /// Shepherd. Dialogs they raise are answered by a timer that ticks inside the dialog's own
+    /// modal loop, so none is left waiting.</summary>
+    public class ScreensTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "tf-screens-" + Guid.NewGuid().ToString("N"));
+        private static readonly Rectangle Area = new Rectangle(0, 0, 1400, 900);
+        private static readonly MethodInfo OnClick =
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        public ScreensTests() { Directory.CreateDirectory(_dir); }
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        // ---------------------------------------------------------------- helpers
+
+        private static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        private static void Tap(Control b) { OnClick.Invoke(b, new object[] { EventArgs.Empty }); }
+
+        private static HelmButton Button(Form f, string text)
+        {
+            return All(f).OfType<HelmButton>().First(b => !b.IsLabel && b.Text == text);
+        }
+
+        /// <summary>Answers every HelmDialog this thread opens (OK or cancel) and records its
+        /// title line ("TITLE · heading").</summary>
+        private sealed class Dialogs : IDisposable
+        {
+            private readonly System.Windows.Forms.Timer _t = new System.Windows.Forms.Timer { Interval = 30 };
+            public readonly List<string> Seen = new List<string>();
+            public bool Answer = true;
+
+            public Dialogs()
+            {
+                _t.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        var d = f as HelmDialog;
+                        if (d == null || !d.Visible || d.InvokeRequired || d.DialogResult != DialogResult.None) continue;
+                        Seen.Add(d.Text);
+                        d.DialogResult = Answer ? DialogResult.OK : DialogResult.Cancel;
+                    }
+                };
+                _t.Start();
+            }
+
+            public void Dispose() { _t.Dispose(); }
+        }
+
+        // ---------------------------------------------------------------- MACROS
+
+        /// <summary>Records InvokeAction; reports a connected, idle machine. Nothing else is used.</summary>
+        private sealed class RecordingController : IMotionController
+        {
+            public readonly List<int> Invoked = new List<int>();
+            public bool Executing;
+            public void InvokeAction(int index) { Invoked.Add(index); }
+            public bool IsExecuting { get { return Executing; } }
+
+            public bool Ready { get { return true; } }
+            public bool Connect() { return true; }
+            public MachineSnapshot Poll() { return new MachineSnapshot { Connected = true }; }
+            public MachineSnapshot PollPositions(MachineSnapshot last) { return last; }
+            public RunKind ActiveRun { get { return RunKind.None; } }
+            public string LastError { get { return null; } }
+            public int LastCompletionLine { get { return 0; } }
+            public int PhysExecLine { get { return 0; } }
+            public double ActualFeedMmMin { get { return 0; } }
+            public event Action<int> ExecLineChanged { add { } remove { } }
+            public event Action<RunKind, int, string> RunCompleted { add { } remove { } }
+            public event Action<List<PathSeg>, double> PathUpdated { add { } remove { } }
+            public event Action<RunFromLinePlan, string> RunFromLinePlanReady { add { } remove { } }
+            public bool HomingSupported { get { return false; } }
+            public bool AxisHomeSupported(int axis) { return false; }
+            public bool WindSupported { get { return false; } }
+            public double GetFeedOverride() { return 1; }
+            public double GetSpindleOverride() { return 1; }
+            public double GetProgrammedFeed() { return 0; }
+            public double GetProgrammedS() { return 0; }
+            public double[] GetFixtureOffsetsMm(int fixture) { return new double[6]; }
+            public double[] GetAxisOffsetsMm() { return new double[6]; }
+            public bool ProbeConfigured { get { return false; } }
+            public bool ProbeSequenceActive { get; set; }
+            public List<PathSeg> GetPathSnapshot(ref int rev, out double planSecs) { planSecs = 0; return new List<PathSeg>(); }
+            public void StopAllJogs() { }
+            public void Halt() { }
+            public void EStop() { }
+            public bool FeedHoldToggle() { return false; }
+            public void CancelRunFromLinePlan() { }
+            public void SetAxisJog(int axis, double inchPerSec, JogSource source) { }
+            public void StepMove(int axis, int dir, double distMm) { }
+            public bool HomeAxis(int axis) { return false; }
+            public bool HomeAll() { return false; }
+            public bool Run(string file, int startLine, RunKind kind, int endLine = -1, Func<double[], string> finalGate = null) { return false; }
+            public bool RunGCodeLine(string line) { return false; }
+            public bool SetWindRate(double f) { return false; }
+            public void SetFeedOverride(double factor) { }
+            public void SetRapidOverride(double factor) { }
+            public double SpindleCmdRpm { get; set; }
+            public void SpindleToggle(bool currentlyOn, bool ccw) { }
+            public void ApplySpindleOverride(double factor, bool running) { }
+            public void SetIoBit(int bit, bool on) { }
+            public void ToolChangeAck() { }
+            public bool SetWorkOffsets(int mask, double[] t, bool zero) { return false; }
+            public void PushToolTable(IList<ToolRow> rows) { }
+            public void ApplyLiveConfig() { }
+            public void ReapplyWiring() { }
+            public bool SetActiveFixture(int index) { return false; }
+            public bool SetFixtureOffsetsMm(int fixture, double[] o) { return false; }
+            public bool SetAxisOffsetsMm(double[] mm) { return false; }
+            public void PushSoftLimits() { }
+            public bool BeginRunFromLinePlan(string file, int line, double safeZMachineMm = double.NaN) { return false; }
+            public bool ExecuteRunFromLine(RunFromLinePlan plan, Func<double[], string> finalGate = null) { return false; }
+            public string MachineMoveAndWait(int a, double t, double v, Func<bool> abort) { return null; }
+            public string ClearFeedHoldForRetract(int timeoutMs) { return null; }
+            public string ProbeZDownAndWait(double maxDistMm, double feedMmMin,
+                out double contactMachineZmm, out double contactWorkZmm, Func<bool> abort)
+            { contactMachineZmm = contactWorkZmm = 0; return null; }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void MacrosRunsTheChosenButtonActionOnTheController()
+        {
+            var cfg = new HelmSettings();
+            McodeAction m2 = cfg.FindMcode(13);
+            m2.Name = "Dust boot";
+            m2.ActionType = 4;
+            m2.File = "boot.c";
+            m2.Hotkey = (int)Keys.F4;
+            var m = new RecordingController();
+            var snap = new MachineSnapshot { Connected = true };
+            var log = new List<string>();
+            using (var f = new MacrosScreenForm(null, cfg, m, () => snap, Area, log.Add))
+            {
+                f.Show();
+                var runs = All(f).OfType<HelmButton>().Where(b => b.Text == "RUN").ToList();
+                Assert.Equal(6, runs.Count);                         // INIT + Macro 1-5
+                // the rows are self-painted ListRows (internal): read their cells
+                Func<Control, string, string> cell = (c, n) => (string)c.GetType().GetField(n).GetValue(c);
+                Assert.Contains(All(f), c => c.GetType().Name == "ListRow" && cell(c, "Primary") == "DUST BOOT"
+                                             && cell(c, "Col2") == "KEY F4");
+                Tap(runs[2]);                                        // Macro 2 = action 13
+                Tap(runs[0]);                                        // INIT = action 11
+                Assert.Equal(new[] { 13, 11 }, m.Invoked);
+                Assert.False(runs[3].Enabled);                       // a slot with no caption
+                Tap(runs[3]);
+                // a running program blocks every action
+                m.Executing = true;
+                Tap(runs[2]);
+                Assert.Equal(new[] { 13, 11 }, m.Invoked);
+                Assert.Contains(log, l => l.Contains("Dust boot"));
+                f.Close();
+            }
+        }
+    }
+}
