@@ -507,21 +507,28 @@ namespace TorveFen.Controls
             {
                 if (Directory.Exists(_cfg.GCodeDir)) dlg.InitialDirectory = _cfg.GCodeDir;
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                var r = ParseDxf(dlg.FileName, 5.0);
-                if (r.Part == null)
-                {
-                    HelmDialog.Alert(this, "IMPORT", "DXF not usable", r.Error ?? "unknown error", HelmDialog.Tone.Warn);
-                    return;
-                }
-                double x = NextFreeX();
-                var body = _proj.AddBody(r.Part, 0, dlg.FileName);
-                body.X = x; body.Y = 10;
-                _selBody = body.Id;
-                if (!string.IsNullOrEmpty(r.Skipped))
-                    HelmDialog.Alert(this, "IMPORT", "Imported with skips", r.Skipped, HelmDialog.Tone.Info);
-                AfterEdit();
-                _viewer.Fit();
+                ImportDxfFile(dlg.FileName);
             }
+        }
+
+        /// <summary>Import a DXF outline as a new body — used by the file dialog and by callers
+        /// handing in a file directly.</summary>
+        public void ImportDxfFile(string path)
+        {
+            var r = ParseDxf(path, 5.0);
+            if (r.Part == null)
+            {
+                HelmDialog.Alert(this, "IMPORT", "DXF not usable", r.Error ?? "unknown error", HelmDialog.Tone.Warn);
+                return;
+            }
+            double x = NextFreeX();
+            var body = _proj.AddBody(r.Part, 0, path);
+            body.X = x; body.Y = 10;
+            _selBody = body.Id;
+            if (!string.IsNullOrEmpty(r.Skipped))
+                HelmDialog.Alert(this, "IMPORT", "Imported with skips", r.Skipped, HelmDialog.Tone.Info);
+            AfterEdit();
+            _viewer.Fit();
         }
 
         private double BoxVal(DarkTextBox b, double def, double min, double max)

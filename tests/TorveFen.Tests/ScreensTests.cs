@@ -68,6 +68,63 @@ namespace TorveFen.Tests
             public void Dispose() { _t.Dispose(); }
         }
 
+        private static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        private static object Call(object o, string name, params object[] args)
+        {
+            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+        }
+
+        // ---------------------------------------------------------------- SHEPHERD
+
+        [Fact]
+        public void ShepherdWizardRefusesAWrongBitThenCutsThePocketHere()
+        {
+            var cfg = new HelmSettings();
+            cfg.SoftLimitMinMm[0] = 0; cfg.SoftLimitMaxMm[0] = 600;
+            cfg.SoftLimitMinMm[1] = 0; cfg.SoftLimitMaxMm[1] = 400;
+            var snap = new MachineSnapshot { Connected = true, ToolSlot = 3 };
+            snap.MachPos[0] = 200; snap.MachPos[1] = 150; snap.MachPos[2] = -4;
+            snap.Pos[0] = 40; snap.Pos[1] = 30; snap.Pos[2] = 12;
+            double dia = 6.35;
+            string started = null;
+            var log = new List<string>();
+            using (var dialogs = new Dialogs())
+            using (var f = new TorveFen.Vision.ShepherdPuckForm(null, cfg, () => snap, (a, d, mm) => { },
+                file => { started = file; return null; }, () => { }, () => 0.5, slot => dia, Area, log.Add))
+            {
+                f.Show();
+                var next = Field<HelmButton>(f, "_btnNext");
+                Tap(next);                                           // introduction → prepare
+                Assert.False(next.Enabled);                          // a 6.35 mm bit is refused
+                Assert.Equal("SWAP TO A 4 MM BIT", next.Text);
+                dia = 4;
+                Call(f, "SyncLive");                                 // the poll timer's tick
+                Assert.True(next.Enabled);
+                Tap(next);                                           // prepare → position
+                Assert.Equal("LOCATION LOOKS GOOD →", next.Text);
+                Tap(next);                                           // position → confirm
+                Tap(Button(f, "▶  START CUT"));                      // confirmed by the dialog answer
+                Assert.Single(dialogs.Seen);
+                Assert.NotNull(started);
+                string prog = File.ReadAllText(started);
+                Assert.Contains("M3 S12000", prog);
+                Assert.Contains("G0 X40 Y30", prog);                 // the work position at the cut
+                Assert.Contains("G1 Z10.333 F300", prog);            // three passes to 5 mm deep
+                Assert.Contains("G1 Z7 F300", prog);
+                Assert.DoesNotContain("Z6.", prog);
+                Assert.EndsWith("M5\nM2\n%\n", prog.Replace("\r\n", "\n"));
+                Assert.Equal("CUTTING…", next.Text);
+                f.OnRunEnded(0, null);
+                Assert.Equal("FINISH · REGISTER PUCK", next.Text);
+                f.Close();
+                try { File.Delete(started); } catch { }
+            }
+        }
+
         // ---------------------------------------------------------------- MACROS
 
         /// <summary>Records InvokeAction; reports a connected, idle machine. Nothing else is used.</summary>
