@@ -412,7 +412,7 @@ namespace TorveFen.Updating
 
         /// <summary>Add TLS 1.2 into whatever the process already negotiates (never REPLACE it).
         /// Leaves the OS default alone when the process uses it.</summary>
-        private static void EnsureTls()
+        internal static void EnsureTls()
         {
             // Runs once per process. After the first call a later change to SecurityProtocol is
             // not revisited.
