@@ -10,8 +10,8 @@ using System.Web.Script.Serialization;
 namespace TorveFen.Licensing
 {
     /// <summary>
-    /// The program's client for its licence service (the Freemius licence-activation API for apps).
-    /// A licence key is activated against a board uid, read back for its dates, and released again.
+    /// The program's client for its license service (the Freemius license-activation API for apps).
+    /// A license key is activated against a board uid, read back for its dates, and released again.
     ///
     /// Wire format, relative to the product's service address (Config):
     ///   POST licenses/activate.json    {"uid","license_key","title"}
@@ -34,7 +34,7 @@ namespace TorveFen.Licensing
         public delegate string HttpGet(string url);
 
         /// <summary>
-        /// Where the product's licence service lives: read from Data\license.cfg, line
+        /// Where the product's license service lives: read from Data\license.cfg, line
         /// "service_url=…", the product's address on the service (https, or plain http to this
         /// machine only, so a key never crosses a network in clear). No setting, no service.
         /// </summary>
@@ -63,7 +63,7 @@ namespace TorveFen.Licensing
                 {
                     if (!string.IsNullOrEmpty(dataDir)) path = Path.Combine(dataDir, FileName);
                     if (path == null || !File.Exists(path))
-                        return new Config("", "the licence service address is not set (add service_url=… to " + (path ?? FileName) + ")");
+                        return new Config("", "the license service address is not set (add service_url=… to " + (path ?? FileName) + ")");
                     foreach (var line in File.ReadAllLines(path))
                     {
                         var eq = line.IndexOf('=');
@@ -79,7 +79,7 @@ namespace TorveFen.Licensing
                 }
                 catch (Exception ex)
                 {
-                    return new Config("", "the licence setting could not be read (" + ex.Message + ")");
+                    return new Config("", "the license setting could not be read (" + ex.Message + ")");
                 }
             }
         }
@@ -100,12 +100,12 @@ namespace TorveFen.Licensing
             public string LicenseCreatedUtc = "";
         }
 
-        /// <summary>What reading an install's licence came back with.</summary>
+        /// <summary>What reading an install's license came back with.</summary>
         public sealed class ValidateResult
         {
-            /// <summary>The service answered (with the licence or with a refusal).</summary>
+            /// <summary>The service answered (with the license or with a refusal).</summary>
             public bool Reached;
-            /// <summary>The service holds the licence as active for this install.</summary>
+            /// <summary>The service holds the license as active for this install.</summary>
             public bool Valid;
             public string Reason = "";
             public string Expiration = "";
@@ -138,13 +138,13 @@ namespace TorveFen.Licensing
             return "TorveFen — board " + (boardSerial ?? "?") + (pc.Length > 0 ? " on " + pc : "");
         }
 
-        /// <summary>Activates a licence key for a board uid.</summary>
+        /// <summary>Activates a license key for a board uid.</summary>
         public static ActivateResult Activate(Config c, HttpPostJson post, string licenseKey, string uid, string title)
         {
             var r = new ActivateResult();
             var key = (licenseKey ?? "").Trim();
-            if (key.Length == 0) { r.Error = "Enter the licence key from your purchase e-mail."; return r; }
-            if (c == null || !c.Configured) { r.Offline = true; r.Error = "No licence service: " + (c == null ? "no configuration" : c.Problem) + "."; return r; }
+            if (key.Length == 0) { r.Error = "Enter the license key from your purchase e-mail."; return r; }
+            if (c == null || !c.Configured) { r.Offline = true; r.Error = "No license service: " + (c == null ? "no configuration" : c.Problem) + "."; return r; }
             string body;
             try
             {
@@ -156,20 +156,20 @@ namespace TorveFen.Licensing
             catch (Exception ex)
             {
                 r.Offline = true;
-                r.Error = "The licence service could not be reached (" + ex.Message + "). Check the connection and try again.";
+                r.Error = "The license service could not be reached (" + ex.Message + "). Check the connection and try again.";
                 return r;
             }
             var o = ParseObject(body);
-            if (o == null) { r.Offline = true; r.Error = "The licence service gave an answer that is not its own — try again later."; return r; }
+            if (o == null) { r.Offline = true; r.Error = "The license service gave an answer that is not its own — try again later."; return r; }
             string code, message;
             if (TryError(o, out code, out message))
             {
                 r.LimitReached = code == LimitReachedCode;
-                r.Error = "The licence service refused the key: " + message;
+                r.Error = "The license service refused the key: " + message;
                 return r;
             }
             r.InstallId = Str(o, "install_id");
-            if (r.InstallId.Length == 0) { r.Error = "The licence service answered without an install id — nothing was activated."; return r; }
+            if (r.InstallId.Length == 0) { r.Error = "The license service answered without an install id — nothing was activated."; return r; }
             r.InstallToken = Str(o, "install_api_token");
             r.Plan = Str(o, "plan_title");
             r.Expiration = Str(o, "expiration");
@@ -178,11 +178,11 @@ namespace TorveFen.Licensing
             return r;
         }
 
-        /// <summary>Reads the licence of an install back from the service.</summary>
+        /// <summary>Reads the license of an install back from the service.</summary>
         public static ValidateResult Validate(Config c, HttpGet get, string installId, string uid, string licenseKey)
         {
             var r = new ValidateResult();
-            if (c == null || !c.Configured) { r.Reason = "no licence service: " + (c == null ? "no configuration" : c.Problem); return r; }
+            if (c == null || !c.Configured) { r.Reason = "no license service: " + (c == null ? "no configuration" : c.Problem); return r; }
             string body;
             try
             {
@@ -192,14 +192,14 @@ namespace TorveFen.Licensing
             catch (Exception ex) { r.Reason = "unreachable: " + ex.Message; return r; }
             var o = ParseObject(body);
             // An answer that is not the service's JSON (a proxy page, a cut-off body) says nothing
-            // about the licence.
+            // about the license.
             if (o == null) { r.Reason = "unreadable answer"; return r; }
             r.Reached = true;
             string code, message;
             if (TryError(o, out code, out message)) { r.Reason = message; return r; }
             r.Expiration = Str(o, "expiration");
             r.LicenseCreatedUtc = Str(o, "created");
-            if (Bool(o, "is_cancelled")) { r.Reason = "the licence was cancelled"; return r; }
+            if (Bool(o, "is_cancelled")) { r.Reason = "the license was cancelled"; return r; }
             r.Valid = true;
             r.Reason = "valid";
             return r;
@@ -209,7 +209,7 @@ namespace TorveFen.Licensing
         /// confirmed it; the message says what happened either way.</summary>
         public static bool Deactivate(Config c, HttpPostJson post, string licenseKey, string installId, string uid, out string message)
         {
-            if (c == null || !c.Configured) { message = "no licence service: " + (c == null ? "no configuration" : c.Problem); return false; }
+            if (c == null || !c.Configured) { message = "no license service: " + (c == null ? "no configuration" : c.Problem); return false; }
             string body;
             try
             {
@@ -218,9 +218,9 @@ namespace TorveFen.Licensing
                     { "uid", uid }, { "install_id", installId }, { "license_key", licenseKey }
                 }));
             }
-            catch (Exception ex) { message = "the licence service could not be reached: " + ex.Message; return false; }
+            catch (Exception ex) { message = "the license service could not be reached: " + ex.Message; return false; }
             var o = ParseObject(body);
-            if (o == null) { message = "the licence service gave an unreadable answer"; return false; }
+            if (o == null) { message = "the license service gave an unreadable answer"; return false; }
             string code;
             if (TryError(o, out code, out message)) return false;
             message = "released";
@@ -280,7 +280,7 @@ namespace TorveFen.Licensing
         }
     }
 
-    /// <summary>The HTTP transport for the licence service, as delegates for Freemius.
+    /// <summary>The HTTP transport for the license service, as delegates for Freemius.
     /// A 4xx answer is the service's own (a refusal with its error object) and comes back as the
     /// body; no answer, or a 5xx, throws.</summary>
     public static class FreemiusHttp
@@ -341,7 +341,7 @@ namespace TorveFen.Licensing
                 int total = 0, read;
                 while (total < buf.Length && (read = stm.Read(buf, total, buf.Length - total)) > 0)
                     total += read;
-                if (total > MaxBodyBytes) throw new IOException("licence service answer too large");
+                if (total > MaxBodyBytes) throw new IOException("license service answer too large");
                 return Encoding.UTF8.GetString(buf, 0, total);
             }
         }

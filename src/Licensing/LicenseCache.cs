@@ -7,7 +7,7 @@ using System.Text;
 namespace TorveFen.Licensing
 {
     /// <summary>
-    /// The local record of this copy's licence-service activation (Data\license.dat): the board uid
+    /// The local record of this copy's license-service activation (Data\license.dat): the board uid
     /// it belongs to, the install id and token the service issued, the key, the plan and the dates.
     /// The file is sealed with the Windows user's data protection, so only a record this program
     /// wrote for this user loads; a hand-made or copied file reads as no record. Nothing here
@@ -30,7 +30,7 @@ namespace TorveFen.Licensing
         private readonly object _lock = new object();
         private DateTime _lastDueUtc = DateTime.MinValue;
 
-        /// <summary>One activation as the licence service confirmed it.</summary>
+        /// <summary>One activation as the license service confirmed it.</summary>
         public sealed class Record
         {
             public string Uid = "";

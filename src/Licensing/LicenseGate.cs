@@ -1,7 +1,7 @@
 namespace TorveFen.Licensing
 {
     /// <summary>
-    /// What the licence allows the machine to run, as MainForm holds it between evaluations.
+    /// What the license allows the machine to run, as MainForm holds it between evaluations.
     /// Built from a LicenseStatus; a gate made with the plain constructor is the one in force
     /// before the first evaluation has finished, and it is closed: G-code waits for the check.
     /// Jogging and the other basic operations never consult the gate.
@@ -14,7 +14,7 @@ namespace TorveFen.Licensing
         /// <summary>The gate before any evaluation: programs and MDI stay locked until a status
         /// says otherwise.</summary>
         public LicenseGate()
-            : this(false, "Locked — the licence check has not finished yet. Jogging stays available.")
+            : this(false, "Locked — the license check has not finished yet. Jogging stays available.")
         {
         }
 
@@ -25,7 +25,7 @@ namespace TorveFen.Licensing
         }
 
         /// <summary>True when G-code (programs and MDI) may run: only a status with the full
-        /// feature set (a licence for a connected board, or the trial) opens the gate.</summary>
+        /// feature set (a license for a connected board, or the trial) opens the gate.</summary>
         public bool CanRunPrograms { get { return _canRun; } }
 
         /// <summary>Why programs are locked, for the operator; "" when the gate is open. Never null.</summary>
@@ -39,7 +39,7 @@ namespace TorveFen.Licensing
             // The status message says why (trial ended, clock set back, other board…); the
             // prefix says what it means here.
             return new LicenseGate(false, "Locked — " + (string.IsNullOrEmpty(s.Message)
-                ? "activate a licence to run G-code. Jogging stays available."
+                ? "activate a license to run G-code. Jogging stays available."
                 : s.Message));
         }
     }

@@ -1,7 +1,7 @@
 namespace TorveFen.Licensing
 {
     /// <summary>
-    /// The outcome of one licence evaluation. The zero member is TrialExpired, so a status nobody
+    /// The outcome of one license evaluation. The zero member is TrialExpired, so a status nobody
     /// filled in (new LicenseStatus()) reads as locked, never as Licensed.
     /// </summary>
     public enum LicenseState

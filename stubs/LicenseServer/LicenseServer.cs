@@ -1,7 +1,7 @@
-// STAND-IN for TorveFen's licence service (the Freemius licence-activation API for apps), which
+// STAND-IN for TorveFen's license service (the Freemius license-activation API for apps), which
 // cannot be had here. It speaks the wire format of src/Licensing/Freemius.cs on 127.0.0.1 only,
-// checks each request as the service would, and ALWAYS refuses: it has no licences and no
-// installs, so every activation, licence read and release is turned down with the service's error
+// checks each request as the service would, and ALWAYS refuses: it has no licenses and no
+// installs, so every activation, license read and release is turned down with the service's error
 // object. Point a data folder at it with Data\license.cfg: service_url=http://127.0.0.1:<port>/v1/products/1
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ using System.Web.Script.Serialization;
 
 namespace TorveFen.Stubs.LicenseServer
 {
-    /// <summary>The refusing licence service on 127.0.0.1:port.</summary>
+    /// <summary>The refusing license service on 127.0.0.1:port.</summary>
     public sealed class LicenseServer : IDisposable
     {
         private static readonly Regex ActivatePath = new Regex(@"^/v1/products/([^/]+)/licenses/activate\.json$");
@@ -39,7 +39,7 @@ namespace TorveFen.Stubs.LicenseServer
         public void Start()
         {
             _http.Start();
-            _thread = new Thread(Loop) { IsBackground = true, Name = "licence stand-in" };
+            _thread = new Thread(Loop) { IsBackground = true, Name = "license stand-in" };
             _thread.Start();
         }
 
@@ -90,12 +90,12 @@ namespace TorveFen.Stubs.LicenseServer
                 if (o == null) return Refuse(400, "invalid_json", "The request body is not a JSON object.", out json);
                 if (!UidForm.IsMatch(Str(o, "uid"))) return Refuse(400, "invalid_uid", "uid must be 32 hexadecimal characters.", out json);
                 if (Str(o, "license_key").Length == 0) return Refuse(400, "missing_license_key", "license_key is required.", out json);
-                return Refuse(404, "license_not_found", "No licence with the key " + Mask(Str(o, "license_key"))
+                return Refuse(404, "license_not_found", "No license with the key " + Mask(Str(o, "license_key"))
                     + " exists for product " + m.Groups[1].Value + ".", out json);
             }
             if ((m = LicensePath.Match(path)).Success)
             {
-                if (method != "GET") return Refuse(405, "method_not_allowed", "A licence is read with GET.", out json);
+                if (method != "GET") return Refuse(405, "method_not_allowed", "A license is read with GET.", out json);
                 if (!UidForm.IsMatch(qUid ?? "")) return Refuse(400, "invalid_uid", "uid must be 32 hexadecimal characters.", out json);
                 if (string.IsNullOrEmpty(qKey)) return Refuse(400, "missing_license_key", "license_key is required.", out json);
                 return Refuse(404, "install_not_found", "Install " + m.Groups[2].Value + " is not registered for product "
@@ -149,15 +149,15 @@ namespace TorveFen.Stubs.LicenseServer
             int port;
             if (args.Length != 1 || !int.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out port) || port < 1 || port > 65535)
             {
-                Console.Error.WriteLine("usage: LicenseServer.exe <port>   (listens on 127.0.0.1:<port>, refuses every licence request)");
+                Console.Error.WriteLine("usage: LicenseServer.exe <port>   (listens on 127.0.0.1:<port>, refuses every license request)");
                 return 2;
             }
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-            using (var srv = new LicenseServer(port, line => Console.WriteLine("licence stand-in: " + line)))
+            using (var srv = new LicenseServer(port, line => Console.WriteLine("license stand-in: " + line)))
             {
                 srv.Start();
-                Console.WriteLine("licence stand-in: listening on http://127.0.0.1:" + port + "/v1/products/<id>/ — every request is refused");
+                Console.WriteLine("license stand-in: listening on http://127.0.0.1:" + port + "/v1/products/<id>/ — every request is refused");
                 stop.WaitOne();
             }
             return 0;

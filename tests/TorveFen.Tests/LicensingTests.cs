@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TorveFen.Tests
 {
-    /// <summary>The licence check as MainForm and HomeScreenForm run it: a LicenseManager over a
+    /// <summary>The license check as MainForm and HomeScreenForm run it: a LicenseManager over a
     /// data folder, with its own clock, board list and trial registry key.</summary>
     public sealed class LicensingTests : IDisposable
     {
@@ -99,7 +99,7 @@ namespace TorveFen.Tests
                 Assert.False(o.Ok);
                 Assert.False(o.Offline);
                 Assert.False(o.LimitReached);
-                Assert.Contains("No licence with the key ABCD", o.Message);
+                Assert.Contains("No license with the key ABCD", o.Message);
             }
             Assert.False(File.Exists(lm.LicenseFilePath));
             Assert.Equal(LicenseState.UnlicensedTrial, lm.Evaluate().State);
