@@ -301,27 +301,36 @@ namespace TorveFen.Controls
         /// <summary>From the front-right corner above.</summary>
         public void ViewIso() { SetAngles(-Math.PI / 4, IsoTilt); Fit(); }
 
-        /// <summary>Frames everything shown: the pivot goes to the middle of the content and the
-        /// scale makes it fill the view less a margin.</summary>
+        /// <summary>Frames everything shown: the pivot goes to the middle of the content, and scale
+        /// and pan make its projection fill the view less a margin.</summary>
         public void Fit()
         {
             V3 mn, mx;
             ContentBounds(out mn, out mx);
             _pivot = new V3((mn.X + mx.X) / 2, (mn.Y + mx.Y) / 2, (mn.Z + mx.Z) / 2);
-            double radius = Math.Max(1, Dist(mn, mx) / 2);
-            _dist = radius * 4;
-            _panX = _panY = 0;
-            double halfW = Math.Max(10, Width / 2.0 - FitMargin), halfH = Math.Max(10, Height / 2.0 - FitMargin);
-            double best = double.MaxValue;
-            for (int i = 0; i < 8; i++)
+            _dist = Math.Max(1, Dist(mn, mx) / 2) * 4;
+            // The extent is taken over the drawn points themselves, not the box corners, so a
+            // round part seen at a slant still fills the view.
+            double x0 = double.MaxValue, x1 = double.MinValue, y0 = double.MaxValue, y1 = double.MinValue;
+            Action<V3> take = p =>
             {
                 double cx, cy, cz;
-                ToCam(new V3((i & 1) != 0 ? mx.X : mn.X, (i & 2) != 0 ? mx.Y : mn.Y, (i & 4) != 0 ? mx.Z : mn.Z), out cx, out cy, out cz);
+                ToCam(p, out cx, out cy, out cz);
                 double f = _perspective ? _dist / (_dist - cz) : 1;
-                if (Math.Abs(cx * f) > 1e-9) best = Math.Min(best, halfW / Math.Abs(cx * f));
-                if (Math.Abs(cy * f) > 1e-9) best = Math.Min(best, halfH / Math.Abs(cy * f));
-            }
+                cx *= f; cy *= f;
+                if (cx < x0) x0 = cx; if (cx > x1) x1 = cx;
+                if (cy < y0) y0 = cy; if (cy > y1) y1 = cy;
+            };
+            if (!ForEachContentPoint(take))
+                for (int i = 0; i < 8; i++)
+                    take(new V3((i & 1) != 0 ? mx.X : mn.X, (i & 2) != 0 ? mx.Y : mn.Y, (i & 4) != 0 ? mx.Z : mn.Z));
+            double w = Math.Max(20, Width - 2 * FitMargin), h = Math.Max(20, Height - 2 * FitMargin);
+            double sx = x1 - x0 > 1e-9 ? w / (x1 - x0) : double.MaxValue;
+            double sy = y1 - y0 > 1e-9 ? h / (y1 - y0) : double.MaxValue;
+            double best = Math.Min(sx, sy);
             _scale = best == double.MaxValue ? 4 : Math.Max(MinScale, Math.Min(MaxScale, best));
+            _panX = -(x0 + x1) / 2 * _scale;
+            _panY = (y0 + y1) / 2 * _scale;
             Dirty();
         }
 
@@ -431,17 +440,24 @@ namespace TorveFen.Controls
         private void ContentBounds(out V3 mn, out V3 mx)
         {
             var b = new BoundsAcc();
-            foreach (var s in _segs) { b.Add(s.X0, s.Y0, s.Z0); b.Add(s.X1, s.Y1, s.Z1); }
-            foreach (var s in _overlay) { b.Add(s.X0, s.Y0, s.Z0); b.Add(s.X1, s.Y1, s.Z1); }
-            foreach (var st in _trail) foreach (var p in st) b.Add(p.X, p.Y, p.Z);
-            AddStudioBounds(b);
-            if (!b.Any)
+            if (!ForEachContentPoint(p => b.Add(p.X, p.Y, p.Z)) || !b.Any)
             {
                 mn = new V3(-50, -50, -10); mx = new V3(50, 50, 10);
                 return;
             }
             mn = new V3(b.MinX, b.MinY, b.MinZ);
             mx = new V3(b.MaxX, b.MaxY, b.MaxZ);
+        }
+
+        /// <summary>Visits every point of what is drawn (path, overlay, trail, Studio solids);
+        /// false when there is nothing.</summary>
+        private bool ForEachContentPoint(Action<V3> visit)
+        {
+            bool any = false;
+            foreach (var s in _segs) { visit(new V3(s.X0, s.Y0, s.Z0)); visit(new V3(s.X1, s.Y1, s.Z1)); any = true; }
+            foreach (var s in _overlay) { visit(new V3(s.X0, s.Y0, s.Z0)); visit(new V3(s.X1, s.Y1, s.Z1)); any = true; }
+            foreach (var st in _trail) foreach (var p in st) { visit(p); any = true; }
+            return VisitStudioPoints(visit) || any;
         }
 
         private sealed class BoundsAcc
@@ -1253,7 +1269,7 @@ namespace TorveFen.Controls
         // ======================================================================
 
         private bool HasStudioContent => false;
-        private void AddStudioBounds(BoundsAcc b) { }
+        private bool VisitStudioPoints(Action<V3> visit) { return false; }
         private void DrawStudioUnder(Graphics g) { }
         private void DrawStudioOver(Graphics g) { }
     }
