@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using TorveFen.GCode;
+using Pt = TorveFen.GCode.QuickParts.Pt;
 
 namespace TorveFen.Controls
 {
@@ -914,7 +915,8 @@ namespace TorveFen.Controls
         private Color Bg => BackColor;
 
         // Path colour classes
-        private const int ExecCut = 0, ExecRapid = 1, CurCut = 2, CurRapid = 3, Cut = 4, Rapid = 5, PlanCut = 6, PlanRapid = 7;
+        private const int ExecCut = 0, ExecRapid = 1, CurCut = 2, CurRapid = 3, Cut = 4, Rapid = 5,
+                          PlanCut = 6, PlanRapid = 7, PlanPlunge = 8, PlanRamp = 9, PlanLead = 10;
 
         private Pen[] MakePens()
         {
@@ -928,12 +930,31 @@ namespace TorveFen.Controls
                 new Pen(Theme.PathCut, w),
                 new Pen(Theme.Over(Bg, Theme.PathRapid, 0.85), wr),
                 new Pen(Theme.AmberBright, w),
-                new Pen(Theme.Over(Bg, Theme.AmberDim, 0.8), wr),
+                new Pen(Theme.Over(Bg, Theme.PathRapid, 0.7), wr),
+                new Pen(Theme.RedSoft, w),
+                new Pen(Theme.RunGreenLight, w),
+                new Pen(Theme.TextSecondary, w),
             };
             foreach (int r in new[] { ExecRapid, CurRapid, Rapid, PlanRapid })
                 pens[r].DashPattern = new[] { 4f, 3f };
             foreach (var p in pens) p.LineJoin = LineJoin.Round;
             return pens;
+        }
+
+        /// <summary>
+        /// Colour class of a classed-overlay segment. The plan drawing puts the move kind in
+        /// Line (Studio.MoveKind: 0 rapid, 1 cut, 2 plunge, 3 ramp, 4 lead).
+        /// </summary>
+        private static int PlanClass(PathSeg s)
+        {
+            if (s.Rapid) return PlanRapid;
+            switch (s.Line)
+            {
+                case 2: return PlanPlunge;
+                case 3: return PlanRamp;
+                case 4: return PlanLead;
+                default: return PlanCut;
+            }
         }
 
         private int ClassOf(int i)
@@ -958,7 +979,7 @@ namespace TorveFen.Controls
                 {
                     for (int i = 0; i < _segs.Length; i++) batch.Add(ClassOf(i), _segs[i], this);
                     batch.Flush();
-                    for (int i = 0; i < _overlay.Length; i++) batch.Add(_overlay[i].Rapid ? PlanRapid : PlanCut, _overlay[i], this);
+                    for (int i = 0; i < _overlay.Length; i++) batch.Add(PlanClass(_overlay[i]), _overlay[i], this);
                     batch.Flush();
                     if (_showArrows)
                     {
@@ -1052,7 +1073,7 @@ namespace TorveFen.Controls
                         new PointF(tip.X - ux * size * 1.8f - uy * size, tip.Y - uy * size * 1.8f + ux * size),
                         new PointF(tip.X - ux * size * 1.8f + uy * size, tip.Y - uy * size * 1.8f - ux * size),
                     };
-                    int cls = classed ? ClassOf(i) : (segs[i].Rapid ? PlanRapid : PlanCut);
+                    int cls = classed ? ClassOf(i) : PlanClass(segs[i]);
                     using (var br = new SolidBrush(pens.P[cls].Color)) g.FillPolygon(br, pts);
                 }
         }
@@ -1265,12 +1286,214 @@ namespace TorveFen.Controls
         }
 
         // ======================================================================
-        // Studio layers (filled in with the Studio types)
+        // Studio layers: body solids, picked-loop glows, side markers
         // ======================================================================
 
-        private bool HasStudioContent => false;
-        private bool VisitStudioPoints(Action<V3> visit) { return false; }
-        private void DrawStudioUnder(Graphics g) { }
-        private void DrawStudioOver(Graphics g) { }
+        /// <summary>A Studio body as an extrusion: its rings (outline and holes, scene XY) from Z0 up to Z1.</summary>
+        public class BodySolid
+        {
+            public double Z0, Z1;
+            public bool Selected;
+            /// <summary>The body's id.</summary>
+            public string Tag;
+            public readonly List<List<Pt>> Rings = new List<List<Pt>>();
+        }
+
+        /// <summary>A contour's cut-side marker: anchor (X, Y, Z), cut direction (DX, DY) and the
+        /// side normal (SX, SY); Both marks a cut on the line.</summary>
+        public class SideMarker
+        {
+            public double X, Y, Z, DX, DY, SX, SY;
+            public bool Both;
+        }
+
+        /// <summary>A picked loop shown glowing at height Z; Fill shades its inside (pocket-type ops).</summary>
+        public class PickGlow
+        {
+            public List<Pt> Ring;
+            public double Z;
+            public bool Fill;
+        }
+
+        private List<BodySolid> _solids = new List<BodySolid>();
+        private List<PickGlow> _glows = new List<PickGlow>();
+        private List<SideMarker> _markers = new List<SideMarker>();
+
+        public void SetSolids(List<BodySolid> solids)
+        {
+            _solids = solids ?? new List<BodySolid>();
+            Dirty();
+        }
+
+        public void SetPickHighlight(List<PickGlow> glows)
+        {
+            _glows = glows ?? new List<PickGlow>();
+            Dirty();
+        }
+
+        public void SetSideMarkers(List<SideMarker> markers)
+        {
+            _markers = markers ?? new List<SideMarker>();
+            Dirty();
+        }
+
+        private bool HasStudioContent => _solids.Count > 0 || _glows.Count > 0;
+
+        private bool VisitStudioPoints(Action<V3> visit)
+        {
+            bool any = false;
+            foreach (var b in _solids)
+                foreach (var ring in b.Rings)
+                    foreach (var p in ring) { visit(new V3(p.X, p.Y, b.Z0)); visit(new V3(p.X, p.Y, b.Z1)); any = true; }
+            foreach (var gl in _glows)
+                if (gl.Ring != null)
+                    foreach (var p in gl.Ring) { visit(new V3(p.X, p.Y, gl.Z)); any = true; }
+            return any;
+        }
+
+        private double Depth(double x, double y, double z)
+        {
+            double cx, cy, cz;
+            ToCam(new V3(x, y, z), out cx, out cy, out cz);
+            return cz;
+        }
+
+        private PointF[] RingAt(List<Pt> ring, double z)
+        {
+            var pts = new PointF[ring.Count];
+            for (int i = 0; i < ring.Count; i++)
+                if (!ToScreen(new V3(ring[i].X, ring[i].Y, z), out pts[i])) return null;
+            return pts;
+        }
+
+        /// <summary>Solids (back to front, walls shaded by how squarely they face the eye), their
+        /// outline vectors, then the pick glows.</summary>
+        private void DrawStudioUnder(Graphics g)
+        {
+            var order = new List<BodySolid>(_solids);
+            var depth = new Dictionary<BodySolid, double>();
+            foreach (var b in order)
+            {
+                double sx = 0, sy = 0; int n = 0;
+                foreach (var r in b.Rings) foreach (var p in r) { sx += p.X; sy += p.Y; n++; }
+                depth[b] = n > 0 ? Depth(sx / n, sy / n, (b.Z0 + b.Z1) / 2) : 0;
+            }
+            order.Sort((a, c) => depth[a].CompareTo(depth[c]));
+            bool fromAbove = _ct >= 0;
+            foreach (var b in order)
+            {
+                Color body = b.Selected ? Theme.Over(Theme.BgControl, Theme.Amber, 0.3) : Theme.Over(Theme.BgControl, Theme.TextSecondary, 0.2);
+                if (_showSolids) DrawSolid(g, b, body, fromAbove);
+                if (_showVectors)
+                    using (var pen = new Pen(b.Selected ? Theme.Amber : Theme.TextMutedC, Math.Max(1f, 1.2f * _ux)))
+                        foreach (var ring in b.Rings)
+                        {
+                            if (ring.Count < 2) continue;
+                            // Over a solid only the near face's outline shows; the far one is behind it.
+                            var near = RingAt(ring, fromAbove ? b.Z1 : b.Z0);
+                            if (near != null) g.DrawPolygon(pen, near);
+                            if (b.Z1 != b.Z0 && !_showSolids)
+                            {
+                                var far = RingAt(ring, fromAbove ? b.Z0 : b.Z1);
+                                if (far != null) g.DrawPolygon(pen, far);
+                            }
+                        }
+            }
+            foreach (var gl in _glows)
+            {
+                if (gl.Ring == null || gl.Ring.Count < 2) continue;
+                var pts = RingAt(gl.Ring, gl.Z);
+                if (pts == null) continue;
+                if (gl.Fill)
+                    using (var br = new SolidBrush(Theme.Alpha(Theme.Amber, 0.18))) g.FillPolygon(br, pts);
+                using (var halo = new Pen(Theme.Alpha(Theme.Amber, 0.3), 7f * _ux) { LineJoin = LineJoin.Round })
+                    g.DrawPolygon(halo, pts);
+                using (var pen = new Pen(Theme.AmberBright, Math.Max(1.5f, 2f * _ux)) { LineJoin = LineJoin.Round })
+                    g.DrawPolygon(pen, pts);
+            }
+        }
+
+        private void DrawSolid(Graphics g, BodySolid b, Color body, bool fromAbove)
+        {
+            // the face turned away is drawn first and covered by the walls and the near face
+            double farZ = fromAbove ? b.Z0 : b.Z1, nearZ = fromAbove ? b.Z1 : b.Z0;
+            FillRings(g, b.Rings, farZ, Theme.Over(Theme.BgPanelDeep, body, 0.6));
+            if (b.Z1 != b.Z0)
+            {
+                var walls = new List<KeyValuePair<double, PointF[]>>();
+                var shade = new List<double>();
+                foreach (var ring in b.Rings)
+                    for (int i = 0; ring.Count >= 2 && i < ring.Count; i++)
+                    {
+                        Pt p = ring[i], q = ring[(i + 1) % ring.Count];
+                        if (Math.Abs(p.X - q.X) + Math.Abs(p.Y - q.Y) < 1e-9) continue;
+                        PointF a0, a1, b0, b1;
+                        if (!ToScreen(new V3(p.X, p.Y, b.Z0), out a0) || !ToScreen(new V3(q.X, q.Y, b.Z0), out b0) ||
+                            !ToScreen(new V3(q.X, q.Y, b.Z1), out b1) || !ToScreen(new V3(p.X, p.Y, b.Z1), out a1)) continue;
+                        walls.Add(new KeyValuePair<double, PointF[]>(
+                            Depth((p.X + q.X) / 2, (p.Y + q.Y) / 2, (b.Z0 + b.Z1) / 2), new[] { a0, b0, b1, a1 }));
+                        // how squarely the wall faces the eye: |normal · view|
+                        double ex = q.X - p.X, ey = q.Y - p.Y, el = Math.Sqrt(ex * ex + ey * ey);
+                        shade.Add(Math.Abs(Facing(new V3(ey / el, -ex / el, 0))));
+                    }
+                var idx = new List<int>();
+                for (int i = 0; i < walls.Count; i++) idx.Add(i);
+                idx.Sort((x, y) => walls[x].Key.CompareTo(walls[y].Key));
+                foreach (int i in idx)
+                    using (var br = new SolidBrush(Theme.Over(Theme.BgPanelDeep, body, 0.35 + 0.45 * shade[i])))
+                        g.FillPolygon(br, walls[i].Value);
+            }
+            FillRings(g, b.Rings, nearZ, Theme.Over(Theme.BgPanelDeep, body, 0.8 + 0.2 * Math.Abs(_ct)));
+        }
+
+        /// <summary>One face: every ring at height z filled together, so holes stay open.</summary>
+        private void FillRings(Graphics g, List<List<Pt>> rings, double z, Color c)
+        {
+            using (var path = new GraphicsPath(FillMode.Alternate))
+            {
+                foreach (var ring in rings)
+                {
+                    if (ring.Count < 3) continue;
+                    var pts = RingAt(ring, z);
+                    if (pts != null) path.AddPolygon(pts);
+                }
+                using (var br = new SolidBrush(c)) g.FillPath(br, path);
+            }
+        }
+
+        /// <summary>Side markers: an arrow along the cut direction and a tick (with the tool's
+        /// circle) on the cut side, or on both sides for a cut on the line.</summary>
+        private void DrawStudioOver(Graphics g)
+        {
+            if (_markers.Count == 0) return;
+            double len = 22 * _ux / _scale, tick = 12 * _ux / _scale;
+            using (var pen = new Pen(Theme.AmberBright, Math.Max(1.5f, 2f * _ux)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            using (var br = new SolidBrush(Theme.AmberBright))
+                foreach (var m in _markers)
+                {
+                    PointF o, e;
+                    if (!ToScreen(new V3(m.X, m.Y, m.Z), out o) || !ToScreen(new V3(m.X + m.DX * len, m.Y + m.DY * len, m.Z), out e)) continue;
+                    g.DrawLine(pen, o, e);
+                    float dx = e.X - o.X, dy = e.Y - o.Y, dl = (float)Math.Sqrt(dx * dx + dy * dy);
+                    if (dl > 0.5f)
+                    {
+                        float ux = dx / dl, uy = dy / dl, h = 6 * _ux;
+                        g.FillPolygon(br, new[]
+                        {
+                            new PointF(e.X + ux * h * 0.6f, e.Y + uy * h * 0.6f),
+                            new PointF(e.X - ux * h - uy * h * 0.7f, e.Y - uy * h + ux * h * 0.7f),
+                            new PointF(e.X - ux * h + uy * h * 0.7f, e.Y - uy * h - ux * h * 0.7f),
+                        });
+                    }
+                    foreach (int sgn in m.Both ? new[] { 1, -1 } : new[] { 1 })
+                    {
+                        PointF t;
+                        if (!ToScreen(new V3(m.X + m.SX * tick * sgn, m.Y + m.SY * tick * sgn, m.Z), out t)) continue;
+                        g.DrawLine(pen, o, t);
+                        float r = 3.5f * _ux;
+                        g.DrawEllipse(pen, t.X - r, t.Y - r, 2 * r, 2 * r);
+                    }
+                }
+        }
     }
 }

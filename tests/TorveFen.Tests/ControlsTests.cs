@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using TorveFen.Controls;
 using TorveFen.GCode;
 using Xunit;
+using Pt = TorveFen.GCode.QuickParts.Pt;
 
 namespace TorveFen.Tests
 {
@@ -433,6 +434,30 @@ namespace TorveFen.Tests
             PointF w = v.ProjectPoint(wx, wy, 0, true);                      // what was between them still is
             Assert.InRange(w.X, 298.5, 301.5);
             Assert.Single(taps);                                             // a pinch is no tap
+        }
+
+        [Fact]
+        public void StudioBodiesAreFramedAndShownOnlyWithTheSolidLayer()
+        {
+            var v = new Viewer { Width = 600, Height = 400 };
+            var body = new ToolpathControl.BodySolid { Z0 = 0, Z1 = 18, Tag = "b1" };
+            body.Rings.Add(new List<Pt> { new Pt(500, 200), new Pt(800, 200), new Pt(800, 400), new Pt(500, 400) });
+            v.SetSolids(new List<ToolpathControl.BodySolid> { body });
+            Assert.Equal(0, v.SegmentCount);             // Studio's "empty viewer" test for its first fit
+            Assert.Equal(0, v.TrailSegments);
+            v.ViewIso();
+            foreach (var p in body.Rings[0])
+                foreach (double z in new[] { 0.0, 18.0 })
+                {
+                    PointF s = v.ProjectPoint(p.X, p.Y, z, true);
+                    Assert.True(s.X > 0 && s.X < v.Width && s.Y > 0 && s.Y < v.Height);
+                }
+            PointF mid = v.ProjectPoint(650, 300, 18, true);
+            Func<Bitmap, int> lum = b => { var c = b.GetPixel((int)mid.X, (int)mid.Y); return c.R + c.G + c.B; };
+            using (var bmp = Shot(v)) Assert.True(lum(bmp) > 130);      // the top face
+            v.ShowSolids = false;
+            v.ShowVectors = false;
+            using (var bmp = Shot(v)) Assert.True(lum(bmp) < 110);      // the bed behind it
         }
 
         [Fact]
