@@ -60,23 +60,22 @@ namespace TorveFen.Tests
             Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
             Assert.True(ed.Modified);
 
-            ed.Undo();                          // the typed run is one step
-            Assert.Equal("G0 X0\nM30", ed.Text2);
+            ed.MarkSaved();                     // SAVE
             Assert.False(ed.Modified);
-            ed.Redo();
-            Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
-            Assert.True(ed.Modified);
-
-            ed.MarkSaved();
-            Assert.False(ed.Modified);
-            ed.Type("0");                       // typing after a save starts a new step
+            ed.Type("0");                       // typing on after a save is a step of its own
             Assert.True(ed.Modified);
             ed.Undo();
             Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
             Assert.False(ed.Modified);          // back at the saved text
-            ed.Undo();
+            ed.Undo();                          // the typed run before it is one step
             Assert.Equal("G0 X0\nM30", ed.Text2);
             Assert.True(ed.Modified);           // older than the save
+            ed.Redo();
+            Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
+            Assert.False(ed.Modified);
+            ed.Redo();
+            Assert.Equal("G0 X0 Y50\nM30", ed.Text2);
+            Assert.True(ed.Modified);
 
             ed.Text2 = "";                      // NEW program
             Assert.False(ed.Modified);
