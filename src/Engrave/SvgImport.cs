@@ -25,7 +25,7 @@ namespace TorveFen.Engrave
         {
             public Artwork Art { get; internal set; }
             public string Error { get; internal set; }
-            /// <summary>What was left out ("skipped 2 text, 1 image"), or null.</summary>
+            /// <summary>What was left out ("skipped: 2 text, 1 image"), or null.</summary>
             public string Skipped { get; internal set; }
         }
 
@@ -106,7 +106,7 @@ namespace TorveFen.Engrave
                 return r;
             }
             string skip = skipped.Count == 0 ? null
-                : "skipped " + string.Join(", ", skipped.Select(kv => kv.Value.ToString(CultureInfo.InvariantCulture) + " " + kv.Key));
+                : "skipped: " + string.Join(", ", skipped.Select(kv => kv.Value.ToString(CultureInfo.InvariantCulture) + " " + kv.Key));
             if (art.Paths.Count == 0)
             {
                 r.Error = "The SVG holds no paths or shapes to engrave" + (skip != null ? " (" + skip + ")." : ".");

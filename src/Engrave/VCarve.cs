@@ -25,8 +25,9 @@ namespace TorveFen.Engrave
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        /// <summary>A wall may be grazed by this much (mm) so that a flattened curve's polygon
-        /// corners do not pull the bit up to the surface at every vertex.</summary>
+        /// <summary>A boundary may reach this far (mm) into the free circle, so that a flattened
+        /// curve's polygon corners do not pull the bit up to the surface at every vertex; the bit
+        /// then stands that much shallower, so it still touches no wall.</summary>
         private const double WallTolMm = 0.02;
 
         private static string F(double v) { return v.ToString("0.###", Inv); }
@@ -95,7 +96,9 @@ namespace TorveFen.Engrave
                     foreach (Sample s in samples)
                     {
                         double off = Math.Min(s.R, reach);
-                        pass.Add(new[] { s.X + off * s.NX, s.Y + off * s.NY, top - Math.Min(s.R, rMax) / tanA });
+                        // Standing at b + r·n, the flank reaches r − tol: no wall is entered.
+                        double reachDepth = Math.Min(Math.Max(0, s.R - WallTolMm), rMax) / tanA;
+                        pass.Add(new[] { s.X + off * s.NX, s.Y + off * s.NY, top - reachDepth });
                     }
                     pass.Add(pass[0]);
                     cutLen += EmitPass(sb, Simplify(pass, tol), p, safe);

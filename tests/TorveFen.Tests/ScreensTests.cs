@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using TorveFen.Controls;
+using TorveFen.Engrave;
 using TorveFen.GCode;
 using Xunit;
 
@@ -76,6 +77,85 @@ namespace TorveFen.Tests
         private static object Call(object o, string name, params object[] args)
         {
             return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+        }
+
+        /// <summary>Picks a segment the way a tap does: a mouse-down at its centre.</summary>
+        private static void Choose(SegmentedToggle seg, int index)
+        {
+            var r = (Rectangle)typeof(SegmentedToggle).GetMethod("SegRect", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(seg, new object[] { index });
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(seg,
+                new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
+        }
+
+        private string Write(string name, string text)
+        {
+            string path = Path.Combine(_dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>The (x, y, z) end points of every feed move, modal coordinates carried.</summary>
+        private static List<double[]> FeedPoints(string gcode)
+        {
+            var pts = new List<double[]>();
+            double x = 0, y = 0, z = 0;
+            foreach (string raw in gcode.Split('\n'))
+            {
+                string line = raw.Trim();
+                if (line.StartsWith("(")) continue;
+                string first = line.Split(' ')[0];
+                bool feed = first == "G1" || first == "G2" || first == "G3";
+                foreach (string w in line.Split(' '))
+                {
+                    double v;
+                    if (w.Length < 2 || !double.TryParse(w.Substring(1), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out v)) continue;
+                    if (w[0] == 'X') x = v;
+                    if (w[0] == 'Y') y = v;
+                    if (w[0] == 'Z') z = v;
+                }
+                if (feed) pts.Add(new[] { x, y, z });
+            }
+            return pts;
+        }
+
+        // Two closed regions (a 30 x 20 rectangle, a circle) and one open stroke, in mm.
+        private const string ArtSvg =
+            "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"60mm\" height=\"30mm\" viewBox=\"0 0 60 30\">" +
+            "<path d=\"M2,2 h30 v20 h-30 z\"/><circle cx=\"48\" cy=\"12\" r=\"8\"/>" +
+            "<line x1=\"2\" y1=\"28\" x2=\"58\" y2=\"28\"/><text x=\"1\" y=\"1\">hi</text></svg>";
+
+        // ---------------------------------------------------------------- ENGRAVE
+
+        [Fact]
+        public void SvgImportMapsUnitsTransformsAndCurvesToMillimetres()
+        {
+            string svg = Write("shapes.svg",
+                "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"2in\" height=\"1in\" viewBox=\"0 0 200 100\">" +
+                // 100 user units = 1 inch; a 40 x 20 unit box moved by a group transform
+                "<g transform=\"translate(20,10) scale(2)\"><rect x=\"0\" y=\"0\" width=\"20\" height=\"10\"/></g>" +
+                // relative lines, H/V and an arc closing a half disc of radius 10 units
+                "<path d=\"m100 50 h20 a10 10 0 0 1 -20 0 z\"/>" +
+                "<polyline points=\"150,90 190,90 190,60\"/><image href=\"x.png\" width=\"5\" height=\"5\"/></svg>");
+            var r = SvgImport.Load(svg);
+            Assert.Null(r.Error);
+            Assert.Equal("skipped: 1 image", r.Skipped);
+            var a = r.Art;
+            Assert.Equal(3, a.Paths.Count);
+            Assert.Equal(2, a.ClosedCount);
+            ArtPath box = a.Paths[0], half = a.Paths[1], line = a.Paths[2];
+            Assert.Equal(4, box.Points.Count);
+            Assert.Equal(2 * (40 + 20) * 0.254, box.Length, 6);          // 0.254 mm per unit
+            box.ComputeBounds();
+            Assert.Equal(0, box.MinX, 6);                                // the box is the left edge
+            Assert.Equal((90 - 10) * 0.254, box.MaxY - a.Paths.Min(p => { p.ComputeBounds(); return p.MinY; }), 6);
+            half.ComputeBounds();
+            Assert.Equal(20 * 0.254, half.MaxX - half.MinX, 3);
+            Assert.Equal(10 * 0.254, half.MaxY - half.MinY, 3);          // the arc bulges downward → below the flat edge
+            Assert.InRange(half.Length, (20 + Math.PI * 10) * 0.254 - 0.02, (20 + Math.PI * 10) * 0.254);
+            Assert.False(line.Closed);
+            Assert.Equal(70 * 0.254, line.Length, 6);
         }
 
         // ---------------------------------------------------------------- SHEPHERD
