@@ -30,7 +30,7 @@ namespace TorveFen.Controls
 
         private QuickParts.Part _part;
         private string _partSource = "";
-        private int _toolSlot = -1;
+        private ToolRow _tool;                // the cutter picked from the tool table
         private StudioGenResult _lastGen;
         private bool _previewValid;
         private bool _settingsDirty;
@@ -304,7 +304,7 @@ namespace TorveFen.Controls
                     Text = ToolText(r), Align = HAlign.Left, Weight = 600, SpacingEm = 0.5f,
                     TextPx = 9.5f * _ux, Ux = _ux, BackColor = Theme.BgPanelDeep,
                     BackN = Color.Empty, BackH = Theme.BgControlHover,
-                    TextN = slot == _toolSlot ? Theme.Amber : Theme.TextSecondary, TextH = Theme.TextPrimary,
+                    TextN = _tool != null && slot == _tool.Slot ? Theme.Amber : Theme.TextSecondary, TextH = Theme.TextPrimary,
                     BorderPx = 0,
                     Bounds = new Rectangle(S(8), y, pop.ClientSize.Width - S(16), S(36))
                 };
@@ -325,7 +325,7 @@ namespace TorveFen.Controls
         {
             ToolRow r = LoadTools().Find(t => t.Slot == slot);
             if (r == null) return;
-            _toolSlot = slot;
+            _tool = r;
             _btnTool.Text = ToolText(r);
             _btnTool.Invalidate();
             InvalidatePreview();
@@ -373,7 +373,7 @@ namespace TorveFen.Controls
             if (_part == null) { res.Error = "Load a DXF part or make a rectangle first."; return res; }
             double t = StockT;
             if (t <= 0.01) { res.Error = "Stock thickness must be positive."; return res; }
-            ToolRow tool = LoadTools().Find(r => r.Slot == _toolSlot);
+            ToolRow tool = _tool;
             if (tool == null) { res.Error = "Pick a tool from the tool table (SETTINGS → TOOL TABLE)."; return res; }
             double dia = Math.Round(tool.Diameter * 25.4, 3);
             if (dia <= 0.01) { res.Error = "T" + tool.Id + " has no diameter in the tool table."; return res; }
@@ -451,15 +451,14 @@ namespace TorveFen.Controls
                     "Send is gated behind a preview so what you saw is what loads.", HelmDialog.Tone.Warn);
                 return;
             }
-            ToolRow tool = LoadTools().Find(r => r.Slot == _toolSlot);
             double w, h;
-            StockSize(tool != null ? tool.Diameter * 25.4 : 0, out w, out h);
+            StockSize(_tool != null ? _tool.Diameter * 25.4 : 0, out w, out h);
             string name = SafeName(_part.Name);
             string fileName = "parts-" + name + ".nc";
             int fxSlot = Math.Max(1, _activeFixture());
             string msg = "PART    " + _part.Name + " · " + F1(_part.Width) + " × " + F1(_part.Height) + " mm\n"
                 + "STOCK   " + F1(w) + " × " + F1(h) + " × " + F1(StockT) + " mm · work zero = stock LOWER-LEFT, Z0 = bed\n"
-                + "CUT     " + Layers + " layer(s) through · tool " + (tool != null ? ToolText(tool) : "?") + "\n"
+                + "CUT     " + Layers + " layer(s) through · tool " + (_tool != null ? ToolText(_tool) : "?") + "\n"
                 + "SPINDLE " + (SpindleAuto ? "AUTO S" + Rpm.ToString("0", Inv) : "MANUAL — start it yourself") + "\n"
                 + "TIME    ~" + Math.Max(1, (int)Math.Round(_lastGen.EstMinutes)) + " min\n"
                 + "OUTPUT  " + fileName + " → " + FixtureLibrary.GName(fxSlot) + " fixture library\n\n"
@@ -520,9 +519,8 @@ namespace TorveFen.Controls
             var solids = new List<ToolpathControl.BodySolid>();
             if (_part != null)
             {
-                ToolRow tool = LoadTools().Find(r => r.Slot == _toolSlot);
                 double w, h;
-                StockSize(tool != null ? tool.Diameter * 25.4 : 0, out w, out h);
+                StockSize(_tool != null ? _tool.Diameter * 25.4 : 0, out w, out h);
                 double t = Math.Max(0, StockT);
                 var stock = new ToolpathControl.BodySolid { Z0 = 0, Z1 = t, Selected = false, Tag = "stock" };
                 stock.Rings.Add(new List<QuickParts.Pt>
