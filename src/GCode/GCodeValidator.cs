@@ -15,7 +15,7 @@ namespace TorveFen.GCode
         /// <summary>The word letters of RS274 G-code.</summary>
         private const string Letters = "ABCDFGHIJKLMNOPQRSTUVWXYZ";
 
-        /// <summary>The G-codes the interpreter knows, by modal group (group 0: non-modal).</summary>
+        /// <summary>The RS274 G-codes by modal group (group 0: non-modal), for the conflict check.</summary>
         private static readonly Dictionary<double, int> GGroups = BuildGroups();
 
         private static Dictionary<double, int> BuildGroups()
@@ -71,14 +71,19 @@ namespace TorveFen.GCode
                 {
                     if (double.IsNaN(v)) continue;   // a computed G-code: the interpreter decides
                     double code = Math.Round(v, 1);
+                    // G-codes run 0–99 with at most one decimal; codes outside the table below
+                    // are left to the interpreter, which may know more of them
+                    if (Math.Abs(v - code) > 1e-9 || v < 0 || v >= 100)
+                        return "G" + v.ToString("0.####", Inv) + " is not a G-code the controller knows.";
                     string name = "G" + code.ToString("0.#", Inv);
                     int grp;
-                    if (Math.Abs(v - code) > 1e-9 || !GGroups.TryGetValue(code, out grp))
-                        return name + " is not a G-code the controller knows.";
                     string other;
-                    if (gUsed.TryGetValue(grp, out other))
-                        return other + " and " + name + " cannot share a line (same modal group).";
-                    gUsed[grp] = name;
+                    if (GGroups.TryGetValue(code, out grp))
+                    {
+                        if (gUsed.TryGetValue(grp, out other))
+                            return other + " and " + name + " cannot share a line (same modal group).";
+                        gUsed[grp] = name;
+                    }
                     if (code == 2 || code == 3) arc = name;
                 }
                 else if (c == 'M')

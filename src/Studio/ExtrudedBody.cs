@@ -77,7 +77,9 @@ namespace TorveFen.Studio
             var order = new List<Loop>(keep);
             order.Sort((x, y) =>
             {
-                int c = area[y].CompareTo(area[x]);
+                // areas to 0.0001 mm², so equal holes whose areas differ by rounding noise
+                // go left to right
+                int c = Math.Round(area[y], 4).CompareTo(Math.Round(area[x], 4));
                 if (c == 0) c = x.MinX.CompareTo(y.MinX);
                 if (c == 0) c = x.MinY.CompareTo(y.MinY);
                 return c != 0 ? c : keep.IndexOf(x).CompareTo(keep.IndexOf(y));

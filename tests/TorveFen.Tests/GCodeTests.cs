@@ -94,7 +94,7 @@ namespace TorveFen.Tests
         [InlineData("G1 X", "no number")]
         [InlineData("G1 X1 (no end", "Unclosed comment")]
         [InlineData("G2 X10 Y0", "arc centre")]
-        [InlineData("G17.5 X1", "not a G-code")]
+        [InlineData("G1.25 X1", "not a G-code")]
         [InlineData("G1 E5", "not a G-code word")]
         [InlineData("M3 M5", "same modal group")]
         public void ValidatorRefusesABadLine(string line, string reason)
