@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using Microsoft.Win32;
+using TorveFen.Controls;
 using TorveFen.Licensing;
 using TorveFen.Updating;
 using Xunit;
@@ -88,9 +92,7 @@ namespace TorveFen.Tests
         [Fact]
         public void ActivationThroughTheStandInIsRefusedAndWritesNoRecord()
         {
-            int port = FreeLoopbackPort();
-            File.WriteAllText(Path.Combine(_data, Freemius.Config.FileName),
-                "service_url=http://127.0.0.1:" + port + "/v1/products/1\n");
+            int port = ServiceOnFreePort();
             var lm = Manager();
             using (var srv = new Stubs.LicenseServer.LicenseServer(port, null))
             {
@@ -107,6 +109,26 @@ namespace TorveFen.Tests
             var off = lm.ActivateFromFreemius("ABCD-EFGH-IJKL-MNOP");
             Assert.False(off.Ok);
             Assert.True(off.Offline);
+            Assert.False(File.Exists(lm.LicenseFilePath));
+        }
+
+        [Fact]
+        public void LicenseDialogShowsWhatTheStandInAnswersToAKey()
+        {
+            int port = ServiceOnFreePort();
+            var lm = Manager();
+            using (var srv = new Stubs.LicenseServer.LicenseServer(port, null))
+            using (var dlg = new LicenseForm(lm, lm.Evaluate(), new Rectangle(0, 0, 1280, 720), s => { lock (_log) _log.Add(s); }))
+            {
+                srv.Start();
+                dlg.Show();
+                Child<DarkTextBox>(dlg, null).Text = "ABCD-EFGH-IJKL-MNOP";
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(Child<HelmButton>(dlg, "ACTIVATE"), new object[] { EventArgs.Empty });
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (dlg.Busy && DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
+                Assert.Contains("No license with the key ABCD", dlg.Answer);
+            }
             Assert.False(File.Exists(lm.LicenseFilePath));
         }
 
@@ -148,13 +170,23 @@ namespace TorveFen.Tests
             Assert.Equal(UpdateService.DefaultManifestUrl, asked);
         }
 
-        private static int FreeLoopbackPort()
+        /// <summary>A free loopback port, with the data folder's license setting pointing at it.</summary>
+        private int ServiceOnFreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
+            File.WriteAllText(Path.Combine(_data, Freemius.Config.FileName),
+                "service_url=http://127.0.0.1:" + port + "/v1/products/1\n");
             return port;
+        }
+
+        private static T Child<T>(Control parent, string text) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+                if (c is T && (text == null || c.Text == text)) return (T)c;
+            throw new InvalidOperationException("no " + typeof(T).Name + " " + text);
         }
     }
 }
