@@ -293,7 +293,7 @@ namespace TorveFen
             try {
                 _lm = new LicenseManager(_cfg.DataDir, StartupLog.Write, null, null, null, null, null, null, null, null);
             } catch (Exception ex) {
-                StartupLog.Write("license manager init failed (gate stays open): " + ex.Message);
+                StartupLog.Write("license manager init failed (gate stays closed): " + ex.Message);
             }
             RefreshLicenseAsync();
             try {
