@@ -564,7 +564,7 @@ namespace KMotion_dotNet
                 }
             }
             foreach (int g10 in g)
-                if (Array.IndexOf(KnownG, g10) < 0 && !(g10 >= 540 && g10 <= 593))
+                if (Array.IndexOf(KnownG, g10) < 0 && !(g10 >= 540 && g10 <= 590 && g10 % 10 == 0) && !(g10 >= 591 && g10 <= 593))
                     return "Unsupported G code: G" + (g10 / 10.0).ToString(CultureInfo.InvariantCulture);
             lock (_b.Gate)
             {

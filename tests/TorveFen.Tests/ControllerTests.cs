@@ -394,5 +394,25 @@ namespace TorveFen.Tests
             Assert.Equal(10, s.Pos[1], 3);
             Assert.Equal(-1, s.Pos[2], 3);
         }
+
+        [Fact]
+        public void SwitchProbeWindowShowsTheBoardsReadingOfTheHomeInputs()
+        {
+            var k = (KflopController)Connect(c => { c.HomeBit[0] = 137; c.HomeBit[1] = 136; }, false);
+            var form = new SwitchProbeForm(k, _cfg, 1.0);
+            form.Show();
+            Func<string, string> label = prefix =>
+            {
+                foreach (System.Windows.Forms.Control c in form.Controls)
+                    if (c is System.Windows.Forms.Label && c.Text.StartsWith(prefix)) return c.Text;
+                return null;
+            };
+            Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("SETTLED ON : X=1  Y=1") != null; }));
+            Assert.True(k.ProbeActive);
+            Assert.StartsWith("First reads were already correct", label("First reads"));
+            Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("probe heartbeat ") != "probe heartbeat 0"; }));
+            form.Close();
+            Assert.False(k.ProbeActive);
+        }
     }
 }
