@@ -341,11 +341,11 @@ namespace KMotion_dotNet
                 switch ((MCODE_TYPE)(int)a[0])
                 {
                     case MCODE_TYPE.M_Action_Setbit:
-                        _b.Bits[(int)a[1]] = a[2] != 0;
+                        SetBit(a[1], a[2]);
                         return true;
                     case MCODE_TYPE.M_Action_SetTwoBits:
-                        _b.Bits[(int)a[1]] = a[2] != 0;
-                        _b.Bits[(int)a[3]] = a[4] != 0;
+                        SetBit(a[1], a[2]);
+                        SetBit(a[3], a[4]);
                         return true;
                     case MCODE_TYPE.M_Action_Program:
                     case MCODE_TYPE.M_Action_Program_wait:
@@ -355,6 +355,7 @@ namespace KMotion_dotNet
                         if (a[0] == (double)MCODE_TYPE.M_Action_Program) wait = false;
                         break;
                     case MCODE_TYPE.M_Action_Waitbit:
+                        if (a[1] < 0 || a[1] >= _b.Bits.Length) return true;
                         break;
                     default:
                         return true;
@@ -371,6 +372,11 @@ namespace KMotion_dotNet
                 Thread.Sleep(SimBoard.TickMs);
             }
             return true;
+        }
+
+        private void SetBit(double bit, double state)
+        {
+            if (bit >= 0 && bit < _b.Bits.Length) _b.Bits[(int)bit] = state != 0;
         }
 
         /// <summary>Starts running file from line start to end (inclusive, -1 = to the end);
