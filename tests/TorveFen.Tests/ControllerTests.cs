@@ -241,21 +241,44 @@ namespace TorveFen.Tests
             Assert.Contains("5211\t10.000000", vars);
         }
 
-        [Fact]
-        public void ZProbeFindsThePlateAndRetracts()
+        private sealed class HandAcquire : IToolAcquireStep
         {
-            Connect(c => c.ProbeBit = 130);
-            Simulation.ProbeContactZmm = -5;
-            double machZ, workZ;
-            Assert.Equal("", _m.ProbeZDownAndWait(10, 600, out machZ, out workZ, null));
-            Assert.Equal(-5, machZ, 1);
-            Assert.Equal(machZ, workZ, 6);
-            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] - (machZ + _cfg.ProbeRetractMm)) < 0.01));
+            public readonly List<string> Log = new List<string>();
+            public string Acquire(ToolRow tool) { Log.Add("in T" + tool.Slot); return ""; }
+            public string Release(ToolRow tool) { Log.Add("out T" + tool.Slot); return ""; }
+        }
+
+        [Fact]
+        public void ToolProbeSequenceMeasuresTheToolOnThePlate()
+        {
+            Connect(c =>
+            {
+                c.ProbeBit = 130;
+                c.ToolProbeXMm = 30; c.ToolProbeYMm = 40; c.ToolProbeStartZMm = -2;
+                c.ProbeMaxDistMm = 10; c.ProbeFeedMmMin = 600;
+            });
+            var hand = new HandAcquire();
+            var seq = new ToolProbeSequence(_m, _cfg, hand);
+            Assert.StartsWith("The tool probe position is not set", seq.Preflight(_m.Poll()));
+            _cfg.ToolProbeSet = true;
+            Assert.Null(seq.Preflight(_m.Poll()));
+
+            Simulation.ProbeContactZmm = -6;
+            double len;
+            Assert.Equal("", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
+            Assert.Equal(-6, len * 25.4, 1);
+            Assert.Equal(new[] { "in T2", "out T2" }, hand.Log);
+            Assert.False(_m.ProbeSequenceActive);
+            MachineSnapshot s = _m.Poll();
+            Assert.Equal(30, s.MachPos[0], 3);
+            Assert.Equal(40, s.MachPos[1], 3);
+            Assert.Equal(0, s.MachPos[2], 3);                // back at safe Z
 
             Simulation.ProbeContactZmm = double.NaN;
-            Assert.Contains("No contact within 3 mm", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
-            Simulation.ProbeContactZmm = 0;
-            Assert.Contains("ALREADY TRIGGERED", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
+            Assert.StartsWith("No contact within 10 mm", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
+            Simulation.ProbeContactZmm = 0;                   // the search start is already on the plate
+            Assert.StartsWith("The probe was ALREADY TRIGGERED", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
+            Assert.Equal(0, len);
         }
 
         [Fact]
