@@ -2627,6 +2627,7 @@ namespace TorveFen
                         ProbeSequenceActive = true;
                         try { Thread.Sleep(spinupMs); }
                         finally { ProbeSequenceActive = false; }
+                        if (_probeSeqAbort) { LastError = "Stopped during the spindle spin-up — the job did not start."; return false; }
                     }
                 }
 

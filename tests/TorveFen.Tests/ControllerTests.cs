@@ -437,5 +437,27 @@ namespace TorveFen.Tests
             form.Close();
             Assert.False(k.ProbeActive);
         }
+
+        [Fact]
+        public void StopDuringTheRunFromLineSpinUpKeepsTheJobFromStarting()
+        {
+            Connect(c => c.SpindleSpinupSec = 1);
+            string file = WriteProgram("G21 G90 M3 S10000", "G1 X5 F600", "G1 X10");
+            RunFromLinePlan plan = null;
+            _m.RunFromLinePlanReady += (p, e) => plan = p;
+            Assert.True(_m.BeginRunFromLinePlan(file, 2));
+            Assert.True(WaitFor(() => plan != null));
+            Assert.Equal(1, plan.SpindleDir);
+            bool started = true;
+            var run = new Thread(() => started = _m.ExecuteRunFromLine(plan));
+            run.Start();
+            Assert.True(WaitFor(() => _m.Poll().SpindleOn));
+            _m.Halt();
+            run.Join();
+            Assert.False(started);
+            Assert.StartsWith("Stopped during the spindle spin-up", _m.LastError);
+            Assert.False(_m.IsExecuting);
+            Assert.Equal(0, _m.Poll().MachPos[0], 6);
+        }
     }
 }
