@@ -158,6 +158,314 @@ namespace TorveFen.Tests
             Assert.Equal(70 * 0.254, line.Length, 6);
         }
 
+        [Fact]
+        public void EngraveTurnsAnSvgIntoAPreviewAndGCodeInEveryModeAndSendsIt()
+        {
+            var cfg = new HelmSettings { QuickStockThickMm = 18 };
+            var loaded = new List<string>();
+            string svg = Write("sign.svg", ArtSvg);
+            using (var dialogs = new Dialogs())
+            using (var f = new EngraveForm(null, cfg, new FixtureLibrary(_dir), () => 2, loaded.Add, Area))
+            {
+                f.Show();
+                f.LoadArtworkFile(svg);
+                var art = Field<Artwork>(f, "_art");
+                Assert.Equal(2, art.ClosedCount);
+                Assert.Equal(1, art.OpenCount);
+                Assert.Equal(56, art.Width, 3);                      // line from x 2 to 58
+                Assert.Equal(26, art.Height, 3);                     // y 2..28, flipped to Y up
+                var seg = Field<SegmentedToggle>(f, "_modeSeg");
+                var viewer = Field<ToolpathControl>(f, "_viewer");
+                string[] marks = { "(stroke 3)", "(outline 2)", "(fill 2 ", "(v-carve region 2" };
+                for (int mode = 0; mode < 4; mode++)
+                {
+                    Choose(seg, mode);
+                    Tap(Button(f, "PREVIEW TOOLPATH"));
+                    var gen = Field<EngraveCam.Result>(f, "_lastGen");
+                    Assert.True(gen != null, Field<HelmButton>(f, "_lblError").Text);
+                    Assert.Contains(marks[mode], gen.GCode);
+                    Assert.Contains("S18000 M3", gen.GCode);
+                    Assert.True(viewer.SegmentCount > 10);
+                    var feed = FeedPoints(gen.GCode);
+                    double zMin = feed.Min(p => p[2]);
+                    if (mode < 3) Assert.Equal(17.5, zMin, 6);       // 0.5 mm below the 18 mm top
+                    else
+                    {
+                        // V-carve: 60° bit, depth capped at 3 mm; it rises toward the surface
+                        // into the rectangle's corners
+                        Assert.Equal(15, zMin, 3);
+                        Assert.True(feed.Max(p => p[2]) > 17.4);
+                        Assert.DoesNotContain("(stroke", gen.GCode);
+                    }
+                }
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.Single(loaded);
+                Assert.Equal(Path.Combine(new FixtureLibrary(_dir).FixtureDir(2), "engrave-sign.nc"), loaded[0]);
+                Assert.Equal(Field<EngraveCam.Result>(f, "_lastGen").GCode, File.ReadAllText(loaded[0]));
+                Assert.Single(dialogs.Seen);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void EngraveRefusesMissingOrUnreadableArtworkAndATooLargeTool()
+        {
+            var cfg = new HelmSettings();
+            var loaded = new List<string>();
+            using (var dialogs = new Dialogs())
+            using (var f = new EngraveForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
+            {
+                f.Show();
+                var err = Field<HelmButton>(f, "_lblError");
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Equal("Load artwork first (SVG or DXF).", err.Text);
+                f.LoadArtworkFile(Path.Combine(_dir, "missing.svg"));
+                f.LoadArtworkFile(Write("broken.svg", "<svg><path d=\"M0 0 L"));
+                f.LoadArtworkFile(Write("empty.svg", "<svg xmlns=\"http://www.w3.org/2000/svg\"><text>x</text></svg>"));
+                f.LoadArtworkFile(Write("broken.dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n10\nabc\n"));
+                Assert.Equal(new[] { "SVG import failed", "SVG import failed", "SVG import failed", "DXF import failed" },
+                             dialogs.Seen.Select(t => t.Substring(t.IndexOf('·') + 2)).ToArray());
+                Assert.Null(Field<Artwork>(f, "_art"));
+
+                // a Ø10 tool cannot cut a Ø6 circle from the inside
+                f.LoadArtworkFile(Write("dot.svg",
+                    "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10mm\" height=\"10mm\" viewBox=\"0 0 10 10\">" +
+                    "<circle cx=\"5\" cy=\"5\" r=\"3\"/></svg>"));
+                Choose(Field<SegmentedToggle>(f, "_modeSeg"), 1);
+                Choose(Field<SegmentedToggle>(f, "_sideSeg"), 1);
+                Field<DarkTextBox>(f, "_diaBox").Text = "10";
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Contains("not cuttable INSIDE with tool Ø10", err.Text);
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.EndsWith("Preview first", dialogs.Seen.Last());
+                Assert.Empty(loaded);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void VCarveFollowsTheCentreLineAndNeverCutsPastAWall()
+        {
+            // a 20 x 10 mm rectangle with a 4 x 4 mm counter, carved with a 90° bit
+            var art = new Artwork { Name = "frame" };
+            Func<double[], ArtPath> loop = xy =>
+            {
+                var p = new ArtPath { Closed = true };
+                for (int i = 0; i < xy.Length; i += 2) p.Points.Add(new QuickParts.Pt(xy[i], xy[i + 1]));
+                return p;
+            };
+            art.Paths.Add(loop(new double[] { 0, 0, 20, 0, 20, 10, 0, 10 }));
+            art.Paths.Add(loop(new double[] { 3, 3, 3, 7, 7, 7, 7, 3 }));
+            art.Normalize();
+            var walls = new List<double[]>();
+            foreach (ArtPath p in art.Paths)
+                for (int i = 0; i < p.Points.Count; i++)
+                {
+                    QuickParts.Pt a = p.Points[i], b = p.Points[(i + 1) % p.Points.Count];
+                    walls.Add(new[] { a.X, a.Y, b.X, b.Y });
+                }
+            Func<double, double, double> wallDist = (x, y) => walls.Min(w =>
+            {
+                double vx = w[2] - w[0], vy = w[3] - w[1];
+                double t = Math.Max(0, Math.Min(1, ((x - w[0]) * vx + (y - w[1]) * vy) / (vx * vx + vy * vy)));
+                double dx = x - w[0] - t * vx, dy = y - w[1] - t * vy;
+                return Math.Sqrt(dx * dx + dy * dy);
+            });
+
+            foreach (double cap in new[] { 10.0, 1.0 })
+            {
+                var p = new EngraveCam.Params { Mode = EngraveCam.ModeVCarve, VAngleDeg = 90, VMaxDepthMm = cap, StockThicknessMm = 10 };
+                var g = EngraveCam.Generate(art, p);
+                Assert.Null(g.Error);
+                var feed = FeedPoints(g.GCode);
+                // the flank of a 90° bit reaches as far out as the tip is deep: never past a wall
+                foreach (double[] q in feed) Assert.True(10 - q[2] <= wallDist(q[0], q[1]) + 0.003, "gouge at " + q[0] + "," + q[1]);
+                if (cap > 5)
+                {
+                    // the widest free circle: 5 mm right of the counter, 10 mm wide → 5 mm deep
+                    Assert.InRange(10 - feed.Min(q => q[2]), 4.97, 5.0);
+                    Assert.DoesNotContain("clearing", g.GCode);
+                }
+                else
+                {
+                    Assert.Equal(9, feed.Min(q => q[2]), 6);
+                    Assert.Contains("clearing ring", g.GCode);
+                }
+            }
+            var strokes = new Artwork();
+            var s = new ArtPath();
+            s.Points.Add(new QuickParts.Pt(0, 0)); s.Points.Add(new QuickParts.Pt(5, 0));
+            strokes.Paths.Add(s);
+            strokes.Normalize();
+            Assert.StartsWith("V-CARVE needs closed regions",
+                EngraveCam.Generate(strokes, new EngraveCam.Params { Mode = EngraveCam.ModeVCarve }).Error);
+        }
+
+        // ---------------------------------------------------------------- PARTS / STUDIO
+
+        // An 80 x 50 mm plate (closed LWPOLYLINE) with a Ø20 hole at its centre.
+        private const string PlateDxf =
+            "0\nSECTION\n2\nENTITIES\n" +
+            "0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n10\n0\n20\n0\n10\n80\n20\n0\n10\n80\n20\n50\n10\n0\n20\n50\n" +
+            "0\nCIRCLE\n8\n0\n10\n40\n20\n25\n40\n10\n" +
+            "0\nENDSEC\n0\nEOF\n";
+
+        /// <summary>Puts a tool table in the program's Data folder for one test and puts the old
+        /// one back afterwards.</summary>
+        private sealed class ToolTable : IDisposable
+        {
+            private readonly string _path;
+            private readonly byte[] _old;
+
+            public ToolTable(HelmSettings cfg, params double[] diaInch)
+            {
+                Directory.CreateDirectory(cfg.DataDir);
+                _path = Path.Combine(cfg.DataDir, "Tool.tbl");
+                _old = File.Exists(_path) ? File.ReadAllBytes(_path) : null;
+                var rows = new List<ToolRow>();
+                for (int i = 0; i < diaInch.Length; i++)
+                    rows.Add(new ToolRow { Slot = i + 1, Id = i + 1, Diameter = diaInch[i], Comment = "test cutter" });
+                ToolTableFile.Save(_path, rows);
+            }
+
+            public void Dispose()
+            {
+                if (_old != null) File.WriteAllBytes(_path, _old); else File.Delete(_path);
+            }
+        }
+
+        [Fact]
+        public void PartsCutsADxfOutOfTheStockInLayersWithAToolFromTheTable()
+        {
+            var cfg = new HelmSettings { QuickStockThickMm = 12, QuickPartsLayers = 3, QuickSpindleRpm = 16000 };
+            string dxf = Write("plate.dxf", PlateDxf);
+            var loaded = new List<string>();
+            using (new ToolTable(cfg, 0.25))
+            using (var dialogs = new Dialogs())
+            using (var f = new QuickPartsForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
+            {
+                f.Show();
+                f.LoadPartFile(dxf);
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                var gen = Field<TorveFen.Studio.StudioGenResult>(f, "_lastGen");
+                Assert.True(gen != null, Field<HelmButton>(f, "_lblError").Text);
+                Assert.Contains("S16000 M3", gen.GCode);
+                var feed = FeedPoints(gen.GCode);
+                var z = feed.Select(p => Math.Round(p[2], 3)).ToList();
+                // three equal layers through the 12 mm stock, down to the bed and no further
+                Assert.Contains(8.0, z);
+                Assert.Contains(4.0, z);
+                Assert.Equal(0, z.Min());
+                Assert.True(z.Max() <= 12);
+                // stock left at 0: the part sits Ø6.35 + 5 mm in from each edge; the hole is cut
+                // first, the outline last
+                double ox = 6.35 + 5, oy = 6.35 + 5;
+                double[] first = feed.First(p => p[2] <= 8 + 1e-6), last = feed.Last();
+                Assert.True(Math.Sqrt(Math.Pow(first[0] - ox - 40, 2) + Math.Pow(first[1] - oy - 25, 2)) < 10);
+                Assert.True(last[0] < ox || last[0] > ox + 80 || last[1] < oy || last[1] > oy + 50);
+                Assert.True(Field<ToolpathControl>(f, "_viewer").SegmentCount > 0);
+                Assert.StartsWith("3 layer(s) of 4 mm", Field<HelmButton>(f, "_lblStats").Text);
+                Assert.Empty(dialogs.Seen);
+
+                // SEND stores the program in the active fixture's library, loads it, and keeps
+                // the settings it was made with
+                string ini = Path.Combine(cfg.ExeDir, "TorveFen.ini");
+                byte[] saved = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
+                try
+                {
+                    Tap(Button(f, "SEND TO WORKSPACE"));
+                    Assert.Single(dialogs.Seen);
+                    Assert.Equal(new[] { Path.Combine(new FixtureLibrary(_dir).FixtureDir(1), "parts-plate.nc") }, loaded);
+                    Assert.Equal(gen.GCode, File.ReadAllText(loaded[0]));
+                    var back = HelmSettings.Load();
+                    Assert.Equal(3, back.QuickPartsLayers);
+                    Assert.Equal(12, back.QuickStockThickMm, 6);
+                    Assert.Equal(16000, back.QuickSpindleRpm, 6);
+                }
+                finally
+                {
+                    if (saved != null) File.WriteAllBytes(ini, saved); else File.Delete(ini);
+                }
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void PartsRefusesNoFileAnUnreadableDxfAndATooLargeTool()
+        {
+            var cfg = new HelmSettings { QuickStockThickMm = 12 };
+            var loaded = new List<string>();
+            using (new ToolTable(cfg, 1.0))                       // a Ø25.4 cutter
+            using (var dialogs = new Dialogs())
+            using (var f = new QuickPartsForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
+            {
+                f.Show();
+                var err = Field<HelmButton>(f, "_lblError");
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Equal("Load a DXF part or make a rectangle first.", err.Text);
+                f.LoadPartFile(Path.Combine(_dir, "missing.dxf"));
+                f.LoadPartFile(Write("junk.dxf", "this is not a drawing"));
+                Assert.Equal(2, dialogs.Seen.Count(t => t.EndsWith("DXF not usable")));
+                f.LoadPartFile(Write("plate.dxf", PlateDxf));
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Contains("not cuttable INSIDE", err.Text);   // the Ø20 hole
+                Field<DarkTextBox>(f, "_stockW").Text = "100";
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Contains("do not fit on the 100 ×", err.Text);
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.EndsWith("Preview first", dialogs.Seen.Last());
+                Assert.Empty(loaded);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void StudioImportsADxfAddsAnOperationAndSendsTheSetupProgram()
+        {
+            var cfg = new HelmSettings();
+            string autosave = Path.Combine(cfg.DataDir, "Studio", "_autosave.helmstudio");
+            File.Delete(autosave);
+            string dxf = Write("plate.dxf", PlateDxf);
+            var loaded = new List<string>();
+            var lib = new FixtureLibrary(_dir);
+            try
+            {
+                using (new ToolTable(cfg, 0.25))
+                using (var dialogs = new Dialogs())
+                using (var f = new StudioForm(null, cfg, lib, () => 3, loaded.Add, Area))
+                {
+                    f.Show();
+                    f.ImportDxfFile(Write("junk.dxf", "0\nSECTION\n"));
+                    Assert.EndsWith("DXF not usable", dialogs.Seen.Single());
+                    f.ImportDxfFile(dxf);
+                    Field<DarkTextBox>(f, "_bodyThick").Text = "10";
+                    Tap(Button(f, "⤒ EXTRUDE"));
+                    Choose(Field<SegmentedToggle>(f, "_modeSeg"), 1);        // MANUFACTURE adds a setup
+                    Tap(Button(f, "SEND TO WORKSPACE"));
+                    Assert.EndsWith("Preview first", dialogs.Seen.Last());
+                    // stock 12 mm over the 10 mm body, faced down to the model top
+                    var ed = Field<Dictionary<string, Control>>(f, "_ed");
+                    ((DarkTextBox)ed["s.stock"]).Text = "12";
+                    Call(f, "ApplyInspector");                               // the inspector's debounce tick
+                    Tap(Button(f, "FACE"));
+                    Tap(Button(f, "◈  PREVIEW SETUP"));
+                    var gen = Field<TorveFen.Studio.StudioGenResult>(f, "_lastGen");
+                    Assert.True(gen.Error == null, gen.Error);
+                    Assert.Contains("(op 1: FACE", gen.GCode);
+                    Assert.Equal(10, FeedPoints(gen.GCode).Min(p => p[2]), 6);
+                    Assert.True(Field<ToolpathControl>(f, "_viewer").SegmentCount > 0);
+                    Tap(Button(f, "SEND TO WORKSPACE"));
+                    Assert.Equal(3, dialogs.Seen.Count);
+                    string stored = Path.Combine(lib.FixtureDir(3), "studio-untitled-Setup_1.nc");
+                    Assert.Equal(new[] { stored }, loaded);
+                    Assert.Equal(Field<TorveFen.Studio.StudioGenResult>(f, "_lastGen").GCode, File.ReadAllText(stored));
+                    Assert.Contains(new FixtureLibrary(_dir).Get(3).Programs, p => p.Path == stored);
+                    f.Close();
+                }
+            }
+            finally { File.Delete(autosave); }
+        }
+
         // ---------------------------------------------------------------- SHEPHERD
 
         [Fact]
