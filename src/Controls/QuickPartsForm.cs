@@ -122,7 +122,7 @@ namespace TorveFen.Controls
         /// settings for saving.</summary>
         private DarkTextBox Field(string label, double x, double y, string init, bool setting)
         {
-            Lbl(label, x, y, 170, 18, 9.5f, Theme.TextLabel, 700, 1.2f);
+            Lbl(label, x, y, 110, 18, 9.5f, Theme.TextLabel, 700, 1.2f);
             var t = new DarkTextBox();
             t.Ux = _ux;
             t.TextAlign = HorizontalAlignment.Right;
@@ -200,7 +200,7 @@ namespace TorveFen.Controls
             _btnPreview.Click += delegate { DoPreview(); };
             _btnSend = Btn("SEND TO WORKSPACE", 20, ClientSize.Height / _ux - 84, 200, 40, 10.5f, "green");
             _btnSend.Click += delegate { DoSend(); };
-            Lbl("Preview before sending", 232, ClientSize.Height / _ux - 74, 200, 18, 8.5f, Theme.TextMutedC);
+            Lbl("Preview before sending", 232, ClientSize.Height / _ux - 74, 136, 18, 8.5f, Theme.TextMutedC);
 
             // Right: the shared 3-D viewer, the stock with the part on it.
             _viewer = new ToolpathControl();
