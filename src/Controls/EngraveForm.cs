@@ -239,7 +239,7 @@ namespace TorveFen.Controls
             _vangBox.Visible = _lblVang.Visible = vcarve;
             _vmaxBox.Visible = _lblVmax.Visible = vcarve;
             _diaBox.Visible = _lblDia.Visible = !vcarve && (fill || outline);
-            _stepoverBox.Visible = _lblStepover.Visible = fill || vcarve;
+            _stepoverBox.Visible = _lblStepover.Visible = fill;
             _depthBox.Visible = _lblDepth.Visible = !vcarve;
             _stepBox.Visible = _lblStep.Visible = !vcarve;
             _sideSeg.Visible = _lblSide.Visible = outline;

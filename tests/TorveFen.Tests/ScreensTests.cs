@@ -180,6 +180,14 @@ namespace TorveFen.Tests
                 for (int mode = 0; mode < 4; mode++)
                 {
                     Choose(seg, mode);
+                    if (mode == 3)
+                    {
+                        // V MAX DEPTH shares its spot with STEPOVER %: only it shows in V-CARVE
+                        Assert.False(Field<DarkTextBox>(f, "_stepoverBox").Visible);
+                        var vmax = Field<DarkTextBox>(f, "_vmaxBox");
+                        Assert.True(vmax.Visible);
+                        vmax.Text = "2.5";
+                    }
                     Tap(Button(f, "PREVIEW TOOLPATH"));
                     var gen = Field<EngraveCam.Result>(f, "_lastGen");
                     Assert.True(gen != null, Field<HelmButton>(f, "_lblError").Text);
@@ -191,9 +199,9 @@ namespace TorveFen.Tests
                     if (mode < 3) Assert.Equal(17.5, zMin, 6);       // 0.5 mm below the 18 mm top
                     else
                     {
-                        // V-carve: 60° bit, depth capped at 3 mm; it rises toward the surface
+                        // V-carve: 60° bit, depth capped at 2.5 mm; it rises toward the surface
                         // into the rectangle's corners
-                        Assert.Equal(15, zMin, 3);
+                        Assert.Equal(15.5, zMin, 3);
                         Assert.True(feed.Max(p => p[2]) > 17.4);
                         Assert.DoesNotContain("(stroke", gen.GCode);
                     }
