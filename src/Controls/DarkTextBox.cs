@@ -24,6 +24,9 @@ namespace TorveFen.Controls {
             // Key presses in the inner box are raised as this control's KeyDown, so handlers
             // attached to the wrapper still see them.
             _tb.KeyDown += (s, e) => OnKeyDown(e);
+            // Edits in the inner box are raised as this control's TextChanged, which is what the
+            // forms subscribe to.
+            _tb.TextChanged += (s, e) => OnTextChanged(e);
             Controls.Add(_tb);
         }
 

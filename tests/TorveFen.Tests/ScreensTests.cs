@@ -206,11 +206,17 @@ namespace TorveFen.Tests
                         Assert.DoesNotContain("(stroke", gen.GCode);
                     }
                 }
+                // any edit after the preview drops it: SEND is refused until the next preview
+                Field<DarkTextBox>(f, "_feedBox").Text = "900";
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.EndsWith("Preview first", dialogs.Seen.Single());
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Contains("F900", Field<EngraveCam.Result>(f, "_lastGen").GCode);
                 Tap(Button(f, "SEND TO WORKSPACE"));
                 Assert.Single(loaded);
                 Assert.Equal(Path.Combine(new FixtureLibrary(_dir).FixtureDir(2), "engrave-sign.nc"), loaded[0]);
                 Assert.Equal(Field<EngraveCam.Result>(f, "_lastGen").GCode, File.ReadAllText(loaded[0]));
-                Assert.Single(dialogs.Seen);
+                Assert.Equal(2, dialogs.Seen.Count);
                 f.Close();
             }
         }
@@ -342,12 +348,31 @@ namespace TorveFen.Tests
             }
         }
 
+        /// <summary>Keeps the settings ini beside the program as it was: PARTS writes it back.</summary>
+        private sealed class IniGuard : IDisposable
+        {
+            public readonly string Path;
+            private readonly byte[] _old;
+
+            public IniGuard(HelmSettings cfg)
+            {
+                Path = System.IO.Path.Combine(cfg.ExeDir, "TorveFen.ini");
+                _old = File.Exists(Path) ? File.ReadAllBytes(Path) : null;
+            }
+
+            public void Dispose()
+            {
+                if (_old != null) File.WriteAllBytes(Path, _old); else File.Delete(Path);
+            }
+        }
+
         [Fact]
         public void PartsCutsADxfOutOfTheStockInLayersWithAToolFromTheTable()
         {
             var cfg = new HelmSettings { QuickStockThickMm = 12, QuickPartsLayers = 3, QuickSpindleRpm = 16000 };
             string dxf = Write("plate.dxf", PlateDxf);
             var loaded = new List<string>();
+            using (new IniGuard(cfg))
             using (new ToolTable(cfg, 0.25))
             using (var dialogs = new Dialogs())
             using (var f = new QuickPartsForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
@@ -377,23 +402,14 @@ namespace TorveFen.Tests
 
                 // SEND stores the program in the active fixture's library, loads it, and keeps
                 // the settings it was made with
-                string ini = Path.Combine(cfg.ExeDir, "TorveFen.ini");
-                byte[] saved = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
-                try
-                {
-                    Tap(Button(f, "SEND TO WORKSPACE"));
-                    Assert.Single(dialogs.Seen);
-                    Assert.Equal(new[] { Path.Combine(new FixtureLibrary(_dir).FixtureDir(1), "parts-plate.nc") }, loaded);
-                    Assert.Equal(gen.GCode, File.ReadAllText(loaded[0]));
-                    var back = HelmSettings.Load();
-                    Assert.Equal(3, back.QuickPartsLayers);
-                    Assert.Equal(12, back.QuickStockThickMm, 6);
-                    Assert.Equal(16000, back.QuickSpindleRpm, 6);
-                }
-                finally
-                {
-                    if (saved != null) File.WriteAllBytes(ini, saved); else File.Delete(ini);
-                }
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.Single(dialogs.Seen);
+                Assert.Equal(new[] { Path.Combine(new FixtureLibrary(_dir).FixtureDir(1), "parts-plate.nc") }, loaded);
+                Assert.Equal(gen.GCode, File.ReadAllText(loaded[0]));
+                var back = HelmSettings.Load();
+                Assert.Equal(3, back.QuickPartsLayers);
+                Assert.Equal(12, back.QuickStockThickMm, 6);
+                Assert.Equal(16000, back.QuickSpindleRpm, 6);
                 f.Close();
             }
         }
@@ -403,6 +419,7 @@ namespace TorveFen.Tests
         {
             var cfg = new HelmSettings { QuickStockThickMm = 12 };
             var loaded = new List<string>();
+            using (new IniGuard(cfg))
             using (new ToolTable(cfg, 1.0))                       // a Ø25.4 cutter
             using (var dialogs = new Dialogs())
             using (var f = new QuickPartsForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
@@ -424,6 +441,7 @@ namespace TorveFen.Tests
                 Assert.EndsWith("Preview first", dialogs.Seen.Last());
                 Assert.Empty(loaded);
                 f.Close();
+                Assert.Equal(100, HelmSettings.Load().QuickStockWmm, 6);   // the edited stock is kept
             }
         }
 
