@@ -255,8 +255,9 @@ namespace TorveFen.GCode
             }
             bool outerPositive = Clipper.Area(rings[largest]) > 0;
             int outers = 0;
+            // slivers under 0.001 mm² are rounding crumbs, not a second region to cut
             foreach (PathD r in rings)
-                if (Math.Abs(Clipper.Area(r)) > 1e-9 && (Clipper.Area(r) > 0) == outerPositive) outers++;
+                if (Math.Abs(Clipper.Area(r)) > 1e-3 && (Clipper.Area(r) > 0) == outerPositive) outers++;
             if (outers > 1)
             {
                 error = "a " + Math.Abs(offset).ToString("0.###", Inv) + " mm offset splits it into " + outers +

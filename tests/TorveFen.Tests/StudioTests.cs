@@ -97,14 +97,17 @@ namespace TorveFen.Tests
             string body =
                 // the outline, a closed LWPOLYLINE 100 × 60 at (50, 20)
                 Dxf(0, "LWPOLYLINE", 8, "0", 90, 4, 70, 1, 10, 50, 20, 20, 10, 150, 20, 20, 10, 150, 20, 80, 10, 50, 20, 80) +
-                // a 20 × 10 hole from four LINEs, drawn out of order and in mixed directions
-                Line(70, 30, 90, 30) + Line(70, 40, 90, 40) + Line(90, 30, 90, 40) + Line(70, 30, 70, 40) +
+                // a D-shaped hole: three LINEs and an ARC, out of order and in mixed directions
+                Line(70, 30, 90, 30) + Line(70, 40, 90, 40) + Line(70, 30, 70, 40) +
+                Dxf(0, "ARC", 8, "0", 10, 90, 20, 35, 40, 5, 50, 270, 51, 90) +
                 Line(90, 40, 70, 40) +                                       // the same line again
                 // a Ø16 circle
                 Dxf(0, "CIRCLE", 8, "0", 10, 120, 20, 50, 40, 8) +
                 // a slot: two straight sides joined by half-circle bulges (radius 5, 30 between centres)
-                Dxf(0, "LWPOLYLINE", 8, "0", 90, 4, 70, 1, 10, 65, 20, 60, 42, 0, 10, 95, 20, 60, 42, 1,
-                    10, 95, 20, 70, 42, 0, 10, 65, 20, 70, 42, 1) +
+                Dxf(0, "POLYLINE", 8, "0", 66, 1, 70, 1) +
+                Dxf(0, "VERTEX", 8, "0", 10, 65, 20, 60) + Dxf(0, "VERTEX", 8, "0", 10, 95, 20, 60, 42, 1) +
+                Dxf(0, "VERTEX", 8, "0", 10, 95, 20, 70) + Dxf(0, "VERTEX", 8, "0", 10, 65, 20, 70, 42, 1) +
+                Dxf(0, "SEQEND", 8, "0") +
                 Dxf(0, "TEXT", 8, "0", 10, 0, 20, 0, 40, 5, 1, "PART 7");
             string path = TempFile("plate.dxf", Entities(body));
 
@@ -123,15 +126,16 @@ namespace TorveFen.Tests
             var areas = new List<double>();
             foreach (Loop l in r.Part.Loops) areas.Add(Math.Abs(SignedArea(l.Points)));
             areas.Sort();
-            Assert.Equal(200.0, areas[0], 6);                          // the LINE hole
-            Assert.InRange(areas[1], Math.PI * 64 - 0.5, Math.PI * 64);         // the Ø16 circle, stepped at 5°
+            Assert.InRange(areas[0], Math.PI * 64 - 0.5, Math.PI * 64);              // the Ø16 circle, stepped at 5°
+            Assert.InRange(areas[1], 200 + Math.PI * 12.5 - 0.5, 200 + Math.PI * 12.5); // the D: lines + arc
             Assert.InRange(areas[2], 300 + Math.PI * 25 - 0.5, 300 + Math.PI * 25);   // the bulged slot
             Assert.Equal(6000.0, areas[3], 6);
             Assert.Equal(6000.0, Math.Abs(SignedArea(r.Part.Loops[OuterLoopIndex(r.Part)].Points)), 6);
             // normalized: the outline's corner is the origin, the hole kept its place on it
-            Loop hole = r.Part.Loops.Find(l => Math.Abs(Math.Abs(SignedArea(l.Points)) - 200) < 1e-6);
+            Loop hole = r.Part.Loops.Find(l => Math.Abs(Math.Abs(SignedArea(l.Points)) - areas[1]) < 1e-9);
             Assert.Equal(20.0, hole.MinX, 6);
             Assert.Equal(10.0, hole.MinY, 6);
+            Assert.Equal(45.0, hole.MaxX, 6);
             Assert.Contains("TEXT", r.Skipped);
             Assert.Contains("duplicate", r.Skipped);
         }
