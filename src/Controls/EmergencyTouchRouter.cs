@@ -49,7 +49,8 @@ namespace TorveFen.Controls
                         var np = new TouchInput.NativePoint { X = pt.X, Y = pt.Y };
                         // Mouse coordinates are relative to the client area of the target window,
                         // so they are turned into screen space to match the screen-rectangle test.
-                        TouchInput.ClientToScreen(m.HWnd, ref np);
+                        try { TouchInput.ClientToScreen(m.HWnd, ref np); }
+                        catch (TypeLoadException) { Control t = Control.FromHandle(m.HWnd); if (t == null) return false; Point sp = t.PointToScreen(pt); np.X = sp.X; np.Y = sp.Y; }   // no user32 (Mono)
                         return HitAndFire(new Point(np.X, np.Y), "mouse-down");
                     }
                     case TouchInput.WM_POINTERDOWN:
@@ -107,7 +108,7 @@ namespace TorveFen.Controls
 
                 // Capture and bridged contacts are released before firing, so no slider or
                 // joystick keeps driving motion after the emergency action.
-                if (TouchInput.GetCapture() != IntPtr.Zero) TouchInput.ReleaseCapture();
+                try { if (TouchInput.GetCapture() != IntPtr.Zero) TouchInput.ReleaseCapture(); } catch (TypeLoadException) { }
                 TouchInput.CancelAllContacts();   // keep the class bridge's state honest
                 LastFireRoute = en.Name + " via " + route;
                 StartupLog.Write("touch-router: " + LastFireRoute);

@@ -216,6 +216,31 @@ namespace TorveFen.Tests
             Assert.DoesNotContain("\"dialog\"", Http("GET", "/api/status?tok=" + tok));
         }
 
+        [Fact]
+        public void EStopFiresThroughAnOpenCard()
+        {
+            using (var main = new Form { StartPosition = FormStartPosition.Manual, Bounds = new System.Drawing.Rectangle(0, 0, 600, 400) })
+            using (var card = new Form { StartPosition = FormStartPosition.Manual, FormBorderStyle = FormBorderStyle.None, Bounds = new System.Drawing.Rectangle(50, 50, 400, 300) })
+            {
+                var estop = new EStopControl { Bounds = new System.Drawing.Rectangle(100, 100, 200, 80) };
+                main.Controls.Add(estop);
+                main.Show();
+                card.Show(main);
+                int fired = 0;
+                EmergencyTouchRouter.Install();
+                EmergencyTouchRouter.Register(estop, () => fired++, "E-STOP");
+                System.Drawing.Point onEstop = card.PointToClient(estop.PointToScreen(new System.Drawing.Point(100, 40)));
+                Message down = Message.Create(card.Handle, 0x0201, IntPtr.Zero, (IntPtr)((onEstop.Y << 16) | onEstop.X));
+                Assert.True(EmergencyTouchRouter.Instance.PreFilterMessage(ref down));
+                Assert.Equal(1, fired);
+                // A bounce is swallowed without firing again; a touch elsewhere passes through.
+                Assert.True(EmergencyTouchRouter.Instance.PreFilterMessage(ref down));
+                Message elsewhere = Message.Create(card.Handle, 0x0201, IntPtr.Zero, (IntPtr)((5 << 16) | 5));
+                Assert.False(EmergencyTouchRouter.Instance.PreFilterMessage(ref elsewhere));
+                Assert.Equal(1, fired);
+            }
+        }
+
         /// <summary>Records what the pendant asks of the motion controller.</summary>
         private sealed class RecordingController : IMotionController
         {
