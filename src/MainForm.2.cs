@@ -18,10 +18,10 @@ namespace TorveFen
             _rail.Items.Add(new NavItem("CONTROL", Glyph.Control, true));
             _rail.Items.Add(new NavItem("FILES", Glyph.Files, true));
             _rail.Items.Add(new NavItem("PARTS", Glyph.Parts, true));
-            _rail.Items.Add(new NavItem("STUDIO", Glyph.Studio, false) { Soon = true });
-            _rail.Items.Add(new NavItem("ENGRAVE", Glyph.Engrave, false) { Soon = true });
+            _rail.Items.Add(new NavItem("STUDIO", Glyph.Studio, true));
+            _rail.Items.Add(new NavItem("ENGRAVE", Glyph.Engrave, true));
             _rail.Items.Add(new NavItem("VISION", Glyph.Vision, false) { Soon = true });
-            _rail.Items.Add(new NavItem("SHEPHERD", Glyph.Shepherd, false) { Soon = true });
+            _rail.Items.Add(new NavItem("SHEPHERD", Glyph.Shepherd, true));
             _rail.Items.Add(new NavItem("TOOLS", Glyph.Tools, true));
             _rail.Items.Add(new NavItem("MACROS", Glyph.Macros, true));
             _rail.Items.Add(new NavItem("DIAG", Glyph.Diag, _m is KflopController));

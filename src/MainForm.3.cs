@@ -409,9 +409,10 @@ namespace TorveFen
 
         void OnStickXY(double nx, double ny)
         {
-            // When the window is not active, any deflection is treated as a stop, so a stick moved
-            // while unfocused never drives the machine.
-            if (ActiveForm == null && (Math.Abs(nx) > 1e-9 || Math.Abs(ny) > 1e-9))
+            // When the window is neither active nor focused (without a window manager X reports
+            // no active window), any deflection is treated as a stop, so a stick moved while
+            // unfocused never drives the machine.
+            if (ActiveForm == null && !ContainsFocus && (Math.Abs(nx) > 1e-9 || Math.Abs(ny) > 1e-9))
             {
                 _stickVel[0] = _stickVel[1] = 0;
                 RecomputeJog();
@@ -477,7 +478,7 @@ namespace TorveFen
 
         void OnStickZ(double nx, double nz)
         {
-            if (ActiveForm == null && Math.Abs(nz) > 1e-9) { _stickVel[2] = 0; RecomputeJog(); return; }
+            if (ActiveForm == null && !ContainsFocus && Math.Abs(nz) > 1e-9) { _stickVel[2] = 0; RecomputeJog(); return; }
             bool centered = Math.Abs(nz) < 1e-9;
             if (JogBlocked)
             {
@@ -893,6 +894,7 @@ namespace TorveFen
                 UpdateFileInfo();
                 // The file bounds no longer match the last framing after an edit.
                 if (_hasBounds) _boundsStale = true;   // file bbox no longer matches the last frame
+                RequestPreview();
                 return true;
             }
             catch (Exception ex) { AlertRun("Save failed", ex.Message); return false; }

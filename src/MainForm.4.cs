@@ -749,8 +749,8 @@ namespace TorveFen
                 AlertRun("No program travel data", "The resume re-approach lifts Z to the program's own clearance height (its highest Z), but no preview travel exists for this file yet — load it (auto-preview) once first.");
                 return;
             }
-            // Armed before the request so the resulting path update is accepted; disarmed if the
-            // controller refuses.
+            // Armed before the request so the job's own path collection does not replace the
+            // program's path; disarmed if the controller refuses.
             _expectJobPathUpdate = JobPathGate.Next(_expectJobPathUpdate, JobPathEvent.Arm);
             if (!_m.BeginRunFromLinePlan(_file, line, safeZLift))
             {
