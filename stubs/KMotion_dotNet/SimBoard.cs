@@ -560,8 +560,8 @@ namespace KMotion_dotNet
             {
                 if (Test(b, _bit, _whenLow))
                 {
-                    double p = b.Pos[_ch];
-                    b.Persist[Latch] = (int)Math.Round(p, MidpointRounding.AwayFromZero);
+                    double p = b.Pos[_ch];                    // the input switched as the tool reached the plate
+                    b.Persist[Latch] = (int)Math.Round(Math.Max(p, _contact), MidpointRounding.AwayFromZero);
                     b.Stop(_ch);
                     b.Persist[Result] = 1;
                     b.MoveTo(_ch, p + _retract, _retractVel);

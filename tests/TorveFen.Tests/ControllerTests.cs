@@ -196,7 +196,7 @@ namespace TorveFen.Tests
         public void FeedHoldHoldsAndResumes()
         {
             Connect();
-            string file = WriteProgram("G21 G90", "G1 X20 F1500");
+            string file = WriteProgram("G21 G90", "G1 X20 F900");
             Assert.True(_m.Run(file, 0, RunKind.Job));
             Assert.True(WaitFor(() => _m.Poll().Pos[0] > 3));
             Assert.True(_m.FeedHoldToggle());
@@ -266,7 +266,7 @@ namespace TorveFen.Tests
             Simulation.ProbeContactZmm = -6;
             double len;
             Assert.Equal("", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
-            Assert.Equal(-6, len * 25.4, 1);
+            Assert.Equal(-6, len * 25.4, 3);
             Assert.Equal(new[] { "in T2", "out T2" }, hand.Log);
             Assert.False(_m.ProbeSequenceActive);
             MachineSnapshot s = _m.Poll();
@@ -451,7 +451,8 @@ namespace TorveFen.Tests
             bool started = true;
             var run = new Thread(() => started = _m.ExecuteRunFromLine(plan));
             run.Start();
-            Assert.True(WaitFor(() => _m.Poll().SpindleOn));
+            Assert.True(WaitFor(() => _m.ProbeSequenceActive));   // spinning up
+            Assert.True(_m.Poll().SpindleOn);
             _m.Halt();
             run.Join();
             Assert.False(started);
