@@ -67,10 +67,10 @@ namespace TorveFen.Tests
 
         private string[] Done() { lock (_done) return _done.ToArray(); }
 
-        private void WaitIdle(int ms = 8000)
+        // Idle again, with this many run completions reported so far.
+        private void WaitIdle(int completions = 1)
         {
-            Assert.True(WaitFor(() => !_m.IsExecuting, ms), "still executing");
-            Thread.Sleep(50);
+            Assert.True(WaitFor(() => !_m.IsExecuting && Done().Length >= completions, 10000), "still executing");
         }
 
         private string WriteProgram(params string[] lines)
@@ -146,7 +146,7 @@ namespace TorveFen.Tests
             Assert.True(_m.HomeAll());
             Assert.False(_m.HomeAxis(0));
             Assert.Contains("already running", _m.LastError);
-            WaitIdle(10000);
+            WaitIdle();
             Assert.Equal(new[] { "Homing 0 " }, Done());
             MachineSnapshot s = _m.Poll();
             Assert.True(s.Homed[0] && s.Homed[1] && s.Homed[2]);
@@ -330,7 +330,7 @@ namespace TorveFen.Tests
             Assert.False(_m.SetActiveFixture(2));
 
             _m.Halt();
-            WaitIdle();
+            WaitIdle(2);
             Assert.Equal("Mdi 1005 GCode Aborted", Done()[1]);
             double x = _m.Poll().Pos[0];
             Thread.Sleep(100);
