@@ -67,10 +67,10 @@ namespace TorveFen.Tests
 
         private string[] Done() { lock (_done) return _done.ToArray(); }
 
-        private void WaitIdle(int ms = 8000)
+        // Idle again, with this many run completions reported so far.
+        private void WaitIdle(int completions = 1)
         {
-            Assert.True(WaitFor(() => !_m.IsExecuting, ms), "still executing");
-            Thread.Sleep(50);
+            Assert.True(WaitFor(() => !_m.IsExecuting && Done().Length >= completions, 10000), "still executing");
         }
 
         private string WriteProgram(params string[] lines)
@@ -146,7 +146,7 @@ namespace TorveFen.Tests
             Assert.True(_m.HomeAll());
             Assert.False(_m.HomeAxis(0));
             Assert.Contains("already running", _m.LastError);
-            WaitIdle(10000);
+            WaitIdle();
             Assert.Equal(new[] { "Homing 0 " }, Done());
             MachineSnapshot s = _m.Poll();
             Assert.True(s.Homed[0] && s.Homed[1] && s.Homed[2]);
@@ -196,7 +196,7 @@ namespace TorveFen.Tests
         public void FeedHoldHoldsAndResumes()
         {
             Connect();
-            string file = WriteProgram("G21 G90", "G1 X20 F1500");
+            string file = WriteProgram("G21 G90", "G1 X20 F900");
             Assert.True(_m.Run(file, 0, RunKind.Job));
             Assert.True(WaitFor(() => _m.Poll().Pos[0] > 3));
             Assert.True(_m.FeedHoldToggle());
@@ -266,7 +266,7 @@ namespace TorveFen.Tests
             Simulation.ProbeContactZmm = -6;
             double len;
             Assert.Equal("", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
-            Assert.Equal(-6, len * 25.4, 1);
+            Assert.Equal(-6, len * 25.4, 3);
             Assert.Equal(new[] { "in T2", "out T2" }, hand.Log);
             Assert.False(_m.ProbeSequenceActive);
             MachineSnapshot s = _m.Poll();
@@ -330,7 +330,7 @@ namespace TorveFen.Tests
             Assert.False(_m.SetActiveFixture(2));
 
             _m.Halt();
-            WaitIdle();
+            WaitIdle(2);
             Assert.Equal("Mdi 1005 GCode Aborted", Done()[1]);
             double x = _m.Poll().Pos[0];
             Thread.Sleep(100);
@@ -451,7 +451,8 @@ namespace TorveFen.Tests
             bool started = true;
             var run = new Thread(() => started = _m.ExecuteRunFromLine(plan));
             run.Start();
-            Assert.True(WaitFor(() => _m.Poll().SpindleOn));
+            Assert.True(WaitFor(() => _m.ProbeSequenceActive));   // spinning up
+            Assert.True(_m.Poll().SpindleOn);
             _m.Halt();
             run.Join();
             Assert.False(started);
