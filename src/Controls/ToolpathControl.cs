@@ -306,6 +306,8 @@ namespace TorveFen.Controls
         /// and pan make its projection fill the view less a margin.</summary>
         public void Fit()
         {
+            // Without a size yet (laid out later) the fit waits for the first real size.
+            _fitOnSize = Width <= 0 || Height <= 0;
             V3 mn, mx;
             ContentBounds(out mn, out mx);
             _pivot = new V3((mn.X + mx.X) / 2, (mn.Y + mx.Y) / 2, (mn.Z + mx.Z) / 2);
@@ -879,8 +881,23 @@ namespace TorveFen.Controls
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
+            if (Width > 0 && Height > 0)
+            {
+                if (_fitOnSize) Fit();
+                else if (_sizedW > 0 && _sizedH > 0)
+                {
+                    // A resize keeps the framing: the picture scales with the smaller side.
+                    double k = Math.Min((double)Width / _sizedW, (double)Height / _sizedH);
+                    _scale = Math.Max(MinScale, Math.Min(MaxScale, _scale * k));
+                    _panX *= k; _panY *= k;
+                }
+                _sizedW = Width; _sizedH = Height;
+            }
             Dirty();
         }
+
+        private int _sizedW, _sizedH;
+        private bool _fitOnSize;
 
         protected override void Dispose(bool disposing)
         {
