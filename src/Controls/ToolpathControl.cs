@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using TorveFen.GCode;
+using TorveFen.Studio;
 using Pt = TorveFen.GCode.QuickParts.Pt;
 
 namespace TorveFen.Controls
@@ -958,18 +959,16 @@ namespace TorveFen.Controls
             return pens;
         }
 
-        /// <summary>
-        /// Colour class of a classed-overlay segment. The plan drawing puts the move kind in
-        /// Line (Studio.MoveKind: 0 rapid, 1 cut, 2 plunge, 3 ramp, 4 lead).
-        /// </summary>
+        /// <summary>Colour class of a classed-overlay segment: the plan drawing (PlanDraw) puts
+        /// the move kind in Line.</summary>
         private static int PlanClass(PathSeg s)
         {
             if (s.Rapid) return PlanRapid;
             switch (s.Line)
             {
-                case 2: return PlanPlunge;
-                case 3: return PlanRamp;
-                case 4: return PlanLead;
+                case (int)MoveKind.Plunge: return PlanPlunge;
+                case (int)MoveKind.Ramp: return PlanRamp;
+                case (int)MoveKind.Lead: return PlanLead;
                 default: return PlanCut;
             }
         }
