@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using TorveFen.GCode;
+using TorveFen.Studio;
 using Pt = TorveFen.GCode.QuickParts.Pt;
 
 namespace TorveFen.Controls
@@ -306,6 +307,8 @@ namespace TorveFen.Controls
         /// and pan make its projection fill the view less a margin.</summary>
         public void Fit()
         {
+            // Without a size yet (laid out later) the fit waits for the first real size.
+            _fitOnSize = Width <= 0 || Height <= 0;
             V3 mn, mx;
             ContentBounds(out mn, out mx);
             _pivot = new V3((mn.X + mx.X) / 2, (mn.Y + mx.Y) / 2, (mn.Z + mx.Z) / 2);
@@ -879,8 +882,23 @@ namespace TorveFen.Controls
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
+            if (Width > 0 && Height > 0)
+            {
+                if (_fitOnSize) Fit();
+                else if (_sizedW > 0 && _sizedH > 0)
+                {
+                    // A resize keeps the framing: the picture scales with the smaller side.
+                    double k = Math.Min((double)Width / _sizedW, (double)Height / _sizedH);
+                    _scale = Math.Max(MinScale, Math.Min(MaxScale, _scale * k));
+                    _panX *= k; _panY *= k;
+                }
+                _sizedW = Width; _sizedH = Height;
+            }
             Dirty();
         }
+
+        private int _sizedW, _sizedH;
+        private bool _fitOnSize;
 
         protected override void Dispose(bool disposing)
         {
@@ -941,18 +959,16 @@ namespace TorveFen.Controls
             return pens;
         }
 
-        /// <summary>
-        /// Colour class of a classed-overlay segment. The plan drawing puts the move kind in
-        /// Line (Studio.MoveKind: 0 rapid, 1 cut, 2 plunge, 3 ramp, 4 lead).
-        /// </summary>
+        /// <summary>Colour class of a classed-overlay segment: the plan drawing (PlanDraw) puts
+        /// the move kind in Line.</summary>
         private static int PlanClass(PathSeg s)
         {
             if (s.Rapid) return PlanRapid;
             switch (s.Line)
             {
-                case 2: return PlanPlunge;
-                case 3: return PlanRamp;
-                case 4: return PlanLead;
+                case (int)MoveKind.Plunge: return PlanPlunge;
+                case (int)MoveKind.Ramp: return PlanRamp;
+                case (int)MoveKind.Lead: return PlanLead;
                 default: return PlanCut;
             }
         }
