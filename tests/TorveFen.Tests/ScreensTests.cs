@@ -51,8 +51,11 @@ namespace TorveFen.Tests
             public readonly List<string> Seen = new List<string>();
             public bool Answer = true;
 
+            private readonly HelmDialog.IDialogMirror _mirror = HelmDialog.Mirror;
+
             public Dialogs()
             {
+                HelmDialog.Mirror = null;
                 _t.Tick += delegate
                 {
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
@@ -66,7 +69,7 @@ namespace TorveFen.Tests
                 _t.Start();
             }
 
-            public void Dispose() { _t.Dispose(); }
+            public void Dispose() { _t.Dispose(); HelmDialog.Mirror = _mirror; }
         }
 
         private static T Field<T>(object o, string name)
