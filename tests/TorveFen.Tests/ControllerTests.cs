@@ -441,7 +441,7 @@ namespace TorveFen.Tests
         [Fact]
         public void StopDuringTheRunFromLineSpinUpKeepsTheJobFromStarting()
         {
-            Connect(c => c.SpindleSpinupSec = 1);
+            Connect(c => c.SpindleSpinupSec = 2);
             string file = WriteProgram("G21 G90 M3 S10000", "G1 X5 F600", "G1 X10");
             RunFromLinePlan plan = null;
             _m.RunFromLinePlanReady += (p, e) => plan = p;
