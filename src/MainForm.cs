@@ -281,6 +281,10 @@ namespace TorveFen
                 _editor.CreateControl();
             } catch { }
             StartupLog.Write("controls built");
+            // E-STOP and STOP fire through any touch, even one that lands on an open card.
+            EmergencyTouchRouter.Install();
+            EmergencyTouchRouter.Register(_btnEStop, DoEStop, "E-STOP");
+            EmergencyTouchRouter.Register(_btnStop, DoStop, "STOP");
 
             // All four controller events are marshalled through SafeInvoke because they are raised
             // off the UI thread.

@@ -185,6 +185,7 @@ namespace TorveFen.Tests
         public void PhoneAnswersTheDesktopDialog()
         {
             string tok = Pair();
+            var before = HelmDialog.Mirror;
             HelmDialog.Mirror = _srv;
             string seen = null, stale = null;
             var phone = new Thread(() =>
@@ -207,7 +208,7 @@ namespace TorveFen.Tests
                 guard.Start();
                 phone.Start();
                 try { answer = HelmDialog.Confirm(null, "TORVEFEN — HOMING", "Home all axes?", "The machine will move.", "HOME"); }
-                finally { HelmDialog.Mirror = null; }
+                finally { HelmDialog.Mirror = before; }
             }
             phone.Join();
             Assert.Contains("\"heading\":\"Home all axes?\",\"body\":\"The machine will move.\",\"ok\":\"HOME\",\"cancel\":\"CANCEL\"", seen);
