@@ -51,8 +51,11 @@ namespace TorveFen.Tests
             public readonly List<string> Seen = new List<string>();
             public bool Answer = true;
 
+            private readonly HelmDialog.IDialogMirror _mirror = HelmDialog.Mirror;
+
             public Dialogs()
             {
+                HelmDialog.Mirror = null;
                 _t.Tick += delegate
                 {
                     foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
@@ -66,7 +69,7 @@ namespace TorveFen.Tests
                 _t.Start();
             }
 
-            public void Dispose() { _t.Dispose(); }
+            public void Dispose() { _t.Dispose(); HelmDialog.Mirror = _mirror; }
         }
 
         private static T Field<T>(object o, string name)
@@ -180,6 +183,14 @@ namespace TorveFen.Tests
                 for (int mode = 0; mode < 4; mode++)
                 {
                     Choose(seg, mode);
+                    if (mode == 3)
+                    {
+                        // V MAX DEPTH shares its spot with STEPOVER %: only it shows in V-CARVE
+                        Assert.False(Field<DarkTextBox>(f, "_stepoverBox").Visible);
+                        var vmax = Field<DarkTextBox>(f, "_vmaxBox");
+                        Assert.True(vmax.Visible);
+                        vmax.Text = "2.5";
+                    }
                     Tap(Button(f, "PREVIEW TOOLPATH"));
                     var gen = Field<EngraveCam.Result>(f, "_lastGen");
                     Assert.True(gen != null, Field<HelmButton>(f, "_lblError").Text);
@@ -191,18 +202,24 @@ namespace TorveFen.Tests
                     if (mode < 3) Assert.Equal(17.5, zMin, 6);       // 0.5 mm below the 18 mm top
                     else
                     {
-                        // V-carve: 60° bit, depth capped at 3 mm; it rises toward the surface
+                        // V-carve: 60° bit, depth capped at 2.5 mm; it rises toward the surface
                         // into the rectangle's corners
-                        Assert.Equal(15, zMin, 3);
+                        Assert.Equal(15.5, zMin, 3);
                         Assert.True(feed.Max(p => p[2]) > 17.4);
                         Assert.DoesNotContain("(stroke", gen.GCode);
                     }
                 }
+                // any edit after the preview drops it: SEND is refused until the next preview
+                Field<DarkTextBox>(f, "_feedBox").Text = "900";
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.EndsWith("Preview first", dialogs.Seen.Single());
+                Tap(Button(f, "PREVIEW TOOLPATH"));
+                Assert.Contains("F900", Field<EngraveCam.Result>(f, "_lastGen").GCode);
                 Tap(Button(f, "SEND TO WORKSPACE"));
                 Assert.Single(loaded);
                 Assert.Equal(Path.Combine(new FixtureLibrary(_dir).FixtureDir(2), "engrave-sign.nc"), loaded[0]);
                 Assert.Equal(Field<EngraveCam.Result>(f, "_lastGen").GCode, File.ReadAllText(loaded[0]));
-                Assert.Single(dialogs.Seen);
+                Assert.Equal(2, dialogs.Seen.Count);
                 f.Close();
             }
         }
@@ -334,12 +351,31 @@ namespace TorveFen.Tests
             }
         }
 
+        /// <summary>Keeps the settings ini beside the program as it was: PARTS writes it back.</summary>
+        private sealed class IniGuard : IDisposable
+        {
+            public readonly string Path;
+            private readonly byte[] _old;
+
+            public IniGuard(HelmSettings cfg)
+            {
+                Path = System.IO.Path.Combine(cfg.ExeDir, "TorveFen.ini");
+                _old = File.Exists(Path) ? File.ReadAllBytes(Path) : null;
+            }
+
+            public void Dispose()
+            {
+                if (_old != null) File.WriteAllBytes(Path, _old); else File.Delete(Path);
+            }
+        }
+
         [Fact]
         public void PartsCutsADxfOutOfTheStockInLayersWithAToolFromTheTable()
         {
             var cfg = new HelmSettings { QuickStockThickMm = 12, QuickPartsLayers = 3, QuickSpindleRpm = 16000 };
             string dxf = Write("plate.dxf", PlateDxf);
             var loaded = new List<string>();
+            using (new IniGuard(cfg))
             using (new ToolTable(cfg, 0.25))
             using (var dialogs = new Dialogs())
             using (var f = new QuickPartsForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
@@ -369,23 +405,14 @@ namespace TorveFen.Tests
 
                 // SEND stores the program in the active fixture's library, loads it, and keeps
                 // the settings it was made with
-                string ini = Path.Combine(cfg.ExeDir, "TorveFen.ini");
-                byte[] saved = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
-                try
-                {
-                    Tap(Button(f, "SEND TO WORKSPACE"));
-                    Assert.Single(dialogs.Seen);
-                    Assert.Equal(new[] { Path.Combine(new FixtureLibrary(_dir).FixtureDir(1), "parts-plate.nc") }, loaded);
-                    Assert.Equal(gen.GCode, File.ReadAllText(loaded[0]));
-                    var back = HelmSettings.Load();
-                    Assert.Equal(3, back.QuickPartsLayers);
-                    Assert.Equal(12, back.QuickStockThickMm, 6);
-                    Assert.Equal(16000, back.QuickSpindleRpm, 6);
-                }
-                finally
-                {
-                    if (saved != null) File.WriteAllBytes(ini, saved); else File.Delete(ini);
-                }
+                Tap(Button(f, "SEND TO WORKSPACE"));
+                Assert.Single(dialogs.Seen);
+                Assert.Equal(new[] { Path.Combine(new FixtureLibrary(_dir).FixtureDir(1), "parts-plate.nc") }, loaded);
+                Assert.Equal(gen.GCode, File.ReadAllText(loaded[0]));
+                var back = HelmSettings.Load();
+                Assert.Equal(3, back.QuickPartsLayers);
+                Assert.Equal(12, back.QuickStockThickMm, 6);
+                Assert.Equal(16000, back.QuickSpindleRpm, 6);
                 f.Close();
             }
         }
@@ -395,6 +422,7 @@ namespace TorveFen.Tests
         {
             var cfg = new HelmSettings { QuickStockThickMm = 12 };
             var loaded = new List<string>();
+            using (new IniGuard(cfg))
             using (new ToolTable(cfg, 1.0))                       // a Ø25.4 cutter
             using (var dialogs = new Dialogs())
             using (var f = new QuickPartsForm(null, cfg, new FixtureLibrary(_dir), () => 1, loaded.Add, Area))
@@ -416,6 +444,7 @@ namespace TorveFen.Tests
                 Assert.EndsWith("Preview first", dialogs.Seen.Last());
                 Assert.Empty(loaded);
                 f.Close();
+                Assert.Equal(100, HelmSettings.Load().QuickStockWmm, 6);   // the edited stock is kept
             }
         }
 
