@@ -173,10 +173,9 @@ namespace TorveFen.Tests
         public void AHeldJogStopsWhenThePhoneFallsSilent()
         {
             string tok = Pair();
-            Http("POST", "/api/jog", "tok=" + tok + "&axis=1&v=-1");
-            Thread.Sleep(300);
-            Assert.Equal(0, _m.StopAll);
-            Thread.Sleep(500);
+            for (int i = 0; i < 4; i++) { Http("POST", "/api/jog", "tok=" + tok + "&axis=1&v=-1"); Thread.Sleep(150); }
+            Assert.Equal(0, _m.StopAll);          // resent in time: the jog goes on
+            Thread.Sleep(700);
             Assert.Equal(1, _m.StopAll);
             Assert.True(_srv.DeadManTripped);
         }
