@@ -173,10 +173,9 @@ namespace TorveFen.Tests
         public void AHeldJogStopsWhenThePhoneFallsSilent()
         {
             string tok = Pair();
-            Http("POST", "/api/jog", "tok=" + tok + "&axis=1&v=-1");
-            Thread.Sleep(300);
-            Assert.Equal(0, _m.StopAll);
-            Thread.Sleep(500);
+            for (int i = 0; i < 4; i++) { Http("POST", "/api/jog", "tok=" + tok + "&axis=1&v=-1"); Thread.Sleep(150); }
+            Assert.Equal(0, _m.StopAll);          // resent in time: the jog goes on
+            Thread.Sleep(700);
             Assert.Equal(1, _m.StopAll);
             Assert.True(_srv.DeadManTripped);
         }
@@ -185,6 +184,7 @@ namespace TorveFen.Tests
         public void PhoneAnswersTheDesktopDialog()
         {
             string tok = Pair();
+            var before = HelmDialog.Mirror;
             HelmDialog.Mirror = _srv;
             string seen = null, stale = null;
             var phone = new Thread(() =>
@@ -207,7 +207,7 @@ namespace TorveFen.Tests
                 guard.Start();
                 phone.Start();
                 try { answer = HelmDialog.Confirm(null, "TORVEFEN — HOMING", "Home all axes?", "The machine will move.", "HOME"); }
-                finally { HelmDialog.Mirror = null; }
+                finally { HelmDialog.Mirror = before; }
             }
             phone.Join();
             Assert.Contains("\"heading\":\"Home all axes?\",\"body\":\"The machine will move.\",\"ok\":\"HOME\",\"cancel\":\"CANCEL\"", seen);
