@@ -139,11 +139,13 @@ namespace TorveFen.Controls
             try
             {
                 sub.ReleaseHandle();
-                sub.AssignHandle(c.Handle);
                 // Press-and-hold and flicks are turned off, so a held jog touch is not turned into
                 // a right-click or a gesture.
                 DisablePressAndHold(c.Handle);
                 RegisterTouchWindow(c.Handle, TWF_WANTPALM);
+                // Attached only once the Win32 calls succeeded: without user32 (Mono on X11) a
+                // foreign NativeWindow on a control's handle breaks Control.FromHandle.
+                sub.AssignHandle(c.Handle);
             }
             catch { }
         }
