@@ -67,10 +67,10 @@ namespace TorveFen.Tests
 
         private string[] Done() { lock (_done) return _done.ToArray(); }
 
-        private void WaitIdle(int ms = 8000)
+        // Idle again, with this many run completions reported so far.
+        private void WaitIdle(int completions = 1)
         {
-            Assert.True(WaitFor(() => !_m.IsExecuting, ms), "still executing");
-            Thread.Sleep(50);
+            Assert.True(WaitFor(() => !_m.IsExecuting && Done().Length >= completions, 10000), "still executing");
         }
 
         private string WriteProgram(params string[] lines)
@@ -146,7 +146,7 @@ namespace TorveFen.Tests
             Assert.True(_m.HomeAll());
             Assert.False(_m.HomeAxis(0));
             Assert.Contains("already running", _m.LastError);
-            WaitIdle(10000);
+            WaitIdle();
             Assert.Equal(new[] { "Homing 0 " }, Done());
             MachineSnapshot s = _m.Poll();
             Assert.True(s.Homed[0] && s.Homed[1] && s.Homed[2]);
@@ -196,7 +196,7 @@ namespace TorveFen.Tests
         public void FeedHoldHoldsAndResumes()
         {
             Connect();
-            string file = WriteProgram("G21 G90", "G1 X20 F1500");
+            string file = WriteProgram("G21 G90", "G1 X20 F900");
             Assert.True(_m.Run(file, 0, RunKind.Job));
             Assert.True(WaitFor(() => _m.Poll().Pos[0] > 3));
             Assert.True(_m.FeedHoldToggle());
@@ -241,21 +241,44 @@ namespace TorveFen.Tests
             Assert.Contains("5211\t10.000000", vars);
         }
 
-        [Fact]
-        public void ZProbeFindsThePlateAndRetracts()
+        private sealed class HandAcquire : IToolAcquireStep
         {
-            Connect(c => c.ProbeBit = 130);
-            Simulation.ProbeContactZmm = -5;
-            double machZ, workZ;
-            Assert.Equal("", _m.ProbeZDownAndWait(10, 600, out machZ, out workZ, null));
-            Assert.Equal(-5, machZ, 1);
-            Assert.Equal(machZ, workZ, 6);
-            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] - (machZ + _cfg.ProbeRetractMm)) < 0.01));
+            public readonly List<string> Log = new List<string>();
+            public string Acquire(ToolRow tool) { Log.Add("in T" + tool.Slot); return ""; }
+            public string Release(ToolRow tool) { Log.Add("out T" + tool.Slot); return ""; }
+        }
+
+        [Fact]
+        public void ToolProbeSequenceMeasuresTheToolOnThePlate()
+        {
+            Connect(c =>
+            {
+                c.ProbeBit = 130;
+                c.ToolProbeXMm = 30; c.ToolProbeYMm = 40; c.ToolProbeStartZMm = -2;
+                c.ProbeMaxDistMm = 10; c.ProbeFeedMmMin = 600;
+            });
+            var hand = new HandAcquire();
+            var seq = new ToolProbeSequence(_m, _cfg, hand);
+            Assert.StartsWith("The tool probe position is not set", seq.Preflight(_m.Poll()));
+            _cfg.ToolProbeSet = true;
+            Assert.Null(seq.Preflight(_m.Poll()));
+
+            Simulation.ProbeContactZmm = -6;
+            double len;
+            Assert.Equal("", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
+            Assert.Equal(-6, len * 25.4, 3);
+            Assert.Equal(new[] { "in T2", "out T2" }, hand.Log);
+            Assert.False(_m.ProbeSequenceActive);
+            MachineSnapshot s = _m.Poll();
+            Assert.Equal(30, s.MachPos[0], 3);
+            Assert.Equal(40, s.MachPos[1], 3);
+            Assert.Equal(0, s.MachPos[2], 3);                // back at safe Z
 
             Simulation.ProbeContactZmm = double.NaN;
-            Assert.Contains("No contact within 3 mm", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
-            Simulation.ProbeContactZmm = 0;
-            Assert.Contains("ALREADY TRIGGERED", _m.ProbeZDownAndWait(3, 1200, out machZ, out workZ, null));
+            Assert.StartsWith("No contact within 10 mm", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
+            Simulation.ProbeContactZmm = 0;                   // the search start is already on the plate
+            Assert.StartsWith("The probe was ALREADY TRIGGERED", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
+            Assert.Equal(0, len);
         }
 
         [Fact]
@@ -307,7 +330,7 @@ namespace TorveFen.Tests
             Assert.False(_m.SetActiveFixture(2));
 
             _m.Halt();
-            WaitIdle();
+            WaitIdle(2);
             Assert.Equal("Mdi 1005 GCode Aborted", Done()[1]);
             double x = _m.Poll().Pos[0];
             Thread.Sleep(100);
@@ -393,6 +416,49 @@ namespace TorveFen.Tests
             Assert.Equal(20, s.Pos[0], 3);
             Assert.Equal(10, s.Pos[1], 3);
             Assert.Equal(-1, s.Pos[2], 3);
+        }
+
+        [Fact]
+        public void SwitchProbeWindowShowsTheBoardsReadingOfTheHomeInputs()
+        {
+            var k = (KflopController)Connect(c => { c.HomeBit[0] = 137; c.HomeBit[1] = 136; }, false);
+            var form = new SwitchProbeForm(k, _cfg, 1.0);
+            form.Show();
+            Func<string, string> label = prefix =>
+            {
+                foreach (System.Windows.Forms.Control c in form.Controls)
+                    if (c is System.Windows.Forms.Label && c.Text.StartsWith(prefix)) return c.Text;
+                return null;
+            };
+            Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("SETTLED ON : X=1  Y=1") != null; }));
+            Assert.True(k.ProbeActive);
+            Assert.StartsWith("First reads were already correct", label("First reads"));
+            Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("probe heartbeat ") != "probe heartbeat 0"; }));
+            form.Close();
+            Assert.False(k.ProbeActive);
+        }
+
+        [Fact]
+        public void StopDuringTheRunFromLineSpinUpKeepsTheJobFromStarting()
+        {
+            Connect(c => c.SpindleSpinupSec = 1);
+            string file = WriteProgram("G21 G90 M3 S10000", "G1 X5 F600", "G1 X10");
+            RunFromLinePlan plan = null;
+            _m.RunFromLinePlanReady += (p, e) => plan = p;
+            Assert.True(_m.BeginRunFromLinePlan(file, 2));
+            Assert.True(WaitFor(() => plan != null));
+            Assert.Equal(1, plan.SpindleDir);
+            bool started = true;
+            var run = new Thread(() => started = _m.ExecuteRunFromLine(plan));
+            run.Start();
+            Assert.True(WaitFor(() => _m.ProbeSequenceActive));   // spinning up
+            Assert.True(_m.Poll().SpindleOn);
+            _m.Halt();
+            run.Join();
+            Assert.False(started);
+            Assert.StartsWith("Stopped during the spindle spin-up", _m.LastError);
+            Assert.False(_m.IsExecuting);
+            Assert.Equal(0, _m.Poll().MachPos[0], 6);
         }
     }
 }
