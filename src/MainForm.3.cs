@@ -802,6 +802,7 @@ namespace TorveFen
 
         void UpdateFileInfo()
         {
+            _lblFileInfo.TextN = _lblFileInfo.TextH = Theme.TextMutedC;   // back from an MDI/rebuild message colour
             if (_file == null) { _lblFileInfo.Text = "no program loaded"; return; }
             int n = _editor.LineCount;
             _lblFileInfo.Text = System.IO.Path.GetFileName(_file) + " · " +

@@ -650,8 +650,6 @@ namespace TorveFen
         private void OnRflPlanReady(RunFromLinePlan plan, string err)
         {
             _rflWaiting = false;
-            _lblFileInfo.TextN = Theme.TextMutedC;
-            _lblFileInfo.TextH = Theme.TextMutedC;
             UpdateFileInfo();
             if (plan == null)
             {
