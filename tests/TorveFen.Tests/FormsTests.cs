@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using TorveFen.Controls;
 using Xunit;
@@ -167,6 +168,94 @@ namespace TorveFen.Tests
                 var pic = All(dlg).OfType<PictureBox>().Single();
                 Assert.Equal(url, new ZXing.BarcodeReader().Decode((Bitmap)pic.Image).Text);
             }
+        }
+    }
+    /// <summary>
+    /// EDIT OFFSETS on the control window and the board stand-in. It shares the window tests'
+    /// collection, so the two windows (and their dialog mirrors) never run side by side.
+    /// </summary>
+    [Collection("TorveFen.Tests.MainFormTests")]
+    public class OffsetsCardTests : IClassFixture<MainFormHost>
+    {
+        private readonly MainFormHost _h;
+
+        public OffsetsCardTests(MainFormHost h)
+        {
+            _h = h;
+            _h.Idle();
+        }
+
+        private void Tap(HelmButton b) { _h.Ui(() => OnClickOf(b)); }
+
+        private static void OnClickOf(HelmButton b)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b, new object[] { EventArgs.Empty });
+        }
+
+        private static List<T> Of<T>(Control root) where T : Control
+        {
+            var list = new List<T>();
+            foreach (Control c in root.Controls)
+            {
+                if (c is T) list.Add((T)c);
+                list.AddRange(Of<T>(c));
+            }
+            return list;
+        }
+
+        [Fact]
+        public void EditOffsetsZeroesSetsSwitchesAndOpensTheFullTable()
+        {
+            _h.Set("_file", null);
+            _h.Call("OpenOffsetsJog");
+            var card = _h.Get<OffsetsJogForm>("_offsetsJog");
+            Assert.NotNull(card);
+            var buttons = _h.Ui(() => Of<HelmButton>(card));
+            var zero = buttons.Where(b => b.Text == "ZERO").ToList();   // one per axis, X first
+            var set = buttons.Where(b => b.Text == "SET").ToList();
+            Assert.Equal(3, zero.Count);
+
+            // X: here becomes 0 on the active fixture
+            Tap(zero[0]);
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0]) < 0.001, 3000), "X reads zero");
+            // Y: here reads the typed value
+            _h.Ui(() => Of<DarkTextBox>(card)[1].Text = "12.5");
+            Tap(set[1]);
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[1] - 12.5) < 0.001, 3000), "Y reads 12.5");
+            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.IsLabel && b.Text == "12.500"), 3000), "the card shows it");
+            // an unparsable box writes nothing
+            _h.Ui(() => Of<DarkTextBox>(card)[2].Text = "abc");
+            double z = _h.Snap().Pos[2];
+            Tap(set[2]);
+            Thread.Sleep(300);
+            Assert.Equal(z, _h.Snap().Pos[2], 3);
+
+            // the G55 chip makes G55 active, and back
+            int other = _h.Snap().FixtureIndex == 2 ? 3 : 2;
+            Tap(buttons.First(b => b.Text == FixtureLibrary.GName(other)));
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 3000), FixtureLibrary.GName(other) + " active: " + _h.M.LastError);
+            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.Text.StartsWith("WORK OFFSETS — " + FixtureLibrary.GName(other))), 3000));
+            Tap(buttons.First(b => b.Text == "G54"));
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 3000), "back to G54");
+
+            // ALL SIX FIXTURES… opens the full table over the card (closed again here)
+            bool tableSeen = false;
+            var closer = _h.Ui(() =>
+            {
+                var t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += (a, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        if (f is WorkOffsetsForm) { tableSeen = f.Owner == card; f.Close(); }
+                };
+                t.Start();
+                return t;
+            });
+            try { Tap(buttons.First(b => b.Text == "ALL SIX FIXTURES…")); }
+            finally { _h.Ui(() => { closer.Stop(); closer.Dispose(); }); }
+            Assert.True(tableSeen, "the G54…G59 table opened");
+            _h.Ui(() => card.Close());
+            Assert.Null(_h.Get<OffsetsJogForm>("_offsetsJog"));
         }
     }
 }
