@@ -38,24 +38,18 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void MdiKeypadComposesSendsAndRecallsALine()
+        public void MdiKeypadComposesALineAndRecallsTheHistory()
         {
-            var history = new List<string> { "G0 Z5" };
-            var sent = new List<string>();
-            // accepts like MainForm.SubmitMdi: the sent line joins the history
-            Func<string, string> submit = l => { sent.Add(l); history.Add(l); return null; };
-            using (var pad = new MdiKeypadForm(null, submit, history, "  "))
+            var history = new List<string> { "G0 Z5", "G1 X2 F300" };
+            using (var pad = new MdiKeypadForm(null, l => null, history, "  "))
             {
                 var line = All(pad).OfType<DarkTextBox>().Single();
+                // a letter starts a new word; ⌫ takes the last key back
                 foreach (string k in new[] { "G", "0", "X", "1", "2", ".", "5", "⌫", "SPACE", "Y", "-", "3" }) Tap(pad, k);
                 Assert.Equal("G0 X12. Y-3", line.Text);
-                Tap(pad, "SEND");
-                Assert.Equal(new[] { "G0 X12. Y-3" }, sent);
-                Assert.Equal("", line.Text);
-                Assert.True(Shows(pad, t => t.Contains("G0 X12. Y-3")));
 
                 Tap(pad, "▲  OLDER");
-                Assert.Equal("G0 X12. Y-3", line.Text);
+                Assert.Equal("G1 X2 F300", line.Text);
                 Tap(pad, "▲  OLDER");
                 Assert.Equal("G0 Z5", line.Text);
                 Tap(pad, "▲  OLDER");                  // stops at the oldest
@@ -63,22 +57,7 @@ namespace TorveFen.Tests
                 Tap(pad, "▼  NEWER");
                 Tap(pad, "▼  NEWER");
                 Assert.Equal("", line.Text);           // past the newest: an empty line
-                Assert.False(pad.IsDisposed);
-            }
-        }
-
-        [Fact]
-        public void MdiKeypadRefusalShowsTheReasonAndKeepsTheLine()
-        {
-            var history = new List<string>();
-            Func<string, string> submit = l => "Not connected to the machine.";
-            using (var pad = new MdiKeypadForm(null, submit, history, "G1 X5 F300"))
-            {
-                var line = All(pad).OfType<DarkTextBox>().Single();
-                Tap(pad, "SEND");
-                Assert.True(Shows(pad, t => t == "Not connected to the machine."));
-                Assert.Equal("G1 X5 F300", line.Text);
-                Assert.Empty(history);
+                Tap(pad, "▲  OLDER");
                 Tap(pad, "CLR");
                 Assert.Equal("", line.Text);
             }
@@ -171,15 +150,15 @@ namespace TorveFen.Tests
         }
     }
     /// <summary>
-    /// EDIT OFFSETS on the control window and the board stand-in. It shares the window tests'
+    /// The cards on the control window and the board stand-in. They share the window tests'
     /// collection, so the two windows (and their dialog mirrors) never run side by side.
     /// </summary>
     [Collection("TorveFen.Tests.MainFormTests")]
-    public class OffsetsCardTests : IClassFixture<MainFormHost>
+    public class CardsOnTheWindowTests : IClassFixture<MainFormHost>
     {
         private readonly MainFormHost _h;
 
-        public OffsetsCardTests(MainFormHost h)
+        public CardsOnTheWindowTests(MainFormHost h)
         {
             _h = h;
             _h.Idle();
@@ -201,6 +180,35 @@ namespace TorveFen.Tests
                 list.AddRange(Of<T>(c));
             }
             return list;
+        }
+
+        [Fact]
+        public void MdiKeypadSendsThroughTheWindowAndKeepsARefusedLine()
+        {
+            var submit = (Func<string, string>)Delegate.CreateDelegate(typeof(Func<string, string>), _h.Form,
+                typeof(MainForm).GetMethod("SubmitMdi", BindingFlags.Instance | BindingFlags.NonPublic));
+            var history = _h.Get<List<string>>("_mdiHistory");
+            MdiKeypadForm pad = _h.Ui(() => new MdiKeypadForm(_h.Form, submit, history, ""));
+            try
+            {
+                var buttons = _h.Ui(() => Of<HelmButton>(pad));
+                Action<string> keys = ks => { foreach (string k in ks.Split(' ')) Tap(buttons.First(b => !b.IsLabel && b.Text == k)); };
+                DarkTextBox line = _h.Ui(() => Of<DarkTextBox>(pad).Single());
+
+                keys("G 2 1 G 9 0 G 0 X 3 . 5");
+                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => line.Text));
+                keys("SEND");
+                Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 3.5) < 0.01, 5000), "X at 3.5");
+                Assert.Equal("", _h.Ui(() => line.Text));
+                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
+                Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text == "Sent:  G21 G90 G0 X3.5")));
+
+                keys("M 3 . 5 SEND");
+                Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text.StartsWith("M3.5 is not an M-code"))));
+                Assert.Equal("M3.5", _h.Ui(() => line.Text));
+                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
+            }
+            finally { _h.Ui(() => pad.Dispose()); }
         }
 
         [Fact]
