@@ -149,9 +149,11 @@ namespace TorveFen.Tests
             }
         }
     }
+
     /// <summary>
-    /// The cards on the control window and the board stand-in. They share the window tests'
-    /// collection, so the two windows (and their dialog mirrors) never run side by side.
+    /// The cards on the control window and the board stand-in. They join the window tests'
+    /// collection (xunit names a class's own collection after the class), so the two windows and
+    /// their dialog mirrors never run side by side.
     /// </summary>
     [Collection("TorveFen.Tests.MainFormTests")]
     public class CardsOnTheWindowTests : IClassFixture<MainFormHost>
