@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using TorveFen.Controls;
 using Xunit;
@@ -37,24 +38,18 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void MdiKeypadComposesSendsAndRecallsALine()
+        public void MdiKeypadComposesALineAndRecallsTheHistory()
         {
-            var history = new List<string> { "G0 Z5" };
-            var sent = new List<string>();
-            // accepts like MainForm.SubmitMdi: the sent line joins the history
-            Func<string, string> submit = l => { sent.Add(l); history.Add(l); return null; };
-            using (var pad = new MdiKeypadForm(null, submit, history, "  "))
+            var history = new List<string> { "G0 Z5", "G1 X2 F300" };
+            using (var pad = new MdiKeypadForm(null, l => null, history, "  "))
             {
                 var line = All(pad).OfType<DarkTextBox>().Single();
+                // a letter starts a new word; ⌫ takes the last key back
                 foreach (string k in new[] { "G", "0", "X", "1", "2", ".", "5", "⌫", "SPACE", "Y", "-", "3" }) Tap(pad, k);
                 Assert.Equal("G0 X12. Y-3", line.Text);
-                Tap(pad, "SEND");
-                Assert.Equal(new[] { "G0 X12. Y-3" }, sent);
-                Assert.Equal("", line.Text);
-                Assert.True(Shows(pad, t => t.Contains("G0 X12. Y-3")));
 
                 Tap(pad, "▲  OLDER");
-                Assert.Equal("G0 X12. Y-3", line.Text);
+                Assert.Equal("G1 X2 F300", line.Text);
                 Tap(pad, "▲  OLDER");
                 Assert.Equal("G0 Z5", line.Text);
                 Tap(pad, "▲  OLDER");                  // stops at the oldest
@@ -62,22 +57,7 @@ namespace TorveFen.Tests
                 Tap(pad, "▼  NEWER");
                 Tap(pad, "▼  NEWER");
                 Assert.Equal("", line.Text);           // past the newest: an empty line
-                Assert.False(pad.IsDisposed);
-            }
-        }
-
-        [Fact]
-        public void MdiKeypadRefusalShowsTheReasonAndKeepsTheLine()
-        {
-            var history = new List<string>();
-            Func<string, string> submit = l => "Not connected to the machine.";
-            using (var pad = new MdiKeypadForm(null, submit, history, "G1 X5 F300"))
-            {
-                var line = All(pad).OfType<DarkTextBox>().Single();
-                Tap(pad, "SEND");
-                Assert.True(Shows(pad, t => t == "Not connected to the machine."));
-                Assert.Equal("G1 X5 F300", line.Text);
-                Assert.Empty(history);
+                Tap(pad, "▲  OLDER");
                 Tap(pad, "CLR");
                 Assert.Equal("", line.Text);
             }
@@ -167,6 +147,125 @@ namespace TorveFen.Tests
                 var pic = All(dlg).OfType<PictureBox>().Single();
                 Assert.Equal(url, new ZXing.BarcodeReader().Decode((Bitmap)pic.Image).Text);
             }
+        }
+    }
+
+    /// <summary>
+    /// The cards on the control window and the board stand-in. They join the window tests'
+    /// collection (xunit names a class's own collection after the class), so the two windows and
+    /// their dialog mirrors never run side by side.
+    /// </summary>
+    [Collection("TorveFen.Tests.MainFormTests")]
+    public class CardsOnTheWindowTests : IClassFixture<MainFormHost>
+    {
+        private readonly MainFormHost _h;
+
+        public CardsOnTheWindowTests(MainFormHost h)
+        {
+            _h = h;
+            _h.Idle();
+        }
+
+        private void Tap(HelmButton b) { _h.Ui(() => OnClickOf(b)); }
+
+        private static void OnClickOf(HelmButton b)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b, new object[] { EventArgs.Empty });
+        }
+
+        private static List<T> Of<T>(Control root) where T : Control
+        {
+            var list = new List<T>();
+            foreach (Control c in root.Controls)
+            {
+                if (c is T) list.Add((T)c);
+                list.AddRange(Of<T>(c));
+            }
+            return list;
+        }
+
+        [Fact]
+        public void MdiKeypadSendsThroughTheWindowAndKeepsARefusedLine()
+        {
+            var submit = (Func<string, string>)Delegate.CreateDelegate(typeof(Func<string, string>), _h.Form,
+                typeof(MainForm).GetMethod("SubmitMdi", BindingFlags.Instance | BindingFlags.NonPublic));
+            var history = _h.Get<List<string>>("_mdiHistory");
+            MdiKeypadForm pad = _h.Ui(() => new MdiKeypadForm(_h.Form, submit, history, ""));
+            try
+            {
+                var buttons = _h.Ui(() => Of<HelmButton>(pad));
+                Action<string> keys = ks => { foreach (string k in ks.Split(' ')) Tap(buttons.First(b => !b.IsLabel && b.Text == k)); };
+                DarkTextBox line = _h.Ui(() => Of<DarkTextBox>(pad).Single());
+
+                keys("G 2 1 G 9 0 G 0 X 3 . 5");
+                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => line.Text));
+                keys("SEND");
+                Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 3.5) < 0.01, 5000), "X at 3.5");
+                Assert.Equal("", _h.Ui(() => line.Text));
+                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
+                Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text == "Sent:  G21 G90 G0 X3.5")));
+
+                keys("M 3 . 5 SEND");
+                Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text.StartsWith("M3.5 is not an M-code"))));
+                Assert.Equal("M3.5", _h.Ui(() => line.Text));
+                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
+            }
+            finally { _h.Ui(() => pad.Dispose()); }
+        }
+
+        [Fact]
+        public void EditOffsetsZeroesSetsSwitchesAndOpensTheFullTable()
+        {
+            _h.Set("_file", null);
+            _h.Call("OpenOffsetsJog");
+            var card = _h.Get<OffsetsJogForm>("_offsetsJog");
+            Assert.NotNull(card);
+            var buttons = _h.Ui(() => Of<HelmButton>(card));
+            var zero = buttons.Where(b => b.Text == "ZERO").ToList();   // one per axis, X first
+            var set = buttons.Where(b => b.Text == "SET").ToList();
+            Assert.Equal(3, zero.Count);
+
+            // X: here becomes 0 on the active fixture
+            Tap(zero[0]);
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0]) < 0.001, 3000), "X reads zero");
+            // Y: here reads the typed value
+            _h.Ui(() => Of<DarkTextBox>(card)[1].Text = "12.5");
+            Tap(set[1]);
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[1] - 12.5) < 0.001, 3000), "Y reads 12.5");
+            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.IsLabel && b.Text == "12.500"), 3000), "the card shows it");
+            // an unparsable box writes nothing
+            _h.Ui(() => Of<DarkTextBox>(card)[2].Text = "abc");
+            double z = _h.Snap().Pos[2];
+            Tap(set[2]);
+            Thread.Sleep(300);
+            Assert.Equal(z, _h.Snap().Pos[2], 3);
+
+            // the G55 chip makes G55 active, and back
+            int other = _h.Snap().FixtureIndex == 2 ? 3 : 2;
+            Tap(buttons.First(b => b.Text == FixtureLibrary.GName(other)));
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 3000), FixtureLibrary.GName(other) + " active: " + _h.M.LastError);
+            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.Text.StartsWith("WORK OFFSETS — " + FixtureLibrary.GName(other))), 3000));
+            Tap(buttons.First(b => b.Text == "G54"));
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 3000), "back to G54");
+
+            // ALL SIX FIXTURES… opens the full table over the card (closed again here)
+            bool tableSeen = false;
+            var closer = _h.Ui(() =>
+            {
+                var t = new System.Windows.Forms.Timer { Interval = 100 };
+                t.Tick += (a, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        if (f is WorkOffsetsForm) { tableSeen = f.Owner == card; f.Close(); }
+                };
+                t.Start();
+                return t;
+            });
+            try { Tap(buttons.First(b => b.Text == "ALL SIX FIXTURES…")); }
+            finally { _h.Ui(() => { closer.Stop(); closer.Dispose(); }); }
+            Assert.True(tableSeen, "the G54…G59 table opened");
+            _h.Ui(() => card.Close());
+            Assert.Null(_h.Get<OffsetsJogForm>("_offsetsJog"));
         }
     }
 }
