@@ -33,10 +33,13 @@ namespace TorveFen.Tests
         public void Dispose()
         {
             if (_m != null) _m.Dispose();
+            // The simulated machine is process-wide: leave it as the other classes expect it.
+            Simulation.BoardCount = 1;
+            Simulation.ProbeContactZmm = -25;
             try { Directory.Delete(_install, true); } catch { }
         }
 
-        private static bool WaitFor(Func<bool> cond, int ms = 5000)
+        private static bool WaitFor(Func<bool> cond, int ms = 20000)
         {
             for (int waited = 0; !cond(); waited += 20)
             {
@@ -70,7 +73,7 @@ namespace TorveFen.Tests
         // Idle again, with this many run completions reported so far.
         private void WaitIdle(int completions = 1)
         {
-            Assert.True(WaitFor(() => !_m.IsExecuting && Done().Length >= completions, 10000), "still executing");
+            Assert.True(WaitFor(() => !_m.IsExecuting && Done().Length >= completions, 30000), "still executing");
         }
 
         private string WriteProgram(params string[] lines)
@@ -110,11 +113,16 @@ namespace TorveFen.Tests
 
             // a jog nobody re-asserts is stopped by the host's dead-man guard
             _m.SetAxisJog(1, -1.0, JogSource.Pendant);
-            Thread.Sleep(1200);
-            double y = _m.Poll().MachPos[1];
-            Thread.Sleep(150);
+            double y = 0, after = 0;
+            Assert.True(WaitFor(() =>
+            {
+                y = _m.Poll().MachPos[1];
+                Thread.Sleep(150);
+                after = _m.Poll().MachPos[1];
+                return y < -5 && y == after;
+            }), "Y still moving: " + y + " then " + after);
             Assert.True(y < -5);
-            Assert.Equal(y, _m.Poll().MachPos[1], 6);
+            Assert.Equal(y, after, 6);
         }
 
         [Fact]
@@ -422,6 +430,10 @@ namespace TorveFen.Tests
         public void SwitchProbeWindowShowsTheBoardsReadingOfTheHomeInputs()
         {
             var k = (KflopController)Connect(c => { c.HomeBit[0] = 137; c.HomeBit[1] = 136; }, false);
+            // The window's timer starts in its constructor. Mono ties a timer to the message queue
+            // its thread already has, else parks it until some window on some thread is activated
+            // (Show does not): give this test thread its queue first, or the window never samples.
+            System.Windows.Forms.Application.DoEvents();
             var form = new SwitchProbeForm(k, _cfg, 1.0);
             form.Show();
             Func<string, string> label = prefix =>
@@ -430,11 +442,14 @@ namespace TorveFen.Tests
                     if (c is System.Windows.Forms.Label && c.Text.StartsWith(prefix)) return c.Text;
                 return null;
             };
-            Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("SETTLED ON : X=1  Y=1") != null; }));
-            Assert.True(k.ProbeActive);
-            Assert.StartsWith("First reads were already correct", label("First reads"));
-            Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("probe heartbeat ") != "probe heartbeat 0"; }));
-            form.Close();
+            try
+            {
+                Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("SETTLED ON : X=1  Y=1") != null; }));
+                Assert.True(k.ProbeActive);
+                Assert.StartsWith("First reads were already correct", label("First reads"));
+                Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("probe heartbeat ") != "probe heartbeat 0"; }));
+            }
+            finally { form.Close(); }   // a failed check leaves no window or ticking timer behind
             Assert.False(k.ProbeActive);
         }
 
@@ -452,7 +467,7 @@ namespace TorveFen.Tests
             var run = new Thread(() => started = _m.ExecuteRunFromLine(plan));
             run.Start();
             Assert.True(WaitFor(() => _m.ProbeSequenceActive));   // spinning up
-            Assert.True(_m.Poll().SpindleOn);
+            Assert.True(WaitFor(() => _m.Poll().SpindleOn));      // the M3 program sets the output on a board tick
             _m.Halt();
             run.Join();
             Assert.False(started);

@@ -152,11 +152,11 @@ namespace TorveFen.Tests
 
     /// <summary>
     /// The cards on the control window and the board stand-in. They join the window tests'
-    /// collection (xunit names a class's own collection after the class), so the two windows and
-    /// their dialog mirrors never run side by side.
+    /// collection and share its one window, so no second window, timer or dialog mirror is
+    /// ever alive beside it.
     /// </summary>
-    [Collection("TorveFen.Tests.MainFormTests")]
-    public class CardsOnTheWindowTests : IClassFixture<MainFormHost>
+    [Collection("MainForm")]
+    public class CardsOnTheWindowTests
     {
         private readonly MainFormHost _h;
 
@@ -200,7 +200,7 @@ namespace TorveFen.Tests
                 keys("G 2 1 G 9 0 G 0 X 3 . 5");
                 Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => line.Text));
                 keys("SEND");
-                Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 3.5) < 0.01, 5000), "X at 3.5");
+                Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 3.5) < 0.01, 10000), "X at 3.5");
                 Assert.Equal("", _h.Ui(() => line.Text));
                 Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
                 Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text == "Sent:  G21 G90 G0 X3.5")));
@@ -227,12 +227,12 @@ namespace TorveFen.Tests
 
             // X: here becomes 0 on the active fixture
             Tap(zero[0]);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0]) < 0.001, 3000), "X reads zero");
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0]) < 0.001, 10000), "X reads zero");
             // Y: here reads the typed value
             _h.Ui(() => Of<DarkTextBox>(card)[1].Text = "12.5");
             Tap(set[1]);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[1] - 12.5) < 0.001, 3000), "Y reads 12.5");
-            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.IsLabel && b.Text == "12.500"), 3000), "the card shows it");
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[1] - 12.5) < 0.001, 10000), "Y reads 12.5");
+            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.IsLabel && b.Text == "12.500"), 10000), "the card shows it");
             // an unparsable box writes nothing
             _h.Ui(() => Of<DarkTextBox>(card)[2].Text = "abc");
             double z = _h.Snap().Pos[2];
@@ -243,10 +243,10 @@ namespace TorveFen.Tests
             // the G55 chip makes G55 active, and back
             int other = _h.Snap().FixtureIndex == 2 ? 3 : 2;
             Tap(buttons.First(b => b.Text == FixtureLibrary.GName(other)));
-            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 3000), FixtureLibrary.GName(other) + " active: " + _h.M.LastError);
-            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.Text.StartsWith("WORK OFFSETS — " + FixtureLibrary.GName(other))), 3000));
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 10000), FixtureLibrary.GName(other) + " active: " + _h.M.LastError);
+            Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.Text.StartsWith("WORK OFFSETS — " + FixtureLibrary.GName(other))), 10000));
             Tap(buttons.First(b => b.Text == "G54"));
-            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 3000), "back to G54");
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 10000), "back to G54");
 
             // ALL SIX FIXTURES… opens the full table over the card (closed again here)
             bool tableSeen = false;

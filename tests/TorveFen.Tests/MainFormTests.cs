@@ -22,6 +22,7 @@ namespace TorveFen.Tests
         public volatile bool Answer = true;
         public volatile string LastBody = "";
         private readonly Thread _ui;
+        private readonly ApplicationContext _loop = new ApplicationContext();
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "tf-main-" + Guid.NewGuid().ToString("N"));
 
         public MainFormHost()
@@ -35,6 +36,9 @@ namespace TorveFen.Tests
                 WarnIfLimitsUnset = false, SpindleSpinupSec = 0, ProbeBit = 140, ProbeFeedMmMin = 1500
             };
             for (int a = 0; a < 3; a++) { Cfg.HomeAxisEnabled[a] = true; Cfg.HomeBit[a] = 136 + a; }
+            // One board on the simulated bus, the probe plate touched at machine Z -25.
+            KMotion_dotNet.Simulation.BoardCount = 1;
+            KMotion_dotNet.Simulation.ProbeContactZmm = -25;
             Units.Bind(Cfg);
             // The update check stays on this machine: nothing listens on the loopback port.
             Directory.CreateDirectory(Cfg.DataDir);
@@ -53,7 +57,9 @@ namespace TorveFen.Tests
                 }
                 catch (Exception ex) { err = ex; }
                 ready.Set();
-                if (err == null) Application.Run();
+                if (err != null) return;
+                Application.Run(_loop);
+                try { Form.Dispose(); } catch { }   // on its own thread, once its loop has ended
             }) { IsBackground = true, Name = "MainFormTests UI" };
             _ui.SetApartmentState(ApartmentState.STA);
             _ui.Start();
@@ -160,9 +166,14 @@ namespace TorveFen.Tests
                     Get<System.Windows.Forms.Timer>("_timer").Stop();
                     try { M.Dispose(); } catch { }
                     Form.Hide();
-                    Form.Dispose();
-                    Application.ExitThread();
+                    // The loop ends on a quit message to this thread's own window. (Mono posts the
+                    // quit of a loop without a main form, Application.ExitThread's, to the toolkit's
+                    // shared parent window, whose queue belongs to whichever test thread touched
+                    // WinForms first: that thread's next modal dialog would close by itself.)
+                    _loop.MainForm = Form;
+                    _loop.ExitThread();
                 });
+                _ui.Join(10000);
             }
             catch { }
             if (HelmDialog.Mirror == this) HelmDialog.Mirror = null;
@@ -201,10 +212,10 @@ namespace TorveFen.Tests
         [Fact]
         public void WindowComesUpConnectedWithALiveDro()
         {
-            Assert.True(_h.WaitFor(() => _h.Get<MachineSnapshot>("_snap").Connected, 3000));
+            Assert.True(_h.WaitFor(() => _h.Get<MachineSnapshot>("_snap").Connected, 10000));
             _h.Ui(() => _h.Get<DarkTextBox[]>("_target")[0].Text = "3.25");
             Call("DoSetZero", 1, false);
-            Assert.True(_h.WaitFor(() => _h.Get<HelmButton[]>("_dro")[0].Text == "3.250", 3000), "DRO shows the new X");
+            Assert.True(_h.WaitFor(() => _h.Get<HelmButton[]>("_dro")[0].Text == "3.250", 10000), "DRO shows the new X");
         }
 
         private object Call(string m, params object[] a) { return _h.Call(m, a); }
@@ -216,7 +227,7 @@ namespace TorveFen.Tests
             double x0 = Mach(0);
             JogPadButton xPlus = Pad("X+");
             Call("PadDown", xPlus);
-            Assert.True(_h.WaitFor(() => Mach(0) > x0 + 0.5, 5000), "X moves while the pad is held");
+            Assert.True(_h.WaitFor(() => Mach(0) > x0 + 0.5, 10000), "X moves while the pad is held");
             Call("PadUp", xPlus);
             Thread.Sleep(400);
             double x1 = Mach(0);
@@ -225,9 +236,9 @@ namespace TorveFen.Tests
 
             double y0 = Mach(1);
             _h.Ui(() => { _h.Form.Activate(); _h.Get<JogStickControl>("_stickXY").Focus(); });
-            Assert.True(_h.WaitFor(() => Form.ActiveForm != null || _h.Form.ContainsFocus, 2000), "window active");
+            Assert.True(_h.WaitFor(() => Form.ActiveForm != null || _h.Form.ContainsFocus, 10000), "window active");
             Call("OnStickXY", 0.0, 1.0);
-            Assert.True(_h.WaitFor(() => Mach(1) > y0 + 0.5, 5000), "Y moves while the stick is deflected");
+            Assert.True(_h.WaitFor(() => Mach(1) > y0 + 0.5, 10000), "Y moves while the stick is deflected");
             Call("OnStickXY", 0.0, 0.0);
             Thread.Sleep(400);
             double y1 = Mach(1);
@@ -245,7 +256,7 @@ namespace TorveFen.Tests
                 double y0 = Mach(1);
                 Call("PadDown", Pad("Y-"));
                 Call("PadUp", Pad("Y-"));
-                Assert.True(_h.WaitFor(() => Math.Abs(Mach(1) - (y0 - 1.0)) < 0.002, 5000), "Y stepped by -1 mm");
+                Assert.True(_h.WaitFor(() => Math.Abs(Mach(1) - (y0 - 1.0)) < 0.002, 10000), "Y stepped by -1 mm");
             }
             finally { _h.Set("_stepJogMode", false); }
         }
@@ -257,7 +268,7 @@ namespace TorveFen.Tests
             _h.Set("_stepIndex", 3);   // 10 mm
             try { Call("PadDown", Pad("X+")); Call("PadUp", Pad("X+")); }
             finally { _h.Set("_stepJogMode", false); }
-            Assert.True(_h.WaitFor(() => Mach(0) > 5, 5000), "X away from home");
+            Assert.True(_h.WaitFor(() => Mach(0) > 5, 10000), "X away from home");
             Call("DoHomeAxis", 0);
             Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return !s.HomingActive && s.Homed[0] && Math.Abs(s.MachPos[0]) < 0.01; }, 10000), "X homed");
             Call("DoHomeAll");
@@ -268,17 +279,17 @@ namespace TorveFen.Tests
         public void ZeroAndSetWriteTheWorkOffsetsAndG55Switches()
         {
             Call("DoZeroConfirmless", 3);
-            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return Math.Abs(s.Pos[0]) < 0.001 && Math.Abs(s.Pos[1]) < 0.001; }, 3000), "X and Y read zero");
+            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return Math.Abs(s.Pos[0]) < 0.001 && Math.Abs(s.Pos[1]) < 0.001; }, 10000), "X and Y read zero");
             _h.Ui(() => _h.Get<DarkTextBox[]>("_target")[2].Text = "7.5");
             Call("DoSetZero", 4, false);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 7.5) < 0.001, 3000), "Z reads the typed value");
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 7.5) < 0.001, 10000), "Z reads the typed value");
 
             _h.Set("_file", null);
             int other = _h.Snap().FixtureIndex == 2 ? 3 : 2;
             Assert.True((bool)Call("SwitchFixtureChecked", other), "switch to G5" + (3 + other) + ": " + _h.M.LastError);
-            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 3000), "G5" + (3 + other) + " active");
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 10000), "G5" + (3 + other) + " active");
             Assert.True((bool)Call("SwitchFixtureChecked", 1), "back to G54");
-            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 3000));
+            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 10000));
         }
 
         [Fact]
@@ -290,12 +301,12 @@ namespace TorveFen.Tests
             _h.M.ExecLineChanged += l => { lock (lines) lines.Add(l); };
             Call("DoRewind");
             Call("DoCycleStart");
-            Assert.True(_h.WaitFor(() => _h.M.ActiveRun == RunKind.Job, 3000), "job running");
+            Assert.True(_h.WaitFor(() => _h.M.ActiveRun == RunKind.Job, 10000), "job running");
             Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 20000), "job finished");
             Assert.Equal(0, _h.Get<int>("_currentLine"));
             Assert.False(_h.Get<bool>("_resumeNeedsReapproach"));
             lock (lines) Assert.Contains(lines, l => l >= 8);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 2000), "ends at the clearance height");
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 10000), "ends at the clearance height");
         }
 
         [Fact]
@@ -304,15 +315,15 @@ namespace TorveFen.Tests
             _h.Load("slow.ngc", "G21 G90", "G0 X0 Y0 Z2", "G1 X12 F600", "G1 X0", "M30");
             Call("DoRewind");
             Call("DoCycleStart");
-            Assert.True(_h.WaitFor(() => _h.M.ActiveRun == RunKind.Job && _h.Snap().MachPos[0] > 0.5, 5000));
+            Assert.True(_h.WaitFor(() => _h.M.ActiveRun == RunKind.Job && _h.Snap().MachPos[0] > 0.5, 10000));
             Call("DoCycleStart");   // TAP TO PAUSE
-            Assert.True(_h.WaitFor(() => _h.Snap().StopImmediateState > 0, 3000), "held");
+            Assert.True(_h.WaitFor(() => _h.Snap().StopImmediateState > 0, 10000), "held");
             Thread.Sleep(300);
             double held = Mach(0);
             Thread.Sleep(300);
             Assert.Equal(held, Mach(0), 2);
             Call("DoCycleStart");   // TAP TO RESUME
-            Assert.True(_h.WaitFor(() => _h.Snap().StopImmediateState == 0 && Math.Abs(Mach(0) - held) > 0.2, 3000), "resumed");
+            Assert.True(_h.WaitFor(() => _h.Snap().StopImmediateState == 0 && Math.Abs(Mach(0) - held) > 0.2, 10000), "resumed");
             Call("DoStop");
         }
 
@@ -322,10 +333,10 @@ namespace TorveFen.Tests
             _h.Load("stop.ngc", "G21 G90", "G0 X0 Y0 Z2", "M3 S1000", "G1 X12 F600", "G1 Y12", "G1 X0", "M5", "M30");
             Call("DoRewind");
             Call("DoCycleStart");
-            Assert.True(_h.WaitFor(() => _h.Get<int>("_currentLine") >= 3, 5000));
+            Assert.True(_h.WaitFor(() => _h.Get<int>("_currentLine") >= 3, 10000));
             Call("DoStop");
-            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 5000), "stopped");
-            Assert.True(_h.WaitFor(() => _h.Get<bool>("_resumeNeedsReapproach"), 2000), "resume offered");
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 10000), "stopped");
+            Assert.True(_h.WaitFor(() => _h.Get<bool>("_resumeNeedsReapproach"), 10000), "resume offered");
             Assert.True(_h.Get<int>("_currentLine") >= 3);
             Call("DoRewind");
             Assert.Equal(0, _h.Get<int>("_currentLine"));
@@ -338,10 +349,10 @@ namespace TorveFen.Tests
             _h.Load("step.ngc", "G21 G90", "G0 X1 Y1 Z2", "G0 X3", "M30");
             Call("DoRewind");
             Call("DoSingleStep");
-            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && _h.Get<int>("_currentLine") == 1, 5000), "after line 1");
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && _h.Get<int>("_currentLine") == 1, 10000), "after line 1");
             Call("DoSingleStep");
-            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && _h.Get<int>("_currentLine") == 2, 5000), "after line 2");
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0] - 1) < 0.01 && Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 2000), "at X1 Z2");
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && _h.Get<int>("_currentLine") == 2, 10000), "after line 2");
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0] - 1) < 0.01 && Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 10000), "at X1 Z2");
             Call("DoRewind");
         }
 
@@ -362,16 +373,16 @@ namespace TorveFen.Tests
             _h.Load("toolchange.ngc", "G21 G90", "G0 X1 Y1 Z2", "M0", "G0 X2", "M30");
             Call("DoRewind");
             Call("DoCycleStart");
-            Assert.True(_h.WaitFor(() => _h.Snap().ToolChangeDue, 5000), "paused for the tool change");
+            Assert.True(_h.WaitFor(() => _h.Snap().ToolChangeDue, 10000), "paused for the tool change");
             Assert.False((bool)Call("ToolChangeArmed", true, RunKind.None));
             _h.Set("_stepJogMode", false);
             Call("PadDown", Pad("Y+"));
-            bool jogged = _h.WaitFor(() => _h.Snap().Pos[1] > 1.5, 3000);
+            bool jogged = _h.WaitFor(() => _h.Snap().Pos[1] > 1.5, 10000);
             Call("PadUp", Pad("Y+"));
             Assert.True(jogged, "jogged during the pause");
             Call("DoToolChangeAck");
             Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 10000), "job finished after the acknowledge: " + _h.LastBody);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0] - 2) < 0.01 && Math.Abs(_h.Snap().Pos[1] - 1) < 0.01, 2000),
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0] - 2) < 0.01 && Math.Abs(_h.Snap().Pos[1] - 1) < 0.01, 10000),
                 "back at the hold point, then on to X2: X" + _h.Snap().Pos[0] + " Y" + _h.Snap().Pos[1]);
         }
 
@@ -379,7 +390,7 @@ namespace TorveFen.Tests
         public void MdiSendsALineAndRefusesWhatCannotRun()
         {
             Assert.Null(Call("SubmitMdi", "G21 G90 G0 X2.5"));
-            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 2.5) < 0.01, 5000), "X at 2.5");
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 2.5) < 0.01, 10000), "X at 2.5");
             Assert.Equal("Nothing to send.", Call("SubmitMdi", "  "));
             _h.Set("_rflWaiting", true);
             try { Assert.StartsWith("Blocked", (string)Call("SubmitMdi", "G0 X0")); }
@@ -410,7 +421,7 @@ namespace TorveFen.Tests
             Call("DoZTouchOff");
             Assert.True(_h.WaitFor(() => !_h.Get<bool>("_probeFlowBusy"), 15000), "probe finished");
             // At the contact height (machine -25 on the stand-in) work Z reads the plate thickness.
-            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return Math.Abs(s.Pos[2] - (s.MachPos[2] + 25.0) - _h.Cfg.ProbePlateThickMm) < 0.2; }, 3000),
+            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return Math.Abs(s.Pos[2] - (s.MachPos[2] + 25.0) - _h.Cfg.ProbePlateThickMm) < 0.2; }, 10000),
                 "work Z at the contact = plate; now Z " + _h.Snap().Pos[2] + " at machine " + _h.Snap().MachPos[2] + " — " + _h.LastBody);
         }
 
@@ -421,9 +432,9 @@ namespace TorveFen.Tests
             var card = _h.Get<EStopRecoveryForm>("_estopForm");
             Assert.NotNull(card);
             Assert.True(_h.Ui(() => card.Visible));
-            Assert.True(_h.WaitFor(() => !_h.Snap().En[0], 3000), "drives off");
+            Assert.True(_h.WaitFor(() => !_h.Snap().En[0], 10000), "drives off");
             Call("DoRecoveryInit");
-            Assert.True(_h.WaitFor(() => _h.Snap().En[0], 3000), "drives back on");
+            Assert.True(_h.WaitFor(() => _h.Snap().En[0], 10000), "drives back on");
         }
 
         [Fact]

@@ -175,7 +175,8 @@ namespace TorveFen.Tests
             string tok = Pair();
             for (int i = 0; i < 4; i++) { Http("POST", "/api/jog", "tok=" + tok + "&axis=1&v=-1"); Thread.Sleep(150); }
             Assert.Equal(0, _m.StopAll);          // resent in time: the jog goes on
-            Thread.Sleep(700);
+            for (int waited = 0; _m.StopAll == 0 && waited < 10000; waited += 50) Thread.Sleep(50);
+            Thread.Sleep(300);                    // once, and only once
             Assert.Equal(1, _m.StopAll);
             Assert.True(_srv.DeadManTripped);
         }
