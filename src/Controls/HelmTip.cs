@@ -211,8 +211,8 @@ namespace TorveFen.Controls {
             protected override void OnHandleCreated(EventArgs e) {
                 base.OnHandleCreated(e);
                 // A layered window shows nothing until its attributes are set; here it is made
-                // fully opaque.
-                SetLayeredWindowAttributes(Handle, 0, 255, LwaAlpha);
+                // fully opaque. Outside Windows there is no user32 and the tip stays as it is.
+                try { SetLayeredWindowAttributes(Handle, 0, 255, LwaAlpha); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
             }
 
             /// <summary>
@@ -220,7 +220,9 @@ namespace TorveFen.Controls {
             /// keeps focus.
             /// </summary>
             public void ShowNoActivate() { NativeShow(Handle); Visible = true; }
-            private static void NativeShow(IntPtr h) { ShowWindow(h, SwShowNoActivate); }
+            private static void NativeShow(IntPtr h) {
+                try { ShowWindow(h, SwShowNoActivate); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
+            }
 
             public void SetContent(string text, float px) {
                 _text = text; _px = px;
