@@ -1978,6 +1978,9 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     _km.KillProgramThreads(new int[] { Cfg.HomeThread });
+                    // The program zeroes the heartbeat when it publishes its first live mask; until
+                    // then persist 180 holds whatever was there before.
+                    _km.WriteLine("SetPersistDec" + ProbeHb + " -1");
                     _km.ExecuteProgram(Cfg.HomeThread, path, true);
                 }
             }
@@ -2018,6 +2021,7 @@ namespace TorveFen
 
             data.LiveMask = ReadPersistInt(ProbeLive);
             data.Heartbeat = ReadPersistInt(ProbeHb);
+            if (data.Heartbeat < 0) return data;   // no live reading published yet
             for (int i = 0; i < axes.Count; i++) data.Flicker[i] = ReadPersistInt(ProbeFlick + i);
             if (!_probeOneShotDone)
             {
@@ -2300,7 +2304,8 @@ namespace TorveFen
                 StopAllJogs();
             }
             if (_probeSeqActive) _probeSeqAbort = true;
-            if (ActiveRun == RunKind.Job || ActiveRun == RunKind.Mdi) _haltRequestTick = Environment.TickCount;
+            bool inRun = ActiveRun == RunKind.Job || ActiveRun == RunKind.Mdi;
+            if (inRun) _haltRequestTick = Environment.TickCount;
             try
             {
                 lock (_kmLock) { _gi.Halt(); }
@@ -2308,6 +2313,16 @@ namespace TorveFen
             catch (Exception ex)
             {
                 LastError = Describe(ex);
+            }
+            // A tool-change pause's board program would go on waiting for its acknowledge, and
+            // RESUME, FROM LINE and TOOL CHANGE would stay refused after the STOP.
+            if (inRun)
+            {
+                try
+                {
+                    lock (_kmLock) { _km.KillProgramThreads(new int[] { Cfg.ToolChangeThread }); }
+                }
+                catch { }
             }
         }
 
@@ -2674,6 +2689,8 @@ namespace TorveFen
         {
             if (_km == null) return;
             _stepChain.InvalidateAll();
+            // The operator's own stop: the run's 1005 completion is not an unexpected abort.
+            if (ActiveRun == RunKind.Job || ActiveRun == RunKind.Mdi) _haltRequestTick = Environment.TickCount;
             _homingAbort = true;
             _probeSeqAbort = true;
             _wdLoaded = false;

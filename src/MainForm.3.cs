@@ -890,6 +890,8 @@ namespace TorveFen
             try
             {
                 System.IO.File.WriteAllText(_file, _editor.Text2);
+                // A new name is the program reopened at the next start, as LoadFile records it.
+                try { System.IO.File.WriteAllText(LastFileStore, _file); } catch { }
                 _editor.MarkSaved();
                 _fileMTime = System.IO.File.GetLastWriteTime(_file);
                 UpdateFileInfo();

@@ -77,6 +77,10 @@ namespace TorveFen
                 _viewSeg.SelectedIndex = 0;   // 3D
                 _viewSeg.Invalidate();
                 _viewFitDone = true;
+                // This is the controller's path now: the tick's stream adoption must not bring it
+                // back into a viewer that CLEAR or NEW emptied.
+                double unusedSecs;
+                _m.GetPathSnapshot(ref _pathRev, out unusedSecs);
             }
             // Parks the new plan while the demo shows, and leaves a running job's progress plan
             // untouched.

@@ -315,6 +315,9 @@ namespace TorveFen
                     // Jog speeds, step sizes or units may have changed in settings.
                     ConfigureJogSlider();
                     SyncStepButtons();
+                    // The screen left showing reads the saved settings again, as it does when shown.
+                    Form shown = FeatureForm(back);
+                    if (shown != null && !shown.IsDisposed && shown.Visible) { shown.Hide(); ShowFeature(back, shown); }
                     break;
             }
         }
@@ -428,8 +431,8 @@ namespace TorveFen
             }
         }
 
-        /// <summary>The loaded tool slot's diameter from the tool table, in mm; NaN when the slot
-        /// is not in the table.</summary>
+        /// <summary>The loaded tool slot's diameter from the tool table, in mm; 0 (unknown to
+        /// SHEPHERD) when the slot is not in the table.</summary>
         private double ToolDiaMm(int slot)
         {
             try
@@ -438,7 +441,7 @@ namespace TorveFen
                     if (r.Slot == slot) return r.Diameter * 25.4;
             }
             catch { }
-            return double.NaN;
+            return 0;
         }
 
         /// <summary>Loads a program a wizard generated and starts it as a job through the same
@@ -635,6 +638,9 @@ namespace TorveFen
             // Stopped or failed: remember where, so CYCLE START offers the resume.
             int ln = _m.LastCompletionLine >= 0 ? _m.LastCompletionLine : _currentLine;
             _currentLine = Math.Max(0, ln);
+            // The line reports stop with the run: the marks move to the line it ended on here.
+            _editor.SetExecutionLine(_currentLine);
+            _viewer.SetExecutedLine(_currentLine);
             _stopRestWork = (double[])_snap.Pos.Clone();
             _stopRestValid = true;
             _stopRestLineOk = mine && _currentLine > 0;

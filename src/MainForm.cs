@@ -363,11 +363,13 @@ namespace TorveFen
                     () => SafeInvoke(DoStop),
                     () => SafeInvoke(DoFeedHold),
                     () => SafeInvoke(DoCycleStart),
-                    f => {
-                        // Feed override from the phone is clamped to 0.05..3.0 and ignored in demo
-                        // mode. This runs directly on the pendant thread, not through SafeInvoke.
-                        if (!UiDemo) _m.SetFeedOverride(Math.Max(0.05, Math.Min(3.0, f)));
-                    },
+                    f => SafeInvoke(() => {
+                        // Feed override from the phone takes the panel's own path (slider, readout
+                        // and clamps) on the UI thread; ignored in demo mode.
+                        if (UiDemo) return;
+                        _feedSlider.Value = f;
+                        ApplyFeedPercent(f);
+                    }),
                     f => {
                         // Spindle override is clamped to 0.1..2.0. It passes the last known
                         // spindle state so the controller knows whether to apply it live.
