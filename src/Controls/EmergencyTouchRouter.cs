@@ -50,7 +50,15 @@ namespace TorveFen.Controls
                         // Mouse coordinates are relative to the client area of the target window,
                         // so they are turned into screen space to match the screen-rectangle test.
                         try { TouchInput.ClientToScreen(m.HWnd, ref np); }
-                        catch (TypeLoadException) { Control t = Control.FromHandle(m.HWnd); if (t == null) return false; Point sp = t.PointToScreen(pt); np.X = sp.X; np.Y = sp.Y; }   // no user32 (Mono)
+                        catch (TypeLoadException)
+                        {
+                            // No user32 (Mono): the control behind the handle converts the point.
+                            Control t = Control.FromHandle(m.HWnd);
+                            if (t == null) return false;
+                            Point sp = t.PointToScreen(pt);
+                            np.X = sp.X;
+                            np.Y = sp.Y;
+                        }
                         return HitAndFire(new Point(np.X, np.Y), "mouse-down");
                     }
                     case TouchInput.WM_POINTERDOWN:
