@@ -9,10 +9,10 @@ namespace TorveFen.GCode
     public static partial class QuickParts
     {
         /// <summary>
-        /// Reads an ASCII DXF drawing into a part: LINE, ARC, CIRCLE, ELLIPSE, SPLINE, LWPOLYLINE
-        /// (with bulges) and POLYLINE/VERTEX entities of the model space become pieces, arcs and
-        /// curves stepped at most <paramref name="arcStepDeg"/> degrees, and pieces whose ends
-        /// meet are chained into closed loops. Units follow $INSUNITS (unset = mm). The part is
+        /// Reads an ASCII DXF drawing into a part: LINE, ARC, CIRCLE, LWPOLYLINE (with bulges)
+        /// and POLYLINE/VERTEX entities of the model space become pieces, arcs stepped at most
+        /// <paramref name="arcStepDeg"/> degrees, and pieces whose ends meet are chained into
+        /// closed loops. Units follow $INSUNITS (unset = mm). The part is
         /// normalized to (0, 0). Other entities and chains that do not close are listed in
         /// <see cref="DxfResult.Skipped"/>; a drawing with no closed loop is an error.
         /// </summary>
@@ -80,7 +80,6 @@ namespace TorveFen.GCode
             // the POLYLINE being collected from its VERTEX entities, until SEQEND
             private DxfPiece _poly;
             private List<double[]> _polyVerts;
-            private double _polyNz;
 
             public DxfReader(double arcStepDeg)
             {
@@ -179,11 +178,9 @@ namespace TorveFen.GCode
                     case "LINE": Line(codes, values, from, to); break;
                     case "ARC": Arc(codes, values, from, to, false); break;
                     case "CIRCLE": Arc(codes, values, from, to, true); break;
-                    case "ELLIPSE": Ellipse(codes, values, from, to); break;
                     case "LWPOLYLINE": LwPolyline(codes, values, from, to); break;
                     case "POLYLINE": BeginPolyline(codes, values, from, to); break;
                     case "VERTEX": Vertex(codes, values, from, to); break;
-                    case "SPLINE": Spline(codes, values, from, to); break;
                     case "SEQEND": break;
                     default: Count(type); break;
                 }
@@ -207,16 +204,6 @@ namespace TorveFen.GCode
                 return def;
             }
 
-            /// <summary>The extrusion direction's Z sign: -1 mirrors the object's X (a drawing
-            /// viewed from below); 0 means a tilted plane, which a flat part cannot use.</summary>
-            private static double ExtrusionSign(List<int> codes, List<string> values, int from, int to)
-            {
-                double nx = Num(codes, values, from, to, 210, 0), ny = Num(codes, values, from, to, 220, 0);
-                double nz = Num(codes, values, from, to, 230, 1);
-                if (Math.Abs(nx) > 1e-9 || Math.Abs(ny) > 1e-9) return 0;
-                return nz < 0 ? -1 : 1;
-            }
-
             private void Add(DxfPiece p)
             {
                 // drop repeated points, then anything without extent
@@ -238,8 +225,6 @@ namespace TorveFen.GCode
 
             private void Arc(List<int> c, List<string> v, int from, int to, bool circle)
             {
-                double sign = ExtrusionSign(c, v, from, to);
-                if (sign == 0) { Count("tilted " + (circle ? "CIRCLE" : "ARC")); return; }
                 double cx = Num(c, v, from, to, 10, 0), cy = Num(c, v, from, to, 20, 0);
                 double r = Num(c, v, from, to, 40, 0);
                 if (r <= 1e-9) { Degenerate++; return; }
@@ -252,38 +237,11 @@ namespace TorveFen.GCode
                     while (sweep <= 1e-12) sweep += 2 * Math.PI;
                     StepArc(p.Pts, cx, cy, r, a0, sweep, true);
                 }
-                if (sign < 0) Mirror(p.Pts);
-                Add(p);
-            }
-
-            private void Ellipse(List<int> c, List<string> v, int from, int to)
-            {
-                double sign = ExtrusionSign(c, v, from, to);
-                if (sign == 0) { Count("tilted ELLIPSE"); return; }
-                double cx = Num(c, v, from, to, 10, 0), cy = Num(c, v, from, to, 20, 0);
-                double mx = Num(c, v, from, to, 11, 0), my = Num(c, v, from, to, 21, 0);
-                double ratio = Num(c, v, from, to, 40, 1);
-                double t0 = Num(c, v, from, to, 41, 0), t1 = Num(c, v, from, to, 42, 2 * Math.PI);
-                // the minor axis is the normal crossed with the major axis (ELLIPSE is in world XY)
-                double nx = -my * sign * ratio, ny = mx * sign * ratio;
-                if (Math.Sqrt(mx * mx + my * my) < 1e-9) { Degenerate++; return; }
-                double sweep = t1 - t0;
-                while (sweep <= 1e-12) sweep += 2 * Math.PI;
-                bool full = Math.Abs(sweep - 2 * Math.PI) < 1e-9;
-                int n = Math.Max(full ? 8 : 2, (int)Math.Ceiling(sweep / _step));
-                var p = new DxfPiece { Closed = full };
-                for (int i = 0; i <= (full ? n - 1 : n); i++)
-                {
-                    double t = t0 + sweep * i / n;
-                    p.Pts.Add(new Pt(cx + Math.Cos(t) * mx + Math.Sin(t) * nx, cy + Math.Cos(t) * my + Math.Sin(t) * ny));
-                }
                 Add(p);
             }
 
             private void LwPolyline(List<int> c, List<string> v, int from, int to)
             {
-                double sign = ExtrusionSign(c, v, from, to);
-                if (sign == 0) { Count("tilted LWPOLYLINE"); return; }
                 int flags = (int)Num(c, v, from, to, 70, 0);
                 var verts = new List<double[]>();    // x, y, bulge
                 for (int i = from; i < to; i++)
@@ -296,7 +254,6 @@ namespace TorveFen.GCode
                 }
                 var p = new DxfPiece { Closed = (flags & 1) != 0 };
                 Bulged(p.Pts, verts, p.Closed);
-                if (sign < 0) Mirror(p.Pts);
                 Add(p);
             }
 
@@ -305,11 +262,8 @@ namespace TorveFen.GCode
                 int flags = (int)Num(c, v, from, to, 70, 0);
                 // polygon meshes and polyface meshes are surfaces, not outlines
                 if ((flags & (16 | 64)) != 0) { Count("mesh POLYLINE"); _poly = null; return; }
-                double sign = (flags & 8) != 0 ? 1 : ExtrusionSign(c, v, from, to);
-                if (sign == 0) { Count("tilted POLYLINE"); return; }
                 _poly = new DxfPiece { Closed = (flags & 1) != 0 };
                 _polyVerts = new List<double[]>();
-                _polyNz = sign;
             }
 
             private void Vertex(List<int> c, List<string> v, int from, int to)
@@ -325,71 +279,7 @@ namespace TorveFen.GCode
                 DxfPiece p = _poly;
                 _poly = null;
                 Bulged(p.Pts, _polyVerts, p.Closed);
-                if (_polyNz < 0) Mirror(p.Pts);
                 Add(p);
-            }
-
-            private void Spline(List<int> c, List<string> v, int from, int to)
-            {
-                double sign = ExtrusionSign(c, v, from, to);
-                int flags = (int)Num(c, v, from, to, 70, 0);
-                int degree = (int)Num(c, v, from, to, 71, 3);
-                var knots = new List<double>();
-                var ctrl = new List<double[]>();   // x, y, weight
-                var fit = new List<Pt>();
-                for (int i = from; i < to; i++)
-                {
-                    double d;
-                    double.TryParse(v[i], NumberStyles.Float, Inv, out d);
-                    switch (c[i])
-                    {
-                        case 40: knots.Add(d); break;
-                        case 10: ctrl.Add(new[] { d, 0, 1 }); break;
-                        case 20: if (ctrl.Count > 0) ctrl[ctrl.Count - 1][1] = d; break;
-                        case 41: if (ctrl.Count > 0) ctrl[ctrl.Count - 1][2] = d; break;
-                        case 11: fit.Add(new Pt(d, 0)); break;
-                        case 21: if (fit.Count > 0) fit[fit.Count - 1] = new Pt(fit[fit.Count - 1].X, d); break;
-                    }
-                }
-                var p = new DxfPiece { Closed = (flags & 1) != 0 };
-                if (ctrl.Count > degree && knots.Count == ctrl.Count + degree + 1 && degree >= 1)
-                {
-                    int n = Math.Max(8, (int)Math.Ceiling(2 * Math.PI / _step)) * Math.Max(1, ctrl.Count - degree);
-                    double u0 = knots[degree], u1 = knots[ctrl.Count];
-                    for (int i = 0; i <= n; i++)
-                        p.Pts.Add(DeBoor(degree, knots, ctrl, u0 + (u1 - u0) * i / n));
-                }
-                else if (fit.Count >= 2) p.Pts.AddRange(fit);   // no usable control net: the fit points
-                else { Count("SPLINE"); return; }
-                if (sign < 0) Mirror(p.Pts);
-                Add(p);
-            }
-
-            /// <summary>A point on a (rational) B-spline at parameter u.</summary>
-            private static Pt DeBoor(int p, List<double> t, List<double[]> ctrl, double u)
-            {
-                int n = ctrl.Count;
-                int k = p;
-                while (k < n - 1 && u >= t[k + 1]) k++;
-                var dx = new double[p + 1];
-                var dy = new double[p + 1];
-                var dw = new double[p + 1];
-                for (int j = 0; j <= p; j++)
-                {
-                    double[] q = ctrl[j + k - p];
-                    double w = q[2] > 0 ? q[2] : 1;
-                    dx[j] = q[0] * w; dy[j] = q[1] * w; dw[j] = w;
-                }
-                for (int r = 1; r <= p; r++)
-                    for (int j = p; j >= r; j--)
-                    {
-                        double den = t[j + 1 + k - r] - t[j + k - p];
-                        double a = den > 1e-12 ? (u - t[j + k - p]) / den : 0;
-                        dx[j] = (1 - a) * dx[j - 1] + a * dx[j];
-                        dy[j] = (1 - a) * dy[j - 1] + a * dy[j];
-                        dw[j] = (1 - a) * dw[j - 1] + a * dw[j];
-                    }
-                return new Pt(dx[p] / dw[p], dy[p] / dw[p]);
             }
 
             /// <summary>Vertices with bulges (the arc between a vertex and the next: bulge =
@@ -445,11 +335,6 @@ namespace TorveFen.GCode
                     double a = a0 + sweep * i / n;
                     pts.Add(new Pt(cx + r * Math.Cos(a), cy + r * Math.Sin(a)));
                 }
-            }
-
-            private static void Mirror(List<Pt> pts)
-            {
-                for (int i = 0; i < pts.Count; i++) pts[i] = new Pt(-pts[i].X, pts[i].Y);
             }
 
             /// <summary>
