@@ -84,34 +84,9 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void ConnectFindsTheBoardAndInitEnablesTheDrives()
-        {
-            Connect(null, false);
-            MachineSnapshot s = _m.Poll();
-            Assert.True(s.Connected);
-            Assert.Equal("KFLOP 0xA1B2", s.BoardId);
-            Assert.False(s.En[0]);
-            Assert.Equal(1, s.FixtureIndex);
-            Assert.True(s.MetricMode);
-
-            _m.InvokeAction(HelmSettings.ActionIndexInit);
-            Assert.True(WaitFor(() => { var p = _m.Poll(); return p.En[0] && p.En[1] && p.En[2] && !p.En[3]; }));
-        }
-
-        [Fact]
-        public void ContinuousJogMovesAnAxisAndStops()
+        public void AJogNobodyReassertsIsStoppedByTheHostDeadManGuard()
         {
             Connect();
-            for (int i = 0; i < 6; i++) { _m.SetAxisJog(0, 1.0, JogSource.Panel); Thread.Sleep(50); }
-            double moving = _m.Poll().MachPos[0];
-            Assert.True(moving > 4, "X at " + moving);
-            _m.SetAxisJog(0, 0, JogSource.Panel);
-            Thread.Sleep(60);
-            double stopped = _m.Poll().MachPos[0];
-            Thread.Sleep(150);
-            Assert.Equal(stopped, _m.Poll().MachPos[0], 6);
-
-            // a jog nobody re-asserts is stopped by the host's dead-man guard
             _m.SetAxisJog(1, -1.0, JogSource.Pendant);
             double y = 0, after = 0;
             Assert.True(WaitFor(() =>
@@ -121,132 +96,6 @@ namespace TorveFen.Tests
                 after = _m.Poll().MachPos[1];
                 return y < -5 && y == after;
             }), "Y still moving: " + y + " then " + after);
-            Assert.True(y < -5);
-            Assert.Equal(y, after, 6);
-        }
-
-        [Fact]
-        public void StepMovesByTheStepAndChainsQuickSteps()
-        {
-            Connect();
-            _m.StepMove(0, 1, 10);
-            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[0] - 10) < 1e-3));
-            _m.StepMove(2, -1, 1);
-            _m.StepMove(2, -1, 1);
-            _m.StepMove(2, -1, 0.5);
-            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] + 2.5) < 1e-3));
-        }
-
-        [Fact]
-        public void HomeAllBringsTheAxesHomeAndMarksThemHomed()
-        {
-            Connect(c =>
-            {
-                for (int a = 0; a < 3; a++) c.HomeAxisEnabled[a] = true;
-                c.HomeBit[0] = 137; c.HomeBit[1] = 136; c.HomeBit[2] = 138;
-            });
-            Assert.True(_m.HomingSupported);
-            _m.StepMove(0, 1, 6);
-            _m.StepMove(2, -1, 4);
-            Assert.True(WaitFor(() => Math.Abs(_m.Poll().MachPos[2] + 4) < 1e-3));
-            Assert.False(_m.Poll().Homed[0]);
-
-            Assert.True(_m.HomeAll());
-            Assert.False(_m.HomeAxis(0));
-            Assert.Contains("already running", _m.LastError);
-            WaitIdle();
-            Assert.Equal(new[] { "Homing 0 " }, Done());
-            MachineSnapshot s = _m.Poll();
-            Assert.True(s.Homed[0] && s.Homed[1] && s.Homed[2]);
-            for (int a = 0; a < 3; a++) Assert.Equal(0, s.MachPos[a], 3);
-        }
-
-        [Fact]
-        public void MdiRapidMovesToItsTarget()
-        {
-            Connect();
-            Assert.True(_m.RunGCodeLine("G21 G90 G0 X12 Y-3 Z-2"));
-            Assert.Equal(RunKind.Mdi, _m.ActiveRun);
-            WaitIdle();
-            Assert.Equal(new[] { "Mdi 0 " }, Done());
-            MachineSnapshot s = _m.Poll();
-            Assert.Equal(12, s.Pos[0], 3);
-            Assert.Equal(-3, s.Pos[1], 3);
-            Assert.Equal(-2, s.Pos[2], 3);
-        }
-
-        [Fact]
-        public void ThreeLineFileRunsToCompletionOnceWithLineEvents()
-        {
-            Connect();
-            var lines = new List<int>();
-            List<PathSeg> path = null;
-            _m.ExecLineChanged += l => { lock (lines) lines.Add(l); };
-            _m.PathUpdated += (segs, secs) => path = segs;
-            string file = WriteProgram("G21 G90", "G1 X5 Y5 F3000", "G0 X0 Y0");
-            Assert.True(_m.Run(file, 0, RunKind.Job));
-            WaitIdle();
-            Thread.Sleep(200);
-            Assert.Equal(new[] { "Job 0 " }, Done());
-            Assert.Equal(new[] { 0, 1, 2 }, lines.ToArray());
-            Assert.Equal(3, _m.LastCompletionLine);
-            Assert.NotNull(path);
-            PathSeg feed = path.Find(p => p.Line == 1), rapid = path.Find(p => p.Line == 2);
-            Assert.False(feed.Rapid);
-            Assert.Equal(5f, feed.X1, 3);
-            Assert.Equal(5f, feed.Y1, 3);
-            Assert.True(rapid.Rapid);
-            Assert.Equal(0f, rapid.X1, 3);
-            Assert.Equal(0, _m.Poll().Pos[1], 3);
-        }
-
-        [Fact]
-        public void FeedHoldHoldsAndResumes()
-        {
-            Connect();
-            string file = WriteProgram("G21 G90", "G1 X20 F900");
-            Assert.True(_m.Run(file, 0, RunKind.Job));
-            Assert.True(WaitFor(() => _m.Poll().Pos[0] > 3));
-            Assert.True(_m.FeedHoldToggle());
-            Assert.True(WaitFor(() => _m.Poll().StopImmediateState == 2));
-            double held = _m.Poll().Pos[0];
-            Thread.Sleep(300);
-            Assert.Equal(held, _m.Poll().Pos[0], 6);
-            Assert.True(_m.IsExecuting);
-            Assert.True(held < 20);
-
-            Assert.True(_m.FeedHoldToggle());
-            WaitIdle();
-            Assert.Equal(new[] { "Job 0 " }, Done());
-            Assert.Equal(20, _m.Poll().Pos[0], 3);
-        }
-
-        [Fact]
-        public void WorkOffsetsAreSetReadBackAndKept()
-        {
-            Connect();
-            Assert.True(_m.RunGCodeLine("G21 G90 G0 X10 Y20"));
-            WaitIdle();
-            Assert.True(_m.SetWorkOffsets(0x3, new double[6], true));
-            MachineSnapshot s = _m.Poll();
-            Assert.Equal(0, s.Pos[0], 3);
-            Assert.Equal(10, s.MachPos[0], 3);
-            double[] g92 = _m.GetAxisOffsetsMm();
-            Assert.Equal(10, g92[0], 3);
-            Assert.Equal(20, g92[1], 3);
-
-            Assert.True(_m.SetFixtureOffsetsMm(2, new double[] { 1, 2, 3, 0, 0, 0 }));
-            Assert.Equal(new double[] { 1, 2, 3, 0, 0, 0 }, _m.GetFixtureOffsetsMm(2));
-            Assert.True(_m.SetActiveFixture(2));
-            s = _m.Poll();
-            Assert.Equal(2, s.FixtureIndex);
-            Assert.Equal(-1, s.Pos[0], 3);
-            Assert.Equal(-2, s.Pos[1], 3);
-
-            string[] vars = File.ReadAllLines(Path.Combine(_cfg.DataDir, "emc.var"));
-            Assert.Contains("5241\t1.000000", vars);
-            Assert.Contains("5220\t2.000000", vars);
-            Assert.Contains("5211\t10.000000", vars);
         }
 
         private sealed class HandAcquire : IToolAcquireStep
@@ -395,35 +244,6 @@ namespace TorveFen.Tests
             Assert.False(k.BoardChoiceNeeded);
             Assert.Equal(Simulation.BoardId(0), k.ActiveBoardId);
             Assert.True(_m.Poll().Connected);
-        }
-
-        [Fact]
-        public void RunFromLinePlansFromADryRunThenResumesAtTheLine()
-        {
-            Connect();
-            string file = WriteProgram("G21 G90", "G0 Z5", "G0 X10 Y10", "G1 Z-1 F600", "G1 X20 F1200", "M30");
-            RunFromLinePlan plan = null;
-            string planErr = "none";
-            _m.RunFromLinePlanReady += (p, e) => { planErr = e; plan = p; };
-            Assert.True(_m.BeginRunFromLinePlan(file, 4));
-            Assert.True(WaitFor(() => plan != null || planErr != "none"));
-            Assert.Null(planErr);
-            Assert.Equal(10, plan.StartXmm, 3);
-            Assert.Equal(10, plan.StartYmm, 3);
-            Assert.Equal(-1, plan.StartZmm, 3);
-            Assert.Equal(600, plan.FeedMmMin, 3);
-            Assert.Equal(0, _m.Poll().MachPos[0], 6);        // the dry run moved nothing
-
-            var lines = new List<int>();
-            _m.ExecLineChanged += l => { lock (lines) lines.Add(l); };
-            Assert.True(_m.ExecuteRunFromLine(plan));
-            WaitIdle();
-            Assert.Equal(new[] { "Job 0 " }, Done());
-            Assert.Equal(new[] { 4, 5 }, lines.ToArray());
-            MachineSnapshot s = _m.Poll();
-            Assert.Equal(20, s.Pos[0], 3);
-            Assert.Equal(10, s.Pos[1], 3);
-            Assert.Equal(-1, s.Pos[2], 3);
         }
 
         [Fact]

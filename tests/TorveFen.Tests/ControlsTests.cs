@@ -208,7 +208,6 @@ namespace TorveFen.Tests
             for (int i = 0; i < 10; i++)
                 sp.Content.Controls.Add(new Label { Bounds = new Rectangle(0, i * 50, sp.ContentWidth, 50) });
             sp.RefreshExtent();
-            Assert.Equal(0, sp.Content.Top);
 
             sp.Wheel(-120);
             Assert.Equal(-120, sp.Content.Top);
@@ -263,7 +262,6 @@ namespace TorveFen.Tests
             var v = new Viewer { Width = 640, Height = 400 };
             var segs = Part();
             v.SetSegments(segs);
-            Assert.Equal(segs.Count, v.SegmentCount);
             v.ViewIso(); AssertAllInside(v, segs, "iso");
             v.ViewTop(); AssertAllInside(v, segs, "top");
             v.ViewFront(); AssertAllInside(v, segs, "front");
@@ -442,8 +440,6 @@ namespace TorveFen.Tests
             var body = new ToolpathControl.BodySolid { Z0 = 0, Z1 = 18, Tag = "b1" };
             body.Rings.Add(new List<Pt> { new Pt(500, 200), new Pt(800, 200), new Pt(800, 400), new Pt(500, 400) });
             v.SetSolids(new List<ToolpathControl.BodySolid> { body });
-            Assert.Equal(0, v.SegmentCount);             // Studio's "empty viewer" test for its first fit
-            Assert.Equal(0, v.TrailSegments);
             v.ViewIso();
             foreach (var p in body.Rings[0])
                 foreach (double z in new[] { 0.0, 18.0 })

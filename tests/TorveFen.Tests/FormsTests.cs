@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -38,15 +39,19 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void MdiKeypadComposesALineAndRecallsTheHistory()
+        public void MdiKeypadComposesALineRecallsTheHistoryAndKeepsARefusedLine()
         {
             var history = new List<string> { "G0 Z5", "G1 X2 F300" };
-            using (var pad = new MdiKeypadForm(null, l => null, history, "  "))
+            var sent = new List<string>();
+            using (var pad = new MdiKeypadForm(null, l => { if (l.EndsWith("Y-3")) return "Y-3 is out of reach"; sent.Add(l); return null; }, history, "  "))
             {
                 var line = All(pad).OfType<DarkTextBox>().Single();
                 // a letter starts a new word; ⌫ takes the last key back
                 foreach (string k in new[] { "G", "0", "X", "1", "2", ".", "5", "⌫", "SPACE", "Y", "-", "3" }) Tap(pad, k);
                 Assert.Equal("G0 X12. Y-3", line.Text);
+                Tap(pad, "SEND");                      // refused: the line and the reason stay
+                Assert.Equal("G0 X12. Y-3", line.Text);
+                Assert.True(Shows(pad, t => t == "Y-3 is out of reach"));
 
                 Tap(pad, "▲  OLDER");
                 Assert.Equal("G1 X2 F300", line.Text);
@@ -58,6 +63,10 @@ namespace TorveFen.Tests
                 Tap(pad, "▼  NEWER");
                 Assert.Equal("", line.Text);           // past the newest: an empty line
                 Tap(pad, "▲  OLDER");
+                Tap(pad, "SEND");                      // accepted: the line clears for the next one
+                Assert.Equal(new[] { "G1 X2 F300" }, sent);
+                Assert.Equal("", line.Text);
+                Tap(pad, "G");
                 Tap(pad, "CLR");
                 Assert.Equal("", line.Text);
             }
@@ -185,35 +194,6 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void MdiKeypadSendsThroughTheWindowAndKeepsARefusedLine()
-        {
-            var submit = (Func<string, string>)Delegate.CreateDelegate(typeof(Func<string, string>), _h.Form,
-                typeof(MainForm).GetMethod("SubmitMdi", BindingFlags.Instance | BindingFlags.NonPublic));
-            var history = _h.Get<List<string>>("_mdiHistory");
-            MdiKeypadForm pad = _h.Ui(() => new MdiKeypadForm(_h.Form, submit, history, ""));
-            try
-            {
-                var buttons = _h.Ui(() => Of<HelmButton>(pad));
-                Action<string> keys = ks => { foreach (string k in ks.Split(' ')) Tap(buttons.First(b => !b.IsLabel && b.Text == k)); };
-                DarkTextBox line = _h.Ui(() => Of<DarkTextBox>(pad).Single());
-
-                keys("G 2 1 G 9 0 G 0 X 3 . 5");
-                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => line.Text));
-                keys("SEND");
-                Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 3.5) < 0.01, 10000), "X at 3.5");
-                Assert.Equal("", _h.Ui(() => line.Text));
-                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
-                Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text == "Sent:  G21 G90 G0 X3.5")));
-
-                keys("M 3 . 5 SEND");
-                Assert.True(_h.Ui(() => Of<HelmButton>(pad).Any(b => b.IsLabel && b.Text.StartsWith("M3.5 is not an M-code"))));
-                Assert.Equal("M3.5", _h.Ui(() => line.Text));
-                Assert.Equal("G21 G90 G0 X3.5", _h.Ui(() => history[history.Count - 1]));
-            }
-            finally { _h.Ui(() => pad.Dispose()); }
-        }
-
-        [Fact]
         public void EditOffsetsZeroesSetsSwitchesAndOpensTheFullTable()
         {
             _h.Set("_file", null);
@@ -245,6 +225,10 @@ namespace TorveFen.Tests
             Tap(buttons.First(b => b.Text == FixtureLibrary.GName(other)));
             Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 10000), FixtureLibrary.GName(other) + " active: " + _h.M.LastError);
             Assert.True(_h.WaitFor(() => Of<HelmButton>(card).Any(b => b.Text.StartsWith("WORK OFFSETS — " + FixtureLibrary.GName(other))), 10000));
+            // kept for the next start: the active fixture and the X zero written to emc.var
+            string[] vars = File.ReadAllLines(Path.Combine(_h.Cfg.DataDir, "emc.var"));
+            Assert.Contains("5220\t" + other + ".000000", vars);
+            Assert.Contains("5211\t" + _h.M.GetAxisOffsetsMm()[0].ToString("F6", System.Globalization.CultureInfo.InvariantCulture), vars);
             Tap(buttons.First(b => b.Text == "G54"));
             Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 10000), "back to G54");
 

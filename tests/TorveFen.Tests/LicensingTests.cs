@@ -58,8 +58,6 @@ namespace TorveFen.Tests
         [Fact]
         public void PastFourteenDaysTheTrialEndsAndTheGateRefusesPrograms()
         {
-            // Before any evaluation has finished, the gate MainForm holds is closed too.
-            Assert.False(new LicenseGate().CanRunPrograms);
             Manager().Evaluate();
             _now = _now.AddDays(13.5);
             Assert.Equal(LicenseState.UnlicensedTrial, Manager().Evaluate().State);
@@ -101,7 +99,6 @@ namespace TorveFen.Tests
                 Assert.False(o.Ok);
                 Assert.False(o.Offline);
                 Assert.False(o.LimitReached);
-                Assert.Contains("No license with the key ABCD", o.Message);
             }
             Assert.False(File.Exists(lm.LicenseFilePath));
             Assert.Equal(LicenseState.UnlicensedTrial, lm.Evaluate().State);

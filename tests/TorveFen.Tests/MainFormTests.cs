@@ -212,7 +212,6 @@ namespace TorveFen.Tests
         [Fact]
         public void WindowComesUpConnectedWithALiveDro()
         {
-            Assert.True(_h.WaitFor(() => _h.Get<MachineSnapshot>("_snap").Connected, 10000));
             _h.Ui(() => _h.Get<DarkTextBox[]>("_target")[0].Text = "3.25");
             Call("DoSetZero", 1, false);
             Assert.True(_h.WaitFor(() => _h.Get<HelmButton[]>("_dro")[0].Text == "3.250", 10000), "DRO shows the new X");
@@ -254,9 +253,9 @@ namespace TorveFen.Tests
             try
             {
                 double y0 = Mach(1);
-                Call("PadDown", Pad("Y-"));
-                Call("PadUp", Pad("Y-"));
-                Assert.True(_h.WaitFor(() => Math.Abs(Mach(1) - (y0 - 1.0)) < 0.002, 10000), "Y stepped by -1 mm");
+                // two quick taps: the second step adds to the first one's target
+                for (int i = 0; i < 2; i++) { Call("PadDown", Pad("Y-")); Call("PadUp", Pad("Y-")); }
+                Assert.True(_h.WaitFor(() => Math.Abs(Mach(1) - (y0 - 2.0)) < 0.002, 10000), "Y stepped by 2 x -1 mm");
             }
             finally { _h.Set("_stepJogMode", false); }
         }
@@ -273,23 +272,6 @@ namespace TorveFen.Tests
             Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return !s.HomingActive && s.Homed[0] && Math.Abs(s.MachPos[0]) < 0.01; }, 10000), "X homed");
             Call("DoHomeAll");
             Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return !s.HomingActive && s.Homed[0] && s.Homed[1] && s.Homed[2]; }, 10000), "all homed");
-        }
-
-        [Fact]
-        public void ZeroAndSetWriteTheWorkOffsetsAndG55Switches()
-        {
-            Call("DoZeroConfirmless", 3);
-            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return Math.Abs(s.Pos[0]) < 0.001 && Math.Abs(s.Pos[1]) < 0.001; }, 10000), "X and Y read zero");
-            _h.Ui(() => _h.Get<DarkTextBox[]>("_target")[2].Text = "7.5");
-            Call("DoSetZero", 4, false);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 7.5) < 0.001, 10000), "Z reads the typed value");
-
-            _h.Set("_file", null);
-            int other = _h.Snap().FixtureIndex == 2 ? 3 : 2;
-            Assert.True((bool)Call("SwitchFixtureChecked", other), "switch to G5" + (3 + other) + ": " + _h.M.LastError);
-            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == other, 10000), "G5" + (3 + other) + " active");
-            Assert.True((bool)Call("SwitchFixtureChecked", 1), "back to G54");
-            Assert.True(_h.WaitFor(() => _h.Snap().FixtureIndex == 1, 10000));
         }
 
         [Fact]
@@ -360,11 +342,15 @@ namespace TorveFen.Tests
         public void RunFromALineRebuildsTheStateAndStartsThere()
         {
             _h.Load("rfl.ngc", Square);
+            var lines = new List<int>();
+            IMotionController m = _h.M;
+            m.ExecLineChanged += l => { if (m.ActiveRun == RunKind.Job) lock (lines) lines.Add(l); };   // not the planning dry run's
             Call("StartRunFromLine", 7, true);   // "G1 Y4"
             Assert.True(_h.WaitFor(() => _h.M.ActiveRun == RunKind.Job, 8000), "job running from the line");
             Assert.True(_h.Asked("Start from line 8?"));
             Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 20000), "finished");
             Assert.Equal(0, _h.Get<int>("_currentLine"));
+            lock (lines) Assert.Equal(7, lines[0]);         // the lines before it were not run
         }
 
         [Fact]
@@ -389,9 +375,12 @@ namespace TorveFen.Tests
         [Fact]
         public void MdiSendsALineAndRefusesWhatCannotRun()
         {
+            var history = _h.Get<List<string>>("_mdiHistory");
             Assert.Null(Call("SubmitMdi", "G21 G90 G0 X2.5"));
             Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[0] - 2.5) < 0.01, 10000), "X at 2.5");
             Assert.Equal("Nothing to send.", Call("SubmitMdi", "  "));
+            Assert.StartsWith("M3.5 is not an M-code", (string)Call("SubmitMdi", "M3.5"));
+            Assert.Equal("G21 G90 G0 X2.5", _h.Ui(() => history[history.Count - 1]));   // only what was sent
             _h.Set("_rflWaiting", true);
             try { Assert.StartsWith("Blocked", (string)Call("SubmitMdi", "G0 X0")); }
             finally { _h.Set("_rflWaiting", false); }

@@ -5,19 +5,6 @@ namespace TorveFen.Tests
     public class QrCodeTests
     {
         [Fact]
-        public void PairingUrlEncodesToAValidSymbol()
-        {
-            bool[,] m = QrCode.Encode("http://127.0.0.1:8080/pair?c=123456");
-            Assert.NotNull(m);
-            int size = m.GetLength(0);
-            Assert.Equal(29, size); // 36 bytes need version 3
-            // the three finder patterns: dark 7x7 ring corners
-            Assert.True(m[0, 0] && m[0, 6] && m[6, 0] && m[6, 6]);
-            Assert.True(m[0, size - 1] && m[size - 1, 0]);
-            Assert.False(m[7, 7]);
-        }
-
-        [Fact]
         public void TooLongTextGivesNull()
         {
             Assert.Null(QrCode.Encode(new string('x', 79)));

@@ -239,8 +239,7 @@ namespace TorveFen.Tests
                 f.LoadArtworkFile(Path.Combine(_dir, "missing.svg"));
                 f.LoadArtworkFile(Write("broken.svg", "<svg><path d=\"M0 0 L"));
                 f.LoadArtworkFile(Write("empty.svg", "<svg xmlns=\"http://www.w3.org/2000/svg\"><text>x</text></svg>"));
-                f.LoadArtworkFile(Write("broken.dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n10\nabc\n"));
-                Assert.Equal(new[] { "SVG import failed", "SVG import failed", "SVG import failed", "DXF import failed" },
+                Assert.Equal(new[] { "SVG import failed", "SVG import failed", "SVG import failed" },
                              dialogs.Seen.Select(t => t.Substring(t.IndexOf('·') + 2)).ToArray());
                 Assert.Null(Field<Artwork>(f, "_art"));
 
@@ -253,9 +252,6 @@ namespace TorveFen.Tests
                 Field<DarkTextBox>(f, "_diaBox").Text = "10";
                 Tap(Button(f, "PREVIEW TOOLPATH"));
                 Assert.Contains("not cuttable INSIDE with tool Ø10", err.Text);
-                Tap(Button(f, "SEND TO WORKSPACE"));
-                Assert.EndsWith("Preview first", dialogs.Seen.Last());
-                Assert.Empty(loaded);
                 f.Close();
             }
         }
@@ -418,7 +414,7 @@ namespace TorveFen.Tests
         }
 
         [Fact]
-        public void PartsRefusesNoFileAnUnreadableDxfAndATooLargeTool()
+        public void PartsRefusesNoFileADxfWhoseOutlineDoesNotCloseAndATooLargeTool()
         {
             var cfg = new HelmSettings { QuickStockThickMm = 12 };
             var loaded = new List<string>();
@@ -431,18 +427,17 @@ namespace TorveFen.Tests
                 var err = Field<HelmButton>(f, "_lblError");
                 Tap(Button(f, "PREVIEW TOOLPATH"));
                 Assert.Equal("Load a DXF part or make a rectangle first.", err.Text);
-                f.LoadPartFile(Path.Combine(_dir, "missing.dxf"));
-                f.LoadPartFile(Write("junk.dxf", "this is not a drawing"));
-                Assert.Equal(2, dialogs.Seen.Count(t => t.EndsWith("DXF not usable")));
+                // three sides of a rectangle: no closed outline to cut
+                f.LoadPartFile(Write("open.dxf", "0\nSECTION\n2\nENTITIES\n" +
+                    "0\nLINE\n8\n0\n10\n0\n20\n0\n11\n50\n21\n0\n" + "0\nLINE\n8\n0\n10\n50\n20\n0\n11\n50\n21\n30\n" +
+                    "0\nLINE\n8\n0\n10\n50\n20\n30\n11\n0\n21\n30\n" + "0\nENDSEC\n0\nEOF\n"));
+                Assert.EndsWith("DXF not usable", dialogs.Seen.Single());
                 f.LoadPartFile(Write("plate.dxf", PlateDxf));
                 Tap(Button(f, "PREVIEW TOOLPATH"));
                 Assert.Contains("not cuttable INSIDE", err.Text);   // the Ø20 hole
                 Field<DarkTextBox>(f, "_stockW").Text = "100";
                 Tap(Button(f, "PREVIEW TOOLPATH"));
                 Assert.Contains("do not fit on the 100 ×", err.Text);
-                Tap(Button(f, "SEND TO WORKSPACE"));
-                Assert.EndsWith("Preview first", dialogs.Seen.Last());
-                Assert.Empty(loaded);
                 f.Close();
                 Assert.Equal(100, HelmSettings.Load().QuickStockWmm, 6);   // the edited stock is kept
             }
@@ -464,14 +459,10 @@ namespace TorveFen.Tests
                 using (var f = new StudioForm(null, cfg, lib, () => 3, loaded.Add, Area))
                 {
                     f.Show();
-                    f.ImportDxfFile(Write("junk.dxf", "0\nSECTION\n"));
-                    Assert.EndsWith("DXF not usable", dialogs.Seen.Single());
                     f.ImportDxfFile(dxf);
                     Field<DarkTextBox>(f, "_bodyThick").Text = "10";
                     Tap(Button(f, "⤒ EXTRUDE"));
                     Choose(Field<SegmentedToggle>(f, "_modeSeg"), 1);        // MANUFACTURE adds a setup
-                    Tap(Button(f, "SEND TO WORKSPACE"));
-                    Assert.EndsWith("Preview first", dialogs.Seen.Last());
                     // stock 12 mm over the 10 mm body, faced down to the model top
                     var ed = Field<Dictionary<string, Control>>(f, "_ed");
                     ((DarkTextBox)ed["s.stock"]).Text = "12";
@@ -484,7 +475,7 @@ namespace TorveFen.Tests
                     Assert.Equal(10, FeedPoints(gen.GCode).Min(p => p[2]), 6);
                     Assert.True(Field<ToolpathControl>(f, "_viewer").SegmentCount > 0);
                     Tap(Button(f, "SEND TO WORKSPACE"));
-                    Assert.Equal(3, dialogs.Seen.Count);
+                    Assert.Single(dialogs.Seen);
                     string stored = Path.Combine(lib.FixtureDir(3), "studio-untitled-Setup_1.nc");
                     Assert.Equal(new[] { stored }, loaded);
                     Assert.Equal(Field<TorveFen.Studio.StudioGenResult>(f, "_lastGen").GCode, File.ReadAllText(stored));

@@ -140,20 +140,6 @@ namespace TorveFen.Tests
             Assert.Contains("duplicate", r.Skipped);
         }
 
-        [Fact]
-        public void DxfWhoseOutlineDoesNotCloseIsAnError()
-        {
-            string path = TempFile("open.dxf", Entities(Line(0, 0, 50, 0) + Line(50, 0, 50, 30) + Line(50, 30, 0, 30)));
-            DxfResult r = ParseDxf(path, 5.0);
-            Assert.Null(r.Part);
-            Assert.NotNull(r.Error);
-            Assert.Contains("open chain", r.Error);
-
-            DxfResult missing = ParseDxf(Path.Combine(Path.GetTempPath(), "torvefen-no-such.dxf"), 5.0);
-            Assert.Null(missing.Part);
-            Assert.NotNull(missing.Error);
-        }
-
         // ------------------------------------------------------------------ offsets
 
         [Fact]
