@@ -24,7 +24,7 @@ namespace TorveFen.Tests
         private sealed class Slider : FlatSlider
         {
             public void Down(int x) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0)); }
-            public void Move(int x) { OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, 10, 0)); }
+            public void Drag(int x) { OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x, 10, 0)); }
             public void Up(int x) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, 10, 0)); }
         }
 
@@ -42,7 +42,7 @@ namespace TorveFen.Tests
         private sealed class Viewer : ToolpathControl
         {
             public void Down(Point p, MouseButtons b = MouseButtons.Left) { OnMouseDown(new MouseEventArgs(b, 1, p.X, p.Y, 0)); }
-            public void Move(Point p, MouseButtons b = MouseButtons.Left) { OnMouseMove(new MouseEventArgs(b, 0, p.X, p.Y, 0)); }
+            public void Drag(Point p, MouseButtons b = MouseButtons.Left) { OnMouseMove(new MouseEventArgs(b, 0, p.X, p.Y, 0)); }
             public void Up(Point p, MouseButtons b = MouseButtons.Left) { OnMouseUp(new MouseEventArgs(b, 1, p.X, p.Y, 0)); }
         }
 
@@ -120,7 +120,7 @@ namespace TorveFen.Tests
             s.ValueChanged += (a, e) => seen.Add(s.Value);
             s.ValueCommitted += (a, e) => commits++;
 
-            s.Down(77); s.Move(151); s.Move(203); s.Up(203);
+            s.Down(77); s.Drag(151); s.Drag(203); s.Up(203);
             Assert.NotEmpty(seen);
             foreach (double v in seen) Assert.Equal(0, v % 100);
             Assert.Equal(1, commits);
@@ -272,7 +272,7 @@ namespace TorveFen.Tests
 
             // Zoomed/orbited by hand, FIT frames again.
             v.ViewTop();
-            v.Down(new Point(320, 200)); v.Move(new Point(360, 230)); v.Move(new Point(420, 260)); v.Up(new Point(420, 260));
+            v.Down(new Point(320, 200)); v.Drag(new Point(360, 230)); v.Drag(new Point(420, 260)); v.Up(new Point(420, 260));
             v.Fit(); AssertAllInside(v, segs, "refit");
 
             // A streamed path update must not move the camera (the run adopts paths every tick).
@@ -401,14 +401,14 @@ namespace TorveFen.Tests
             v.Down(new Point(100, 100)); v.Up(new Point(101, 101));          // a tap
             Assert.Equal(new[] { new Point(101, 101) }, taps);
 
-            v.Down(new Point(100, 100)); v.Move(new Point(140, 120)); v.Move(new Point(180, 150)); v.Up(new Point(180, 150));
+            v.Down(new Point(100, 100)); v.Drag(new Point(140, 120)); v.Drag(new Point(180, 150)); v.Up(new Point(180, 150));
             Assert.Equal(2, moves.Count);
             Assert.Equal(1, ends);
             Assert.Single(taps);                                            // a drag is no tap
             Assert.Equal(cam, v.ProjectPoint(60, 10, 0, true));              // the view stayed put
 
             grab = false;                                                    // not on a body: orbit
-            v.Down(new Point(100, 100)); v.Move(new Point(180, 150)); v.Up(new Point(180, 150));
+            v.Down(new Point(100, 100)); v.Drag(new Point(180, 150)); v.Up(new Point(180, 150));
             Assert.Equal(1, ends);
             Assert.NotEqual(cam, v.ProjectPoint(60, 10, 0, true));
 

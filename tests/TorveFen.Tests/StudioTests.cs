@@ -10,15 +10,18 @@ using static TorveFen.GCode.QuickParts;
 
 namespace TorveFen.Tests
 {
-    public class StudioTests
+    public class StudioTests : IDisposable
     {
         // ------------------------------------------------------------------ helpers
 
-        private static string TempFile(string name, string text)
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "tf-studio-" + Guid.NewGuid().ToString("N"));
+
+        public StudioTests() { Directory.CreateDirectory(_dir); }
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        private string TempFile(string name, string text)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "torvefen-tests");
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, name);
+            string path = Path.Combine(_dir, name);
             File.WriteAllText(path, text);
             return path;
         }
@@ -323,7 +326,7 @@ namespace TorveFen.Tests
             pocket.Geometry.Add(new GeomRef { BodyId = b.Id, LoopIndex = LoopOfArea(b, 280) });
             string first = proj.GenerateSetup(s).GCode;
 
-            string path = Path.Combine(Path.GetTempPath(), "torvefen-tests", "plate.helmstudio");
+            string path = Path.Combine(_dir, "plate.helmstudio");
             Assert.Null(proj.Save(path));
             string err;
             StudioProject back = StudioProject.Load(path, out err);
