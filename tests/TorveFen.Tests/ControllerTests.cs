@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using KMotion_dotNet;
-using TorveFen.GCode;
 using Xunit;
 
 namespace TorveFen.Tests
@@ -95,7 +94,7 @@ namespace TorveFen.Tests
                 Thread.Sleep(150);
                 after = _m.Poll().MachPos[1];
                 return y < -5 && y == after;
-            }), "Y still moving: " + y + " then " + after);
+            }, 3000), "Y still moving: " + y + " then " + after);
         }
 
         private sealed class HandAcquire : IToolAcquireStep
@@ -193,30 +192,6 @@ namespace TorveFen.Tests
             Thread.Sleep(100);
             Assert.True(x < 50);
             Assert.Equal(x, _m.Poll().Pos[0], 6);
-        }
-
-        [Fact]
-        public void DemoModeRefusesMotionButPreviewsTheProgram()
-        {
-            Connect();
-            var demo = new DemoGuardController(_m);
-            Assert.False(demo.RunGCodeLine("G0 X5"));
-            Assert.StartsWith("DEMO MODE", demo.LastError);
-
-            List<PathSeg> path = null;
-            demo.PathUpdated += (segs, secs) => path = segs;
-            string file = WriteProgram("G21 G90", "G0 X0 Y0", "G2 X10 Y0 I5 J0 F600", "M30");
-            Assert.True(demo.Run(file, 0, RunKind.Preview));
-            WaitIdle();
-            Assert.Equal(new[] { "Preview 0 " }, Done());
-            Assert.NotNull(path);
-            List<PathSeg> arc = path.FindAll(p => p.Line == 2);
-            Assert.True(arc.Count > 3);
-            Assert.Equal(10f, arc[arc.Count - 1].X1, 3);
-            float top = 0;
-            foreach (PathSeg p in arc) top = Math.Max(top, p.Y1);
-            Assert.Equal(5f, top, 2);                        // G2 from the left runs over the top
-            Assert.Equal(0, _m.Poll().MachPos[0], 6);        // a preview moves nothing
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -208,6 +209,61 @@ namespace TorveFen.Tests
         }
 
         private double Mach(int axis) { return _h.Snap().MachPos[axis]; }
+
+        private static readonly MethodInfo OnClick = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>A tap: the control's own click handler, on the window's thread.</summary>
+        private void Tap(Control c) { _h.Ui(() => OnClick.Invoke(c, new object[] { EventArgs.Empty })); }
+
+        private static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        private HelmButton Button(Control on, string text)
+        {
+            return _h.Ui(() => All(on).OfType<HelmButton>().First(b => !b.IsLabel && b.Text == text));
+        }
+
+        /// <summary>Starts what opens a modal window (without waiting for it to close) and
+        /// returns that window once it shows.</summary>
+        private Form Modal(Action open, Func<Form, bool> which)
+        {
+            _h.Form.BeginInvoke(open);
+            Form f = null;
+            Assert.True(_h.WaitFor(() => (f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && which(x))) != null, 10000), "modal window open");
+            return f;
+        }
+
+        /// <summary>Closes a modal window a failed check left open.</summary>
+        private void Dismiss(Form f) { _h.Ui(() => { if (f != null && f.Visible) f.Close(); }); }
+
+        private static T FieldOf<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        /// <summary>A tap on a slider past one of its ends (-1 left, +1 right).</summary>
+        private void Slide(FlatSlider s, int end)
+        {
+            _h.Ui(() =>
+            {
+                var args = new object[] { new MouseEventArgs(MouseButtons.Left, 1, end < 0 ? -40 : s.Width + 40, 10, 0) };
+                typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(s, args);
+                typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(s, args);
+            });
+        }
+
+        /// <summary>An override as the board's coordinated-motion object holds it.</summary>
+        private double BoardOverride(string name)
+        {
+            object cm = typeof(KflopController).GetField("_cm", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_h.M);
+            return (double)cm.GetType().GetProperty(name).GetValue(cm);
+        }
 
         [Fact]
         public void WindowComesUpConnectedWithALiveDro()
@@ -439,6 +495,263 @@ namespace TorveFen.Tests
             Call("OnNavItem", "CONTROL");
             Assert.Equal("CONTROL", _h.Ui(() => _h.Get<NavRail>("_rail").ActiveLabel));
             Assert.False(_h.Ui(() => ((Form)Call("FeatureForm", "HOME")).Visible));
+        }
+
+        [Fact]
+        public void ExitAsksFirstNoKeepsTheWindowOpenAndYesEndsTheProgram()
+        {
+            // YES ends the process (Environment.Exit), so this window runs in a process of its own,
+            // built on its own stand-in board the way the test window is.
+            string dir = Path.Combine(Path.GetTempPath(), "tf-exit-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Data"));
+            File.WriteAllText(Path.Combine(dir, "Data", "update.cfg"), "manifest_url=https://127.0.0.1:9/latest.txt\n");
+            try
+            {
+                var cp = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Drawing.dll",
+                    "System.Windows.Forms.dll", typeof(MainForm).Assembly.Location }) { GenerateExecutable = true, OutputAssembly = Path.Combine(dir, "exit.exe") };
+                var built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(cp, ExitProgram);
+                Assert.False(built.Errors.HasErrors, string.Join("\n", built.Output.Cast<string>()));
+                var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + cp.OutputAssembly + "\" \"" + _h.Cfg.KMotionInstallDir + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+                psi.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
+                var said = new List<string>();
+                using (var p = System.Diagnostics.Process.Start(psi))
+                {
+                    p.OutputDataReceived += (a, e) => { if (e.Data != null) lock (said) said.Add(e.Data); };
+                    p.BeginOutputReadLine();
+                    bool ended = p.WaitForExit(60000);
+                    if (!ended) p.Kill();
+                    p.WaitForExit();
+                    Assert.True(ended, "still running after YES: " + string.Join(" | ", said));
+                    Assert.Equal(0, p.ExitCode);
+                }
+                Assert.Equal(new[] { "asked: Exit TorveFen?", "open after NO: True", "asked: Exit TorveFen?" }, said);
+            }
+            finally { try { Directory.Delete(dir, true); } catch { } }
+        }
+
+        /// <summary>The control window as the program builds it, closed by the user twice: the
+        /// exit confirm is answered NO, then YES.</summary>
+        private const string ExitProgram = @"
+using System; using System.Windows.Forms; using TorveFen; using TorveFen.Controls;
+class ExitTwice : HelmDialog.IDialogMirror
+{
+    int _exitAsked;
+    public void Publish(HelmDialog d, string title, string heading, string body, string ok, string cancel)
+    {
+        Console.WriteLine(""asked: "" + heading);
+        bool yes = heading != ""Exit TorveFen?"" || ++_exitAsked > 1;
+        d.Shown += (s, e) => d.BeginInvoke(new Action(() => { d.DialogResult = yes ? DialogResult.OK : DialogResult.Cancel; d.Close(); }));
+    }
+    public void Retire(HelmDialog d) { }
+    static void Main(string[] a)
+    {
+        var cfg = new HelmSettings { KMotionInstallDir = a[0], ConfirmExit = true, WarnIfLimitsUnset = false };
+        Units.Bind(cfg);
+        HelmDialog.Mirror = new ExitTwice();
+        var f = new MainForm(cfg);
+        f.Shown += (s, e) => f.BeginInvoke(new Action(() =>
+        {
+            f.Close();
+            Console.WriteLine(""open after NO: "" + (f.Visible && !f.IsDisposed));
+            f.Close();
+        }));
+        Application.Run(f);
+    }
+}";
+
+        [Fact]
+        public void GoButtonsMoveToTheTypedCoordinates()
+        {
+            var target = _h.Get<DarkTextBox[]>("_target");
+            _h.Ui(() => { target[0].Text = "6.5"; target[1].Text = "-4"; target[2].Text = "3"; });
+            Tap(Button(_h.Form, "GO XY"));
+            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return !_h.M.IsExecuting && Math.Abs(s.Pos[0] - 6.5) < 0.01 && Math.Abs(s.Pos[1] + 4) < 0.01; }, 10000), "at X6.5 Y-4");
+            Tap(_h.Ui(() => _h.Form.Controls.OfType<HelmButton>().Where(b => b.Text == "GO").ToList())[2]);   // the Z row's
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && Math.Abs(_h.Snap().Pos[2] - 3) < 0.01, 10000), "at Z3");
+            Assert.Equal(6.5, _h.Snap().Pos[0], 2);
+        }
+
+        [Fact]
+        public void NewEditAndSaveWriteTheProgramUnderANewName()
+        {
+            _h.Load("old.ngc", "G0 X9", "M30");
+            var editor = _h.Get<GCodeEditor>("_editor");
+            Tap(Button(_h.Form, "NEW"));
+            Assert.Equal("", _h.Ui(() => editor.Text2));
+            MethodInfo press = typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic);
+            _h.Ui(() => { foreach (char c in "G0 X1 Y2") press.Invoke(editor, new object[] { new KeyPressEventArgs(c) }); });
+
+            // SAVE on an untitled program asks for a name in the G-code folder
+            Form dlg = Modal(() => Tap(Button(_h.Form, "SAVE")), f => f.GetType().Name == "DialogForm");
+            string path = Path.Combine(_h.Cfg.GCodeDir, "new-part.ngc");
+            try
+            {
+                _h.Ui(() =>
+                {
+                    All(dlg).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = "new-part.ngc";
+                    All(dlg).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+                });
+                Assert.True(_h.WaitFor(() => File.Exists(path) && !editor.Modified, 10000), "saved as " + path);
+            }
+            finally { Dismiss(dlg); }
+            Assert.Equal("G0 X1 Y2", File.ReadAllText(path));
+            Assert.Equal("new-part.ngc · 1 lines", _h.Ui(() => _h.Get<HelmButton>("_lblFileInfo").Text));
+        }
+
+        [Fact]
+        public void OverrideSlidersSetTheFeedRapidAndSpindleSpeed()
+        {
+            try
+            {
+                Slide(_h.Get<FlatSlider>("_feedSlider"), +1);
+                Assert.Equal(3.0, _h.M.GetFeedOverride(), 3);
+                Slide(_h.Get<FlatSlider>("_rapidSlider"), -1);
+                Assert.Equal(0.1, BoardOverride("FeedRateRapidOverride"), 3);
+                Slide(_h.Get<FlatSlider>("_spindleSlider"), -1);
+                Assert.Equal(0, _h.M.SpindleCmdRpm);
+            }
+            finally
+            {
+                Call("ResetFeed");
+                Call("ResetSpindle");
+                _h.Ui(() => _h.Get<FlatSlider>("_rapidSlider").Value = 1.0);
+            }
+        }
+
+        [Fact]
+        public void SpindleStartsInTheArmedDirectionAndTheVacuumOutputSwitches()
+        {
+            var dir = _h.Get<HelmButton>("_dirChip");
+            var spindle = _h.Get<AuxToggle>("_togSpindle");
+            var vacuum = _h.Get<AuxToggle>("_togVacuum");
+            Tap(dir);                                            // CCW for the next start
+            Tap(spindle);
+            Assert.True(_h.WaitFor(() => _h.Snap().SpindleOn && _h.Snap().SpindleCcw, 10000), "spindle on, CCW");
+            Tap(spindle);
+            Assert.True(_h.WaitFor(() => !_h.Snap().SpindleOn, 10000), "spindle off");
+            Tap(dir);                                            // back to CW
+            Tap(vacuum);
+            Assert.True(_h.WaitFor(() => _h.Snap().Vacuum && _h.Get<bool>("_lastVacuum"), 10000), "vacuum on");
+            Tap(vacuum);
+            Assert.True(_h.WaitFor(() => !_h.Snap().Vacuum, 10000), "vacuum off");
+        }
+
+        [Fact]
+        public void TheInitHotkeyRunsInitAndEnablesTheDrives()
+        {
+            _h.M.EStop();
+            Assert.True(_h.WaitFor(() => !_h.Snap().En[0], 10000), "drives off");
+            _h.Ui(() => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(_h.Form, new object[] { new KeyEventArgs(Keys.F9) }));
+            Assert.True(_h.WaitFor(() => { var s = _h.Snap(); return s.En[0] && s.En[1] && s.En[2]; }, 10000), "drives on after F9");
+        }
+
+        [Fact]
+        public void SettingsSavesAValueThatTakesEffect()
+        {
+            string ini = Path.Combine(_h.Cfg.ExeDir, "TorveFen.ini");
+            byte[] old = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
+            var rapid = _h.Get<FlatSlider>("_rapidSlider");
+            Form setup = null;
+            try
+            {
+                setup = Modal(() => Call("OnNavItem", "SETTINGS"), f => f is SetupForm);
+                Tap(Button(setup, "MACHINE"));
+                _h.Ui(() => FieldOf<TextBox>(setup, "_maxRapidFro").Text = "0.5");
+                Tap(Button(setup, "SAVE & CLOSE"));
+                Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed");
+                Assert.Contains("MaxRapidFRO=0.5", File.ReadAllLines(ini));
+                Slide(rapid, -1);
+                Slide(rapid, +1);                                    // the top of the slider is now 50 %
+                Assert.Equal(0.5, BoardOverride("FeedRateRapidOverride"), 3);
+            }
+            finally
+            {
+                Dismiss(setup);
+                _h.Cfg.MaxRapidFRO = 1.0;
+                _h.Ui(() => rapid.Value = 1.0);
+                if (old != null) File.WriteAllBytes(ini, old); else File.Delete(ini);
+            }
+        }
+
+        [Fact]
+        public void ImportFromKMotionCncBringsInTheMachineSettingsToolTableAndOffsets()
+        {
+            // a copy of the stand-in install, its planner lookahead changed to tell it apart
+            string src = _h.Cfg.KMotionInstallDir, copy = Path.Combine(Path.GetTempPath(), "tf-import-" + Guid.NewGuid().ToString("N"));
+            foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(copy, f.Substring(src.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            string copyData = Path.Combine(copy, "KMotion", "Data"), data = _h.Cfg.DataDir;
+            File.WriteAllText(Path.Combine(copyData, "GCodeConfigCNC.txt"),
+                File.ReadAllText(Path.Combine(copyData, "GCodeConfigCNC.txt")).Replace("m_TPLookahead=3", "m_TPLookahead=2.5"));
+            var kept = new Dictionary<string, byte[]>();
+            foreach (string f in new[] { Path.Combine(data, "Tool.tbl"), Path.Combine(data, "emc.var"), Path.Combine(_h.Cfg.ExeDir, "TorveFen.ini") })
+                kept[f] = File.Exists(f) ? File.ReadAllBytes(f) : null;
+            var backups = Directory.GetDirectories(data, "import-backup-*");
+            double lookahead = _h.Cfg.TPLookahead;
+            Form setup = null;
+            try
+            {
+                setup = Modal(() => Call("OnNavItem", "SETTINGS"), f => f is SetupForm);
+                Tap(Button(setup, "WIRING"));
+                _h.Ui(() => FieldOf<TextBox>(setup, "_installDir").Text = copy);
+                Tap(Button(setup, "IMPORT FROM KMOTIONCNC…"));
+                Assert.True(_h.Asked("KMotionCNC setup imported"), _h.LastBody);
+                Tap(Button(setup, "CLOSE"));                         // the typed path is discarded: the import saved it
+                Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed");
+                Assert.Equal(2.5, _h.Cfg.TPLookahead);
+                Assert.Equal(copy, _h.Cfg.KMotionInstallDir);
+                Assert.Contains("KMotionInstallDir=" + copy, File.ReadAllLines(Path.Combine(_h.Cfg.ExeDir, "TorveFen.ini")));
+                foreach (string name in new[] { "Tool.tbl", "emc.var" })
+                    Assert.Equal(File.ReadAllText(Path.Combine(copyData, name)), File.ReadAllText(Path.Combine(data, name)));
+            }
+            finally
+            {
+                Dismiss(setup);
+                _h.Cfg.KMotionInstallDir = src;
+                _h.Cfg.TPLookahead = lookahead;
+                _h.Cfg.ConfirmExit = false;                          // the import reads it too
+                _h.Ui(() => _h.M.ApplyLiveConfig());
+                foreach (var k in kept) if (k.Value != null) File.WriteAllBytes(k.Key, k.Value); else File.Delete(k.Key);
+                foreach (string b in Directory.GetDirectories(data, "import-backup-*"))
+                    if (Array.IndexOf(backups, b) < 0) Directory.Delete(b, true);
+                Directory.Delete(copy, true);
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheProgramsVersion()
+        {
+            Call("OnNavItem", "HOME");
+            try
+            {
+                Tap(Button((Form)Call("FeatureForm", "HOME"), "ABOUT · HELP"));
+                Assert.True(_h.Asked("TorveFen " + Updating.AppVersion.Display + " — "), _h.LastBody);
+            }
+            finally { Call("OnNavItem", "CONTROL"); }
+        }
+
+        [Fact]
+        public void DemoModeRefusesMotionWithItsTextButStillPreviews()
+        {
+            // With TORVEFEN_UIDEMO=1 the window's constructor wraps its controller in this guard.
+            IMotionController real = _h.M;
+            _h.Set("_m", new DemoGuardController(real));
+            try
+            {
+                _h.Load("demo.ngc", "G21 G90", "G0 X1 Y1", "G1 X4 F600", "M30");   // the preview still runs
+                Assert.StartsWith("DEMO MODE — motion and outputs are disabled", (string)Call("SubmitMdi", "G0 X5"));
+                Tap(Button(_h.Form, "GO XY"));
+                Assert.True(_h.Asked("GO failed"));
+                Assert.StartsWith("DEMO MODE", _h.LastBody);
+                Assert.False(real.IsExecuting);
+            }
+            finally { _h.Set("_m", real); }
         }
 
         [Fact]
