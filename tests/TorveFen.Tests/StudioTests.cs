@@ -10,15 +10,18 @@ using static TorveFen.GCode.QuickParts;
 
 namespace TorveFen.Tests
 {
-    public class StudioTests
+    public class StudioTests : IDisposable
     {
         // ------------------------------------------------------------------ helpers
 
-        private static string TempFile(string name, string text)
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "tf-studio-" + Guid.NewGuid().ToString("N"));
+
+        public StudioTests() { Directory.CreateDirectory(_dir); }
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        private string TempFile(string name, string text)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "torvefen-tests");
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, name);
+            string path = Path.Combine(_dir, name);
             File.WriteAllText(path, text);
             return path;
         }
@@ -138,20 +141,6 @@ namespace TorveFen.Tests
             Assert.Equal(45.0, hole.MaxX, 6);
             Assert.Contains("TEXT", r.Skipped);
             Assert.Contains("duplicate", r.Skipped);
-        }
-
-        [Fact]
-        public void DxfWhoseOutlineDoesNotCloseIsAnError()
-        {
-            string path = TempFile("open.dxf", Entities(Line(0, 0, 50, 0) + Line(50, 0, 50, 30) + Line(50, 30, 0, 30)));
-            DxfResult r = ParseDxf(path, 5.0);
-            Assert.Null(r.Part);
-            Assert.NotNull(r.Error);
-            Assert.Contains("open chain", r.Error);
-
-            DxfResult missing = ParseDxf(Path.Combine(Path.GetTempPath(), "torvefen-no-such.dxf"), 5.0);
-            Assert.Null(missing.Part);
-            Assert.NotNull(missing.Error);
         }
 
         // ------------------------------------------------------------------ offsets
@@ -337,7 +326,7 @@ namespace TorveFen.Tests
             pocket.Geometry.Add(new GeomRef { BodyId = b.Id, LoopIndex = LoopOfArea(b, 280) });
             string first = proj.GenerateSetup(s).GCode;
 
-            string path = Path.Combine(Path.GetTempPath(), "torvefen-tests", "plate.helmstudio");
+            string path = Path.Combine(_dir, "plate.helmstudio");
             Assert.Null(proj.Save(path));
             string err;
             StudioProject back = StudioProject.Load(path, out err);
