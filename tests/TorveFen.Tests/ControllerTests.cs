@@ -242,6 +242,7 @@ namespace TorveFen.Tests
                 Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("SETTLED ON : X=1  Y=1") != null; }));
                 Assert.True(k.ProbeActive);
                 Assert.StartsWith("First reads were already correct", label("First reads"));
+                Assert.Null(label("0 1   both"));   // no switch changed: one level seen
                 Assert.True(WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return label("probe heartbeat ") != "probe heartbeat 0"; }));
             }
             finally { form.Close(); }   // a failed check leaves no window or ticking timer behind

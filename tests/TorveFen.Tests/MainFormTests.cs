@@ -341,7 +341,7 @@ namespace TorveFen.Tests
             Call("DoCycleStart");
             Assert.True(_h.WaitFor(() => _h.M.ActiveRun == RunKind.Job, 10000), "job running");
             Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 20000), "job finished");
-            Assert.Equal(0, _h.Get<int>("_currentLine"));
+            Assert.True(_h.WaitFor(() => _h.Get<int>("_currentLine") == 0, 10000), "rewound");
             Assert.False(_h.Get<bool>("_resumeNeedsReapproach"));
             lock (lines) Assert.Contains(lines, l => l >= 8);
             Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 10000), "ends at the clearance height");
@@ -412,7 +412,7 @@ namespace TorveFen.Tests
         [Fact]
         public void ToolChangePauseWaitsForTheAcknowledgeAndTheHeadReturns()
         {
-            _h.Load("toolchange.ngc", "G21 G90", "G0 X1 Y1 Z2", "M0", "G0 X2", "M30");
+            _h.Load("toolchange.ngc", "G21 G90", "G0 X1 Y1 Z2", "M0", "G0 X2", "M0", "G0 X3", "M30");
             Call("DoRewind");
             Call("DoCycleStart");
             Assert.True(_h.WaitFor(() => _h.Snap().ToolChangeDue, 10000), "paused for the tool change");
@@ -423,9 +423,11 @@ namespace TorveFen.Tests
             Call("PadUp", Pad("Y+"));
             Assert.True(jogged, "jogged during the pause");
             Call("DoToolChangeAck");
-            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 10000), "job finished after the acknowledge: " + _h.LastBody);
-            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0] - 2) < 0.01 && Math.Abs(_h.Snap().Pos[1] - 1) < 0.01, 10000),
-                "back at the hold point, then on to X2: X" + _h.Snap().Pos[0] + " Y" + _h.Snap().Pos[1]);
+            Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[0] - 2) < 0.01 && Math.Abs(_h.Snap().Pos[1] - 1) < 0.01 && _h.Snap().ToolChangeDue, 10000),
+                "back at the hold point, then on to X2 and the next pause: X" + _h.Snap().Pos[0] + " Y" + _h.Snap().Pos[1] + " " + _h.LastBody);
+            // STOP in a pause ends it too, so the job can be resumed or run from a line again.
+            Call("DoStop");
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting && !_h.Snap().ToolChangeDue, 10000), "the pause ended with the STOP");
         }
 
         [Fact]
@@ -473,13 +475,22 @@ namespace TorveFen.Tests
         [Fact]
         public void EStopDisablesTheDrivesAndTheCardLeadsBackWithInit()
         {
+            Assert.Null(Call("SubmitMdi", "G21 G90 G1 X200 F300"));
+            Assert.True(_h.WaitFor(() => _h.Snap().Pos[0] > 0.5, 10000), "MDI line moving");
             Call("DoEStop");
             var card = _h.Get<EStopRecoveryForm>("_estopForm");
             Assert.NotNull(card);
             Assert.True(_h.Ui(() => card.Visible));
             Assert.True(_h.WaitFor(() => !_h.Snap().En[0], 10000), "drives off");
+            // The operator's own stop: no report of an abort nobody asked for.
+            var said = _h.Get<HelmButton>("_lblFileInfo");
+            Assert.True(_h.WaitFor(() => _h.Ui(() => said.Text).StartsWith("MDI: "), 10000), "the MDI line's end reported");
+            Assert.DoesNotContain("no STOP was pressed", _h.Ui(() => said.Text));
             Call("DoRecoveryInit");
             Assert.True(_h.WaitFor(() => _h.Snap().En[0], 10000), "drives back on");
+            // Once the board has settled from the forced stop it takes a line again.
+            Assert.True(_h.WaitFor(() => Call("SubmitMdi", "G21 G90 G0 X0") == null, 15000), "a line sent after the recovery");
+            Assert.True(_h.WaitFor(() => !_h.M.IsExecuting, 10000));
         }
 
         [Fact]
@@ -577,8 +588,10 @@ class ExitTwice : HelmDialog.IDialogMirror
         {
             _h.Load("old.ngc", "G0 X9", "M30");
             var editor = _h.Get<GCodeEditor>("_editor");
+            var viewer = _h.Get<ToolpathControl>("_viewer");
             Tap(Button(_h.Form, "NEW"));
             Assert.Equal("", _h.Ui(() => editor.Text2));
+            Assert.False(_h.WaitFor(() => _h.Ui(() => viewer.SegmentCount) > 0, 1000), "the old toolpath came back");
             MethodInfo press = typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic);
             _h.Ui(() => { foreach (char c in "G0 X1 Y2") press.Invoke(editor, new object[] { new KeyPressEventArgs(c) }); });
 
@@ -597,6 +610,7 @@ class ExitTwice : HelmDialog.IDialogMirror
             finally { Dismiss(dlg); }
             Assert.Equal("G0 X1 Y2", File.ReadAllText(path));
             Assert.Equal("new-part.ngc · 1 lines", _h.Ui(() => _h.Get<HelmButton>("_lblFileInfo").Text));
+            Assert.Equal(path, File.ReadAllText(Path.Combine(_h.Cfg.DataDir, "LastFile.txt")));   // reopened at the next start
         }
 
         [Fact]

@@ -460,6 +460,9 @@ namespace TorveFen.Tests
                 {
                     f.Show();
                     f.ImportDxfFile(dxf);
+                    HelmTip.DebugShowNow(Field<HelmButton>(f, "_lblBodyName"));   // a tip shows here too
+                    Assert.Equal("Click to rename the body", HelmTip.DebugText);
+                    HelmTip.DebugHide();
                     Field<DarkTextBox>(f, "_bodyThick").Text = "10";
                     Tap(Button(f, "⤒ EXTRUDE"));
                     Choose(Field<SegmentedToggle>(f, "_modeSeg"), 1);        // MANUFACTURE adds a setup
