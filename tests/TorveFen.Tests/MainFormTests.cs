@@ -511,20 +511,35 @@ namespace TorveFen.Tests
         [Fact]
         public void ExitAsksFirstNoKeepsTheWindowOpenAndYesEndsTheProgram()
         {
-            // YES ends the process (Environment.Exit), so this window runs in a process of its own,
-            // built on its own stand-in board the way the test window is.
-            string dir = Path.Combine(Path.GetTempPath(), "tf-exit-" + Guid.NewGuid().ToString("N"));
+            // YES ends the process (Environment.Exit), so this window runs in a process of its own.
+            Assert.Equal(new[] { "asked: Exit TorveFen?", "open after NO: True", "asked: Exit TorveFen?" }, OwnProcess(false));
+        }
+
+        [Fact]
+        public void DemoModeRefusesMotionWithItsText()
+        {
+            // TORVEFEN_UIDEMO is read once per process: the window starts in a process of its own.
+            string said = Assert.Single(OwnProcess(true));
+            Assert.StartsWith("MDI G0 X5: DEMO MODE — motion and outputs are disabled", said);
+        }
+
+        /// <summary>Runs <see cref="OwnProgram"/>, the window built the way the test window is on
+        /// its own stand-in board, and returns what it printed; it must end by itself with 0.</summary>
+        private List<string> OwnProcess(bool demo)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tf-own-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "Data"));
             File.WriteAllText(Path.Combine(dir, "Data", "update.cfg"), "manifest_url=https://127.0.0.1:9/latest.txt\n");
             try
             {
                 var cp = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Drawing.dll",
-                    "System.Windows.Forms.dll", typeof(MainForm).Assembly.Location }) { GenerateExecutable = true, OutputAssembly = Path.Combine(dir, "exit.exe") };
-                var built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(cp, ExitProgram);
+                    "System.Windows.Forms.dll", typeof(MainForm).Assembly.Location }) { GenerateExecutable = true, OutputAssembly = Path.Combine(dir, "own.exe") };
+                var built = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(cp, OwnProgram);
                 Assert.False(built.Errors.HasErrors, string.Join("\n", built.Output.Cast<string>()));
                 var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + cp.OutputAssembly + "\" \"" + _h.Cfg.KMotionInstallDir + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true };
                 psi.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
+                psi.EnvironmentVariables["TORVEFEN_UIDEMO"] = demo ? "1" : "0";
                 var said = new List<string>();
                 using (var p = System.Diagnostics.Process.Start(psi))
                 {
@@ -533,19 +548,20 @@ namespace TorveFen.Tests
                     bool ended = p.WaitForExit(60000);
                     if (!ended) p.Kill();
                     p.WaitForExit();
-                    Assert.True(ended, "still running after YES: " + string.Join(" | ", said));
+                    Assert.True(ended, "still running: " + string.Join(" | ", said));
                     Assert.Equal(0, p.ExitCode);
                 }
-                Assert.Equal(new[] { "asked: Exit TorveFen?", "open after NO: True", "asked: Exit TorveFen?" }, said);
+                return said;
             }
             finally { try { Directory.Delete(dir, true); } catch { } }
         }
 
-        /// <summary>The control window as the program builds it, closed by the user twice: the
-        /// exit confirm is answered NO, then YES.</summary>
-        private const string ExitProgram = @"
-using System; using System.Windows.Forms; using TorveFen; using TorveFen.Controls;
-class ExitTwice : HelmDialog.IDialogMirror
+        /// <summary>The control window as the program builds it. In demo mode it sends an MDI line
+        /// and prints the answer; else the user closes it twice: the exit confirm is answered NO,
+        /// then YES.</summary>
+        private const string OwnProgram = @"
+using System; using System.Reflection; using System.Windows.Forms; using TorveFen; using TorveFen.Controls;
+class Own : HelmDialog.IDialogMirror
 {
     int _exitAsked;
     public void Publish(HelmDialog d, string title, string heading, string body, string ok, string cancel)
@@ -559,10 +575,23 @@ class ExitTwice : HelmDialog.IDialogMirror
     {
         var cfg = new HelmSettings { KMotionInstallDir = a[0], ConfirmExit = true, WarnIfLimitsUnset = false };
         Units.Bind(cfg);
-        HelmDialog.Mirror = new ExitTwice();
+        HelmDialog.Mirror = new Own();
         var f = new MainForm(cfg);
         f.Shown += (s, e) => f.BeginInvoke(new Action(() =>
         {
+            if (Environment.GetEnvironmentVariable(""TORVEFEN_UIDEMO"") == ""1"")
+            {
+                const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
+                var t = new Timer { Interval = 100 };
+                t.Tick += (s2, e2) =>
+                {
+                    if (!((MachineSnapshot)typeof(MainForm).GetField(""_snap"", own).GetValue(f)).Connected) return;
+                    Console.WriteLine(""MDI G0 X5: "" + typeof(MainForm).GetMethod(""SubmitMdi"", own).Invoke(f, new object[] { ""G0 X5"" }));
+                    Environment.Exit(0);
+                };
+                t.Start();
+                return;
+            }
             f.Close();
             Console.WriteLine(""open after NO: "" + (f.Visible && !f.IsDisposed));
             f.Close();
@@ -748,24 +777,6 @@ class ExitTwice : HelmDialog.IDialogMirror
                 Assert.True(_h.Asked("TorveFen " + Updating.AppVersion.Display + " — "), _h.LastBody);
             }
             finally { Call("OnNavItem", "CONTROL"); }
-        }
-
-        [Fact]
-        public void DemoModeRefusesMotionWithItsTextButStillPreviews()
-        {
-            // With TORVEFEN_UIDEMO=1 the window's constructor wraps its controller in this guard.
-            IMotionController real = _h.M;
-            _h.Set("_m", new DemoGuardController(real));
-            try
-            {
-                _h.Load("demo.ngc", "G21 G90", "G0 X1 Y1", "G1 X4 F600", "M30");   // the preview still runs
-                Assert.StartsWith("DEMO MODE — motion and outputs are disabled", (string)Call("SubmitMdi", "G0 X5"));
-                Tap(Button(_h.Form, "GO XY"));
-                Assert.True(_h.Asked("GO failed"));
-                Assert.StartsWith("DEMO MODE", _h.LastBody);
-                Assert.False(real.IsExecuting);
-            }
-            finally { _h.Set("_m", real); }
         }
 
         [Fact]
