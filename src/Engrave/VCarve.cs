@@ -87,7 +87,7 @@ namespace TorveFen.Engrave
                 }
                 int clearing = maxR > rMax + 1e-6 ? (int)Math.Ceiling((maxR - rMax) / step) : 0;
                 sb.Append("(v-carve region ").Append(n.ToString(Inv)).Append(clearing > 0
-                    ? " · " + clearing.ToString(Inv) + " clearing ring(s) at the depth cap" : "").Append(")\n");
+                    ? " · " + clearing.ToString(Inv) + " clearing rings at the depth cap" : "").Append(")\n");
                 // Clearing rings first, innermost first; the wall-defining pass last.
                 for (int k = clearing; k >= 0; k--)
                 {

@@ -197,6 +197,10 @@ namespace TorveFen.Tests
                     Assert.Contains(marks[mode], gen.GCode);
                     Assert.Contains("S18000 M3", gen.GCode);
                     Assert.True(viewer.SegmentCount > 10);
+                    // CONTROL reads every line of what SEND writes: no line is passed over
+                    string skipped;
+                    GCodeParser.Parse(gen.GCode, out skipped);
+                    Assert.Null(skipped);
                     var feed = FeedPoints(gen.GCode);
                     double zMin = feed.Min(p => p[2]);
                     if (mode < 3) Assert.Equal(17.5, zMin, 6);       // 0.5 mm below the 18 mm top
@@ -205,6 +209,7 @@ namespace TorveFen.Tests
                         // V-carve: 60° bit, depth capped at 2.5 mm; it rises toward the surface
                         // into the rectangle's corners
                         Assert.Equal(15.5, zMin, 3);
+                        Assert.Contains(" clearing ring", gen.GCode);      // the rectangle needs clearing rings
                         Assert.True(feed.Max(p => p[2]) > 17.4);
                         Assert.DoesNotContain("(stroke", gen.GCode);
                     }
