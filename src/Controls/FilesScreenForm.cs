@@ -186,6 +186,8 @@ namespace TorveFen.Controls
         {
             _rows.Clear();
             _listPanel.SuspendLayout();
+            for (int i = _listPanel.Controls.Count - 1; i >= 0; i--)
+                _listPanel.Controls[i].Dispose();
             _listPanel.Controls.Clear();
             // Scroll offset resets to the top, or a short new list could open scrolled past its
             // own rows.
