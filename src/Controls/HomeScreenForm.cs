@@ -278,6 +278,7 @@ namespace TorveFen.Controls
             if (items.Count > 40) items.RemoveRange(40, items.Count - 40);
 
             _recentPanel.SuspendLayout();
+            for (int n = _recentPanel.Controls.Count - 1; n >= 0; n--) _recentPanel.Controls[n].Dispose();
             _recentPanel.Controls.Clear();
             // Scroll is reset before re-adding rows, so new rows are placed from the top.
             _recentPanel.AutoScrollPosition = new Point(0, 0);
