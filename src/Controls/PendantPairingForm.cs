@@ -78,14 +78,14 @@ namespace TorveFen.Controls
             var info = new HelmButton { Text = "requested by " + remoteIp + " — type this code on the phone.\nPanel-only: the code is never sent over the network.",
                 IsLabel = true, Align = HAlign.Left, Weight = 400, SpacingEm = 0.3f, TextPx = 9.5f * _ux, Ux = _ux,
                 TextN = Theme.TextMutedC, TextH = Theme.TextMutedC, BackN = Color.Empty, BackColor = Theme.BgPanel, BorderPx = 0,
-                Bounds = new Rectangle(S(16), S(112), ClientSize.Width - S(32), S(36)) };
+                Bounds = new Rectangle(S(16), S(112), S(360) - S(32), S(36)) };
             Controls.Add(info);
             _lblLeft = new HelmButton { Text = "valid 2:05", IsLabel = true, Align = HAlign.Left, Weight = 600, SpacingEm = 1f, TextPx = 9.5f * _ux, Ux = _ux,
                 TextN = Theme.TextLabel, TextH = Theme.TextLabel, BackN = Color.Empty, BackColor = Theme.BgPanel, BorderPx = 0, Bounds = new Rectangle(S(16), S(158), S(140), S(24)) };
             Controls.Add(_lblLeft);
             var dismiss = new HelmButton { Text = "DISMISS", Weight = 700, SpacingEm = 1.5f, TextPx = 10 * _ux, Ux = _ux,
                 BackN = Theme.BgControl, BackH = Theme.BgControlHover, TextN = Theme.TextSecondary, TextH = Theme.TextPrimary, BackColor = Theme.BgPanel,
-                Bounds = new Rectangle(ClientSize.Width - S(16) - S(110), S(154), S(110), S(34)) };
+                Bounds = new Rectangle(S(360) - S(16) - S(110), S(154), S(110), S(34)) };
             dismiss.Click += (a, b) => Close();
             Controls.Add(dismiss);
 
