@@ -671,7 +671,7 @@ namespace TorveFen.Controls
         private void RebuildBodyList()
         {
             if (_bodyHost == null) return;
-            _bodyHost.Content.Controls.Clear();
+            ClearDisposing(_bodyHost.Content);
             int y = 0, rowW = _bodyHost.ContentWidth;
             foreach (var b in _proj.Bodies)
             {
@@ -916,7 +916,7 @@ namespace TorveFen.Controls
         private void RebuildTree()
         {
             if (_treeHost == null) return;
-            _treeHost.Content.Controls.Clear();
+            ClearDisposing(_treeHost.Content);
             int y = 0, rowW = _treeHost.ContentWidth;
             var ctxCache = new Dictionary<string, OpContext>();
 
@@ -1278,9 +1278,20 @@ namespace TorveFen.Controls
 
         // ---- inspector rows (tiny, theme controls; all content fits 356px) --------
 
-        private void RowsBegin() { _inspBody.Content.Controls.Clear(); _rowY = 0; }
+        private void RowsBegin() { ClearDisposing(_inspBody.Content); _rowY = 0; }
 
         private void RowsEnd() { _inspBody.RefreshExtent(); }
+
+        private void ClearDisposing(Control host)
+        {
+            var old = new Control[host.Controls.Count];
+            host.Controls.CopyTo(old, 0);
+            host.Controls.Clear();
+            // Disposal waits until the current event has finished, since a removed row may be the
+            // control raising it.
+            if (IsHandleCreated) BeginInvoke((Action)(() => { foreach (var c in old) c.Dispose(); }));
+            else foreach (var c in old) c.Dispose();
+        }
 
         private void RowSection(string text)
         {
@@ -2152,7 +2163,7 @@ namespace TorveFen.Controls
             // Autosave runs only when something changed. A failed save keeps _dirty set, so the
             // next trigger tries again.
             if (!_dirty) return;
-            try { _proj.Save(AutosavePath); _dirty = false; }
+            try { if (_proj.Save(AutosavePath) == null) _dirty = false; }
             catch { }
         }
 
@@ -2189,7 +2200,7 @@ namespace TorveFen.Controls
                 HelmDialog.Alert(this, "SAVE", "Could not save", err, HelmDialog.Tone.Warn);
                 return;
             }
-            _dirty = false;
+            PersistAutosave();
             _lblProject.Text = n; _lblProject.Invalidate();
             _lblHint.Text = "Saved: " + Path.GetFileName(path);
             _lblHint.TextN = Theme.RunGreenLight; _lblHint.Invalidate();
