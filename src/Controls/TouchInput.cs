@@ -335,7 +335,7 @@ namespace TorveFen.Controls
                         }
                         // Leaving or losing pointer capture ends the drag with an up at the last
                         // known point, so the control never stays pressed.
-                        if (_pointerId >= 0) { _pointerId = -1; Synthesize(WM_LBUTTONUP, 0, new Point(_lastX, _lastY)); }
+                        if (_pointerId >= 0 && id == _pointerId) { _pointerId = -1; Synthesize(WM_LBUTTONUP, 0, new Point(_lastX, _lastY)); }
                         break;
                     }
                 }
