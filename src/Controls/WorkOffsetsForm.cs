@@ -194,12 +194,12 @@ namespace TorveFen.Controls
                 _shown[f - 1] = new string[_axes];
                 var row = new string[1 + _axes];
                 row[0] = RowLabel(f);
-                // A failed fixture read leaves v null, so that row shows "0" on every axis.
+                // A failed fixture read leaves v null, so that row shows blank cells on every axis.
                 double[] v = null; try { v = _m.GetFixtureOffsetsMm(f); } catch { }
                 for (int a = 0; a < _axes; a++)
                 {
                     // work-zero position from HOME = stored fixture offset + live G92 layer (what ZERO sits on top of)
-                    row[1 + a] = v != null ? (v[a] + _g92[a]).ToString("0.###", CultureInfo.InvariantCulture) : "0";
+                    row[1 + a] = v != null ? (v[a] + _g92[a]).ToString("0.###", CultureInfo.InvariantCulture) : "";
                     // This remembers the exact text put in each cell. RefreshLive compares against
                     // it to tell a user edit apart from a stale value.
                     _shown[f - 1][a] = row[1 + a];
