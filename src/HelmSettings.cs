@@ -314,7 +314,7 @@ namespace TorveFen
             // registered only once both X and Y have been loaded.
             if (TryVal(ini, "PuckMachineX", out pv)) s.PuckMachineX = pv;
             if (TryVal(ini, "PuckMachineY", out pv)) s.PuckMachineY = pv;
-            ParseDouble(ini, "PuckAngleDeg", ref s.PuckAngleDeg);
+            if (TryVal(ini, "PuckAngleDeg", out pv)) s.PuckAngleDeg = pv;
             if (TryVal(ini, "PuckSizeMm", out pv) && pv > 5) s.PuckSizeMm = pv;
             if (TryVal(ini, "VisionStockThickness", out pv) && pv >= 0) s.VisionStockThickness = pv;
 
@@ -587,9 +587,10 @@ namespace TorveFen
             // Written as hex through uint, so a negative int round-trips. For example, -1 is saved
             // as 0xFFFFFFFF.
             kv["BoardId"] = "0x" + ((uint)BoardId).ToString("X", CultureInfo.InvariantCulture);
-            // The puck keys are written only while registered. Clearing the puck therefore leaves
-            // the old lines in the file, and they load again on the next start.
+            // The puck keys carry values only while registered. Otherwise X and Y are written
+            // empty, so they load as not registered on the next start.
             if (PuckRegistered) { kv["PuckMachineX"] = Fmt(PuckMachineX, "0.###"); kv["PuckMachineY"] = Fmt(PuckMachineY, "0.###"); kv["PuckAngleDeg"] = Fmt(PuckAngleDeg, "0.###"); }
+            else { kv["PuckMachineX"] = ""; kv["PuckMachineY"] = ""; }
             kv["PuckSizeMm"] = Fmt(PuckSizeMm, "0.##");
             kv["VisionStockThickness"] = Fmt(VisionStockThickness, "0.##");
             kv["BreakAngleDeg"] = Fmt(BreakAngle, "0.###");
