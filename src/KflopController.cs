@@ -6,6 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using KMotion_dotNet;
 
 namespace TorveFen
@@ -27,6 +28,7 @@ namespace TorveFen
         private double _lx, _ly, _lz, _ox, _oy, _oz;
         private int _pathRev;
         private bool _spindleWasOn;
+        private volatile bool _spindleCcw;
         private double[] _lastJogSent = new double[6];                 // counts/sec
         private volatile bool _initInFlight;
         private volatile bool _axisDefsPending;
@@ -585,6 +587,7 @@ namespace TorveFen
 
                         if (Cfg.BitSpindleDir >= 144 && Cfg.BitSpindleDir <= 167)
                             snap.SpindleCcw = ((st.KanalogBitsStateOutputs >> (Cfg.BitSpindleDir - 144)) & 1) != 0;
+                        _spindleCcw = snap.SpindleCcw;
 
                         if (HomeDiagLog)
                         {
@@ -1130,12 +1133,14 @@ namespace TorveFen
                 psi.RedirectStandardError = true;
                 using (Process p = Process.Start(psi))
                 {
-                    string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                    Task<string> stdOut = p.StandardOutput.ReadToEndAsync();
+                    Task<string> stdErr = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(15000))
                     {
                         try { p.Kill(); } catch { }
                         return "compiler timed out";
                     }
+                    string output = stdOut.Result + stdErr.Result;
                     if (p.ExitCode != 0)
                         return output.Trim().Length > 0 ? output.Trim() : "compiler exit code " + p.ExitCode;
                 }
@@ -2208,8 +2213,10 @@ namespace TorveFen
                     if (_runTotalLines <= 0) _runTotalLines = int.MaxValue;
                 }
             }
-            if (kind == RunKind.Preview && !_axisDefsPending) LiftSoftLimits();
+            bool lifted = kind == RunKind.Preview && !_axisDefsPending;
+            if (lifted) LiftSoftLimits();
 
+            bool started = false;
             try
             {
                 LastError = "";
@@ -2274,6 +2281,7 @@ namespace TorveFen
                         return false;
                     }
                 }
+                started = true;
                 return true;
             }
             catch (Exception ex)
@@ -2286,6 +2294,14 @@ namespace TorveFen
                 catch { }
                 LastError = Describe(ex);
                 return false;
+            }
+            finally
+            {
+                if (lifted && !started)
+                {
+                    try { PushSoftLimits(); }
+                    catch { }
+                }
             }
         }
 
@@ -3278,7 +3294,7 @@ namespace TorveFen
                 {
                     _cm.SpindleRateOverride = factor;
                     _gi.InvokeAction(10, false);
-                    if (spindleRunning) _gi.InvokeAction(3, false);
+                    if (spindleRunning) _gi.InvokeAction(_spindleCcw ? 4 : 3, false);
                 }
             }
             catch (Exception ex)

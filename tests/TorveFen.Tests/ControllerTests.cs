@@ -162,6 +162,15 @@ namespace TorveFen.Tests
         }
 
         [Fact]
+        public void APreviewThatCannotStartLeavesTheSoftLimitsArmed()
+        {
+            Connect(c => { c.SoftLimitMinMm[0] = -5; c.SoftLimitMaxMm[0] = 300; });
+            Assert.True(WaitFor(() => _m.Poll().SoftLimitsArmed), "limits armed");
+            Assert.False(_m.Run(Path.Combine(_install, "missing.ngc"), 0, RunKind.Preview));
+            Assert.True(_m.Poll().SoftLimitsArmed, "limits armed after the refused preview");
+        }
+
+        [Fact]
         public void DisabledDrivesAndBusyStatesAreRefusedAndStopHaltsARun()
         {
             Connect(c => { for (int a = 0; a < 3; a++) { c.HomeAxisEnabled[a] = true; c.HomeBit[a] = 136 + a; } }, false);

@@ -671,6 +671,10 @@ class Own : HelmDialog.IDialogMirror
             Tap(dir);                                            // CCW for the next start
             Tap(spindle);
             Assert.True(_h.WaitFor(() => _h.Snap().SpindleOn && _h.Snap().SpindleCcw, 10000), "spindle on, CCW");
+            Slide(_h.Get<FlatSlider>("_spindleSlider"), +1);    // a new speed keeps the direction
+            Thread.Sleep(300);
+            Assert.True(_h.Snap().SpindleOn && _h.Snap().SpindleCcw, "still CCW after the speed change");
+            Call("ResetSpindle");
             Tap(spindle);
             Assert.True(_h.WaitFor(() => !_h.Snap().SpindleOn, 10000), "spindle off");
             Tap(dir);                                            // back to CW
