@@ -208,14 +208,14 @@ namespace TorveFen
             AddPad(248, padTop + 2 * 68, 62, 62, +1, -1, "");
 
             // axis sticks — the one Z column, or up to three Z/A/B columns
-            int axisCols = 1 + Math.Max(0, _axes - 3);
+            int axisCols = Math.Min(3, 1 + Math.Max(0, _axes - 3));
             int stickX = 324;
             int stickSlot = axisCols == 1 ? 72 : 58;    // narrower when there are extra columns
             for (int k = 0; k < axisCols; k++)
             {
                 int sx = stickX + k * (stickSlot + 6);
-                // The first column is Z (index 2); column k then drives axis 2 + k, so the last
-                // column is the last axis built.
+                // The first column is Z (index 2); column k then drives axis 2 + k, so at most
+                // Z, A and B get a column.
                 int stickAxis = k == 0 ? 2 : 2 + k;   // the Z, else Z/A/B
                 string stickName = HelmSettings.AxisNames[stickAxis];
                 AddPadZ(sx, padTop, stickSlot, RunH, stickAxis, +1, stickName + "+");
