@@ -423,11 +423,15 @@ namespace TorveFen
             for (int i = 0; i + digits.Length <= upperLine.Length - 1; i++)
             {
                 if (upperLine[i] != 'G') continue;
-                // A G preceded by a letter or digit is part of another word (e.g. the tail of a
-                // name), so it is skipped; this also keeps "G1" from matching inside "XG1".
-                if (i > 0 && char.IsLetterOrDigit(upperLine[i - 1])) continue;
-                if (string.CompareOrdinal(upperLine, i + 1, digits, 0, digits.Length) != 0) continue;
-                int after = i + 1 + digits.Length;
+                // A G preceded by a letter is part of another word (e.g. the tail of a name), so
+                // it is skipped; this also keeps "G1" from matching inside "XG1". A digit before
+                // it ends the previous word, as in the compact "N10G1X5".
+                if (i > 0 && char.IsLetter(upperLine[i - 1])) continue;
+                int p = i + 1;
+                // Leading zeros (G01, G002) name the same code as G1 and G2.
+                while (p + 1 < upperLine.Length && upperLine[p] == '0' && char.IsDigit(upperLine[p + 1])) p++;
+                if (string.CompareOrdinal(upperLine, p, digits, 0, digits.Length) != 0) continue;
+                int after = p + digits.Length;
                 // Rejects G43.1 for code 43 and G921 for code 92; only the exact number followed
                 // by a non-digit, non-point character counts.
                 if (after < upperLine.Length && (char.IsDigit(upperLine[after]) || upperLine[after] == '.'))
@@ -538,9 +542,9 @@ namespace TorveFen
             for (int i = 0; i < upperLine.Length; i++)
             {
                 if (upperLine[i] != letter) continue;
-                // Requiring a non-alphanumeric predecessor keeps the axis letter inside another
-                // word from being read as an axis value.
-                if (i > 0 && char.IsLetterOrDigit(upperLine[i - 1])) continue;
+                // Requiring a non-letter predecessor keeps the axis letter inside another word
+                // from being read as an axis value; a digit before it, as in "G0X10", ends a word.
+                if (i > 0 && char.IsLetter(upperLine[i - 1])) continue;
                 int j = i + 1;
                 // Sign and point characters are taken anywhere in the run, so "X-1.5" parses as
                 // -1.5; a malformed run like "1-2" makes TryParse fail and the whole lookup

@@ -345,6 +345,16 @@ namespace TorveFen.Tests
             Assert.False(_h.Get<bool>("_resumeNeedsReapproach"));
             lock (lines) Assert.Contains(lines, l => l >= 8);
             Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 10000), "ends at the clearance height");
+
+            // Cuts written G01 with the spindle never started stop at the caution, answered no here.
+            _h.Load("dead-tool.ngc", "G21 G90", "G0 Z2", "G01 X1 F600", "M30");
+            int asked; lock (_h.Headings) asked = _h.Headings.Count;
+            _h.Answer = false;
+            try { Call("DoRewind"); Call("DoCycleStart"); }
+            finally { _h.Answer = true; }
+            lock (_h.Headings) Assert.Contains("Spindle never starts", _h.Headings.Skip(asked));
+            Thread.Sleep(200);
+            Assert.Equal(RunKind.None, _h.M.ActiveRun);
         }
 
         [Fact]
