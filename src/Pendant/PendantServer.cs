@@ -198,6 +198,12 @@ namespace TorveFen.Pendant
             string code;
             lock (_pairLock)
             {
+                // A code used up by wrong attempts is not re-armed from the phone until its lifetime has passed.
+                if (_pairCode == null && _pairAttempts >= PairMaxAttempts && Environment.TickCount - _pairCodeTick <= PairCodeLifeMs)
+                {
+                    StartupLog.Write("pendant: pairing request from " + remoteIp + " deferred — previous code invalidated");
+                    return;
+                }
                 if (_pairCode == null || Environment.TickCount - _pairCodeTick > PairCodeLifeMs)
                 {
                     var b = new byte[4];
