@@ -1012,6 +1012,7 @@ namespace TorveFen
             StartupLog.Write("import: KMotionCNC setup imported from " + install);
             HelmDialog.Alert(this, "TORVEFEN — IMPORT", "KMotionCNC setup imported",
                 summary + "\n\nRESTART TorveFen now — axis-map and offset changes load at startup.", HelmDialog.Tone.Confirm);
+            Close();
         }
 
         bool ValidateWiring()
@@ -1518,7 +1519,7 @@ namespace TorveFen
             // them set, so APPLY can be retried.
             _toolsDirty = _machineDirty = _optionsDirty = _mcodesDirty = _wiringDirty = _homingDirty = _probeDirty = false;
             // Listeners hear of a unit change only after the new unit has been saved.
-            if (_unitChangedPending) { _unitChangedPending = false; Units.RaiseChanged(); }
+            if (_unitChangedPending) { _unitChangedPending = false; Units.RaiseChanged(); Close(); return true; }
             // Reloading the grids under _loading keeps their change events from marking the pages
             // dirty again.
             _loading = true;

@@ -759,8 +759,7 @@ class Own : HelmDialog.IDialogMirror
                 _h.Ui(() => FieldOf<TextBox>(setup, "_installDir").Text = copy);
                 Tap(Button(setup, "IMPORT FROM KMOTIONCNC…"));
                 Assert.True(_h.Asked("KMotionCNC setup imported"), _h.LastBody);
-                Tap(Button(setup, "CLOSE"));                         // the typed path is discarded: the import saved it
-                Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed");
+                Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed by the import");
                 Assert.Equal(2.5, _h.Cfg.TPLookahead);
                 Assert.Equal(copy, _h.Cfg.KMotionInstallDir);
                 Assert.Contains("KMotionInstallDir=" + copy, File.ReadAllLines(Path.Combine(_h.Cfg.ExeDir, "TorveFen.ini")));
