@@ -450,9 +450,10 @@ namespace TorveFen.Vision
                                  : t[0] == '✗' ? Theme.RedSoft : Theme.Amber;
                     _live1.Invalidate();
                     // The "bit" error is raised and cleared only when the status text changes. Any
-                    // other error that is active is left in place.
-                    if (t[0] == '✗') { _error = "bit"; SyncButtons(); }
-                    else if (_error == "bit") { _error = null; SyncButtons(); }
+                    // other error that is active is left in place. Next follows the tool check.
+                    if (t[0] == '✗') _error = "bit";
+                    else if (_error == "bit") _error = null;
+                    SyncButtons();
                 }
                 // The manual-confirm button shows for both the unknown and the wrong-diameter
                 // cases. It hides once the check passes, either automatically or by confirmation.
@@ -545,8 +546,11 @@ namespace TorveFen.Vision
                     bool zs = s.MachPos[2] > -10;
                     // Only the "bit" error blocks step 2. Other error codes do not block it here.
                     bool bitOk = _error != "bit";
-                    enabled = zs && bitOk;
+                    double dia = _toolDiaMm(s.ToolSlot);
+                    bool toolOk = _toolConfirmed || (dia > 0 && Math.Abs(dia - BitDia) <= 0.35);
+                    enabled = zs && bitOk && toolOk;
                     text = !bitOk ? "SWAP TO A 4 MM BIT"
+                         : !toolOk ? "CONFIRM THE 4 MM BIT"
                          : zs ? "READY, CONTINUE →"
                          : "RAISE Z FIRST";
                     break;
@@ -608,6 +612,7 @@ namespace TorveFen.Vision
         {
             var inv = CultureInfo.InvariantCulture;
             var s = _snap();
+            _cutMachX = s.MachPos[0]; _cutMachY = s.MachPos[1];
             // The safety check is repeated at the moment of cutting, because the machine may have
             // moved since the step was shown.
             if (!PosSafe(s, out string why)) { _error = "limits"; SyncButtons(); return; }
