@@ -121,7 +121,10 @@ namespace TorveFen.Controls
         {
             _rows.Clear();
             _listPanel.SuspendLayout();
+            Control[] old = new Control[_listPanel.Controls.Count];
+            _listPanel.Controls.CopyTo(old, 0);
             _listPanel.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             _listPanel.AutoScrollPosition = new Point(0, 0);
 
             List<McodeAction> slots = ButtonSlots();
