@@ -345,6 +345,16 @@ namespace TorveFen.Tests
             Assert.False(_h.Get<bool>("_resumeNeedsReapproach"));
             lock (lines) Assert.Contains(lines, l => l >= 8);
             Assert.True(_h.WaitFor(() => Math.Abs(_h.Snap().Pos[2] - 2) < 0.01, 10000), "ends at the clearance height");
+
+            // Cuts written G01 with the spindle never started stop at the caution, answered no here.
+            _h.Load("dead-tool.ngc", "G21 G90", "G0 Z2", "G01 X1 F600", "M30");
+            int asked; lock (_h.Headings) asked = _h.Headings.Count;
+            _h.Answer = false;
+            try { Call("DoRewind"); Call("DoCycleStart"); }
+            finally { _h.Answer = true; }
+            lock (_h.Headings) Assert.Contains("Spindle never starts", _h.Headings.Skip(asked));
+            Thread.Sleep(200);
+            Assert.Equal(RunKind.None, _h.M.ActiveRun);
         }
 
         [Fact]
@@ -671,6 +681,10 @@ class Own : HelmDialog.IDialogMirror
             Tap(dir);                                            // CCW for the next start
             Tap(spindle);
             Assert.True(_h.WaitFor(() => _h.Snap().SpindleOn && _h.Snap().SpindleCcw, 10000), "spindle on, CCW");
+            Slide(_h.Get<FlatSlider>("_spindleSlider"), +1);    // a new speed keeps the direction
+            Thread.Sleep(300);
+            Assert.True(_h.Snap().SpindleOn && _h.Snap().SpindleCcw, "still CCW after the speed change");
+            Call("ResetSpindle");
             Tap(spindle);
             Assert.True(_h.WaitFor(() => !_h.Snap().SpindleOn, 10000), "spindle off");
             Tap(dir);                                            // back to CW
@@ -745,8 +759,7 @@ class Own : HelmDialog.IDialogMirror
                 _h.Ui(() => FieldOf<TextBox>(setup, "_installDir").Text = copy);
                 Tap(Button(setup, "IMPORT FROM KMOTIONCNC…"));
                 Assert.True(_h.Asked("KMotionCNC setup imported"), _h.LastBody);
-                Tap(Button(setup, "CLOSE"));                         // the typed path is discarded: the import saved it
-                Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed");
+                Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed by the import");
                 Assert.Equal(2.5, _h.Cfg.TPLookahead);
                 Assert.Equal(copy, _h.Cfg.KMotionInstallDir);
                 Assert.Contains("KMotionInstallDir=" + copy, File.ReadAllLines(Path.Combine(_h.Cfg.ExeDir, "TorveFen.ini")));
