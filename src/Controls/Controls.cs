@@ -200,7 +200,7 @@ namespace TorveFen.Controls
             if (!Enabled) iconCol = txt;
             bool hasIcon = Icon != Glyph.None;
 
-            // Sub-line present: stack label over "Hold 3s · 03:42" (T06, T09).
+            // Sub-line present: stack label over "Hold 3s · 03:42".
             if (!string.IsNullOrEmpty(SubText))
             {
                 var main = Tx.Measure(g, Text, Fnt, sp);
@@ -416,7 +416,7 @@ namespace TorveFen.Controls
     }
 
     // ---------------- Topbar pills ---------------------------------------------
-    /// <summary>T12: green/red dot + CONNECTED + latency.</summary>
+    /// <summary>Green/red dot + CONNECTED + latency.</summary>
     public class ConnChip : Control
     {
         public bool Connected;
@@ -465,7 +465,7 @@ namespace TorveFen.Controls
         }
     }
 
-    /// <summary>T15: state icon + label, centred.</summary>
+    /// <summary>State icon + label, centred.</summary>
     public class StatePill : Control
     {
         private string _label = "IDLE";

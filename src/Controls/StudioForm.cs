@@ -18,7 +18,7 @@ namespace TorveFen.Controls
     ///   MANUFACTURE layer: ordered setups holding ordered operations, each with its own
     ///                 tool, selected geometry, heights, passes, tabs and linking — and
     ///                 feedback: path preview, rough estimate, G-code preview, then SEND.
-    /// Z0 = the bed (#25).
+    /// Z0 = the bed.
     /// </summary>
     public sealed class StudioForm : Form
     {

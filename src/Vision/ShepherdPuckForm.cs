@@ -167,7 +167,7 @@ namespace TorveFen.Vision
             // As with Escape, the close button does nothing during the cut.
             close.Click += (s, e) => { if (_step != 5) Close(); };
 
-            // Zone 2 — step rail
+            // Step rail
             for (int i = 0; i < 6; i++)
             {
                 var row = new HelmButton

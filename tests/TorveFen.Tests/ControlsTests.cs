@@ -46,7 +46,7 @@ namespace TorveFen.Tests
             public void Up(Point p, MouseButtons b = MouseButtons.Left) { OnMouseUp(new MouseEventArgs(b, 1, p.X, p.Y, 0)); }
         }
 
-        // ================= program editor (J23: new / edit / save / undo) =================
+        // ================= program editor (new / edit / save / undo) =================
 
         [Fact]
         public void EditorUndoRedoFollowTheSavedState()
@@ -107,7 +107,7 @@ namespace TorveFen.Tests
             Assert.False(ed.Modified);
         }
 
-        // ================= sliders (J9 jog speed, spindle commit, rapid cap) =================
+        // ================= sliders (jog speed, spindle commit, rapid cap) =================
 
         [Fact]
         public void SliderDragSnapsToTheStepAndCommitsOnceOnRelease()
@@ -161,7 +161,7 @@ namespace TorveFen.Tests
             Assert.True(r.Value <= 0.9);
         }
 
-        // ================= jog pads (J7 hold to jog) =================
+        // ================= jog pads (hold to jog) =================
 
         [Fact]
         public void PadReportsPressAndReleaseOnceAndForceReleaseIsTheSafetyNet()
@@ -225,7 +225,7 @@ namespace TorveFen.Tests
             Assert.Equal(0, sp.Content.Top);
         }
 
-        // ================= toolpath viewer (J20, J25, J26, Studio picks) =================
+        // ================= toolpath viewer (Studio picks) =================
 
         private static List<PathSeg> Part()
         {
