@@ -131,8 +131,8 @@ namespace TorveFen.Engrave
             }
             // V-carve is checked against its depth cap, every other mode against DepthMm. Either
             // way a plan deeper than the stock would put the cut bottom below Z0, into the bed.
-            double cheapDepth = p.Mode == ModeVCarve ? p.VMaxDepthMm : p.DepthMm;
-            if (cheapDepth > p.StockThicknessMm)
+            double planDepth = p.Mode == ModeVCarve ? p.VMaxDepthMm : p.DepthMm;
+            if (planDepth > p.StockThicknessMm)
             {
                 r.Error = "Depth exceeds the stock thickness (" + F(p.StockThicknessMm) +
                           " mm) — the tool would cut into the bed.";

@@ -103,7 +103,7 @@ namespace TorveFen.Studio
             while (z - between > h.Bottom + 1e-9) { z -= between; depths.Add(z); }
             depths.Add(h.Bottom);
 
-            foreach (double M in depths)
+            foreach (double depthZ in depths)
             {
                 // Reset per depth, so every depth starts from the low end.
                 bool forward = true;                    // current travel direction along the pass
@@ -125,7 +125,7 @@ namespace TorveFen.Studio
                         plan.RapidTo(plan.CurX, plan.CurY, h.Retract);
                         plan.RapidTo(px, py, h.Retract);
                         plan.RapidTo(px, py, h.Feed);
-                        plan.LineTo(px, py, M, MoveKind.Plunge, Tool.PlungeMmMin);
+                        plan.LineTo(px, py, depthZ, MoveKind.Plunge, Tool.PlungeMmMin);
                     }
                     else
                     {
@@ -136,15 +136,15 @@ namespace TorveFen.Studio
                             // The one-way return rapids at Feed height, then plunges at plunge
                             // feed.
                             plan.RapidTo(px, py, h.Feed);
-                            plan.LineTo(px, py, M, MoveKind.Plunge, Tool.PlungeMmMin);
+                            plan.LineTo(px, py, depthZ, MoveKind.Plunge, Tool.PlungeMmMin);
                         }
                         else
                         {
                             // Zigzag steps over at depth, at cut feed.
-                            plan.LineTo(px, py, M, MoveKind.Cut, Tool.FeedMmMin);
+                            plan.LineTo(px, py, depthZ, MoveKind.Cut, Tool.FeedMmMin);
                         }
                     }
-                    plan.LineTo(ex, ey, M, MoveKind.Cut, Tool.FeedMmMin);
+                    plan.LineTo(ex, ey, depthZ, MoveKind.Cut, Tool.FeedMmMin);
                     if (BothWays) forward = !forward;
                 }
             }

@@ -263,9 +263,9 @@ namespace TorveFen.Studio
             for (int i = Passes.FinishPasses - 1; i >= 0; i--)
                 offsets.Add(new KeyValuePair<double, bool>(R + i * Passes.FinishStepoverMm, true));
 
-            // Climb cuts an inside ring clockwise, and conventional cuts an outside or on-line
-            // ring clockwise. Every other combination runs counter-clockwise.
-            bool wantCW = Passes.Climb ? (side == Inside) : (side != Inside);
+            // Climb cuts an inside ring counter-clockwise, and conventional cuts an outside or
+            // on-line ring counter-clockwise. Every other combination runs clockwise.
+            bool wantCcw = Passes.Climb ? (side == Inside) : (side != Inside);
 
             foreach (var pr in offsets)
             {
@@ -273,14 +273,14 @@ namespace TorveFen.Studio
                 // With an offset of zero, or an on-line side, the source loop is used as drawn and
                 // only reoriented.
                 if (side == OnLine || pr.Key < 1e-9)
-                    ring = LapGeom.OrientRing(loop.Points, wantCW);
+                    ring = LapGeom.OrientRing(loop.Points, wantCcw);
                 else
                 {
                     string pErr;
-                    QuickParts.Loop map = QuickParts.OffsetLoop(loop,
+                    QuickParts.Loop offLoop = QuickParts.OffsetLoop(loop,
                         side == Outside ? pr.Key : -pr.Key, 5.0, out pErr);
-                    if (map == null) { error = b.Name + " loop " + (g.LoopIndex + 1) + ": " + pErr; return null; }
-                    ring = LapGeom.OrientRing(map.Points, wantCW);
+                    if (offLoop == null) { error = b.Name + " loop " + (g.LoopIndex + 1) + ": " + pErr; return null; }
+                    ring = LapGeom.OrientRing(offLoop.Points, wantCcw);
                 }
                 // The start is rotated before the shift to the machine frame. Leads and tabs are
                 // then measured from this chosen start.
@@ -540,10 +540,10 @@ namespace TorveFen.Studio
             double arcTravel = rampLen;
             if (v < ring.Count)
             {
-                // jx is the remainder of the split segment, from the ramp end to its far vertex.
-                double jx = Math.Sqrt((ring[v].X - edgeX) * (ring[v].X - edgeX) + (ring[v].Y - edgeY) * (ring[v].Y - edgeY));
-                EmitSpan(plan, lap, zPass, zones, zBottom, arcTravel, edgeX, edgeY, ring[v].X, ring[v].Y, jx, lap.Feed);
-                arcTravel += jx;
+                // restLen is the remainder of the split segment, from the ramp end to its far vertex.
+                double restLen = Math.Sqrt((ring[v].X - edgeX) * (ring[v].X - edgeX) + (ring[v].Y - edgeY) * (ring[v].Y - edgeY));
+                EmitSpan(plan, lap, zPass, zones, zBottom, arcTravel, edgeX, edgeY, ring[v].X, ring[v].Y, restLen, lap.Feed);
+                arcTravel += restLen;
                 for (int k = v + 1; k < ring.Count; k++)
                 {
                     double seg = QuickParts.Dist(ring[k - 1], ring[k]);

@@ -153,9 +153,9 @@ namespace TorveFen.Studio
                     // removes the rest.
                     plan.LineTo(finalRing[0].X, finalRing[0].Y, Math.Max(startZ, z), MoveKind.Plunge, Tool.PlungeMmMin);
                     // spiral down to the level, limited by the ramp angle per lap
-                    double maxPly = Math.Max(0.5, Math.Min(45, Linking.RampAngleDeg)) * Math.PI / 180.0;
+                    double rampAngleRad = Math.Max(0.5, Math.Min(45, Linking.RampAngleDeg)) * Math.PI / 180.0;
                     // Drop per lap. Example: a 40 mm perimeter at 3° gives 40 × 0.0524 ≈ 2.1 mm.
-                    double ramp = Math.Max(0.2, perimeter * Math.Tan(maxPly));
+                    double ramp = Math.Max(0.2, perimeter * Math.Tan(rampAngleRad));
                     int safety = 0;
                     // Stops after 200 laps even if the level has not been reached.
                     while (plan.CurZ > z + 1e-9 && safety++ < 200)

@@ -150,15 +150,14 @@ namespace TorveFen.Studio
                             for (int i = 1; i < path.Count; i++)
                             {
                                 acc += QuickParts.Dist(path[i - 1], path[i]);
-                                double g = p.CurZ;
-                                double target = cutZ;
+                                double curZ = p.CurZ;
                                 // The ramp descends in proportion to the distance travelled,
-                                // reaching the level over one full lap. Because g is re-read after
+                                // reaching the level over one full lap. Because curZ is re-read after
                                 // every move, each segment covers a fraction of the remaining drop
                                 // rather than a straight line. The Max clamp stops it going below
                                 // the cut level.
                                 double t = Math.Min(1, acc / Math.Max(.01, pathLen));
-                                p.LineTo(path[i].X, path[i].Y, Math.Max(target, g + (target - g) * t),
+                                p.LineTo(path[i].X, path[i].Y, Math.Max(cutZ, curZ + (cutZ - curZ) * t),
                                     MoveKind.Ramp, Tool.RampMmMin);
                             }
                         }
