@@ -87,16 +87,16 @@ namespace TorveFen
             // The rows share what the position panel has left after the header offset, the two
             // combined rows (XY and ALL) and a 14 px margin; each axis gets an equal slice, the
             // same value serving as row pitch and row height.
-            int zfH = 44, zfW = (PosH - (rowsY - ContentY) - 2 * zfH - 14) / _axes;    // shared row height (capped at 58)
+            int comboRowH = 44, axisRowH = (PosH - (rowsY - ContentY) - 2 * comboRowH - 14) / _axes;    // shared row height (capped at 58)
             // Capped at 58 so three axes don't stretch into huge rows; with more axes the slice
             // drops below 58 and everything in the row shrinks with it.
-            zfW = Math.Min(58, zfW);
+            axisRowH = Math.Min(58, axisRowH);
             // Font sizes scale linearly from their 58 px design size, e.g. a 44 px row gives a DRO
             // of 36 * 44 / 58 ≈ 27.3 px and a chip of 18 * 44 / 58 ≈ 13.7 px.
-            float droPx = 36f * zfW / 58f, chipPx = 18f * zfW / 58f;     // DRO + axis chip scale with the rows, so 6 axes fit the panel
+            float droPx = 36f * axisRowH / 58f, chipPx = 18f * axisRowH / 58f;     // DRO + axis chip scale with the rows, so 6 axes fit the panel
             for (int i = 0; i < _axes; i++)
             {
-                int zy = rowsY + i * zfW;
+                int zy = rowsY + i * axisRowH;
                 // The loop variable is copied so each click handler keeps its own axis index
                 // instead of sharing one variable.
                 int axis = i;     // capture for lambdas
@@ -115,33 +115,33 @@ namespace TorveFen
                 };
                 // The chip is square, side min(44, row - 12), centred in the row's usable height
                 // and nudged 2 px down.
-                HB(_axisChip[i], 112, zy + (zfW - 12 - Math.Min(44, zfW - 12)) / 2 + 2, Math.Min(44, zfW - 12), Math.Min(44, zfW - 12), chipPx);
-                _dro[i] = Lbl(170, zy + 2, 142, zfW - 22, droPx, "0.000", Theme.TextDro, 600, 0, HAlign.Left, true);
-                _droSub[i] = Lbl(170, zy + zfW - 22, 142, 16, 11, "", Theme.TextMutedC, 500, 0, HAlign.Left, true);
+                HB(_axisChip[i], 112, zy + (axisRowH - 12 - Math.Min(44, axisRowH - 12)) / 2 + 2, Math.Min(44, axisRowH - 12), Math.Min(44, axisRowH - 12), chipPx);
+                _dro[i] = Lbl(170, zy + 2, 142, axisRowH - 22, droPx, "0.000", Theme.TextDro, 600, 0, HAlign.Left, true);
+                _droSub[i] = Lbl(170, zy + axisRowH - 22, 142, 16, 11, "", Theme.TextMutedC, 500, 0, HAlign.Left, true);
                 // The third row (index 2, the Z) starts with a target of 10.000, every other axis
                 // with 0.000.
                 _target[i] = new DarkTextBox { Text = (i == 2) ? "10.000" : "0.000" };
-                Place(_target[i], 318, zy + (zfW - 12 - 34) / 2 + 2, 86, 34, 15);
+                Place(_target[i], 318, zy + (axisRowH - 12 - 34) / 2 + 2, 86, 34, 15);
                 // Each per-axis action gets a one-bit mask, so the same handlers serve single
                 // axes, the XY pair and the whole set.
-                var z = HelmButton.AmberTint("ZERO"); z.Click += (a, e) => DoZeroConfirmless(1 << axis); HB(z, 410, zy + 4, 70, zfW - 14, 11);
-                var s = HelmButton.Grey("SET"); s.Click += (a, e) => DoSetZero(1 << axis, false); HB(s, 486, zy + 4, 70, zfW - 14, 11);
-                var g = HelmButton.Grey("GO"); g.Click += (a, e) => DoGoAxes(1 << axis); HB(g, 562, zy + 4, 70, zfW - 14, 11);
+                var z = HelmButton.AmberTint("ZERO"); z.Click += (a, e) => DoZeroConfirmless(1 << axis); HB(z, 410, zy + 4, 70, axisRowH - 14, 11);
+                var s = HelmButton.Grey("SET"); s.Click += (a, e) => DoSetZero(1 << axis, false); HB(s, 486, zy + 4, 70, axisRowH - 14, 11);
+                var g = HelmButton.Grey("GO"); g.Click += (a, e) => DoGoAxes(1 << axis); HB(g, 562, zy + 4, 70, axisRowH - 14, 11);
             }
 
             // The combined rows follow straight after the last axis row, at the same pitch.
-            int xyTop = rowsY + _axes * zfW;
-            int allTop = xyTop + zfH;
-            Lbl(150, xyTop, 240, zfH, 10, "XY   ·   COMBINED", Theme.TextFaint, 700, 2, HAlign.Right, false);
+            int xyTop = rowsY + _axes * axisRowH;
+            int allTop = xyTop + comboRowH;
+            Lbl(150, xyTop, 240, comboRowH, 10, "XY   ·   COMBINED", Theme.TextFaint, 700, 2, HAlign.Right, false);
             // Mask 3 = bits 0 and 1, the first two axes (X and Y); this single ZERO goes through
             // without confirming.
-            var zXY = HelmButton.AmberTint("ZERO XY"); zXY.TextPx = 10; zXY.Click += (a, e) => DoZeroConfirmless(3); HB(zXY, 410, xyTop + 4, 70, zfH - 10, 10);
-            var sXY = HelmButton.Grey("SET XY"); sXY.Click += (a, e) => DoSetZero(3, false); HB(sXY, 486, xyTop + 4, 70, zfH - 10, 10);
-            var gXY = HelmButton.Grey("GO XY"); gXY.Click += (a, e) => DoGoAxes(3); HB(gXY, 562, xyTop + 4, 70, zfH - 10, 10);
+            var zXY = HelmButton.AmberTint("ZERO XY"); zXY.TextPx = 10; zXY.Click += (a, e) => DoZeroConfirmless(3); HB(zXY, 410, xyTop + 4, 70, comboRowH - 10, 10);
+            var sXY = HelmButton.Grey("SET XY"); sXY.Click += (a, e) => DoSetZero(3, false); HB(sXY, 486, xyTop + 4, 70, comboRowH - 10, 10);
+            var gXY = HelmButton.Grey("GO XY"); gXY.Click += (a, e) => DoGoAxes(3); HB(gXY, 562, xyTop + 4, 70, comboRowH - 10, 10);
             // With three axes "all" is exactly XYZ, so the label names them; with more it reads
             // ALL.
             var allName = _axes <= 3 ? "XYZ" : "ALL";
-            Lbl(150, allTop, 240, zfH, 10, allName + "   ·   ALL AXES", Theme.TextFaint, 700, 2, HAlign.Right, false);
+            Lbl(150, allTop, 240, comboRowH, 10, allName + "   ·   ALL AXES", Theme.TextFaint, 700, 2, HAlign.Right, false);
             var zAll = HelmButton.AmberOutline("ZERO " + allName);
             // Zeroing every axis asks first, unlike the single-axis and XY zero buttons, and only
             // goes ahead on OK.
@@ -151,9 +151,9 @@ namespace TorveFen
                     "The work offsets on every axis will be set so the current position reads 0.000. No axis moves.", "OK", HelmDialog.Tone.Warn))
                     DoSetZero(allMask, true);
             };
-            HB(zAll, 410, allTop + 4, 70, zfH - 10, 10);
-            var sAll = HelmButton.Grey("SET " + allName); sAll.Click += (a, e) => DoSetZero(allMask, false); HB(sAll, 486, allTop + 4, 70, zfH - 10, 10);
-            var gAll = HelmButton.Grey("GO " + allName); gAll.Click += (a, e) => DoGoAxes(allMask); HB(gAll, 562, allTop + 4, 70, zfH - 10, 10);
+            HB(zAll, 410, allTop + 4, 70, comboRowH - 10, 10);
+            var sAll = HelmButton.Grey("SET " + allName); sAll.Click += (a, e) => DoSetZero(allMask, false); HB(sAll, 486, allTop + 4, 70, comboRowH - 10, 10);
+            var gAll = HelmButton.Grey("GO " + allName); gAll.Click += (a, e) => DoGoAxes(allMask); HB(gAll, 562, allTop + 4, 70, comboRowH - 10, 10);
 
             // --- workarea strip ---
             int workY = PosB + 1;
@@ -404,33 +404,33 @@ namespace TorveFen
             int eW = 146, eX = doneX - 12 - eW;
             int presetX = 110, presetAvail = eX - 12 - presetX;
             int n = userButtons.Count;
-            int goW; int presetW2; bool stackedPresets; int presetsPerRow;
+            int goW; int presetW; bool stackedPresets; int presetsPerRow;
             // PackRunBar picks the CYCLE START width and the preset width, and whether the presets
             // stack into rows.
-            PackRunBar(n, presetAvail, out goW, out presetW2, out stackedPresets, out presetsPerRow);
+            PackRunBar(n, presetAvail, out goW, out presetW, out stackedPresets, out presetsPerRow);
             for (int i = 0; i < n; i++)
             {
                 var act = userButtons[i].Value;     // capture per iteration
                 var b = HelmButton.GreyOutline(userButtons[i].Key);
                 // Tighter letter spacing when stacked or when a button is narrower than the bar
                 // height.
-                b.SpacingEm = stackedPresets || presetW2 < runH ? 1 : 2;
+                b.SpacingEm = stackedPresets || presetW < runH ? 1 : 2;
                 b.Click += (a, e) => act();
                 if (stackedPresets)
                 {
                     int col = i % presetsPerRow, row = i / presetsPerRow;
                     // Stacked presets are 28 px high on a 32 px row pitch, wrapping every
                     // presetsPerRow buttons.
-                    HB(b, presetX + col * (presetW2 + 10), runY + 18 + row * 32, presetW2, 28, 10);
+                    HB(b, presetX + col * (presetW + 10), runY + 18 + row * 32, presetW, 28, 10);
                 }
                 else
                 {
-                    HB(b, presetX + i * (presetW2 + 10), runY + 18, presetW2, 60, presetW2 < runH ? 11 : 13);
+                    HB(b, presetX + i * (presetW + 10), runY + 18, presetW, 60, presetW < runH ? 11 : 13);
                 }
                 _userRunButtons.Add(b);
             }
             // CYCLE START begins just after the last preset column.
-            int wind0X = presetX + (stackedPresets ? presetsPerRow : n) * (presetW2 + 10);
+            int wind0X = presetX + (stackedPresets ? presetsPerRow : n) * (presetW + 10);
             if (_m.WindSupported)
             {
                 // rewind/ffwd: park against the STOP block when the row has room

@@ -117,7 +117,7 @@ namespace TorveFen
             string ccwText = ccwR ? "CCW" : "CW";
             if (_dirChip.Text != ccwText) _dirChip.Text = ccwText;
 
-            bool homing = _m.HomingSupported;
+            bool homingSupported = _m.HomingSupported;
 
             // coordinates — show WORK (program) or MACHINE coordinates, toggled from the coords label
             _coordsToggle.Text = _showMach ? "MACH" : "WORK · " + fname;   // flush with the position-card header
@@ -142,7 +142,7 @@ namespace TorveFen
 
                 // Homed colouring only applies when the controller supports homing. Otherwise the
                 // chip colours are left as they are.
-                if (homing)
+                if (homingSupported)
                 { bool homed = s.Connected && s.Homed[a];
                     _axisChip[a].TextN = homed ? Theme.RunGreen : Theme.Amber;
                     _axisChip[a].TextH = _axisChip[a].TextN;
@@ -238,10 +238,10 @@ namespace TorveFen
                 _refTick = 0;
                 ReclampFeedOverride();
                 // the spindle slider tick marks the programmed S; NaN when unset.
-                double fixMax = _m.GetProgrammedS();
+                double programmedS = _m.GetProgrammedS();
                 // A programmed S below 1 (unset or zero) hides the tick mark with NaN instead of
                 // drawing it at 0.
-                _spindleSlider.TickValue = fixMax >= 1 ? fixMax : double.NaN;
+                _spindleSlider.TickValue = programmedS >= 1 ? programmedS : double.NaN;
             }
 
             SyncStepButtons();
@@ -270,9 +270,9 @@ namespace TorveFen
             // exactly on the tick the count reaches zero, not on every tick after.
             if (_mdiMsgTicks > 0 && --_mdiMsgTicks == 0) UpdateFileInfo();   // restore the file line
             // MDI send and RUN FROM LINE only while connected, idle and no confirm dialog is up
-            bool canJog = s.Connected && !_m.IsExecuting && !_rflWaiting;
-            if (_mdiSend.Enabled != canJog) _mdiSend.Enabled = canJog;
-            if (_btnRunFrom.Enabled != canJog) _btnRunFrom.Enabled = canJog;
+            bool canSendMdi = s.Connected && !_m.IsExecuting && !_rflWaiting;
+            if (_mdiSend.Enabled != canSendMdi) _mdiSend.Enabled = canSendMdi;
+            if (_btnRunFrom.Enabled != canSendMdi) _btnRunFrom.Enabled = canSendMdi;
 
             // ---- deferred silent preview ----
             if (_previewPending && s.Connected && _m.Ready && !_m.IsExecuting)

@@ -148,8 +148,8 @@ namespace TorveFen
                 _btnToolChange.SubColorL = stale ? Theme.RedSoft : Theme.AmberBright;
                 // A pulse with a 1.8 s period. The cosine maps to 0..1, so the glow swings between
                 // 0.25 and 0.70.
-                double py = (Environment.TickCount % 1800) / 1800.0;
-                _btnToolChange.GlowStrength = (float)(0.25 + 0.45 * (0.5 - 0.5 * Math.Cos(py * 2 * Math.PI)));
+                double phase = (Environment.TickCount % 1800) / 1800.0;
+                _btnToolChange.GlowStrength = (float)(0.25 + 0.45 * (0.5 - 0.5 * Math.Cos(phase * 2 * Math.PI)));
             }
             else
             {
@@ -301,10 +301,10 @@ namespace TorveFen
             for (int a = 0; a < _axes; a++)
             {
                 if (_cfg.AxisChannel[a] < 0) continue;
-                double capIps = _cfg.JogSpeed[a] / JogUnitToInPerSec();
+                double capInSliderUnits = _cfg.JogSpeed[a] / JogUnitToInPerSec();
                 // The 0.1% tolerance stops an axis being listed as capped when the slider sits
                 // exactly on its limit.
-                if (_jogSlider.Value > capIps * 1.001)
+                if (_jogSlider.Value > capInSliderUnits * 1.001)
                 {
                     double d = Units.Inch ? _cfg.JogSpeed[a] : _cfg.JogSpeed[a] * 25.4;
                     caps += (caps.Length > 0 ? " · " : "") + HelmSettings.AxisNames[a] + " " +
@@ -391,7 +391,7 @@ namespace TorveFen
             }
             // The pad velocity is stored per axis and summed with the stick in RecomputeJog. PadUp
             // clears only the axes this pad set.
-            if (b.IsZ) { int vx = VertAxisOf(b); _btnVel[vx] = JogAxisVel(vx) * Math.Sign(b.DirY); }
+            if (b.IsZ) { int axis = VertAxisOf(b); _btnVel[axis] = JogAxisVel(axis) * Math.Sign(b.DirY); }
             else
             {
                 if (b.DirX != 0) _btnVel[0] = JogAxisVel(0) * b.DirX;

@@ -100,10 +100,10 @@ namespace TorveFen
             StartupLog.Write($"path updated: segs={segs.Count} plan={(int)planSecs}s "
                            + (maxLine >= 0 ? $"lines={minLine}..{maxLine}" : "lines=none")
                            + (_hasBounds ? $" | work bbox X {_minX.ToString("0.#", ci)}..{_maxX.ToString("0.#", ci)} Y {_minY.ToString("0.#", ci)}..{_maxY.ToString("0.#", ci)} Z {_minZ.ToString("0.#", ci)}..{_maxZ.ToString("0.#", ci)} | origin ({(os.MachPos[0] - os.Pos[0]).ToString("0.#", ci)}, {(os.MachPos[1] - os.Pos[1]).ToString("0.#", ci)}, {(os.MachPos[2] - os.Pos[2]).ToString("0.#", ci)})" : ""));
-            var zc = _m as KflopController;
+            var kflop = _m as KflopController;
             // Only one re-preview per session: _frameRerunDone is never cleared here, so later
             // suspect frames are not re-checked.
-            if (zc != null && zc.PreviewFrameSuspect && !_frameRerunDone && segs.Count > 0)
+            if (kflop != null && kflop.PreviewFrameSuspect && !_frameRerunDone && segs.Count > 0)
             {
                 // The preview may have run on a frame from the interpreter's first init:
                 // re-preview once and verify the fresh result against this one.
@@ -191,9 +191,9 @@ namespace TorveFen
 
         void ApplyFeedPercent(double frac)
         {
-            double maxPct = MaxFeedOverride(_m.GetProgrammedFeed(), SlowestAxisFeedMmMin(),
+            double maxFrac = MaxFeedOverride(_m.GetProgrammedFeed(), SlowestAxisFeedMmMin(),
                                             _cfg.HardwareFRORange);
-            _feedOvrPct = FeedOverridePct(System.Math.Min(frac, maxPct));
+            _feedOvrPct = FeedOverridePct(System.Math.Min(frac, maxFrac));
             _m.SetFeedOverride(_feedOvrPct / 100.0);
         }
 
@@ -215,11 +215,11 @@ namespace TorveFen
         /// is now above the ceiling.</summary>
         void ReclampFeedOverride()
         {
-            double maxPct = MaxFeedOverride(_m.GetProgrammedFeed(), SlowestAxisFeedMmMin(),
+            double maxFrac = MaxFeedOverride(_m.GetProgrammedFeed(), SlowestAxisFeedMmMin(),
                                             _cfg.HardwareFRORange);
             // Only ever lowers the override; a higher ceiling leaves the operator's lower setting
             // in place.
-            int clamped = FeedOverridePct(System.Math.Min(_feedOvrPct / 100.0, maxPct));
+            int clamped = FeedOverridePct(System.Math.Min(_feedOvrPct / 100.0, maxFrac));
             if (clamped < _feedOvrPct)
             {
                 _feedOvrPct = clamped;

@@ -465,11 +465,11 @@ namespace TorveFen
             // Every field on the page is parsed before any setting is written, so a bad entry
             // leaves the settings untouched. P1 also rejects zero and negative values.
             for (int i = 0; i < 6; i++)
-                if (!P1(_counts[i], out counts[i]) || !P1(_vel[i], out vel[i]) || !P1(_acc[i], out acc[i]) || !P1(_jog[i], out jog[i])) { MErr(); return false; }
+                if (!DblPos(_counts[i], out counts[i]) || !DblPos(_vel[i], out vel[i]) || !DblPos(_acc[i], out acc[i]) || !DblPos(_jog[i], out jog[i])) { MErr(); return false; }
             for (int i = 0; i < 3; i++)
-                if (!P1(_radius[i], out radius[i])) { MErr(); return false; }
-            if (!P1(_breakAngle, out breakAngle) || !P1(_lookahead, out lookahead) || !P1(_collinear, out collinear) || !P1(_corner, out corner)
-                || !P1(_facet, out facet) || !P1(_maxRpm, out maxRpm) || !P1(_maxRapidFro, out maxRapidFro) || !P1(_hwFro, out hwFro))
+                if (!DblPos(_radius[i], out radius[i])) { MErr(); return false; }
+            if (!DblPos(_breakAngle, out breakAngle) || !DblPos(_lookahead, out lookahead) || !DblPos(_collinear, out collinear) || !DblPos(_corner, out corner)
+                || !DblPos(_facet, out facet) || !DblPos(_maxRpm, out maxRpm) || !DblPos(_maxRapidFro, out maxRapidFro) || !DblPos(_hwFro, out hwFro))
             { MErr(); return false; }
 
             for (int i = 0; i < 6; i++)
@@ -504,13 +504,6 @@ namespace TorveFen
         {
             HelmDialog.Alert(this, "TORVEFEN — SETUP", "Invalid machine value",
                 "One of the machine values is not a valid positive number. Nothing was saved.", HelmDialog.Tone.Warn);
-        }
-
-        static bool P1(TextBox box, out double d)
-        {
-            // A comma is turned into a point so "1,5" reads as 1.5. The value must be strictly
-            // positive.
-            return double.TryParse(box.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out d) && d > 0;
         }
 
         // ================= OPTIONS page =================
@@ -744,7 +737,7 @@ namespace TorveFen
         {
             var steps = new double[4];
             for (int i = 0; i < 4; i++)
-                if (!P1(_stepBox[i], out steps[i]))
+                if (!DblPos(_stepBox[i], out steps[i]))
                 {
                     // Returns before any option is written, so a bad step size leaves every option
                     // unchanged.
@@ -1464,6 +1457,8 @@ namespace TorveFen
 
         static bool DblPos(TextBox t, out double v)
         {
+            // A comma is turned into a point so "1,5" reads as 1.5. The value must be strictly
+            // positive.
             return double.TryParse(t.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v) && v > 0;
         }
 
