@@ -819,7 +819,7 @@ namespace TorveFen
             }
             try
             {
-                _editor.Text2 = System.IO.File.ReadAllText(path);
+                _editor.ProgramText = System.IO.File.ReadAllText(path);
                 // If recording the last file fails, the load still goes ahead.
                 try { System.IO.File.WriteAllText(LastFileStore, path); } catch { }
                 _file = path;
@@ -864,7 +864,7 @@ namespace TorveFen
                     "The current program has edits that have not been saved. They will be lost.",
                     "OK", HelmDialog.Tone.Warn))
                     return;
-            _editor.Text2 = "";
+            _editor.ProgramText = "";
             _file = null;
             _lblFileInfo.Text = "(new)";
             _currentLine = 0;
@@ -889,7 +889,7 @@ namespace TorveFen
             }
             try
             {
-                System.IO.File.WriteAllText(_file, _editor.Text2);
+                System.IO.File.WriteAllText(_file, _editor.ProgramText);
                 // A new name is the program reopened at the next start, as LoadFile records it.
                 try { System.IO.File.WriteAllText(LastFileStore, _file); } catch { }
                 _editor.MarkSaved();

@@ -482,7 +482,7 @@ namespace TorveFen
             if (!s.Connected) return "Not connected to the machine.";
             if (_m.IsExecuting || _rflWaiting || s.HomingActive || _ackBusy || _liftBusy || _slrBusy)
                 return "A program or routine is running — wait for it or STOP it first.";
-            if (_file == null && _editor.Text2.Trim().Length == 0)
+            if (_file == null && _editor.ProgramText.Trim().Length == 0)
                 return "No program is loaded — OPEN a G-code file first.";
             if (!EnsureFileSaved() || _file == null) return "";
             // After a STOP the program carries on from the stopped line, re-approaching it from
@@ -539,7 +539,7 @@ namespace TorveFen
         {
             MachineSnapshot s = _snap;
             if (!s.Connected || _m.IsExecuting || _rflWaiting || s.HomingActive || _ackBusy || _liftBusy || _slrBusy) { Beep(); return; }
-            if (_file == null && _editor.Text2.Trim().Length == 0) { AlertRun("Single step", "No program is loaded — OPEN a G-code file first."); return; }
+            if (_file == null && _editor.ProgramText.Trim().Length == 0) { AlertRun("Single step", "No program is loaded — OPEN a G-code file first."); return; }
             if (!EnsureFileSaved() || _file == null) return;
             if (_currentLine >= _editor.LineCount)
             {

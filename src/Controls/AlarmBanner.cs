@@ -93,14 +93,14 @@ namespace TorveFen.Controls
                 g.FillRectangle(red, 0, r.Height - bh, r.Width, bh);
 
             // Warning glyph, 18 design px
-            float hp = 18 * Ux, va = 18 * Ux;
-            var iconRc = new RectangleF(hp, r.Height / 2f - va / 2, va, va);
-            IconGlyphs.Draw(g, Glyph.Warning, iconRc, va, Theme.RedSoft);
+            float hp = 18 * Ux, iconPx = 18 * Ux;
+            var iconRc = new RectangleF(hp, r.Height / 2f - iconPx / 2, iconPx, iconPx);
+            IconGlyphs.Draw(g, Glyph.Warning, iconRc, iconPx, Theme.RedSoft);
 
             using (var lf = Theme.BarlowPx(14 * Ux, 700))
             using (var sf = Theme.BarlowPx(12 * Ux, 400))
             {
-                float tx = hp + va + 14 * Ux;
+                float tx = hp + iconPx + 14 * Ux;
                 SizeF tm = Tx.Measure(g, Title, lf, 1.0f * Ux);
                 SizeF hm = Tx.Measure(g, Hint, sf, 0.0f);
                 float gap2 = 2 * Ux;

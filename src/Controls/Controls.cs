@@ -606,12 +606,12 @@ namespace TorveFen.Controls
                 for (int i = 0; i < items.Length; i++)
                 {
                     var lb = Tx.Measure(g, items[i].Item1, lab, 1 * Ux);
-                    var vc2 = Tx.Measure(g, items[i].Item2, val);
+                    var valSize = Tx.Measure(g, items[i].Item2, val);
                     // Each column is as wide as its wider line, so label and value share a left
                     // edge.
-                    float w = Math.Max(lb.Width, vc2.Width);
+                    float w = Math.Max(lb.Width, valSize.Width);
                     // The value overlaps the label by 8 % of its own height to tighten the pair.
-                    float th = lb.Height + vc2.Height * .92f;
+                    float th = lb.Height + valSize.Height * .92f;
                     float y = Height / 2f - th / 2;
                     Tx.Draw(g, items[i].Item1, lab, Theme.TextMutedC, x, y, 1 * Ux);
                     Tx.Draw(g, items[i].Item2, val, vc[i], x, y + lb.Height * .92f);

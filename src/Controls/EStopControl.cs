@@ -68,28 +68,28 @@ namespace TorveFen.Controls
                 for (int i = 0; i < bw; i++)
                     g.DrawRectangle(p, outer.X + i, outer.Y + i, outer.Width - 1 - 2 * i, outer.Height - 1 - 2 * i);
 
-            float octW = 34 * Ux;
+            float badgeW = 34 * Ux;
             using (var lf = Theme.BarlowPx(16 * Ux, 700))
             {
                 SizeF tm = Tx.Measure(g, "E-STOP", lf, 2.0f * Ux);
                 float gap = 14 * Ux;
-                float blockW = octW + gap + tm.Width;
+                float blockW = badgeW + gap + tm.Width;
                 float groupX = outer.X + (outer.Width - blockW) / 2;
-                float octY = outer.Y + (outer.Height - octW) / 2;
-                var r = new RectangleF(groupX, octY, octW, octW);
-                using (var oct = new GraphicsPath())
+                float badgeY = outer.Y + (outer.Height - badgeW) / 2;
+                var r = new RectangleF(groupX, badgeY, badgeW, badgeW);
+                using (var badge = new GraphicsPath())
                 {
-                    oct.AddRectangle(r);
-                    using (var pg = new PathGradientBrush(oct))
+                    badge.AddRectangle(r);
+                    using (var pg = new PathGradientBrush(badge))
                     {
                         // The highlight sits up and left of centre, at 35% and 30% of the square.
-                        pg.CenterPoint = new PointF(groupX + octW * 0.35f, octY + octW * 0.30f);
+                        pg.CenterPoint = new PointF(groupX + badgeW * 0.35f, badgeY + badgeW * 0.30f);
                         pg.CenterColor = Theme.FromHex("FF7A7E");
                         pg.SurroundColors = new[] { Theme.FromHex("D93036") };
-                        g.FillPath(pg, oct);
+                        g.FillPath(pg, badge);
                     }
                 }
-                Tx.Draw(g, "E-STOP", lf, Theme.RedSoft, groupX + octW + gap, outer.Y + (outer.Height - tm.Height) / 2, 2.0f * Ux);
+                Tx.Draw(g, "E-STOP", lf, Theme.RedSoft, groupX + badgeW + gap, outer.Y + (outer.Height - tm.Height) / 2, 2.0f * Ux);
             }
         }
     }

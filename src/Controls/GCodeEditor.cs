@@ -9,7 +9,7 @@ namespace TorveFen.Controls
     /// <summary>
     /// The program editor: a self-drawn monospace text view with a line-number gutter, comment
     /// colouring, a caret line, an execution-line marker and its own undo/redo. Lines count from
-    /// 0 (the gutter shows them from 1). Setting <see cref="Text2"/> loads a program: it clears the
+    /// 0 (the gutter shows them from 1). Setting <see cref="ProgramText"/> loads a program: it clears the
     /// history and the modified state; <see cref="MarkSaved"/> records the saved state, and undoing
     /// back to it clears <see cref="Modified"/> again.
     /// </summary>
@@ -63,7 +63,7 @@ namespace TorveFen.Controls
         /// <summary>The whole program text. Setting it loads a new program: caret to the top,
         /// history cleared, not modified. The line ending found in the text is kept for reading
         /// it back.</summary>
-        public string Text2
+        public string ProgramText
         {
             get { return string.Join(_newline, _lines); }
             set

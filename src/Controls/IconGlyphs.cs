@@ -230,10 +230,10 @@ namespace TorveFen.Controls
                         g.FillPolygon(fbr, new[] { new PointF(hx + u*.32f, hy - u*.18f), new PointF(hx - u*.22f, hy - u*.28f), new PointF(hx + u*.05f, hy + u*.30f) });
                         break;
                     case Glyph.GrainLock:
-                        var root = u * 0.45f;
+                        var shackleR = u * 0.45f;
                         // The shackle is the top half of an ellipse 0.9u wide and 0.95u tall. Its
                         // lower edge sits on the body's top edge at y - 0.15u.
-                        g.DrawArc(pen, x - root, y - u * .95f, root * 2, u * .95f, 180, 180);
+                        g.DrawArc(pen, x - shackleR, y - u * .95f, shackleR * 2, u * .95f, 180, 180);
                         g.DrawRectangle(pen, x - u*.75f, y - u*.15f, u*1.5f, u*1.05f);
                         g.DrawLine(pen, x - u*.42f, y + u*.22f, x + u*.42f, y + u*.22f);
                         g.DrawLine(pen, x - u*.42f, y + u*.55f, x + u*.42f, y + u*.55f);

@@ -199,12 +199,12 @@ namespace TorveFen.Controls
             _modeSeg.ItemClicked += i => SwitchMode(i);
             Controls.Add(_modeSeg);
 
-            var segOld = Btn(this, "NEW", 672, 12, 64, 30, 9.5f, "grey");
-            var segOpen = Btn(this, "OPEN", 742, 12, 70, 30, 9.5f, "grey");
-            var segSave = Btn(this, "SAVE", 818, 12, 70, 30, 9.5f, "amber");
-            segOld.Click += (a, b) => DoNewProject();
-            segOpen.Click += (a, b) => DoOpenProject();
-            segSave.Click += (a, b) => DoSaveProject();
+            var btnNew = Btn(this, "NEW", 672, 12, 64, 30, 9.5f, "grey");
+            var btnOpen = Btn(this, "OPEN", 742, 12, 70, 30, 9.5f, "grey");
+            var btnSave = Btn(this, "SAVE", 818, 12, 70, 30, 9.5f, "amber");
+            btnNew.Click += (a, b) => DoNewProject();
+            btnOpen.Click += (a, b) => DoOpenProject();
+            btnSave.Click += (a, b) => DoSaveProject();
 
             const double chipW = 86, gap = 6;
             // The right edge is converted back to design units, so the chips can be laid out with
@@ -404,13 +404,13 @@ namespace TorveFen.Controls
 
             Lbl(p, "ADD OPERATION", 0, 50, 220, 16, 8.5f, Theme.TextLabel, 700, 1.4f);
             string[] kinds = OpFactory.Kinds;
-            string[] short8 = { "CONTOUR", "POCKET", "FACE", "BORE", "CIRCULAR", "DRILL", "TRACE", "CHAMFER" };
+            string[] kindLabels = { "CONTOUR", "POCKET", "FACE", "BORE", "CIRCULAR", "DRILL", "TRACE", "CHAMFER" };
             for (int i = 0; i < kinds.Length; i++)
             {
                 int col = i % 4, row = i / 4;
                 // Four buttons per row. Labels are matched to OpFactory.Kinds by index, so both
                 // lists must keep the same order and length.
-                var b = Btn(p, short8[i], col * 80, 70 + row * 38, 76, 34, 8f, "grey");
+                var b = Btn(p, kindLabels[i], col * 80, 70 + row * 38, 76, 34, 8f, "grey");
                 string kind = kinds[i];
                 HelmTip.Set(b, OpFactory.Title(kind), 12f);
                 b.Click += (a, e) => DoAddOp(kind);

@@ -94,14 +94,14 @@ namespace TorveFen.Controls
             {
                 tr.Probe.Enabled = can;
                 // The spindle's current pocket stays amber-latched on the grid.
-                bool cur2 = tr.Slot == cur;
-                Color want = cur2 ? Theme.Amber : Color.Empty;
+                bool isCurrent = tr.Slot == cur;
+                Color want = isCurrent ? Theme.Amber : Color.Empty;
                 // The label colour and the repaint follow the bar colour, so a row is redrawn only
                 // when it gains or loses the current-slot mark.
                 if (tr.Row.BarColor != want)
                 {
                     tr.Row.BarColor = want;
-                    tr.Row.PrimaryColor = cur2 ? Theme.AmberBright : Theme.TextPrimary;
+                    tr.Row.PrimaryColor = isCurrent ? Theme.AmberBright : Theme.TextPrimary;
                     tr.Row.Invalidate();
                 }
             }
@@ -303,8 +303,8 @@ namespace TorveFen.Controls
             if (_fComment == null) _fComment = Theme.BarlowPx(11f * Ux, 500);
 
             // The state column ends 10 px left of the reserved right padding.
-            int rightPad = Width - RightPadPx - (int)(10 * Ux);
-            RectangleF stateR = new RectangleF(rightPad - StatusWPx, 0, StatusWPx, Height);
+            int rightEdge = Width - RightPadPx - (int)(10 * Ux);
+            RectangleF stateR = new RectangleF(rightEdge - StatusWPx, 0, StatusWPx, Height);
 
             // Each cell is clipped to the gap before the next, so a long comment
             // never runs under the state column or the probe button.

@@ -52,12 +52,12 @@ namespace TorveFen.Tests
         public void EditorUndoRedoFollowTheSavedState()
         {
             var ed = new Editor();
-            ed.Text2 = "G0 X0\nM30";
+            ed.ProgramText = "G0 X0\nM30";
             Assert.False(ed.Modified);          // a load is not an edit
 
             ed.Key(Keys.End);
             ed.Type(" Y5");
-            Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
+            Assert.Equal("G0 X0 Y5\nM30", ed.ProgramText);
             Assert.True(ed.Modified);
 
             ed.MarkSaved();                     // SAVE
@@ -65,45 +65,45 @@ namespace TorveFen.Tests
             ed.Type("0");                       // typing on after a save is a step of its own
             Assert.True(ed.Modified);
             ed.Undo();
-            Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
+            Assert.Equal("G0 X0 Y5\nM30", ed.ProgramText);
             Assert.False(ed.Modified);          // back at the saved text
             ed.Undo();                          // the typed run before it is one step
-            Assert.Equal("G0 X0\nM30", ed.Text2);
+            Assert.Equal("G0 X0\nM30", ed.ProgramText);
             Assert.True(ed.Modified);           // older than the save
             ed.Redo();
-            Assert.Equal("G0 X0 Y5\nM30", ed.Text2);
+            Assert.Equal("G0 X0 Y5\nM30", ed.ProgramText);
             Assert.False(ed.Modified);
             ed.Redo();
-            Assert.Equal("G0 X0 Y50\nM30", ed.Text2);
+            Assert.Equal("G0 X0 Y50\nM30", ed.ProgramText);
             Assert.True(ed.Modified);
 
-            ed.Text2 = "";                      // NEW program
+            ed.ProgramText = "";                      // NEW program
             Assert.False(ed.Modified);
             ed.Undo();                          // the history went with the old program
-            Assert.Equal("", ed.Text2);
+            Assert.Equal("", ed.ProgramText);
         }
 
         [Fact]
         public void EditorEditsAcrossLinesAndKeepsTheFileLineEnding()
         {
             var ed = new Editor();
-            ed.Text2 = "G21\r\nG0 X0\r\nM30\r\n";
+            ed.ProgramText = "G21\r\nG0 X0\r\nM30\r\n";
             Assert.Equal(4, ed.LineCount);
             ed.Key(Keys.Down);
             ed.Key(Keys.End);
             ed.Key(Keys.Enter);
             ed.Type("G1 X5");
             Assert.Equal(2, ed.CurrentLine);    // the caret line, from 0, as FROM LINE reads it
-            Assert.Equal("G21\r\nG0 X0\r\nG1 X5\r\nM30\r\n", ed.Text2);
+            Assert.Equal("G21\r\nG0 X0\r\nG1 X5\r\nM30\r\n", ed.ProgramText);
 
             ed.Key(Keys.Home);
             ed.Key(Keys.Back);                  // joins with the line above
-            Assert.Equal("G21\r\nG0 X0G1 X5\r\nM30\r\n", ed.Text2);
+            Assert.Equal("G21\r\nG0 X0G1 X5\r\nM30\r\n", ed.ProgramText);
             Assert.Equal(1, ed.CurrentLine);
             ed.Undo();
-            Assert.Equal("G21\r\nG0 X0\r\nG1 X5\r\nM30\r\n", ed.Text2);
+            Assert.Equal("G21\r\nG0 X0\r\nG1 X5\r\nM30\r\n", ed.ProgramText);
             ed.Undo(); ed.Undo();
-            Assert.Equal("G21\r\nG0 X0\r\nM30\r\n", ed.Text2);
+            Assert.Equal("G21\r\nG0 X0\r\nM30\r\n", ed.ProgramText);
             Assert.False(ed.Modified);
         }
 

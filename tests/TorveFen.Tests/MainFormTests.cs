@@ -629,7 +629,7 @@ class Own : HelmDialog.IDialogMirror
             var editor = _h.Get<GCodeEditor>("_editor");
             var viewer = _h.Get<ToolpathControl>("_viewer");
             Tap(Button(_h.Form, "NEW"));
-            Assert.Equal("", _h.Ui(() => editor.Text2));
+            Assert.Equal("", _h.Ui(() => editor.ProgramText));
             Assert.False(_h.WaitFor(() => _h.Ui(() => viewer.SegmentCount) > 0, 1000), "the old toolpath came back");
             MethodInfo press = typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic);
             _h.Ui(() => { foreach (char c in "G0 X1 Y2") press.Invoke(editor, new object[] { new KeyPressEventArgs(c) }); });
