@@ -140,8 +140,7 @@ namespace TorveFen
         {
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("Profile name is empty.");
             StringBuilder sb = new StringBuilder();
-            string trimmed = name.Trim();
-            foreach (char c in trimmed)
+            foreach (char c in name.Trim())
                 sb.Append(Array.IndexOf(Path.GetInvalidFileNameChars(), c) >= 0 ? '_' : c);
             return sb.ToString();
         }

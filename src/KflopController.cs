@@ -834,9 +834,9 @@ namespace TorveFen
             bool crossing = false;
             if (axis == 2 && floorOn && inchPerSec < 0)
             {
-                bool armedNow, disarmed;
-                crossing = _zFloorGate.OnDownTowardFloor(source, machMm - floorMach, Environment.TickCount, out armedNow, out disarmed);
-                if (armedNow)
+                bool crossStarted, disarmed;
+                crossing = _zFloorGate.OnDownTowardFloor(source, machMm - floorMach, Environment.TickCount, out crossStarted, out disarmed);
+                if (crossStarted)
                 {
                     StartupLog.Write("Z floor: deliberate slow descent below the bed floor (release + re-press, " + source
                         + ") — capped at " + ZFloorCrossMmS().ToString("0.#", CultureInfo.InvariantCulture) + " mm/s ("
@@ -1669,20 +1669,20 @@ namespace TorveFen
         {
             int n = axes.Count;
             int[] mch = new int[n], sch = new int[n], bit = new int[n], dir = new int[n];
-            double[] homeFast = new double[n], homeSlow = new double[n], homeBack = new double[n], homePark = new double[n], capFactor = new double[n];
+            double[] homeFast = new double[n], homeSlow = new double[n], homeBack = new double[n], homePark = new double[n], travelCapCounts = new double[n];
             for (int i = 0; i < n; i++)
             {
                 int ax = axes[i];
-                double cpi = Cfg.CountsPerInch[ax] / 25.4;
+                double cpmm = Cfg.CountsPerInch[ax] / 25.4;
                 mch[i] = Cfg.AxisChannel[ax];
                 sch[i] = Cfg.HomeSlaveCh[ax];
                 bit[i] = Cfg.HomeBit[ax];
                 dir[i] = Cfg.HomeDir[ax] >= 0 ? 1 : -1;
-                homeFast[i] = Cfg.HomeFastMmSec * cpi;
-                homeSlow[i] = Cfg.HomeSlowMmSec * cpi;
-                homeBack[i] = Cfg.HomeBackoffMm * cpi;
-                homePark[i] = Cfg.HomeParkMm * cpi;
-                capFactor[i] = HomingApproachTimeoutSec * cpi;  // travel cap (stuck-sensor guard)
+                homeFast[i] = Cfg.HomeFastMmSec * cpmm;
+                homeSlow[i] = Cfg.HomeSlowMmSec * cpmm;
+                homeBack[i] = Cfg.HomeBackoffMm * cpmm;
+                homePark[i] = Cfg.HomeParkMm * cpmm;
+                travelCapCounts[i] = HomingApproachTimeoutSec * cpmm;  // travel cap (stuck-sensor guard)
             }
 
             const string E = "\r\n";
@@ -1767,7 +1767,7 @@ namespace TorveFen
                 int causeBase = mi == 0 ? 1000 : 3000;
                 string fnName = mi == 0 ? "backoffslow" : "parkfast";
                 double[] cap = new double[n];
-                for (int i = 0; i < n; i++) cap[i] = dist[i] + capFactor[i];
+                for (int i = 0; i < n; i++) cap[i] = dist[i] + travelCapCounts[i];
 
                 L("// " + (mi == 0 ? "back off: one continuous SLOW move off the sensor + the back-off distance." : "park: one continuous FAST move off the sensor + the park distance."));
                 L("// Travel capped at 60 mm: a false at-sensor reading once drove an axis");

@@ -64,7 +64,7 @@ namespace TorveFen
                 if (_seen.Contains(h.ToInt64())) continue;
                 _seen.Add(h.ToInt64());
                 string body = ReadDialogText(h);
-                bool benign = IsKnownHazard(body);
+                bool benign = IsKnownHarmless(body);
                 // Only bodies naming a buffer underflow are closed; every other matched dialog is
                 // still reported and left open.
                 if (benign)
@@ -83,7 +83,7 @@ namespace TorveFen
         }
 
         // KMotionServer body texts that are safe to close on the operator's behalf.
-        static bool IsKnownHazard(string body)
+        static bool IsKnownHarmless(string body)
         {
             // ReadDialogText never returns null, so this guard only protects other callers.
             if (body == null) return false;

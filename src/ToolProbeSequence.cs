@@ -102,7 +102,7 @@ namespace TorveFen
 
                 // Jog speeds are multiplied by 25.4, so they are taken to be per-inch values. The
                 // moves themselves are in machine millimetres.
-                double vxy = _cfg.JogSpeed[0] * 25.4, vy = _cfg.JogSpeed[1] * 25.4, vz = _cfg.JogSpeed[2] * 25.4;
+                double vx = _cfg.JogSpeed[0] * 25.4, vy = _cfg.JogSpeed[1] * 25.4, vz = _cfg.JogSpeed[2] * 25.4;
 
                 if (progress != null) progress("T" + tool.Slot + " — Z to safe height…");
                 // Z rises to safe height before any XY move, so the tool doesn't travel sideways
@@ -113,7 +113,7 @@ namespace TorveFen
                 if (progress != null) progress("T" + tool.Slot + " — moving to the probe…");
                 // X and Y move one after the other, not together. The order is Z up, X, Y, then Z
                 // down to the search start.
-                err = _m.MachineMoveAndWait(0, _cfg.ToolProbeXMm, vxy, abort);
+                err = _m.MachineMoveAndWait(0, _cfg.ToolProbeXMm, vx, abort);
                 if (err.Length > 0) return err;
                 err = _m.MachineMoveAndWait(1, _cfg.ToolProbeYMm, vy, abort);
                 if (err.Length > 0) return err;
