@@ -355,8 +355,7 @@ namespace TorveFen
             {
                 // Further capped by the configured rapid maximum, then rounded to whole percent
                 // before it is sent, e.g. 0.876 → 0.88.
-                double v2 = Math.Min(_rapidSlider.Value, _cfg.MaxRapidFRO);
-                _rapidSlider.Value = Math.Round(v2 * 100) / 100.0;
+                _rapidSlider.Value = Math.Round(Math.Min(_rapidSlider.Value, _cfg.MaxRapidFRO) * 100) / 100.0;
                 _m.SetRapidOverride(_rapidSlider.Value);
             };
 

@@ -81,7 +81,7 @@ namespace TorveFen.Controls
         protected HelmButton Lbl(string text, double x, double y, double w, double h, float px,
             Color col, int weight = 400, float sp = 0.5f, HAlign align = HAlign.Left, bool oswald = false, Control parent = null)
         {
-            Control p = parent != null ? parent : (Control)this;
+            Control p = parent ?? this;
             HelmButton l = new HelmButton
             {
                 Text = text,
@@ -106,7 +106,7 @@ namespace TorveFen.Controls
         /// <summary>A toned action button.</summary>
         protected HelmButton Btn(string text, double x, double y, double w, double h, float px, string tone, Control parent = null)
         {
-            Control p = parent != null ? parent : (Control)this;
+            Control p = parent ?? this;
             Color back, hov, txt, border;
             // An unknown tone falls through to the default grey style.
             switch (tone)

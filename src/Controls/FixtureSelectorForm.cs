@@ -130,7 +130,7 @@ namespace TorveFen.Controls
             Lbl("shown on the tile — e.g. \"Sign blanks\"", 412, nameRowY + 6, 210, 24, 10f, Theme.TextMutedC, 400, 0.3f);
 
             // G-code programs stored for the selected fixture.
-            int progRowY = (int)(nameRowY + 46);
+            int progRowY = nameRowY + 46;
             Lbl("G-CODE", 18, progRowY + 8, 110, 24, 11f, Theme.TextLabel, 700, 1.5f);
             _progCombo = new ComboBox
             {
@@ -167,7 +167,7 @@ namespace TorveFen.Controls
             btnDel.Icon = Glyph.Close; btnDel.IconSize = 14f; btnDel.TextN = Theme.RedSoft;
             btnDel.Click += delegate { DoRemove(); };
 
-            int progBtnRowY = (int)(progRowY + 46);
+            int progBtnRowY = progRowY + 46;
             _btnLoad = Btn("LOAD TO CONTROL", 136, progBtnRowY, 266, 36, false);
             _btnLoad.BackN = Theme.Over(Theme.BgPanel, Theme.RunGreen, 0.14);
             _btnLoad.BackH = Theme.Over(Theme.BgPanel, Theme.RunGreen, 0.22);
@@ -180,7 +180,7 @@ namespace TorveFen.Controls
             // returns.
             btnOffsets.Click += delegate { Result.EditOffsets = true; Close(); };
 
-            int countRowY = (int)(progBtnRowY + 44);
+            int countRowY = progBtnRowY + 44;
             _lblCount = Lbl("", 18, countRowY, 590, 20, 10f, Theme.TextMutedC, 400, 0.3f);
 
             // Footer with the fixture switch.

@@ -121,17 +121,14 @@ namespace TorveFen.Controls
                         break;
                     case Glyph.Settings:           // gear
                         float o2 = u, i2 = u * 0.62f;
-                        using (var path = new GraphicsPath())
+                        for (int spoke = 0; spoke < 8; spoke++)
                         {
-                            for (int spoke = 0; spoke < 8; spoke++)
-                            {
-                                // Eight spokes, one every 45 degrees, start at 0.9 of the ring
-                                // radius. This makes each spoke overlap the ring slightly instead
-                                // of leaving a seam.
-                                double th = spoke * Math.PI / 4.0;
-                                float xx1 = (float)(x + Math.Cos(th) * o2), yy1 = (float)(y + Math.Sin(th) * o2);
-                                g.DrawLine(pen, (float)(x + Math.Cos(th) * i2 * 0.9), (float)(y + Math.Sin(th) * i2 * 0.9), xx1, yy1);
-                            }
+                            // Eight spokes, one every 45 degrees, start at 0.9 of the ring
+                            // radius. This makes each spoke overlap the ring slightly instead
+                            // of leaving a seam.
+                            double th = spoke * Math.PI / 4.0;
+                            float xx1 = (float)(x + Math.Cos(th) * o2), yy1 = (float)(y + Math.Sin(th) * o2);
+                            g.DrawLine(pen, (float)(x + Math.Cos(th) * i2 * 0.9), (float)(y + Math.Sin(th) * i2 * 0.9), xx1, yy1);
                         }
                         g.DrawEllipse(pen, x - i2, y - i2, i2 * 2, i2 * 2);
                         g.FillEllipse(fbr, x - u * 0.22f, y - u * 0.22f, u * 0.44f, u * 0.44f);
