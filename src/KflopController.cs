@@ -2648,8 +2648,8 @@ namespace TorveFen
                     lock (_kmLock)
                     {
                         _gi.SetupParams.SpindleSpeed = plan.SpindleRpm;
-                        _gi.InvokeAction(10, false);
-                        _gi.InvokeAction(plan.SpindleDir < 0 ? 4 : 3, false);
+                        _gi.InvokeAction(HelmSettings.ActionIndexS, false);
+                        _gi.InvokeAction(plan.SpindleDir < 0 ? HelmSettings.ActionIndexM4 : HelmSettings.ActionIndexM3, false);
                     }
                     int spinupMs = (int)(Math.Max(0.0, Math.Min(60.0, Cfg.SpindleSpinupSec)) * 1000.0);
                     if (spinupMs > 0)
@@ -3269,13 +3269,13 @@ namespace TorveFen
                 {
                     if (currentlyOn)
                     {
-                        _gi.InvokeAction(5, false);
+                        _gi.InvokeAction(HelmSettings.ActionIndexM5, false);
                     }
                     else
                     {
                         _gi.SetupParams.SpindleSpeed = SpindleCmdRpm;
-                        _gi.InvokeAction(10, false);
-                        _gi.InvokeAction(ccw ? 4 : 3, false);
+                        _gi.InvokeAction(HelmSettings.ActionIndexS, false);
+                        _gi.InvokeAction(ccw ? HelmSettings.ActionIndexM4 : HelmSettings.ActionIndexM3, false);
                     }
                 }
             }
@@ -3293,8 +3293,8 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     _cm.SpindleRateOverride = factor;
-                    _gi.InvokeAction(10, false);
-                    if (spindleRunning) _gi.InvokeAction(_spindleCcw ? 4 : 3, false);
+                    _gi.InvokeAction(HelmSettings.ActionIndexS, false);
+                    if (spindleRunning) _gi.InvokeAction(_spindleCcw ? HelmSettings.ActionIndexM4 : HelmSettings.ActionIndexM3, false);
                 }
             }
             catch (Exception ex)

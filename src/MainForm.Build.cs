@@ -28,7 +28,7 @@ namespace TorveFen
             _rail.Items.Add(new NavItem("SETTINGS", Glyph.Settings, true));
             _rail.ActiveLabel = "CONTROL";
             _rail.ItemClicked += OnNavItem;
-            Place(_rail, 0, 0, 92, 1080);
+            Place(_rail, 0, 0, RailW, DesignH);
 
             // --- top bar ---
             _wordmark = new WordmarkControl { TextPx = 26 };
@@ -60,7 +60,7 @@ namespace TorveFen
             // --- banner ---
             _banner = new AlarmBanner();
             _banner.Acknowledged += () => { _alarmTitle = null; _alarmHint = null; };
-            Place(_banner, 92, ContentY, 1828, 68);
+            Place(_banner, ContentX, ContentY, DesignW - ContentX, 68);
 
             // --- position panel ---
             SectionHeader(112, 81, "POSITION", 200);
@@ -359,7 +359,7 @@ namespace TorveFen
                 _m.SetRapidOverride(_rapidSlider.Value);
             };
 
-            BuildOverrideCell(ColRX + 2 * (cellW + 1), OvY, 1920 - (ColRX + 2 * (cellW + 1)), "SPINDLE",
+            BuildOverrideCell(ColRX + 2 * (cellW + 1), OvY, DesignW - (ColRX + 2 * (cellW + 1)), "SPINDLE",
                 "MAX " + _cfg.SpindleMaxRpm.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), Theme.Amber,
                 out _spindleSlider, out _lblSpindleVal, ResetSpindle);
             _spindleSlider.SetFlatLinear(0, _cfg.SpindleMaxRpm, 100);
@@ -520,7 +520,7 @@ namespace TorveFen
 
             _btnEStop = new EStopControl();
             _btnEStop.Click += (a, e) => DoEStop();
-            Place(_btnEStop, 1662, runY + 2, 250, 92);
+            Place(_btnEStop, runRight, runY + 2, 250, 92);
 
             // transient overlays stack above the grid
             tpHead.BringToFront();

@@ -640,7 +640,7 @@ namespace TorveFen
             // first so a head return loop sees it.
             _m.Halt();
             // Action 5 is only tried while connected, and a failure there is ignored.
-            if (_snap.Connected) { try { _m.InvokeAction(5); } catch { } }
+            if (_snap.Connected) { try { _m.InvokeAction(HelmSettings.ActionIndexM5); } catch { } }
             ReleaseAllJogs();
         }
 

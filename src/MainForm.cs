@@ -407,7 +407,7 @@ namespace TorveFen
                         try {
                             // Init is whatever action is configured for M11. It only runs when
                             // connected and idle; otherwise the operator hears a beep.
-                            McodeAction init = _cfg.FindMcode(11);
+                            McodeAction init = _cfg.FindMcode(HelmSettings.ActionIndexInit);
                             if (init != null && _snap.Connected && !_m.IsExecuting) {
                                 _m.InvokeAction(init.Index);
                                 return;
@@ -520,7 +520,7 @@ namespace TorveFen
             st.ToolChangeDue = snap.ToolChangeDue;
             st.ToolChangeText = snap.ToolChangeDue ? (_btnToolChange.SubText ?? "") : "";
             st.HomingSupported = _m.HomingSupported;
-            st.InitAvailable = _cfg.FindMcode(11) != null;
+            st.InitAvailable = _cfg.FindMcode(HelmSettings.ActionIndexInit) != null;
             // At most six axes are copied, and never more than the snapshot actually holds.
             for (int i = 0; i < 6 && i < snap.Pos.Length; i++) {
                 st.Pos[i] = snap.Pos[i];

@@ -496,7 +496,7 @@ namespace TorveFen
             _cfg.SpindleMaxRpm = maxRpm;
             _cfg.MaxRapidFRO = maxRapidFro;
             // The hardware feed-override range is capped at 1.0; an entry of 1.5 is stored as 1.0.
-            _cfg.HardwareFRORange = Math.Min(hwFro, 1.0);
+            _cfg.HardwareFRORange = Math.Min(hwFro, MainForm.SafeHardwareFroRangeMax);
             return true;
         }
 

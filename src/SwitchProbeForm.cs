@@ -63,8 +63,8 @@ namespace TorveFen
         }
         int S(double v) { return (int)Math.Round(v * _s); }
         /// <summary>
-        /// Rows start at 150 and step 40. BuildTable uses the same numbers, and BuildFooter and the
-        /// heartbeat label sit below RowY(n), so all of them must change together.
+        /// Rows start at 150 and step 40. BuildTable places its rows here, and BuildFooter and the
+        /// heartbeat label sit below RowY(n).
         /// </summary>
         static double RowY(int n) { return 150 + n * 40; }
         protected override void OnPaint(PaintEventArgs e)
@@ -127,7 +127,7 @@ namespace TorveFen
             _mark = new FlatButton[n];
             for (int i = 0; i < n; i++)
             {
-                double y = 150 + i * 40;
+                double y = RowY(i);
                 Lab(HelmSettings.AxisNames[_axis[i]], 40, y, 60, 26, 15f, Theme.Amber);
                 Lab(_bit[i].ToString(CultureInfo.InvariantCulture), 110, y, 60, 26, 14f, Theme.TextBody);
                 _lBoard[i] = Lab("—", 190, y, 70, 26, 15f, Theme.Text);

@@ -566,13 +566,13 @@ namespace TorveFen.Tests
                                              && cell(c, "Col2") == "KEY F4");
                 Tap(runs[2]);                                        // Macro 2 = action 13
                 Tap(runs[0]);                                        // INIT = action 11
-                Assert.Equal(new[] { 13, 11 }, m.Invoked);
+                Assert.Equal(new[] { 13, HelmSettings.ActionIndexInit }, m.Invoked);
                 Assert.False(runs[3].Enabled);                       // a slot with no caption
                 Tap(runs[3]);
                 // a running program blocks every action
                 m.Executing = true;
                 Tap(runs[2]);
-                Assert.Equal(new[] { 13, 11 }, m.Invoked);
+                Assert.Equal(new[] { 13, HelmSettings.ActionIndexInit }, m.Invoked);
                 Assert.Contains(log, l => l.Contains("Dust boot"));
                 f.Close();
             }
