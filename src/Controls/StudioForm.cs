@@ -1641,19 +1641,24 @@ namespace TorveFen.Controls
             // Each FROM list offers only a subset of HeightRefNames. The same index map must
             // appear in the matching IdxToRef call in ApplyInspector, or the reference read back
             // will be wrong.
-            Cyc("h.cr", "FROM", new[] { HeightRefNames[5], HeightRefNames[0], HeightRefNames[2] }, RefToIdx(hs.ClearanceRef, 5, 0, 2));
+            Cyc("h.cr", "FROM", new[] { HeightRefNames[OpHeights.RefRetract], HeightRefNames[OpHeights.RefStockTop], HeightRefNames[OpHeights.RefModelTop] },
+                RefToIdx(hs.ClearanceRef, OpHeights.RefRetract, OpHeights.RefStockTop, OpHeights.RefModelTop));
             Num("h.co", "OFFSET mm", hs.ClearanceOff, "0.##");
             RowSection("RETRACT — rapid plane inside the op");
-            Cyc("h.rr", "FROM", new[] { HeightRefNames[0], HeightRefNames[2] }, RefToIdx(hs.RetractRef, 0, 2));
+            Cyc("h.rr", "FROM", new[] { HeightRefNames[OpHeights.RefStockTop], HeightRefNames[OpHeights.RefModelTop] },
+                RefToIdx(hs.RetractRef, OpHeights.RefStockTop, OpHeights.RefModelTop));
             Num("h.ro", "OFFSET mm", hs.RetractOff, "0.##");
             RowSection("FEED — where plunging starts");
-            Cyc("h.fr", "FROM", new[] { HeightRefNames[6], HeightRefNames[5] }, RefToIdx(hs.FeedRef, 6, 5));
+            Cyc("h.fr", "FROM", new[] { HeightRefNames[OpHeights.RefTopHeight], HeightRefNames[OpHeights.RefRetract] },
+                RefToIdx(hs.FeedRef, OpHeights.RefTopHeight, OpHeights.RefRetract));
             Num("h.fo", "OFFSET mm", hs.FeedOff, "0.##");
             RowSection("TOP — where cutting starts");
-            Cyc("h.tr", "FROM", new[] { HeightRefNames[0], HeightRefNames[2], HeightRefNames[4] }, RefToIdx(hs.TopRef, 0, 2, 4));
+            Cyc("h.tr", "FROM", new[] { HeightRefNames[OpHeights.RefStockTop], HeightRefNames[OpHeights.RefModelTop], HeightRefNames[OpHeights.RefSelected] },
+                RefToIdx(hs.TopRef, OpHeights.RefStockTop, OpHeights.RefModelTop, OpHeights.RefSelected));
             Num("h.to", "OFFSET mm", hs.TopOff, "0.##");
             RowSection("BOTTOM — the final depth");
-            Cyc("h.br", "FROM", new[] { HeightRefNames[4], HeightRefNames[1], HeightRefNames[3], HeightRefNames[2], HeightRefNames[0] }, RefToIdx(hs.BottomRef, 4, 1, 3, 2, 0));
+            Cyc("h.br", "FROM", new[] { HeightRefNames[OpHeights.RefSelected], HeightRefNames[OpHeights.RefStockBottom], HeightRefNames[OpHeights.RefModelBottom], HeightRefNames[OpHeights.RefModelTop], HeightRefNames[OpHeights.RefStockTop] },
+                RefToIdx(hs.BottomRef, OpHeights.RefSelected, OpHeights.RefStockBottom, OpHeights.RefModelBottom, OpHeights.RefModelTop, OpHeights.RefStockTop));
             Num("h.bo", "OFFSET mm", hs.BottomOff, "0.##");
             RowInfo("Z0 = the BED (#25). A bottom below it is refused.");
         }
@@ -1840,15 +1845,15 @@ namespace TorveFen.Controls
                     break;
                 case 2:   // heights
                     var hs = op.Heights;
-                    hs.ClearanceRef = IdxToRef(EdCyc("h.cr", 0), 5, 0, 2);
+                    hs.ClearanceRef = IdxToRef(EdCyc("h.cr", 0), OpHeights.RefRetract, OpHeights.RefStockTop, OpHeights.RefModelTop);
                     hs.ClearanceOff = EdNum("h.co", hs.ClearanceOff);
-                    hs.RetractRef = IdxToRef(EdCyc("h.rr", 0), 0, 2);
+                    hs.RetractRef = IdxToRef(EdCyc("h.rr", 0), OpHeights.RefStockTop, OpHeights.RefModelTop);
                     hs.RetractOff = EdNum("h.ro", hs.RetractOff);
-                    hs.FeedRef = IdxToRef(EdCyc("h.fr", 0), 6, 5);
+                    hs.FeedRef = IdxToRef(EdCyc("h.fr", 0), OpHeights.RefTopHeight, OpHeights.RefRetract);
                     hs.FeedOff = EdNum("h.fo", hs.FeedOff);
-                    hs.TopRef = IdxToRef(EdCyc("h.tr", 0), 0, 2, 4);
+                    hs.TopRef = IdxToRef(EdCyc("h.tr", 0), OpHeights.RefStockTop, OpHeights.RefModelTop, OpHeights.RefSelected);
                     hs.TopOff = EdNum("h.to", hs.TopOff);
-                    hs.BottomRef = IdxToRef(EdCyc("h.br", 0), 4, 1, 3, 2, 0);
+                    hs.BottomRef = IdxToRef(EdCyc("h.br", 0), OpHeights.RefSelected, OpHeights.RefStockBottom, OpHeights.RefModelBottom, OpHeights.RefModelTop, OpHeights.RefStockTop);
                     hs.BottomOff = EdNum("h.bo", hs.BottomOff);
                     break;
                 case 3:   // passes

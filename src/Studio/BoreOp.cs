@@ -15,7 +15,7 @@ namespace TorveFen.Studio
         public bool FinishBottom = true;
         public bool Climb = true;
 
-        public BoreOp() { Name = "Bore"; Heights.TopRef = 2; Heights.BottomRef = 4; }
+        public BoreOp() { Name = "Bore"; Heights.TopRef = OpHeights.RefModelTop; Heights.BottomRef = OpHeights.RefSelected; }
 
         public override string KindName { get { return "BORE"; } }
 

@@ -24,7 +24,7 @@ namespace TorveFen.Studio
             Name = "2D Chamfer";
             Tool.TipAngleDeg = 90;
             Tool.DiameterMm  = 6;
-            Heights.TopRef   = 4;
+            Heights.TopRef   = OpHeights.RefSelected;
             Linking.LeadIn   = true;
             Linking.LeadInRadiusMm = 1;
         }

@@ -18,7 +18,7 @@ namespace TorveFen.Studio
 
         public readonly OpPasses Passes = new OpPasses();
 
-        public CircularOp() { Name = "Circular"; Heights.TopRef = 2; Heights.BottomRef = 4; }
+        public CircularOp() { Name = "Circular"; Heights.TopRef = OpHeights.RefModelTop; Heights.BottomRef = OpHeights.RefSelected; }
 
         public override string KindName { get { return "CIRCULAR"; } }
 

@@ -12,7 +12,7 @@ namespace TorveFen.Studio
         public bool FullRetract;
         public double DwellSec;
 
-        public DrillOp() { Name = "Drill"; Heights.TopRef = 2; Heights.BottomRef = 4; }
+        public DrillOp() { Name = "Drill"; Heights.TopRef = OpHeights.RefModelTop; Heights.BottomRef = OpHeights.RefSelected; }
 
         public override string KindName { get { return "DRILL"; } }
 

@@ -18,7 +18,7 @@ namespace TorveFen.Studio
         /// <summary>Zigzag (both ways) vs climb-only retract-and-plunge return.</summary>
         public bool BothWays = true;
 
-        public FaceOp() { Name = "Face"; Heights.BottomRef = 2; Heights.BottomOff = 0.0; }
+        public FaceOp() { Name = "Face"; Heights.BottomRef = OpHeights.RefModelTop; Heights.BottomOff = 0.0; }
 
         public override string KindName { get { return "FACE"; } }
         public override string Summary(OpContext ctx)

@@ -325,7 +325,7 @@ namespace TorveFen.Studio
             QuickParts.Pt start = lap.LeadIn != null ? lap.LeadIn.LinStart : ring[0];
             // Linking.Entry: 0 plunge, 1 ramp, 2 spiral. A finishing lap always takes 0, whatever
             // the setting.
-            int entry = finishing ? 0 : Linking.Entry;       // force a plunge on finishing passes
+            int entry = finishing ? OpLinking.EntryPlunge : Linking.Entry;       // force a plunge on finishing passes
             bool first = plan.Moves.Count == 0;
             // midLeg means the tool already sits over this lap's start point, so no approach move
             // is needed.
@@ -370,7 +370,7 @@ namespace TorveFen.Studio
             if (lap.LeadIn != null)
             {
                 LapGeom.Lead lead = lap.LeadIn;
-                if (entry == 1)      // ramp: descend across the lead tangent + the lead arc
+                if (entry == OpLinking.EntryRamp)      // ramp: descend across the lead tangent + the lead arc
                 {
                     if (!stayDown) plan.LineTo(start.X, start.Y, zUp, MoveKind.Plunge, Tool.PlungeMmMin);
                     double arcLenTot = lead.ExtMm + lead.ArcLenMm;
@@ -394,14 +394,14 @@ namespace TorveFen.Studio
                 }
                 EmitRingLaps(plan, lap, zPass, zones, tabTop, zBottom, 0.0, lap.Feed);  // full lap on the ring
             }
-            else if (entry == 1)
+            else if (entry == OpLinking.EntryRamp)
             {
                 EmitRampedLap(plan, lap, zUp, zPass, zones, tabTop, zBottom, stayDown, hr);
                 // After a ramped lap the tool always retracts, whatever KeepToolDown says.
                 plan.RapidTo(plan.CurX, plan.CurY, hr.Retract);
                 return; // ramp laps already close on their own start point
             }
-            else if (entry == 2)
+            else if (entry == OpLinking.EntrySpiral)
             {
                 if (!stayDown) plan.LineTo(ring[0].X, ring[0].Y, zUp, MoveKind.Plunge, Tool.PlungeMmMin);
                 EmitSpiralDescent(plan, lap, plan.CurZ, zPass);

@@ -21,7 +21,7 @@ namespace TorveFen.Studio
         /// <summary>Ring-to-ring spacing as a fraction of the tool diameter.</summary>
         public double StepoverFrac = 0.45;
 
-        public PocketOp() { Name = "2D Pocket"; Heights.BottomRef = 2; Heights.BottomOff = -5.0; }
+        public PocketOp() { Name = "2D Pocket"; Heights.BottomRef = OpHeights.RefModelTop; Heights.BottomOff = -5.0; }
 
         public override string KindName { get { return "POCKET"; } }
         public override string Summary(OpContext ctx)

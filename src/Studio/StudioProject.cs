@@ -230,7 +230,7 @@ namespace TorveFen.Studio
                 // A tool change is emitted only between ops (never before the first), only when
                 // the slot differs, and not when both slots are unset (negative); ToolChangeMode 2
                 // suppresses it entirely.
-                bool toolChange = i > 0 && op.Tool.Slot != prevSlot && (op.Tool.Slot >= 0 || prevSlot >= 0) && s.ToolChangeMode != 2;
+                bool toolChange = i > 0 && op.Tool.Slot != prevSlot && (op.Tool.Slot >= 0 || prevSlot >= 0) && s.ToolChangeMode != StudioSetup.ToolChangeNone;
                 if (toolChange)
                 {
                     // The spindle is stopped before the tool change and the Z retract, so the next
@@ -241,7 +241,7 @@ namespace TorveFen.Studio
                     // Mode 1 with a known slot emits an automatic change; any other case,
                     // including mode 1 with no slot, falls back to a program stop for a manual
                     // swap.
-                    if (s.ToolChangeMode == 1 && op.Tool.Slot >= 0) sb.AppendLine("T" + op.Tool.Slot + " M6");
+                    if (s.ToolChangeMode == StudioSetup.ToolChangeTM6 && op.Tool.Slot >= 0) sb.AppendLine("T" + op.Tool.Slot + " M6");
                     else sb.AppendLine("M0");          // stop: operator swaps the tool, then CYCLE START
                 }
                 prevSlot = op.Tool.Slot;

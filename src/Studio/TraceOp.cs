@@ -17,9 +17,9 @@ namespace TorveFen.Studio
         public TraceOp()
         {
             Name = "Trace";
-            Heights.BottomRef = 2;
+            Heights.BottomRef = OpHeights.RefModelTop;
             Heights.BottomOff = -2;
-            Linking.Entry        = 1;  // single pass — a ramp is natural
+            Linking.Entry        = OpLinking.EntryRamp;  // single pass — a ramp is natural
             Linking.LeadIn       = false;
             Linking.LeadOutSame  = true;
         }
@@ -143,7 +143,7 @@ namespace TorveFen.Studio
                         // was already cut; on the first level that is the top.
                         p.LineTo(path[0].X, path[0].Y, Math.Max(prev, cutZ), MoveKind.Plunge, Tool.PlungeMmMin);
 
-                        if (Linking.Entry == 2 || Linking.Entry == 1)
+                        if (Linking.Entry == OpLinking.EntrySpiral || Linking.Entry == OpLinking.EntryRamp)
                         {
                             // ramp down to the level along the path
                             double acc = 0;
