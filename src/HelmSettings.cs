@@ -204,7 +204,7 @@ namespace TorveFen
         /// <summary>
         /// Covers X, Y and Z only. For example, 16176.752 / 25.4 = 636.88 counts per mm.
         /// </summary>
-        public double[] CountsPerMm { get { return new double[] { CountsPerInch[0] / 25.4, CountsPerInch[1] / 25.4, CountsPerInch[2] / 25.4 }; } }
+        public double[] CountsPerMm { get { return new double[] { CountsPerInch[0] / Units.MmPerInch, CountsPerInch[1] / Units.MmPerInch, CountsPerInch[2] / Units.MmPerInch }; } }
 
         /// <summary>
         /// Always returns mm. In inch mode, each inch step is converted, so 0.1 inch becomes 2.54
@@ -214,7 +214,7 @@ namespace TorveFen
         {
             if (!DisplayInch) return StepSizesMm;
             double[] mm = new double[StepSizesInch.Length];
-            for (int i = 0; i < mm.Length; i++) mm[i] = StepSizesInch[i] * 25.4;
+            for (int i = 0; i < mm.Length; i++) mm[i] = StepSizesInch[i] * Units.MmPerInch;
             return mm;
         }
         public double[] StepSizesDisplay() { return DisplayInch ? StepSizesInch : StepSizesMm; }
@@ -323,24 +323,24 @@ namespace TorveFen
                 string n = AxisNames[i];
                 // The ini holds mm-based values while the fields hold inch-based ones. For
                 // example, CountsPerMmX=636.88 becomes 636.88 * 25.4 = 16176.752 counts per inch.
-                if (TryVal(ini, "CountsPerMm" + n, out pv) && pv > 0) s.CountsPerInch[i] = pv * 25.4;
+                if (TryVal(ini, "CountsPerMm" + n, out pv) && pv > 0) s.CountsPerInch[i] = pv * Units.MmPerInch;
                 // Velocities, accelerations and jog speeds are divided by 25.4 going in. For
                 // example, 200 mm/s becomes about 7.874 in/s.
-                if (TryVal(ini, "MaxVelMmSec" + n, out pv) && pv > 0) s.MaxVel[i] = pv / 25.4;
-                if (TryVal(ini, "MaxAccelMmSec2" + n, out pv) && pv > 0) s.MaxAccel[i] = pv / 25.4;
-                if (TryVal(ini, "JogSpeedMmSec" + n, out pv) && pv > 0) s.JogSpeed[i] = pv / 25.4;
+                if (TryVal(ini, "MaxVelMmSec" + n, out pv) && pv > 0) s.MaxVel[i] = pv / Units.MmPerInch;
+                if (TryVal(ini, "MaxAccelMmSec2" + n, out pv) && pv > 0) s.MaxAccel[i] = pv / Units.MmPerInch;
+                if (TryVal(ini, "JogSpeedMmSec" + n, out pv) && pv > 0) s.JogSpeed[i] = pv / Units.MmPerInch;
             }
 
             for (int i = 0; i < 3; i++)
             {
                 ParseBool(ini, "Degrees" + AxisNames[3 + i], ref s.DegreesAxis[i]);
-                if (TryVal(ini, "RadiusMm" + AxisNames[3 + i], out pv) && pv > 0) s.RadiusABC[i] = pv / 25.4;
+                if (TryVal(ini, "RadiusMm" + AxisNames[3 + i], out pv) && pv > 0) s.RadiusABC[i] = pv / Units.MmPerInch;
             }
 
             if (TryVal(ini, "BreakAngleDeg", out pv) && pv > 0) s.BreakAngle = pv;
             if (TryVal(ini, "TPLookaheadSec", out pv) && pv > 0) s.TPLookahead = pv;
-            if (TryVal(ini, "CollinearTolMm", out pv) && pv > 0) s.CollinearTol = pv / 25.4;
-            if (TryVal(ini, "CornerTolMm", out pv) && pv > 0) s.CornerTol = pv / 25.4;
+            if (TryVal(ini, "CollinearTolMm", out pv) && pv > 0) s.CollinearTol = pv / Units.MmPerInch;
+            if (TryVal(ini, "CornerTolMm", out pv) && pv > 0) s.CornerTol = pv / Units.MmPerInch;
             if (TryVal(ini, "FacetAngleDeg", out pv) && pv > 0) s.FacetAngle = pv;
             if (TryVal(ini, "SpindleMaxRpm", out pv) && pv > 0) s.SpindleMaxRpm = pv;
             if (TryVal(ini, "MaxRapidFRO", out pv) && pv > 0) s.MaxRapidFRO = pv;
@@ -564,16 +564,16 @@ namespace TorveFen
             for (int i = 0; i < MaxAxes; i++)
             {
                 string n = AxisNames[i];
-                kv["CountsPerMm" + n] = Fmt(CountsPerInch[i] / 25.4, "0.####");
-                kv["MaxVelMmSec" + n] = Fmt(MaxVel[i] * 25.4, "0.###");
-                kv["MaxAccelMmSec2" + n] = Fmt(MaxAccel[i] * 25.4, "0.###");
-                kv["JogSpeedMmSec" + n] = Fmt(JogSpeed[i] * 25.4, "0.###");
+                kv["CountsPerMm" + n] = Fmt(CountsPerInch[i] / Units.MmPerInch, "0.####");
+                kv["MaxVelMmSec" + n] = Fmt(MaxVel[i] * Units.MmPerInch, "0.###");
+                kv["MaxAccelMmSec2" + n] = Fmt(MaxAccel[i] * Units.MmPerInch, "0.###");
+                kv["JogSpeedMmSec" + n] = Fmt(JogSpeed[i] * Units.MmPerInch, "0.###");
             }
             for (int i = 0; i < 3; i++)
             {
                 string ab = AxisNames[3 + i];
                 kv["Degrees" + ab] = DegreesAxis[i] ? "1" : "0";
-                kv["RadiusMm" + ab] = Fmt(RadiusABC[i] * 25.4, "0.###");
+                kv["RadiusMm" + ab] = Fmt(RadiusABC[i] * Units.MmPerInch, "0.###");
             }
             kv["JogSlowPercent"] = Fmt(JogSlowPercent, "0.###");
             kv["JogSpeedMode"] = JogSpeedMode;
@@ -595,8 +595,8 @@ namespace TorveFen
             kv["VisionStockThickness"] = Fmt(VisionStockThickness, "0.##");
             kv["BreakAngleDeg"] = Fmt(BreakAngle, "0.###");
             kv["TPLookaheadSec"] = Fmt(TPLookahead, "0.###");
-            kv["CollinearTolMm"] = Fmt(CollinearTol * 25.4, "0.#####");
-            kv["CornerTolMm"] = Fmt(CornerTol * 25.4, "0.#####");
+            kv["CollinearTolMm"] = Fmt(CollinearTol * Units.MmPerInch, "0.#####");
+            kv["CornerTolMm"] = Fmt(CornerTol * Units.MmPerInch, "0.#####");
             kv["FacetAngleDeg"] = Fmt(FacetAngle, "0.###");
             kv["SpindleMaxRpm"] = Fmt(SpindleMaxRpm, "0");
             kv["MaxRapidFRO"] = Fmt(MaxRapidFRO, "0.###");

@@ -527,12 +527,12 @@ namespace TorveFen
 
                         double x = 0, y = 0, z = 0, a = 0, b = 0, c = 0;
                         _gi.ReadCurInterpreterPosition(ref x, ref y, ref z, ref a, ref b, ref c);
-                        double toMm = 25.4;
+                        double toMm = Units.MmPerInch;
                         try
                         {
                             KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
                             bool metric = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM;
-                            toMm = metric ? 1.0 : 25.4;
+                            toMm = metric ? 1.0 : Units.MmPerInch;
                             snap.MetricMode = metric;
                             snap.AbsMode = sp.DistanceMode == DISTANCE_MODE.MODE_ABSOLUTE;
                             int fixture = sp.OriginIndex;
@@ -671,7 +671,7 @@ namespace TorveFen
                             double boardVal;
                             if (r == null || !double.TryParse(r.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out boardVal))
                                 break;
-                            double expected = Cfg.SoftLimitMaxMm[i] * (Cfg.CountsPerInch[i] / 25.4);
+                            double expected = Cfg.SoftLimitMaxMm[i] * (Cfg.CountsPerInch[i] / Units.MmPerInch);
                             if (!(Math.Abs(boardVal - expected) > 2.0)) break;
                             StartupLog.Write("soft limits: BOARD LIMITS WIPED behind the host (axis " + HelmSettings.AxisNames[i]
                                 + " reads " + r.Trim() + ", expected " + expected.ToString("F1", CultureInfo.InvariantCulture) + ") — re-pushing");
@@ -720,7 +720,7 @@ namespace TorveFen
                 {
                     _gi.ReadCurInterpreterPosition(ref x, ref y, ref z, ref a, ref b, ref c);
                 }
-                double toMm = _interpMetric ? 1.0 : 25.4;
+                double toMm = _interpMetric ? 1.0 : Units.MmPerInch;
                 MachineSnapshot snap = last.Clone();
                 double[] work = new double[] { x * toMm, y * toMm, z * toMm, a * toMm, b * toMm, c * toMm };
                 for (int i = 0; i < 6; i++)
@@ -797,7 +797,7 @@ namespace TorveFen
         private double ZFloorCrossMmS()
         {
             double pct = Math.Max(1.0, Math.Min(100.0, Cfg.ZFloorCrossPercent));
-            return Math.Max(1.5, Cfg.JogSpeed[2] * 25.4 * pct / 100.0);
+            return Math.Max(1.5, Cfg.JogSpeed[2] * Units.MmPerInch * pct / 100.0);
         }
 
         private double ClampJogTowardLimit(int axis, double inchPerSec, JogSource source)
@@ -854,8 +854,8 @@ namespace TorveFen
                 crossing = _zFloorGate.Crossing;
             }
 
-            double decel = 0.85 * Cfg.MaxAccel[axis] * 25.4;
-            double vMm = LimitJogVel(inchPerSec * 25.4, machMm, minMm, maxMm, decel, 0.15);
+            double decel = 0.85 * Cfg.MaxAccel[axis] * Units.MmPerInch;
+            double vMm = LimitJogVel(inchPerSec * Units.MmPerInch, machMm, minMm, maxMm, decel, 0.15);
             if (axis == 2 && crossing)
             {
                 double cap = ZFloorCrossMmS();
@@ -863,7 +863,7 @@ namespace TorveFen
             }
             if (axis == 2 && floorOn && !crossing && inchPerSec < 0)
                 _zFloorGate.LatchBlocked(source, vMm == 0 && machMm - floorMach <= 0.6);
-            return vMm / 25.4;
+            return vMm / Units.MmPerInch;
         }
 
         public static double LimitJogVel(double vMmSec, double posMm, double minMm, double maxMm, double decelMmSec2, double lagSec)
@@ -1193,7 +1193,7 @@ namespace TorveFen
             if (IsExecuting) return;
             if (axis < 0 || axis >= 6 || Cfg.AxisChannel[axis] < 0) return;
             int ch = Cfg.AxisChannel[axis];
-            double deltaCounts = distMm / 25.4 * Cfg.CountsPerInch[axis] * dir;
+            double deltaCounts = distMm / Units.MmPerInch * Cfg.CountsPerInch[axis] * dir;
             double velCounts = Cfg.JogSpeed[axis] * Cfg.CountsPerInch[axis];
             double? target = _stepChain.Next(axis, deltaCounts, Environment.TickCount, delegate()
             {
@@ -1210,7 +1210,7 @@ namespace TorveFen
                 if (axis <= 2)
                 {
                     bool armed = ((_softArmedMask >> axis) & 1) != 0;
-                    double cpmm = Cfg.CountsPerInch[axis] / 25.4;
+                    double cpmm = Cfg.CountsPerInch[axis] / Units.MmPerInch;
                     double lo = armed ? Cfg.SoftLimitMinMm[axis] * cpmm : double.MinValue;
                     double hi = armed ? Cfg.SoftLimitMaxMm[axis] * cpmm : double.MaxValue;
                     if (axis == 2 && Cfg.ZFloorEnabled)
@@ -1673,7 +1673,7 @@ namespace TorveFen
             for (int i = 0; i < n; i++)
             {
                 int ax = axes[i];
-                double cpmm = Cfg.CountsPerInch[ax] / 25.4;
+                double cpmm = Cfg.CountsPerInch[ax] / Units.MmPerInch;
                 mch[i] = Cfg.AxisChannel[ax];
                 sch[i] = Cfg.HomeSlaveCh[ax];
                 bit[i] = Cfg.HomeBit[ax];
@@ -2137,7 +2137,7 @@ namespace TorveFen
             try
             {
                 KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                 int fixture = sp.OriginIndex;
                 if (fixture < 1)
                 {
@@ -2508,7 +2508,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                     plan.StartXmm = sp.X_AxisPosition * toMm;
                     plan.StartYmm = sp.Y_AxisPosition * toMm;
                     plan.StartZmm = sp.Z_AxisPosition * toMm;
@@ -2665,7 +2665,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                     double safeZ = plan.SafeZMachineMm / toMm - sp.Z_OriginOffset - sp.Z_AxisOffset - sp.ToolLengthOffset;
                     _gi.ResumeSafeRelAbs = 1;
                     _gi.ResumeSafeZ = safeZ;
@@ -2992,7 +2992,7 @@ namespace TorveFen
             if (tg != null) return tg;
 
             int ch = Cfg.AxisChannel[axis];
-            double cpmm = Cfg.CountsPerInch[axis] / 25.4;
+            double cpmm = Cfg.CountsPerInch[axis] / Units.MmPerInch;
             double targetCounts = machineTargetMm * cpmm;
             double velCounts = Math.Max(1.0, velMmSec * cpmm);
             int enabled = -1;
@@ -3054,7 +3054,7 @@ namespace TorveFen
             if (tg != null) return tg;
 
             int ch = Cfg.AxisChannel[2];
-            double cpmm = Cfg.CountsPerInch[2] / 25.4;
+            double cpmm = Cfg.CountsPerInch[2] / Units.MmPerInch;
             double feedMmSec = Math.Max(0.05, feedMmMin / 60.0);
             string r = WriteRead("ReadBit" + Cfg.ProbeBit);
             int probeNow;
@@ -3149,7 +3149,7 @@ namespace TorveFen
                         lock (_kmLock)
                         {
                             KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                            double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                            double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                             contactWorkZmm = contactMachineZmm - (sp.Z_OriginOffset + sp.Z_AxisOffset + sp.ToolLengthOffset) * toMm;
                         }
                     }
@@ -3181,7 +3181,7 @@ namespace TorveFen
             try
             {
                 string path = Path.Combine(Cfg.DataDir, "HelmZProbe.c");
-                File.WriteAllText(path, BuildZProbeSource(Cfg.AxisChannel[2], Cfg.CountsPerInch[2] / 25.4,
+                File.WriteAllText(path, BuildZProbeSource(Cfg.AxisChannel[2], Cfg.CountsPerInch[2] / Units.MmPerInch,
                     Cfg.ProbeMaxDistMm, Math.Max(0.05, Cfg.ProbeFeedMmMin / 60.0)));
                 return PreCompileCProgram(path) ?? "";
             }
@@ -3322,7 +3322,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    return sp.FeedRate * (sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4);
+                    return sp.FeedRate * (sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch);
                 }
             }
             catch
@@ -3435,7 +3435,7 @@ namespace TorveFen
                     if (!zero && sp.LengthUnits != CANON_UNITS.CANON_UNITS_MM)
                     {
                         double[] inches = new double[targets.Length];
-                        for (int i = 0; i < targets.Length; i++) inches[i] = targets[i] / 25.4;
+                        for (int i = 0; i < targets.Length; i++) inches[i] = targets[i] / Units.MmPerInch;
                         targets = inches;
                     }
                     double[] pos = new double[] { x, y, z, a, b, c };
@@ -3570,7 +3570,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                     for (int i = 0; i < 6; i++)
                         result[i] = sp.GetParameter(5221 + (fixture - 1) * 20 + i) * toMm;
                 }
@@ -3588,7 +3588,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                     result[0] = sp.X_AxisOffset * toMm;
                     result[1] = sp.Y_AxisOffset * toMm;
                     result[2] = sp.Z_AxisOffset * toMm;
@@ -3619,7 +3619,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                     for (int i = 0; i < 6; i++)
                     {
                         double v = Math.Round((mm != null && i < mm.Length ? mm[i] : 0) / toMm, 4);
@@ -3664,7 +3664,7 @@ namespace TorveFen
                 lock (_kmLock)
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
-                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : 25.4;
+                    double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
                     double[] org = new double[6];
                     for (int i = 0; i < 6; i++)
                     {
@@ -3708,7 +3708,7 @@ namespace TorveFen
             {
                 int ch = Cfg.AxisChannel[i];
                 if (ch < 0) continue;
-                double cpmm = Cfg.CountsPerInch[i] / 25.4;
+                double cpmm = Cfg.CountsPerInch[i] / Units.MmPerInch;
                 bool arm = Cfg.SoftLimitAxisSet(i) && (!Cfg.AxisHomeConfigured(i) || ((homedMask >> i) & 1) != 0);
                 string pos = arm ? (Cfg.SoftLimitMaxMm[i] * cpmm).ToString("F1", CultureInfo.InvariantCulture) : "1e30";
                 string neg = arm ? (Cfg.SoftLimitMinMm[i] * cpmm).ToString("F1", CultureInfo.InvariantCulture) : "-1e30";
@@ -3875,9 +3875,9 @@ namespace TorveFen
             double secs;
             lock (_lock)
             {
-                float dx = (float)((nx - _ox) * 25.4);
-                float dy = (float)((ny - _oy) * 25.4);
-                float dz = (float)((nz - _oz) * 25.4);
+                float dx = (float)((nx - _ox) * Units.MmPerInch);
+                float dy = (float)((ny - _oy) * Units.MmPerInch);
+                float dz = (float)((nz - _oz) * Units.MmPerInch);
                 bool noOffsetsAtStart = Math.Abs(_ox) + Math.Abs(_oy) + Math.Abs(_oz) < 1e-9;
                 if (Math.Abs(dx) + Math.Abs(dy) + Math.Abs(dz) > 0.0005f)
                 {
@@ -4013,8 +4013,8 @@ namespace TorveFen
                         secs = len / feedIps;
                     _planSecs += secs;
                     _segs.Add(new GCode.PathSeg(rapid,
-                        (_lx - _ox) * 25.4, (_ly - _oy) * 25.4, (_lz - _oz) * 25.4,
-                        (x - _ox) * 25.4, (y - _oy) * 25.4, (z - _oz) * 25.4, line, secs));
+                        (_lx - _ox) * Units.MmPerInch, (_ly - _oy) * Units.MmPerInch, (_lz - _oz) * Units.MmPerInch,
+                        (x - _ox) * Units.MmPerInch, (y - _oy) * Units.MmPerInch, (z - _oz) * Units.MmPerInch, line, secs));
                 }
                 _lx = x;
                 _ly = y;

@@ -224,7 +224,7 @@ namespace TorveFen
                 // 1 mm/min = 1/(25.4·60) in/s, which is 1/1524.
                 case "mm/min": return 1.0 / 1524.0;   // 25.4 mm per inch * 60 s
                 case "in/s":   return 1.0;
-                default:       return 1.0 / 25.4;     // mm/s
+                default:       return 1.0 / Units.MmPerInch;     // mm/s
             }
         }
 
@@ -287,7 +287,7 @@ namespace TorveFen
             {
                 double ips = _jogSlider.Value * JogUnitToInPerSec();
                 // Shown in mm/s even when the slider unit is mm/min.
-                if (!Units.Inch) return (ips * 25.4).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " mm/s";
+                if (!Units.Inch) return (ips * Units.MmPerInch).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " mm/s";
                 return ips.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " in/s";
             }
             return ((int)(_jogSlider.Value + 0.5)).ToString() + "%";
@@ -306,7 +306,7 @@ namespace TorveFen
                 // exactly on its limit.
                 if (_jogSlider.Value > capInSliderUnits * 1.001)
                 {
-                    double d = Units.Inch ? _cfg.JogSpeed[a] : _cfg.JogSpeed[a] * 25.4;
+                    double d = Units.Inch ? _cfg.JogSpeed[a] : _cfg.JogSpeed[a] * Units.MmPerInch;
                     caps += (caps.Length > 0 ? " · " : "") + HelmSettings.AxisNames[a] + " " +
                             d.ToString(n, System.Globalization.CultureInfo.InvariantCulture);
                 }

@@ -438,7 +438,7 @@ namespace TorveFen
             try
             {
                 foreach (ToolRow r in ToolTableFile.Load(Path.Combine(_cfg.DataDir, "Tool.tbl")))
-                    if (r.Slot == slot) return r.Diameter * 25.4;
+                    if (r.Slot == slot) return r.Diameter * Units.MmPerInch;
             }
             catch { }
             return 0;
@@ -972,10 +972,10 @@ namespace TorveFen
                 try
                 {
                     Func<bool> abort = () => _liftAbort || _closing;
-                    err = _m.MachineMoveAndWait(2, safeZ, _cfg.JogSpeed[2] * 25.4, abort);
-                    if (err.Length == 0) err = _m.MachineMoveAndWait(0, target[0], _cfg.JogSpeed[0] * 25.4, abort);
-                    if (err.Length == 0) err = _m.MachineMoveAndWait(1, target[1], _cfg.JogSpeed[1] * 25.4, abort);
-                    if (err.Length == 0) err = _m.MachineMoveAndWait(2, target[2], _cfg.JogSpeed[2] * 25.4, abort);
+                    err = _m.MachineMoveAndWait(2, safeZ, _cfg.JogSpeed[2] * Units.MmPerInch, abort);
+                    if (err.Length == 0) err = _m.MachineMoveAndWait(0, target[0], _cfg.JogSpeed[0] * Units.MmPerInch, abort);
+                    if (err.Length == 0) err = _m.MachineMoveAndWait(1, target[1], _cfg.JogSpeed[1] * Units.MmPerInch, abort);
+                    if (err.Length == 0) err = _m.MachineMoveAndWait(2, target[2], _cfg.JogSpeed[2] * Units.MmPerInch, abort);
                 }
                 catch (Exception ex) { err = ex.Message; }
                 finally { _m.ProbeSequenceActive = false; }
@@ -1091,7 +1091,7 @@ namespace TorveFen
                 {
                     foreach (SlrAxisMove mv in plan.Moves)
                     {
-                        double v = Math.Max(1.0, _cfg.JogSpeed[mv.Axis] * 25.4 * _cfg.JogSlowPercent / 100.0);
+                        double v = Math.Max(1.0, _cfg.JogSpeed[mv.Axis] * Units.MmPerInch * _cfg.JogSlowPercent / 100.0);
                         err = _m.MachineMoveAndWait(mv.Axis, mv.TargetMm, v, () => _liftAbort || _closing);
                         if (err.Length > 0) break;
                     }

@@ -204,7 +204,7 @@ namespace TorveFen
             for (int i = 0; i < 3 && i < _cfg.MaxVel.Length; i++)
             {
                 // MaxVel is taken in inches per second: 1 in/s becomes 25.4 * 60 = 1524 mm/min.
-                double mm = _cfg.MaxVel[i] * 25.4 * 60.0;
+                double mm = _cfg.MaxVel[i] * Units.MmPerInch * 60.0;
                 // Rates of 1 mm/min or less count as unknown and are skipped.
                 if (mm > 1.0 && mm < slowest) slowest = mm;
             }
@@ -396,7 +396,7 @@ namespace TorveFen
                 {
                     // Inch values are converted so they compare with machine positions in
                     // millimetres.
-                    if (!_snap.MetricMode) v *= 25.4;          // G20 inch words — compare in machine mm
+                    if (!_snap.MetricMode) v *= Units.MmPerInch;          // G20 inch words — compare in machine mm
                     if (machineCoords)    target[i] = v;
                     else if (incremental) target[i] = os.MachPos[i] + v;   // G91 from the CURRENT MPos
                     else                  target[i] = v + (os.MachPos[i] - os.Pos[i]);

@@ -86,7 +86,7 @@ namespace TorveFen
                         {
                             // The stored length is in inches and converted only for display. For
                             // example, 3.5 in shows as 88.9 mm.
-                            double len = _cfg.DisplayInch ? lenIn : lenIn * 25.4;
+                            double len = _cfg.DisplayInch ? lenIn : lenIn * Units.MmPerInch;
                             HelmDialog.Alert(this, "TORVEFEN — TOOL PROBE",
                                 "T" + slot + " measured",
                                 "LENGTH = " + len.ToString("0.###", CultureInfo.InvariantCulture)

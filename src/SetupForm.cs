@@ -327,7 +327,7 @@ namespace TorveFen
         /// per unit are divided by it: 10 in/s shows as 254 mm/s, and 2000 counts/in shows as 78.74
         /// counts/mm. ValidateMachine applies the inverse.
         /// </summary>
-        double DisplayFactor { get { return _cfg.DisplayInch ? 1.0 : 25.4; } }   // per-inch → per-display-unit
+        double DisplayFactor { get { return _cfg.DisplayInch ? 1.0 : Units.MmPerInch; } }   // per-inch → per-display-unit
 
         void LoadTools()
         {
@@ -621,7 +621,7 @@ namespace TorveFen
         {
             if (u == "mm/min") return 1.0 / 1524.0;
             if (u == "in/s") return 1.0;
-            return 1.0 / 25.4;
+            return 1.0 / Units.MmPerInch;
         }
 
         /// <summary>
@@ -1189,18 +1189,18 @@ namespace TorveFen
         /// Display values are converted to mm for storage: 2 in becomes 50.8 mm. Values already in
         /// mm pass through unchanged.
         /// </summary>
-        static double ToMmU(double disp) { return Units.Inch ? disp * 25.4 : disp; }
+        static double ToMmU(double disp) { return Units.Inch ? disp * Units.MmPerInch : disp; }
 
         TextBox NumLen(Panel page, string baseLabel, double x, double y, double w, double mmVal, Action dirty = null)
         {
             // Stored mm values are shown in the display unit: 25.4 mm shows as 1 in.
-            return NumAt(page, baseLabel + "  " + Units.Label, x, y, w, Fmt(Units.Inch ? mmVal / 25.4 : mmVal), dirty);
+            return NumAt(page, baseLabel + "  " + Units.Label, x, y, w, Fmt(Units.Inch ? mmVal / Units.MmPerInch : mmVal), dirty);
         }
 
         TextBox NumSpeed(Panel page, string baseLabel, double x, double y, double w, double mmSpeed, bool perMin, Action dirty = null)
         {
             string unit = Units.Inch ? (perMin ? "in/min" : "in/s") : (perMin ? "mm/min" : "mm/s");
-            return NumAt(page, baseLabel + "  " + unit, x, y, w, Fmt(Units.Inch ? mmSpeed / 25.4 : mmSpeed), dirty);
+            return NumAt(page, baseLabel + "  " + unit, x, y, w, Fmt(Units.Inch ? mmSpeed / Units.MmPerInch : mmSpeed), dirty);
         }
 
         TextBox HomeNum(Panel page, string label, double y, int val)
@@ -1267,7 +1267,7 @@ namespace TorveFen
             // program are not counted. With no such axis there is no limit.
             double maxMmSec = double.MaxValue;
             for (int i = 0; i < 6; i++)
-                if (enabled[i] && prog[i].Length == 0 && _cfg.MaxVel[i] > 0) maxMmSec = Math.Min(maxMmSec, _cfg.MaxVel[i] * 25.4);
+                if (enabled[i] && prog[i].Length == 0 && _cfg.MaxVel[i] > 0) maxMmSec = Math.Min(maxMmSec, _cfg.MaxVel[i] * Units.MmPerInch);
             if (maxMmSec < double.MaxValue && (fast > maxMmSec || slow > maxMmSec))
             {
                 HErr("FAST/SLOW are in mm per SECOND (not mm/min). The maximum here is " + maxMmSec.ToString("0", CultureInfo.InvariantCulture)
@@ -1324,8 +1324,8 @@ namespace TorveFen
                 double y = 88 + (i % 3) * 36;
                 bool installed = _cfg.AxisChannel[i] >= 0;
                 MakeLabel(page, HelmSettings.AxisNames[i] + (installed ? "" : "  (not installed)"), x, y + 4, 240, 28, 13, installed ? "C8CCD2" : "5A6270");
-                _slMin[i] = NumBox(page, x + 250, y, Fmt(Units.Inch ? _cfg.SoftLimitMinMm[i] / 25.4 : _cfg.SoftLimitMinMm[i]), 118, MarkProbeDirty);
-                _slMax[i] = NumBox(page, x + 384, y, Fmt(Units.Inch ? _cfg.SoftLimitMaxMm[i] / 25.4 : _cfg.SoftLimitMaxMm[i]), 118, MarkProbeDirty);
+                _slMin[i] = NumBox(page, x + 250, y, Fmt(Units.Inch ? _cfg.SoftLimitMinMm[i] / Units.MmPerInch : _cfg.SoftLimitMinMm[i]), 118, MarkProbeDirty);
+                _slMax[i] = NumBox(page, x + 384, y, Fmt(Units.Inch ? _cfg.SoftLimitMaxMm[i] / Units.MmPerInch : _cfg.SoftLimitMaxMm[i]), 118, MarkProbeDirty);
                 // Limits for an uninstalled axis can't be edited and are not checked for MIN ≤
                 // MAX.
                 if (!installed) { _slMin[i].Enabled = false; _slMax[i].Enabled = false; }

@@ -102,7 +102,7 @@ namespace TorveFen
 
                 // Jog speeds are multiplied by 25.4, so they are taken to be per-inch values. The
                 // moves themselves are in machine millimetres.
-                double vx = _cfg.JogSpeed[0] * 25.4, vy = _cfg.JogSpeed[1] * 25.4, vz = _cfg.JogSpeed[2] * 25.4;
+                double vx = _cfg.JogSpeed[0] * Units.MmPerInch, vy = _cfg.JogSpeed[1] * Units.MmPerInch, vz = _cfg.JogSpeed[2] * Units.MmPerInch;
 
                 if (progress != null) progress("T" + tool.Slot + " — Z to safe height…");
                 // Z rises to safe height before any XY move, so the tool doesn't travel sideways
@@ -129,7 +129,7 @@ namespace TorveFen
                 err = _m.ProbeZDownAndWait(_cfg.ProbeMaxDistMm, _cfg.ProbeFeedMmMin, out probeZ, out switchPos, abort);
                 if (err.Length > 0) return err;
                 // length = machine contact height, in inches.
-                newLengthInches = probeZ / 25.4;
+                newLengthInches = probeZ / Units.MmPerInch;
                 StartupLog.Write("tool probe: T" + tool.Slot + " contact machine Z " + probeZ.ToString("F3", ci) + " mm → LENGTH " + newLengthInches.ToString("F4", ci) + " in");
 
                 if (progress != null) progress("T" + tool.Slot + " — retracting…");

@@ -383,7 +383,7 @@ namespace TorveFen.Controls
                 string type = m != null ? m.Type : "flat";
                 string label = "T" + r.Id + " · " + type.ToUpperInvariant()
                     + (m != null && m.IsV && m.VAngleDeg > 0 ? " " + F1(m.VAngleDeg) + "°" : "")
-                    + " · Ø" + F2(r.Diameter * 25.4) + " mm"
+                    + " · Ø" + F2(r.Diameter * Units.MmPerInch) + " mm"
                     + (r.Comment.Length > 0 ? " · " + r.Comment : "");
                 add(label, r.Slot);
             }
@@ -409,10 +409,10 @@ namespace TorveFen.Controls
             string type = m != null ? m.Type : "flat";
             _btnBit.Text = "T" + r.Id + " · " + type.ToUpperInvariant()
                 + (m != null && m.IsV && m.VAngleDeg > 0 ? " " + F1(m.VAngleDeg) + "°" : "")
-                + " · Ø" + F2(r.Diameter * 25.4) + " mm";
+                + " · Ø" + F2(r.Diameter * Units.MmPerInch) + " mm";
             _btnBit.Invalidate();
             // The bit fills in what it knows — always overridable after.
-            _diaBox.Text = F2(r.Diameter * 25.4);
+            _diaBox.Text = F2(r.Diameter * Units.MmPerInch);
             if (m != null && m.IsV && m.VAngleDeg > 0) _vangBox.Text = F1(m.VAngleDeg);
             if (m != null && m.DefaultFeedMmMin > 0) _feedBox.Text = F1(m.DefaultFeedMmMin);
             if (m != null && m.DefaultDocMm > 0) _stepBox.Text = F2(m.DefaultDocMm);

@@ -318,7 +318,7 @@ namespace TorveFen.Controls
 
         private static string ToolText(ToolRow r)
         {
-            return "T" + r.Id + " · Ø" + F2(r.Diameter * 25.4) + " mm" + (r.Comment.Length > 0 ? " · " + r.Comment : "");
+            return "T" + r.Id + " · Ø" + F2(r.Diameter * Units.MmPerInch) + " mm" + (r.Comment.Length > 0 ? " · " + r.Comment : "");
         }
 
         private void ApplyTool(int slot)
@@ -375,7 +375,7 @@ namespace TorveFen.Controls
             if (t <= 0.01) { res.Error = "Stock thickness must be positive."; return res; }
             ToolRow tool = _tool;
             if (tool == null) { res.Error = "Pick a tool from the tool table (SETTINGS → TOOL TABLE)."; return res; }
-            double dia = Math.Round(tool.Diameter * 25.4, 3);
+            double dia = Math.Round(tool.Diameter * Units.MmPerInch, 3);
             if (dia <= 0.01) { res.Error = "T" + tool.Id + " has no diameter in the tool table."; return res; }
             double w, h;
             StockSize(dia, out w, out h);
@@ -452,7 +452,7 @@ namespace TorveFen.Controls
                 return;
             }
             double w, h;
-            StockSize(_tool != null ? _tool.Diameter * 25.4 : 0, out w, out h);
+            StockSize(_tool != null ? _tool.Diameter * Units.MmPerInch : 0, out w, out h);
             string name = SafeName(_part.Name);
             string fileName = "parts-" + name + ".nc";
             int fxSlot = Math.Max(1, _activeFixture());
@@ -520,7 +520,7 @@ namespace TorveFen.Controls
             if (_part != null)
             {
                 double w, h;
-                StockSize(_tool != null ? _tool.Diameter * 25.4 : 0, out w, out h);
+                StockSize(_tool != null ? _tool.Diameter * Units.MmPerInch : 0, out w, out h);
                 double t = Math.Max(0, StockT);
                 var stock = new ToolpathControl.BodySolid { Z0 = 0, Z1 = t, Selected = false, Tag = "stock" };
                 stock.Rings.Add(new List<QuickParts.Pt>

@@ -902,7 +902,7 @@ namespace TorveFen.Controls
                 op.Tool.Slot = _tools[0].Slot;
                 // Inch diameters from the table are converted to mm. For example, 0.125 in gives
                 // 3.175, stored as 3.18.
-                op.Tool.DiameterMm = Math.Round(_tools[0].Diameter * 25.4, 2);
+                op.Tool.DiameterMm = Math.Round(_tools[0].Diameter * Units.MmPerInch, 2);
                 op.Tool.Label = _tools[0].Comment ?? "";
             }
             RebuildTree();
@@ -1530,7 +1530,7 @@ namespace TorveFen.Controls
             for (int i = 0; i < _tools.Count; i++)
             {
                 var t = _tools[i];
-                names.Add("T" + t.Slot + " · Ø" + F2(t.Diameter * 25.4) + (string.IsNullOrEmpty(t.Comment) ? "" : " " + Shorten(t.Comment, 12)));
+                names.Add("T" + t.Slot + " · Ø" + F2(t.Diameter * Units.MmPerInch) + (string.IsNullOrEmpty(t.Comment) ? "" : " " + Shorten(t.Comment, 12)));
                 if (t.Slot == op.Tool.Slot) sel = i + 1;
             }
             Cyc("tool.slot", "TOOL (table)", names.ToArray(), sel);
@@ -1825,7 +1825,7 @@ namespace TorveFen.Controls
                         op.Tool.Slot = t.Slot;
                         // Table diameters are in inches. For example, 0.25 × 25.4 gives 6.35 mm,
                         // rounded to 3 decimals here but to 2 in DoAddOp.
-                        op.Tool.DiameterMm = Math.Round(t.Diameter * 25.4, 3);
+                        op.Tool.DiameterMm = Math.Round(t.Diameter * Units.MmPerInch, 3);
                         op.Tool.Label = t.Comment ?? "";
                         Control dc;
                         // _loading is raised while the diameter box is rewritten so that its

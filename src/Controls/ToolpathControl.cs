@@ -1252,7 +1252,7 @@ namespace TorveFen.Controls
             {
                 // scale bar: a 1-2-5 length (in the display unit) near 80 px
                 bool inch = _unitsLabel.StartsWith("in", StringComparison.OrdinalIgnoreCase);
-                double unitMm = inch ? 25.4 : 1.0;
+                double unitMm = inch ? Units.MmPerInch : 1.0;
                 double len = NiceStep(80 * _ux / _scale / unitMm);
                 float px = (float)(len * unitMm * _scale);
                 if (px > 4 && px < Width / 2f)

@@ -131,7 +131,7 @@ namespace TorveFen.Controls
             // Values within 1e-9 of zero print as a dash. Otherwise 0.5 inch gives "12.7 mm" and
             // 0.25 inch gives "6.35 mm".
             if (Math.Abs(inches) < 1e-9) return "—";
-            return (inches * 25.4).ToString("0.###", CultureInfo.InvariantCulture) + " mm";
+            return (inches * Units.MmPerInch).ToString("0.###", CultureInfo.InvariantCulture) + " mm";
         }
 
         // -- List -------------------------------------------------------------

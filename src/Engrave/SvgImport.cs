@@ -34,7 +34,7 @@ namespace TorveFen.Engrave
         private const double FlattenTolMm = 0.01;
 
         /// <summary>SVG user units (CSS px) per mm: 96 px to the inch.</summary>
-        private const double PxPerMm = 96.0 / 25.4;
+        private const double PxPerMm = 96.0 / Units.MmPerInch;
 
         /// <summary>A 2-D affine map in the SVG matrix convention: x' = a·x + c·y + e,
         /// y' = b·x + d·y + f.</summary>
@@ -151,9 +151,9 @@ namespace TorveFen.Engrave
             {
                 case SvgUnitType.Millimeter: return u.Value;
                 case SvgUnitType.Centimeter: return u.Value * 10.0;
-                case SvgUnitType.Inch: return u.Value * 25.4;
-                case SvgUnitType.Point: return u.Value * 25.4 / 72.0;
-                case SvgUnitType.Pica: return u.Value * 25.4 / 6.0;
+                case SvgUnitType.Inch: return u.Value * Units.MmPerInch;
+                case SvgUnitType.Point: return u.Value * Units.MmPerInch / 72.0;
+                case SvgUnitType.Pica: return u.Value * Units.MmPerInch / 6.0;
                 case SvgUnitType.Pixel:
                 case SvgUnitType.User:
                 case SvgUnitType.None: return u.Value / PxPerMm;

@@ -101,7 +101,7 @@ namespace TorveFen.GCode
                     case 170: st.Plane = 17; break;
                     case 180: st.Plane = 18; break;
                     case 190: st.Plane = 19; break;
-                    case 200: st.Unit = 25.4; break;
+                    case 200: st.Unit = Units.MmPerInch; break;
                     case 210: st.Unit = 1.0; break;
                     case 900: st.Incremental = false; break;
                     case 910: st.Incremental = true; break;

@@ -148,7 +148,7 @@ namespace TorveFen.GCode
             {
                 switch (insUnits)
                 {
-                    case 1: return 25.4;        // inches
+                    case 1: return Units.MmPerInch;        // inches
                     case 2: return 304.8;       // feet
                     case 5: return 10.0;        // centimetres
                     case 6: return 1000.0;      // metres

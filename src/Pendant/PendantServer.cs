@@ -392,7 +392,7 @@ namespace TorveFen.Pendant
         /// <summary>jog_speed in mm/s for this axis (falls back to a sane default).</summary>
         private double JogMaxMmS(int axis)
         {
-            try { if (_cfg != null) return _cfg.JogSpeed[axis] * 25.4; }
+            try { if (_cfg != null) return _cfg.JogSpeed[axis] * Units.MmPerInch; }
             catch { }
             return 10.0;
         }
@@ -501,7 +501,7 @@ namespace TorveFen.Pendant
                     {
                         // v in -1..1 × this axis' jog speed in mm/s, handed over in inches/s.
                         double maxMmS = JogMaxMmS(axis);
-                        try { _m.SetAxisJog(axis, Math.Max(-1, Math.Min(1, v)) * maxMmS / 25.4, JogSource.Pendant); } catch { }
+                        try { _m.SetAxisJog(axis, Math.Max(-1, Math.Min(1, v)) * maxMmS / Units.MmPerInch, JogSource.Pendant); } catch { }
                     }
                     return 200;
                 }

@@ -122,7 +122,7 @@ namespace TorveFen.Tests
             Simulation.ProbeContactZmm = -6;
             double len;
             Assert.Equal("", seq.Run(new ToolRow { Slot = 2 }, null, null, out len));
-            Assert.Equal(-6, len * 25.4, 3);
+            Assert.Equal(-6, len * Units.MmPerInch, 3);
             Assert.Equal(new[] { "in T2", "out T2" }, hand.Log);
             Assert.False(_m.ProbeSequenceActive);
             MachineSnapshot s = _m.Poll();
