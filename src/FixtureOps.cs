@@ -19,9 +19,9 @@ namespace TorveFen
             {
                 // A null row is treated as all zeros; every output row has exactly 6 axes, padding
                 // or cutting as needed.
-                double[] row = origins[i] ?? new double[6];
-                double[] v = new double[6];
-                for (int a = 0; a < 6; a++)
+                double[] row = origins[i] ?? new double[HelmSettings.MaxAxes];
+                double[] v = new double[HelmSettings.MaxAxes];
+                for (int a = 0; a < HelmSettings.MaxAxes; a++)
                     v[a] = Math.Round((a < row.Length ? row[a] : 0.0) + (deltaMm != null && a < deltaMm.Length ? deltaMm[a] : 0.0), 4);
                 o[i] = v;
             }

@@ -134,8 +134,8 @@ namespace TorveFen
                 { int t; if (int.TryParse(tok.Trim(), out t) && t >= 1 && t <= 7 && !ex.Contains(t)) ex.Add(t); }
             return ex;
         }
-        public double[] SoftLimitMinMm = new double[6];
-        public double[] SoftLimitMaxMm = new double[6];
+        public double[] SoftLimitMinMm = new double[MaxAxes];
+        public double[] SoftLimitMaxMm = new double[MaxAxes];
         /// <summary>
         /// An axis has limits only when it has a channel assigned and its max is strictly greater
         /// than its min. For example, min 0 and max 0 means unset.

@@ -29,7 +29,7 @@ namespace TorveFen
         private int _pathRev;
         private bool _spindleWasOn;
         private volatile bool _spindleCcw;
-        private double[] _lastJogSent = new double[6];                 // counts/sec
+        private double[] _lastJogSent = new double[HelmSettings.MaxAxes];                 // counts/sec
         private volatile bool _initInFlight;
         private volatile bool _axisDefsPending;
         private volatile bool _axisDefsApplying;
@@ -142,14 +142,14 @@ namespace TorveFen
         // ---- jogging / positions ----
         private volatile bool _interpMetricFlag = true;
         private readonly object _jogLock = new object();
-        private readonly double[] _desiredJog = new double[6];
+        private readonly double[] _desiredJog = new double[HelmSettings.MaxAxes];
         private readonly object _machMmLock = new object();
-        private readonly double[] _lastMachMm = new double[6];
-        private readonly double[] _lastWorkMm = new double[6];
+        private readonly double[] _lastMachMm = new double[HelmSettings.MaxAxes];
+        private readonly double[] _lastWorkMm = new double[HelmSettings.MaxAxes];
         private int _lastMachMmTick = int.MinValue;
         private readonly ZFloorCrossGate _zFloorGate = new ZFloorCrossGate();
         private int _jogRefreshTick = Environment.TickCount;
-        private readonly StepChain _stepChain = new StepChain(6);
+        private readonly StepChain _stepChain = new StepChain(HelmSettings.MaxAxes);
 
         private static readonly bool HomeDiagLog =
             Environment.GetEnvironmentVariable("TORVEFEN_HOMEDIAG") == "1";
@@ -470,10 +470,10 @@ namespace TorveFen
                         finally { try { _km.ReleaseToken(); } catch { } }
                         snap.Connected = true;
 
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                             snap.En[i] = Cfg.AxisChannel[i] >= 0 && st.GetAxisEnabled(Cfg.AxisChannel[i]) != 0;
                         int enMask = 0;
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                             if (snap.En[i]) enMask |= 1 << i;
                         _lastEnMask = enMask;
 
@@ -486,7 +486,7 @@ namespace TorveFen
                                 {
                                     _axisFaultPolls = 0;
                                     string names = "";
-                                    for (int i = 0; i < 6; i++)
+                                    for (int i = 0; i < HelmSettings.MaxAxes; i++)
                                         if (((dropped >> i) & 1) != 0)
                                             names = names + (names.Length > 0 ? "+" : "") + HelmSettings.AxisNames[i];
                                     ForceCompleteRun(names + " axis drive dropped mid-run (servo fault or disabled) — run stopped.", -2);
@@ -553,7 +553,7 @@ namespace TorveFen
                         }
                         catch
                         {
-                            for (int i = 0; i < 6; i++) snap.MachPos[i] = snap.Pos[i];
+                            for (int i = 0; i < HelmSettings.MaxAxes; i++) snap.MachPos[i] = snap.Pos[i];
                         }
                         snap.Pos[0] = x * toMm;
                         snap.Pos[1] = y * toMm;
@@ -577,7 +577,7 @@ namespace TorveFen
 
                         lock (_machMmLock)
                         {
-                            for (int i = 0; i < 6; i++)
+                            for (int i = 0; i < HelmSettings.MaxAxes; i++)
                             {
                                 _lastMachMm[i] = snap.MachPos[i];
                                 _lastWorkMm[i] = snap.Pos[i];
@@ -649,7 +649,7 @@ namespace TorveFen
                 {
                     homedMask = _sessionHomedMask;
                 }
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < HelmSettings.MaxAxes; i++)
                     snap.Homed[i] = ((homedMask >> i) & 1) != 0;
 
                 if (!_axisDefsPending && !_homingActive)
@@ -664,7 +664,7 @@ namespace TorveFen
                     if (_softArmedMask != 0 && ActiveRun == RunKind.None && !_homingActive
                         && Environment.TickCount - _liftFenceTick >= 20000)
                     {
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                         {
                             if (((_softArmedMask >> i) & 1) == 0) continue;
                             string r = WriteRead("SoftLimitPos" + Cfg.AxisChannel[i]);
@@ -684,7 +684,7 @@ namespace TorveFen
 
                 bool anySet = false;
                 bool allArmed = true;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 {
                     if (Cfg.SoftLimitAxisSet(i))
                     {
@@ -723,7 +723,7 @@ namespace TorveFen
                 double toMm = _interpMetric ? 1.0 : Units.MmPerInch;
                 MachineSnapshot snap = last.Clone();
                 double[] work = new double[] { x * toMm, y * toMm, z * toMm, a * toMm, b * toMm, c * toMm };
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 {
                     double offset = last.MachPos[i] - last.Pos[i];
                     snap.Pos[i] = work[i];
@@ -731,7 +731,7 @@ namespace TorveFen
                 }
                 lock (_machMmLock)
                 {
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < HelmSettings.MaxAxes; i++)
                     {
                         _lastMachMm[i] = snap.MachPos[i];
                         _lastWorkMm[i] = snap.Pos[i];
@@ -779,7 +779,7 @@ namespace TorveFen
 
         public void SetAxisJog(int axis, double inchPerSec, JogSource source)
         {
-            if (axis < 0 || axis >= 6 || Cfg.AxisChannel[axis] < 0) return;
+            if (axis < 0 || axis >= HelmSettings.MaxAxes || Cfg.AxisChannel[axis] < 0) return;
             if (inchPerSec != 0) _stepChain.Invalidate(axis);
             inchPerSec = ClampJogTowardLimit(axis, inchPerSec, source);
             double counts = inchPerSec * Cfg.CountsPerInch[axis];
@@ -894,7 +894,7 @@ namespace TorveFen
             {
                 Array.Clear(_desiredJog, 0, _desiredJog.Length);
             }
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 if (Cfg.AxisChannel[i] >= 0) SendJog(i, 0);
             }
@@ -949,7 +949,7 @@ namespace TorveFen
                         int now = Environment.TickCount;
                         sinceAssert = now - _jogAssertTick;
                         bool refreshed = false;
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                         {
                             if (_desiredJog[i] != 0 || _lastJogSent[i] != 0) jogging = true;
                             if (Cfg.AxisChannel[i] < 0) continue;
@@ -1175,7 +1175,7 @@ namespace TorveFen
             b.AppendLine("        else if (hb != prev) { prev = hb; tlast = Time_sec(); }");
             b.AppendLine("        else if (Time_sec() - tlast > " + BoardWatchdogTimeoutSec.ToString("F2", CultureInfo.InvariantCulture) + ")");
             b.AppendLine("        {");
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 if (Cfg.AxisChannel[i] >= 0)
                     b.AppendLine("            Jog(" + Cfg.AxisChannel[i] + ", 0);");
@@ -1191,7 +1191,7 @@ namespace TorveFen
         public void StepMove(int axis, int dir, double distMm)
         {
             if (IsExecuting) return;
-            if (axis < 0 || axis >= 6 || Cfg.AxisChannel[axis] < 0) return;
+            if (axis < 0 || axis >= HelmSettings.MaxAxes || Cfg.AxisChannel[axis] < 0) return;
             int ch = Cfg.AxisChannel[axis];
             double deltaCounts = distMm / Units.MmPerInch * Cfg.CountsPerInch[axis] * dir;
             double velCounts = Cfg.JogSpeed[axis] * Cfg.CountsPerInch[axis];
@@ -1340,7 +1340,7 @@ namespace TorveFen
                     error = RunHomingProgram(Cfg.HomeAllProgram);
                     if (error.Length == 0)
                     {
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                         {
                             if (Cfg.AxisChannel[i] >= 0) homedThis |= (1 << i);
                         }
@@ -1388,7 +1388,7 @@ namespace TorveFen
                     try
                     {
                         Thread.Sleep(150);
-                        if (!SetWorkOffsets(homedThis, new double[6], true))
+                        if (!SetWorkOffsets(homedThis, new double[HelmSettings.MaxAxes], true))
                             StartupLog.Write("home zero-offset failed: " + LastError);
                     }
                     catch (Exception ex) { StartupLog.Write("home zero-offset failed: " + Describe(ex)); }
@@ -1949,7 +1949,7 @@ namespace TorveFen
         public List<int> ProbeAxes()
         {
             List<int> axes = new List<int>();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 if (Cfg.AxisChannel[i] >= 0 && Cfg.HomeBit[i] >= 0) axes.Add(i);
             }
@@ -2622,7 +2622,7 @@ namespace TorveFen
                         try
                         {
                             KM_MainStatus s = _km.GetStatus(false);
-                            for (int i = 0; i < 6 && disabledAxis < 0; i++)
+                            for (int i = 0; i < HelmSettings.MaxAxes && disabledAxis < 0; i++)
                             {
                                 if (Cfg.AxisChannel[i] >= 0 && s.GetAxisEnabled(Cfg.AxisChannel[i]) == 0) disabledAxis = i;
                             }
@@ -2987,7 +2987,7 @@ namespace TorveFen
         public string MachineMoveAndWait(int axis, double machineTargetMm, double velMmSec, Func<bool> abort)
         {
             if (!Ready || _km == null) return "Not connected to the board.";
-            if (axis < 0 || axis >= 6 || Cfg.AxisChannel[axis] < 0) return "Axis not installed.";
+            if (axis < 0 || axis >= HelmSettings.MaxAxes || Cfg.AxisChannel[axis] < 0) return "Axis not installed.";
             string tg = ThreadGate();
             if (tg != null) return tg;
 
@@ -3448,7 +3448,7 @@ namespace TorveFen
                         double[] org = new double[] { sp.X_OriginOffset, sp.Y_OriginOffset, sp.Z_OriginOffset, sp.A_OriginOffset, sp.B_OriginOffset, sp.C_OriginOffset };
                         double[] g92 = new double[] { sp.X_AxisOffset, sp.Y_AxisOffset, sp.Z_AxisOffset, sp.A_AxisOffset, sp.B_AxisOffset, sp.C_AxisOffset };
                         bool absorbed = false;
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                         {
                             if ((mask & (1 << i)) == 0) continue;
                             double target = zero ? 0 : targets[i];
@@ -3471,7 +3471,7 @@ namespace TorveFen
                     else
                     {
                         double[] g92 = new double[] { sp.X_AxisOffset, sp.Y_AxisOffset, sp.Z_AxisOffset, sp.A_AxisOffset, sp.B_AxisOffset, sp.C_AxisOffset };
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < HelmSettings.MaxAxes; i++)
                         {
                             if ((mask & (1 << i)) == 0) continue;
                             double target = zero ? 0 : targets[i];
@@ -3563,7 +3563,7 @@ namespace TorveFen
 
         public double[] GetFixtureOffsetsMm(int fixture)
         {
-            double[] result = new double[6];
+            double[] result = new double[HelmSettings.MaxAxes];
             if (_gi == null || fixture < 1 || fixture > 9) return result;
             try
             {
@@ -3571,7 +3571,7 @@ namespace TorveFen
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
                     double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < HelmSettings.MaxAxes; i++)
                         result[i] = sp.GetParameter(5221 + (fixture - 1) * 20 + i) * toMm;
                 }
             }
@@ -3581,7 +3581,7 @@ namespace TorveFen
 
         public double[] GetAxisOffsetsMm()
         {
-            double[] result = new double[6];
+            double[] result = new double[HelmSettings.MaxAxes];
             if (_gi == null) return result;
             try
             {
@@ -3620,7 +3620,7 @@ namespace TorveFen
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
                     double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < HelmSettings.MaxAxes; i++)
                     {
                         double v = Math.Round((mm != null && i < mm.Length ? mm[i] : 0) / toMm, 4);
                         SetAxisOffset(sp, i, v);
@@ -3665,8 +3665,8 @@ namespace TorveFen
                 {
                     KM_Interpreter.KM_Interpreter_SetupParams sp = _gi.SetupParams;
                     double toMm = sp.LengthUnits == CANON_UNITS.CANON_UNITS_MM ? 1.0 : Units.MmPerInch;
-                    double[] org = new double[6];
-                    for (int i = 0; i < 6; i++)
+                    double[] org = new double[HelmSettings.MaxAxes];
+                    for (int i = 0; i < HelmSettings.MaxAxes; i++)
                     {
                         org[i] = Math.Round((i < offsetsMm.Length ? offsetsMm[i] : 0) / toMm, 4);
                         persist[5221 + (fixture - 1) * 20 + i] = org[i];
@@ -3704,7 +3704,7 @@ namespace TorveFen
             int homedMask = Cfg.HomedVar >= 0 ? _homedVarMask : _sessionHomedMask;
             int armedMask = 0;
             bool allOk = true;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 int ch = Cfg.AxisChannel[i];
                 if (ch < 0) continue;
@@ -3744,7 +3744,7 @@ namespace TorveFen
             lock (_limitGate)
             {
                 _liftFenceTick = Environment.TickCount;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 {
                     int ch = Cfg.AxisChannel[i];
                     if (ch < 0) continue;

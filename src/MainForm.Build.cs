@@ -74,7 +74,7 @@ namespace TorveFen
 
             // Clamped to 3..6 whatever the config says, so every array below has 3 to 6 slots and
             // index 2 (the Z) always exists; a config of 2 still builds three rows, 9 builds six.
-            _axes = Math.Max(3, Math.Min(6, _cfg.ActiveAxes));    // 3 / 4 / 5 / 6 axes
+            _axes = Math.Max(3, Math.Min(HelmSettings.MaxAxes, _cfg.ActiveAxes));    // 3 / 4 / 5 / 6 axes
             _dro = new HelmButton[_axes];
             _droSub = new HelmButton[_axes];
             _axisChip = new HelmButton[_axes];

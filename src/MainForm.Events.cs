@@ -397,7 +397,7 @@ namespace TorveFen
             // Only axes whose G92 magnitude exceeds 0.0005 mm are listed. For example, X 12.5 and
             // Z -0.25 yield "X12.5 Z-0.25" with invariant-culture formatting, so the log never
             // shows decimal commas.
-            for (int a = 0; a < 6; a++)
+            for (int a = 0; a < HelmSettings.MaxAxes; a++)
                 if (Math.Abs(g92[a]) > 0.0005)
                     which += (which.Length > 0 ? " " : "")
                           + HelmSettings.AxisNames[a] + g92[a].ToString("0.###", ci);
@@ -430,7 +430,7 @@ namespace TorveFen
                 }
             // The layer is cleared last. If this fails, all six fixtures already hold the folded
             // values, so all six must be rolled back to avoid double-counting the G92 shift.
-            if (!_m.SetAxisOffsetsMm(new double[6]))
+            if (!_m.SetAxisOffsetsMm(new double[HelmSettings.MaxAxes]))
             {
                 // Layer clear failed after all six fixtures committed: roll the fixtures back
                 // to their pre-fold values so the effective zeros stay unchanged.

@@ -359,7 +359,7 @@ namespace TorveFen
         {
             string names = "";
             foreach (var ax in axes)
-                if (ax >= 0 && ax < 6 && _cfg.AxisChannel[ax] >= 0 && !_snap.En[ax])
+                if (ax >= 0 && ax < HelmSettings.MaxAxes && _cfg.AxisChannel[ax] >= 0 && !_snap.En[ax])
                     names += (names.Length > 0 ? "+" : "") + HelmSettings.AxisNames[ax];
             return names;
         }
@@ -523,7 +523,7 @@ namespace TorveFen
         void RecomputeJog()
         {
             bool blocked = JogBlocked;
-            for (int a = 0; a < 6; a++)
+            for (int a = 0; a < HelmSettings.MaxAxes; a++)
             {
                 double v = _btnVel[a] + _stickVel[a];
                 // Every axis is forced to zero while blocked, including any pad or stick velocity
@@ -703,7 +703,7 @@ namespace TorveFen
 
         void DoSetZero(int mask, bool zero)
         {
-            var targets = new double[6];
+            var targets = new double[HelmSettings.MaxAxes];
             if (!zero)
             {
                 for (int a = 0; a < _axes; a++)
@@ -727,7 +727,7 @@ namespace TorveFen
 
         void DoGoAxes(int mask)
         {
-            var targets = new double[6];
+            var targets = new double[HelmSettings.MaxAxes];
             for (int a = 0; a < _axes; a++)
             {
                 if ((mask & (1 << a)) == 0) continue;

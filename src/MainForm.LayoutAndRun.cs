@@ -1028,7 +1028,7 @@ namespace TorveFen
                     _btnTouchOff.Latched = false;
                     if (err.Length > 0) { AlertRun("Z touch off did not complete", err); return; }
                     // The current position reads the plate plus how far it is above the contact.
-                    var targets = new double[6];
+                    var targets = new double[HelmSettings.MaxAxes];
                     targets[2] = plate + (_latestSnap.MachPos[2] - contactMach);
                     if (!_m.SetWorkOffsets(1 << 2, targets, false)) { AlertRun("Z touch off — offset failed", _m.LastError); return; }
                     StartupLog.Write("touch-off: contact machine Z " + contactMach.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)

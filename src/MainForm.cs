@@ -89,8 +89,8 @@ namespace TorveFen
         private readonly List<JogPadButton> _padButtons = new List<JogPadButton>();
         private readonly List<HelmButton> _userRunButtons = new List<HelmButton>();
         private int _stepIndex = 2;
-        private readonly double[] _lastDroPos = new double[6];
-        private readonly int[] _droMoveHold = new int[6];
+        private readonly double[] _lastDroPos = new double[HelmSettings.MaxAxes];
+        private readonly int[] _droMoveHold = new int[HelmSettings.MaxAxes];
 
         private ToolpathControl _viewer;
         private SegmentedToggle _viewSeg;
@@ -128,7 +128,7 @@ namespace TorveFen
 
         // State
         private MachineSnapshot _snap = new MachineSnapshot();
-        private readonly double[] _btnVel = new double[6], _stickVel = new double[6];
+        private readonly double[] _btnVel = new double[HelmSettings.MaxAxes], _stickVel = new double[HelmSettings.MaxAxes];
         private string _file;
         private DateTime _fileMTime, _pendingReloadMTime;
         private int _currentLine;
@@ -522,7 +522,7 @@ namespace TorveFen
             st.HomingSupported = _m.HomingSupported;
             st.InitAvailable = _cfg.FindMcode(HelmSettings.ActionIndexInit) != null;
             // At most six axes are copied, and never more than the snapshot actually holds.
-            for (int i = 0; i < 6 && i < snap.Pos.Length; i++) {
+            for (int i = 0; i < HelmSettings.MaxAxes && i < snap.Pos.Length; i++) {
                 st.Pos[i] = snap.Pos[i];
                 st.MachPos[i] = snap.MachPos[i];
                 st.Homed[i] = snap.Homed[i];

@@ -405,7 +405,7 @@ namespace TorveFen
         static string CellS(DataGridViewRow r, int i) { return (Convert.ToString(r.Cells[i].Value) ?? "").Trim(); }
 
         // ================= MACHINE page =================
-        readonly TextBox[] _counts = new TextBox[6], _vel = new TextBox[6], _acc = new TextBox[6], _jog = new TextBox[6];
+        readonly TextBox[] _counts = new TextBox[HelmSettings.MaxAxes], _vel = new TextBox[HelmSettings.MaxAxes], _acc = new TextBox[HelmSettings.MaxAxes], _jog = new TextBox[HelmSettings.MaxAxes];
         readonly HelmButton[] _degrees = new HelmButton[3];
         readonly TextBox[] _radius = new TextBox[3];
         TextBox _breakAngle, _lookahead, _collinear, _corner, _facet, _maxRpm, _maxRapidFro, _hwFro;
@@ -415,7 +415,7 @@ namespace TorveFen
             var page = NewPage(1);
             double uf = DisplayFactor;
             Section(page, "AXIS", 0, 0, 200);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 MakeLabel(page, HelmSettings.AxisNames[i], AxisX(i) + 52, 0, 60, 28, 13, "8A919E");
             MachineRow(page, "SCALE  counts/" + Units.Label, 40, _counts, i => _cfg.CountsPerInch[i] / uf, "0.####");
             MachineRow(page, "MAX VELOCITY  " + Units.Label + "/s", 86, _vel, i => _cfg.MaxVel[i] * uf, "0.###");
@@ -447,7 +447,7 @@ namespace TorveFen
         void MachineRow(Panel page, string label, double y, TextBox[] boxes, Func<int, double> get, string fmt)
         {
             MakeLabel(page, label, 0, y + 4, 240, 28, 14, "C8CCD2");
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 boxes[i] = NumBox(page, AxisX(i), y, get(i).ToString(fmt, CultureInfo.InvariantCulture), 124, MarkMachineDirty);
         }
 
@@ -460,11 +460,11 @@ namespace TorveFen
         bool ValidateMachine()
         {
             double uf = DisplayFactor;
-            double[] counts = new double[6], vel = new double[6], acc = new double[6], jog = new double[6], radius = new double[3];
+            double[] counts = new double[HelmSettings.MaxAxes], vel = new double[HelmSettings.MaxAxes], acc = new double[HelmSettings.MaxAxes], jog = new double[HelmSettings.MaxAxes], radius = new double[3];
             double breakAngle, lookahead, collinear, corner, facet, maxRpm, maxRapidFro, hwFro;
             // Every field on the page is parsed before any setting is written, so a bad entry
             // leaves the settings untouched. P1 also rejects zero and negative values.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 if (!DblPos(_counts[i], out counts[i]) || !DblPos(_vel[i], out vel[i]) || !DblPos(_acc[i], out acc[i]) || !DblPos(_jog[i], out jog[i])) { MErr(); return false; }
             for (int i = 0; i < 3; i++)
                 if (!DblPos(_radius[i], out radius[i])) { MErr(); return false; }
@@ -472,7 +472,7 @@ namespace TorveFen
                 || !DblPos(_facet, out facet) || !DblPos(_maxRpm, out maxRpm) || !DblPos(_maxRapidFro, out maxRapidFro) || !DblPos(_hwFro, out hwFro))
             { MErr(); return false; }
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 // Converts back to per-inch storage: 78.74 counts/mm × 25.4 ≈ 2000 counts/in, and
                 // 254 mm/s ÷ 25.4 = 10 in/s.
@@ -642,7 +642,7 @@ namespace TorveFen
         double MaxJogAbs(string u)
         {
             double max = 0.1;
-            for (int i = 0; i < Math.Max(3, Math.Min(6, _cfg.ActiveAxes)); i++) max = Math.Max(max, _cfg.JogSpeed[i]);
+            for (int i = 0; i < Math.Max(3, Math.Min(HelmSettings.MaxAxes, _cfg.ActiveAxes)); i++) max = Math.Max(max, _cfg.JogSpeed[i]);
             return max / JogUnitInPerSec(u);
         }
 
@@ -907,7 +907,7 @@ namespace TorveFen
         }
 
         // ================= WIRING page =================
-        readonly TextBox[] _chan = new TextBox[6];
+        readonly TextBox[] _chan = new TextBox[HelmSettings.MaxAxes];
         TextBox _servo, _bitSpOn, _bitSpDir, _bitVac, _bitDust, _bitAck, _tcThread, _installDir, _gcodeDir;
 
         void BuildWiringPage()
@@ -915,7 +915,7 @@ namespace TorveFen
             var page = NewPage(4);
             // The title gives the channel rules that ValidateWiring enforces.
             Section(page, "AXIS → KFLOP CHANNEL   (0–7, -1 = axis not installed)", 0, 0, 540);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 MakeLabel(page, HelmSettings.AxisNames[i] + " CHANNEL", 0, 40 + i * 42 + 4, 200, 28, 14, "C8CCD2");
                 _chan[i] = NumBox(page, 200, 40 + i * 42, _cfg.AxisChannel[i].ToString(CultureInfo.InvariantCulture), 120, MarkWiringDirty);
@@ -1010,8 +1010,8 @@ namespace TorveFen
 
         bool ValidateWiring()
         {
-            var chan = new int[6];
-            for (int i = 0; i < 6; i++)
+            var chan = new int[HelmSettings.MaxAxes];
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 if (!int.TryParse(_chan[i].Text.Trim(), out chan[i]) || (i < 3 && chan[i] < 0 || chan[i] < -1)) { WErr(); return false; }
             var servo = new List<int>();
             // Empty entries are skipped, so "0,,1," gives 0 and 1. At least one channel must
@@ -1129,7 +1129,7 @@ namespace TorveFen
             _hgrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "CUSTOM PROGRAM  (optional — overrides built-in)", Width = S(288), SortMode = DataGridViewColumnSortMode.NotSortable });
             page.Controls.Add(_hgrid);
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 // The switch-bit cell is left blank when no bit is set (−1). A seek direction ≥ 0
                 // shows as "+".
@@ -1232,12 +1232,12 @@ namespace TorveFen
             // From here on, speeds and distances are in mm and mm/s.
             fast = ToMmU(fast); slow = ToMmU(slow); backoff = ToMmU(backoff); park = ToMmU(park);
 
-            var enabled = new bool[6];
-            var bit = new int[6];
-            var dir = new int[6];
-            var slave = new int[6];
-            var prog = new string[6];
-            for (int i = 0; i < 6; i++)
+            var enabled = new bool[HelmSettings.MaxAxes];
+            var bit = new int[HelmSettings.MaxAxes];
+            var dir = new int[HelmSettings.MaxAxes];
+            var slave = new int[HelmSettings.MaxAxes];
+            var prog = new string[HelmSettings.MaxAxes];
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 var r = _hgrid.Rows[i];
                 // Reads the check box in either its string or its bool form.
@@ -1266,7 +1266,7 @@ namespace TorveFen
             // homing, converted from in/s to mm/s: 4 in/s gives 101.6 mm/s. Axes with a custom
             // program are not counted. With no such axis there is no limit.
             double maxMmSec = double.MaxValue;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
                 if (enabled[i] && prog[i].Length == 0 && _cfg.MaxVel[i] > 0) maxMmSec = Math.Min(maxMmSec, _cfg.MaxVel[i] * Units.MmPerInch);
             if (maxMmSec < double.MaxValue && (fast > maxMmSec || slow > maxMmSec))
             {
@@ -1277,7 +1277,7 @@ namespace TorveFen
             // Speeds equal to each other are allowed.
             if (slow > fast) { HErr("SLOW must not exceed FAST — SLOW is the careful final approach, FAST the long travel."); return false; }
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 _cfg.HomeAxisEnabled[i] = enabled[i];
                 _cfg.HomeBit[i] = bit[i];
@@ -1302,7 +1302,7 @@ namespace TorveFen
         }
 
         // ================= PROBE · LIMITS page =================
-        readonly TextBox[] _slMin = new TextBox[6], _slMax = new TextBox[6];
+        readonly TextBox[] _slMin = new TextBox[HelmSettings.MaxAxes], _slMax = new TextBox[HelmSettings.MaxAxes];
         TextBox _prBit, _prFeed, _prMaxDist, _prRetract, _prPlate, _prSafeZ, _prPlunge, _tpX, _tpY, _tpZ, _zFloorVal, _zFloorPct;
         HelmButton _prActiveLow, _tpSet, _prTravelCheck, _zFloorOn;
 
@@ -1317,7 +1317,7 @@ namespace TorveFen
             MakeLabel(page, "AXIS", 540, 60, 60, 24, 12, "8A919E");
             MakeLabel(page, "MIN " + Units.Label, 750, 60, 100, 24, 12, "8A919E");
             MakeLabel(page, "MAX " + Units.Label, 884, 60, 100, 24, 12, "8A919E");
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 // Axes 0–2 go in the left column and 3–5 in the right, three rows each.
                 double x = i / 3 == 0 ? 0 : 540;
@@ -1365,9 +1365,9 @@ namespace TorveFen
 
         bool ValidateProbeLimits()
         {
-            var min = new double[6];
-            var max = new double[6];
-            for (int i = 0; i < 6; i++)
+            var min = new double[HelmSettings.MaxAxes];
+            var max = new double[HelmSettings.MaxAxes];
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 if (!Dbl(_slMin[i], out min[i]) || !Dbl(_slMax[i], out max[i]))
                 { PErr(HelmSettings.AxisNames[i] + " soft limits must be numbers (machine mm)."); return false; }
@@ -1404,7 +1404,7 @@ namespace TorveFen
             if (!Dbl(_zFloorPct, out floorPct) || floorPct < 1 || floorPct > 100)
             { PErr("BELOW-FLOOR JOG must be a percent of the Z jog speed, 1–100 (e.g. 10)."); return false; }
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HelmSettings.MaxAxes; i++)
             {
                 _cfg.SoftLimitMinMm[i] = min[i];
                 _cfg.SoftLimitMaxMm[i] = max[i];

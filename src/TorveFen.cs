@@ -462,10 +462,10 @@ namespace TorveFen
         /// <summary>
         /// Arrays hold six axes. WorkX, WorkY and WorkZ read indices 0 to 2 of Pos.
         /// </summary>
-        public double[] Pos = new double[6];
-        public double[] MachPos = new double[6];
-        public bool[] En = new bool[6];
-        public bool[] Homed = new bool[6];
+        public double[] Pos = new double[HelmSettings.MaxAxes];
+        public double[] MachPos = new double[HelmSettings.MaxAxes];
+        public bool[] En = new bool[HelmSettings.MaxAxes];
+        public bool[] Homed = new bool[HelmSettings.MaxAxes];
         public int StopImmediateState;
         public int ToolSlot = -1;
         public int SelectedToolSlot = -1;

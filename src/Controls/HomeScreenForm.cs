@@ -185,7 +185,7 @@ namespace TorveFen.Controls
                 bool allOk = true;
                 bool anyConfigured = false;
                 // Capped at 6 axes, the range indexed into Homed and AxisNames.
-                for (int i = 0; i < _cfg.ActiveAxes && i < 6; i++)
+                for (int i = 0; i < _cfg.ActiveAxes && i < HelmSettings.MaxAxes; i++)
                 {
                     if (!_cfg.AxisHomeConfigured(i)) continue;
                     anyConfigured = true;

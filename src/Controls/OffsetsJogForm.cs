@@ -153,7 +153,7 @@ namespace TorveFen.Controls
         private void DoZero(int axis)
         {
             if (_main == null) return;
-            _main.DoSetZeroTargets(1 << axis, new double[6], true);
+            _main.DoSetZeroTargets(1 << axis, new double[HelmSettings.MaxAxes], true);
             RefreshLive();
         }
 
@@ -162,7 +162,7 @@ namespace TorveFen.Controls
         private void DoSet(int axis)
         {
             if (_main == null) return;
-            var t = new double[6];
+            var t = new double[HelmSettings.MaxAxes];
             if (!_main.TryParseTarget(_box[axis].Text, out t[axis])) { System.Media.SystemSounds.Beep.Play(); return; }
             _main.DoSetZeroTargets(1 << axis, t, false);
             RefreshLive();
@@ -173,7 +173,7 @@ namespace TorveFen.Controls
         private void DoGo(int axis)
         {
             if (_main == null) return;
-            var t = new double[6];
+            var t = new double[HelmSettings.MaxAxes];
             if (!_main.TryParseTarget(_box[axis].Text, out t[axis])) { System.Media.SystemSounds.Beep.Play(); return; }
             _main.DoGoTargets(1 << axis, t);
         }

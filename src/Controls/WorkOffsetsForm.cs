@@ -42,7 +42,7 @@ namespace TorveFen.Controls
             _m = m;
             // The axis count is clamped to 3..6, so 2 becomes 3 and 8 becomes 6. Every per-axis
             // loop below relies on this bound, as do the 6-wide offset arrays.
-            _axes = Math.Max(3, Math.Min(6, axes));
+            _axes = Math.Max(3, Math.Min(HelmSettings.MaxAxes, axes));
             _activeGetter = activeFixture;
             _active = activeFixture != null ? activeFixture() : 1;
             _lib = lib;
@@ -186,7 +186,7 @@ namespace TorveFen.Controls
             // If the G92 read throws or returns null, the display assumes a zero layer. A 6-wide
             // array keeps every axis index valid.
             try { _g92 = _m.GetAxisOffsetsMm(); } catch { _g92 = null; }
-            if (_g92 == null) _g92 = new double[6];
+            if (_g92 == null) _g92 = new double[HelmSettings.MaxAxes];
             _shown = new string[6][];
             _grid.Rows.Clear();
             for (int f = 1; f <= 6; f++)
@@ -256,7 +256,7 @@ namespace TorveFen.Controls
             for (int f = 1; f <= 6; f++)
             {
                 // The written arrays are always 6 wide. Axes beyond _axes are sent as 0.
-                off[f - 1] = new double[6];
+                off[f - 1] = new double[HelmSettings.MaxAxes];
                 for (int a = 0; a < _axes; a++)
                 {
                     // An empty cell counts as 0, and a comma is accepted as the decimal separator,
@@ -290,7 +290,7 @@ namespace TorveFen.Controls
         /// write failure (every already-written fixture put back as read). G92 kept.</summary>
         private void DoShiftAll()
         {
-            var d = new double[6];
+            var d = new double[HelmSettings.MaxAxes];
             bool any = false;
             for (int a = 0; a < _axes; a++)
             {
@@ -390,7 +390,7 @@ namespace TorveFen.Controls
             }
             // G92 is cleared only after all six origins are written, so a failure in the fixture
             // loop leaves G92 untouched. Each effective zero (origin + G92) then stays the same.
-            var zero = new double[6];
+            var zero = new double[HelmSettings.MaxAxes];
             if (!_m.SetAxisOffsetsMm(zero))
             {
                 string err = _m.LastError;

@@ -22,10 +22,10 @@ namespace TorveFen.Pendant
         public string State = "OFFLINE";       // RUN/HOLD/ALARM/IDLE/JOG/HOMING
         public string Wcs = "G54";
         public bool MetricDisplay = true;
-        public double[] Pos = new double[6];
-        public double[] MachPos = new double[6];
-        public bool[] Homed = new bool[6];
-        public bool[] En = new bool[6];
+        public double[] Pos = new double[HelmSettings.MaxAxes];
+        public double[] MachPos = new double[HelmSettings.MaxAxes];
+        public bool[] Homed = new bool[HelmSettings.MaxAxes];
+        public bool[] En = new bool[HelmSettings.MaxAxes];
         public string File = "";
         public int Line;                       // which ops line the bar is on
         public double Progress;                // 0..1 over `ops`, same as the desktop counter
@@ -126,7 +126,7 @@ namespace TorveFen.Pendant
 
         // Holdable jogs: the last velocity the client asserted per axis.
         private readonly object _jogLock = new object();
-        private readonly double[] _jogVel = new double[6];
+        private readonly double[] _jogVel = new double[HelmSettings.MaxAxes];
 
         // Pairing — without it anything on the shop Wi-Fi can open the motion buttons. Enabled
         // only by requirePairing (default off).
@@ -286,7 +286,7 @@ namespace TorveFen.Pendant
             {
                 Thread.Sleep(100);
                 bool any = false;
-                lock (_jogLock) { for (int a = 0; a < 6; a++) { if (_jogVel[a] != 0) { any = true; break; } } }
+                lock (_jogLock) { for (int a = 0; a < HelmSettings.MaxAxes; a++) { if (_jogVel[a] != 0) { any = true; break; } } }
                 if (any && Environment.TickCount - _lastAssertTick > 450)
                 {
                     DeadManTripped = true;
@@ -298,7 +298,7 @@ namespace TorveFen.Pendant
         private void StopAllJogs(string why)
         {
             bool was = false;
-            lock (_jogLock) { for (int a = 0; a < 6; a++) { if (_jogVel[a] != 0) was = true; _jogVel[a] = 0; } }
+            lock (_jogLock) { for (int a = 0; a < HelmSettings.MaxAxes; a++) { if (_jogVel[a] != 0) was = true; _jogVel[a] = 0; } }
             if (was)
             {
                 StartupLog.Write("pendant: jogs stopped (" + why + ")");
