@@ -9,9 +9,9 @@ namespace TorveFen.Controls
     /// <summary>
     /// The program editor: a self-drawn monospace text view with a line-number gutter, comment
     /// colouring, a caret line, an execution-line marker and its own undo/redo. Lines count from
-    /// 0 (the gutter shows them from 1). Setting <see cref="ProgramText"/> loads a program: it clears the
-    /// history and the modified state; <see cref="MarkSaved"/> records the saved state, and undoing
-    /// back to it clears <see cref="Modified"/> again.
+    /// 0 (the gutter shows them from 1). Setting <see cref="ProgramText"/> loads a program: it
+    /// clears the history and the modified state; <see cref="MarkSaved"/> records the saved state,
+    /// and undoing back to it clears <see cref="Modified"/> again.
     /// </summary>
     public class GCodeEditor : Control
     {

@@ -259,8 +259,9 @@ namespace TorveFen.Controls
                 off[f - 1] = new double[HelmSettings.MaxAxes];
                 for (int a = 0; a < _axes; a++)
                 {
-                    // An empty cell counts as 0, and a comma is accepted as the decimal separator,
-                    // so "1,5" parses as 1.5.
+                    // A null cell counts as 0, and a comma is accepted as the decimal separator,
+                    // so "1,5" parses as 1.5. A blank cell, as a failed read leaves it, is not a
+                    // number and stops the write.
                     var txt = (_grid.Rows[f - 1].Cells[1 + a].Value ?? "0").ToString().Trim().Replace(',', '.');
                     double work;
                     if (!double.TryParse(txt, NumberStyles.Float, CultureInfo.InvariantCulture, out work))

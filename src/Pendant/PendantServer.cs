@@ -198,7 +198,8 @@ namespace TorveFen.Pendant
             string code;
             lock (_pairLock)
             {
-                // A code used up by wrong attempts is not re-armed from the phone until its lifetime has passed.
+                // A code used up by wrong attempts is not re-armed from the phone until its
+                // lifetime has passed.
                 if (_pairCode == null && _pairAttempts >= PairMaxAttempts && Environment.TickCount - _pairCodeTick <= PairCodeLifeMs)
                 {
                     StartupLog.Write("pendant: pairing request from " + remoteIp + " deferred — previous code invalidated");
