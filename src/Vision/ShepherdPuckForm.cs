@@ -622,7 +622,7 @@ namespace TorveFen.Vision
                 + "cut a Ø" + PocketDia.ToString("0", inv) + " mm pocket "
                 + PocketDepth.ToString("0", inv) + " mm deep at machine X "
                 + _cutMachX.ToString("0.0", inv) + " · Y " + _cutMachY.ToString("0.0", inv) + ", "
-                + "plunging from " + SafeZ.ToString("0", inv) + " mm above the current Z. About 2 "
+                + "plunging from " + SafeZ.ToString("0", inv) + " mm above work Z0 (the spoilboard). About 2 "
                 + "minutes. STOP and E-STOP stay live.",
                 "START CUT", HelmDialog.Tone.Warn)) return;
 
@@ -683,10 +683,10 @@ namespace TorveFen.Vision
         string BuildPocketGCode()
         {
             var s = _snap();
-            // The program centre and surface height come from the work position (Pos) read when
-            // the file is written. They do not come from the machine coordinates captured at step
-            // 4.
-            return BuildPocketGCode(s.Pos[0], s.Pos[1], s.Pos[2]);
+            // The program centre comes from the work position (Pos) read when the file is written,
+            // not from the machine coordinates captured at step 4. The surface is work Z0, the
+            // spoilboard top that touch-off sets; the spindle itself hangs raised clear of it.
+            return BuildPocketGCode(s.Pos[0], s.Pos[1], 0);
         }
 
         /// <summary>

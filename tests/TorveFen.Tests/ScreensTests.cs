@@ -529,9 +529,10 @@ namespace TorveFen.Tests
                 string prog = File.ReadAllText(started);
                 Assert.Contains("M3 S12000", prog);
                 Assert.Contains("G0 X40 Y30", prog);                 // the work position at the cut
-                Assert.Contains("G1 Z10.333 F300", prog);            // three passes to 5 mm deep
-                Assert.Contains("G1 Z7 F300", prog);
-                Assert.DoesNotContain("Z6.", prog);
+                // three passes to 5 mm below work Z0 (the spoilboard), not below the raised Z12
+                Assert.Contains("G1 Z-1.667 F300", prog);
+                Assert.Contains("G1 Z-5 F300", prog);
+                Assert.DoesNotContain("Z-6.", prog);
                 Assert.EndsWith("M5\nM2\n%\n", prog.Replace("\r\n", "\n"));
                 Assert.Equal("CUTTING…", next.Text);
                 f.OnRunEnded(0, null);
