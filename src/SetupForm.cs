@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using TorveFen.Controls;
 
@@ -875,8 +876,8 @@ namespace TorveFen
                 // Rows without a McodeAction tag are skipped.
                 if (a == null) continue;
                 double p0, p1, p2, p3, p4;
-                // Values are written into each action as its row passes. A bad row stops the loop,
-                // but rows before it have already been updated in place.
+                // Values are written into each action as its row passes. A bad row stops the loop;
+                // Commit then puts back the rows before it.
                 if (!NumOK(r, 3, out p0) || !NumOK(r, 4, out p1) || !NumOK(r, 5, out p2) || !NumOK(r, 6, out p3) || !NumOK(r, 7, out p4))
                 {
                     HelmDialog.Alert(this, "TORVEFEN — SETUP", "Invalid M-code value", "The " + Convert.ToString(r.Cells[0].Value)
@@ -1482,14 +1483,16 @@ namespace TorveFen
             List<ToolRow> tools = null;
             // Pages are validated in tab order, and the first failure opens its tab. The machine,
             // options, M-code, wiring, homing and probe validators write into the settings as they
-            // pass, so pages validated before a failure are already updated in memory.
+            // pass, so a failure puts back what the pages before it wrote: a refused APPLY leaves
+            // nothing in memory that a later save could write.
+            var undo = SettingsUndo();
             if (_toolsDirty && !ValidateTools(out tools)) { SelectTab(0); return false; }
-            if (_machineDirty && !ValidateMachine()) { SelectTab(1); return false; }
-            if (_optionsDirty && !ValidateOptions()) { SelectTab(2); return false; }
-            if (_mcodesDirty && !ValidateMcodes()) { SelectTab(3); return false; }
-            if (_wiringDirty && !ValidateWiring()) { SelectTab(4); return false; }
-            if (_homingDirty && !ValidateHoming()) { SelectTab(5); return false; }
-            if (_probeDirty && !ValidateProbeLimits()) { SelectTab(6); return false; }
+            if (_machineDirty && !ValidateMachine()) { SelectTab(1); return Undo(undo); }
+            if (_optionsDirty && !ValidateOptions()) { SelectTab(2); return Undo(undo); }
+            if (_mcodesDirty && !ValidateMcodes()) { SelectTab(3); return Undo(undo); }
+            if (_wiringDirty && !ValidateWiring()) { SelectTab(4); return Undo(undo); }
+            if (_homingDirty && !ValidateHoming()) { SelectTab(5); return Undo(undo); }
+            if (_probeDirty && !ValidateProbeLimits()) { SelectTab(6); return Undo(undo); }
             // Tool edits alone go to Tool.tbl and the controller, not to the saved settings.
             bool reapply = _machineDirty || _optionsDirty || _mcodesDirty || _wiringDirty || _homingDirty || _probeDirty;
             try
@@ -1525,6 +1528,24 @@ namespace TorveFen
             return true;
         }
 
+        // What the validators may write, to be put back when a later page refuses the APPLY: every
+        // public field of the settings and of each M-code action (an array also by its contents),
+        // and the unit switch a confirmed OPTIONS page left pending.
+        List<Action> SettingsUndo()
+        {
+            var undo = new List<Action> { () => _unitChangedPending = false };
+            foreach (object o in new List<object>(_cfg.Mcodes) { _cfg })
+                foreach (var f in o.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+                {
+                    object v = f.GetValue(o);
+                    var a = v as Array;
+                    var copy = a != null ? (Array)a.Clone() : null;
+                    undo.Add(() => { f.SetValue(o, v); if (a != null) Array.Copy(copy, a, a.Length); });
+                }
+            return undo;
+        }
+
+        static bool Undo(List<Action> undo) { undo.ForEach(u => u()); return false; }
 
         // Shared by CLOSE and ESC.
         void CloseWithPrompt()

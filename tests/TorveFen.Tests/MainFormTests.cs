@@ -716,6 +716,12 @@ class Own : HelmDialog.IDialogMirror
                 setup = Modal(() => Call("OnNavItem", "SETTINGS"), f => f is SetupForm);
                 Tap(Button(setup, "MACHINE"));
                 _h.Ui(() => FieldOf<TextBox>(setup, "_maxRapidFro").Text = "0.5");
+                string plate = null;
+                _h.Ui(() => { var t = FieldOf<TextBox>(setup, "_prPlate"); plate = t.Text; t.Text = "x"; });
+                Tap(Button(setup, "SAVE & CLOSE"));                  // a later page refuses the save
+                Assert.True(_h.Asked("Check the probe / limit settings"), _h.LastBody);
+                Assert.Equal(1.0, _h.Cfg.MaxRapidFRO);               // and the machine page is put back
+                _h.Ui(() => FieldOf<TextBox>(setup, "_prPlate").Text = plate);
                 Tap(Button(setup, "SAVE & CLOSE"));
                 Assert.True(_h.WaitFor(() => !setup.Visible, 10000), "settings closed");
                 Assert.Contains("MaxRapidFRO=0.5", File.ReadAllLines(ini));
