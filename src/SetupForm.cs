@@ -1545,6 +1545,7 @@ namespace TorveFen
             return undo;
         }
 
+        // Puts the settings back and answers false, so a refused page's line stays one return.
         static bool Undo(List<Action> undo) { undo.ForEach(u => u()); return false; }
 
         // Shared by CLOSE and ESC.

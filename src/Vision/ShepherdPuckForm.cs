@@ -622,8 +622,8 @@ namespace TorveFen.Vision
                 + "cut a Ø" + PocketDia.ToString("0", inv) + " mm pocket "
                 + PocketDepth.ToString("0", inv) + " mm deep at machine X "
                 + _cutMachX.ToString("0.0", inv) + " · Y " + _cutMachY.ToString("0.0", inv) + ", "
-                + "plunging from " + SafeZ.ToString("0", inv) + " mm above work Z0 (the spoilboard). About 2 "
-                + "minutes. STOP and E-STOP stay live.",
+                + "plunging from " + SafeZ.ToString("0", inv) + " mm above work Z0 (the spoilboard). "
+                + "About 2 minutes. STOP and E-STOP stay live.",
                 "START CUT", HelmDialog.Tone.Warn)) return;
 
             // The program is written to a fixed name under DataDir\Shepherd, so each cut
